@@ -1,0 +1,57 @@
+using System;
+using System.Windows.Forms;
+
+namespace ZalveNor
+{
+	public class FileEntry
+	{
+		public string sName;
+		public string SourcePath;
+		public string Extension="";
+		public string LocalPath;
+		public string FullPath;
+		public bool ShowIcon;
+		public int Depth;
+		public DateTime CreatedDate;
+		public DateTime ModifiedDate;
+		public long SizeBytes;
+		public System.Windows.Forms.ListViewItem ListItem=null;
+		public uint Attributes=0;
+		public bool NeedsRedraw=true;
+
+		public FileEntry(string name, string folder)
+		{
+			this.sName=name;
+			this.SourcePath=folder;
+			this.FullPath=folder;
+			if(!folder.EndsWith("\\"))
+				FullPath+="\\";
+
+			FullPath+=name;
+
+			this.ShowIcon=true;
+			this.Depth=0;
+			this.SizeBytes=0;
+			ModifiedDate=DateTime.Now;
+			CreatedDate=DateTime.Now;
+			Attributes=0;
+			
+			int dotIndex=name.LastIndexOf(".");
+			if(dotIndex>0 && dotIndex < name.Length-1)
+			{
+				Extension=name.Substring(dotIndex+1).ToLower();
+			}
+
+			int colonIndex=SourcePath.IndexOf(':');
+			if(colonIndex>=0)
+			{
+				LocalPath=SourcePath.Substring(colonIndex+1);
+				if(LocalPath.StartsWith("\\"))
+				{
+					LocalPath=LocalPath.Substring(1);
+				}
+			}
+
+		}
+	}
+}

@@ -1,0 +1,139 @@
+using System;
+using System.IO;
+using System.Resources;
+using System.Web.Services;
+using System.Windows.Forms;
+
+namespace ZalveNor
+{
+    public partial class MainForm : System.Windows.Forms.Form
+    {
+        /// <summary>
+        /// function to testprocess all the files/tsif's in foldername
+        /// </summary>
+        private void AddFolderContents(string sFolder, string[] extensions)
+        {
+            // Checked on entry to every call, including each recursive one, so setting StopScan
+            // halts the walk before the next folder is listed; files already queued stay queued.
+            if (StopScan)	//if set to true, need to stop now
+            {
+                return;
+            }
+
+            LogDebug("addFolderContents - Exclude count= " + Settings.DS_autoExcludeFoldersList.Count + ", sFolder=" + sFolder);
+            // The exclude list is matched against the lower-cased full path, so entries must be
+            // stored lower-case and in the same path form as sFolder.
+            if ((Settings.DS_autoExcludeFoldersList.Count > 0) && (Settings.DS_autoExcludeFoldersList.Contains(sFolder.ToLower())))
+            {
+                LogDebug("addFolderContents - Excluding folder: " + sFolder);
+            }
+            else
+            {
+                // A file matching two extensions is listed twice; FindFileEntry only checks known
+                // entries, not autoAddFiles, so it can be queued twice.
+                for (int i = 0; i < extensions.Length; i++)
+                {
+                    // get the .tsif files
+                    string[] sFiles = Directory.GetFiles(sFolder, "*" + extensions[i]);
+
+                    foreach (string s in sFiles)
+                    {
+                        LogDebug("addFolderContents - processing file " + s);
+                        // check each file to compare to the wildcards
+                        if (Settings.AutoExcludeWildcards.Count > 0)
+                        {
+                            bool matched = false;
+                            foreach (string sWC in Settings.AutoExcludeWildcards)
+                            {
+                                // Matches against the file name only, so a wildcard such as "~*"
+                                // skips temp files in any folder.
+                                string ss = s.Substring(s.LastIndexOf("\\") + 1);
+                                LogDebug("addFolderContents - matching '" + sWC + "' and '" + ss + "'");
+                                if (MatchesWildcard(sWC, ss))
+                                {
+                                    LogDebug("addFolderContents - wildcard matched for " + s);
+                                    matched = true;
+                                    break;	// already found one wildcard we can use
+                                }
+                            }
+                            if (!matched)
+                            {
+                                LogDebug("addFolderContents - no wildcard match for " + s + " - adding to autoAdd list");
+                                FileEntry entry = FindFileEntry(s);
+                                if (entry == null)
+                                {
+                                    // Only files with no existing entry are queued, so a rescan
+                                    // never re-adds known files.
+                                    autoAddFiles.Add(s);
+                                }
+                            }
+                        }
+                        else
+                        {
+                            FileEntry entry = FindFileEntry(s);
+                            if (entry == null)
+                            {
+                                autoAddFiles.Add(s);
+                            }
+                        }
+
+                    }
+                }
+                // if recurse folders
+                if (chkRecurseFolders.Checked == true)
+                {
+                    // check folders
+                    string[] sFiles = Directory.GetDirectories(sFolder);
+
+                    // An excluded folder returns before this point, so its subfolders are never
+                    // scanned either.
+                    foreach (string s in sFiles)
+                    {
+                        // call same function again
+                        AddFolderContents(s, extensions);
+                    }
+                }
+            }
+        }
+
+        #region Helper Methods
+        /// <summary>
+        /// calculates how far progress bar should go
+        /// </summary>
+        public string FormatProgressPercent(long current, long total)
+        {
+            string result = null;
+            // Integer division truncates, e.g. 5 of 1000 gives 0 and shows "<1%"; total of zero
+            // throws DivideByZeroException.
+            long percent = current * 100 / total;
+            if (percent > 0)
+            {
+                // Pads to three characters, e.g. 7 becomes "  7%", so the label width stays
+                // steady.
+                result = string.Format("{0,3}%", "" + percent);
+            }
+            else
+            {
+                result = "<1%";
+            }
+            return result;
+        }
+        #endregion
+
+        /// <summary>
+        /// Clean up any resources being used.
+        /// </summary>
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                if (components != null)
+                {
+                    components.Dispose();
+                }
+            }
+            base.Dispose(disposing);
+        }
+    }
+
+}

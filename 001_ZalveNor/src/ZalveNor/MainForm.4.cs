@@ -1,0 +1,1083 @@
+using System;
+using System.Diagnostics;
+using System.Web;
+using System.Windows.Forms;
+using System.Drawing;
+using System.Security.Cryptography;
+using Microsoft.Win32;
+using System.IO;
+
+using System.Security.Principal;
+using System.Text;
+using System.Threading;
+
+namespace ZalveNor
+{
+	public partial class MainForm : Form
+	{
+		private void UpdateAutoStartRegistry()
+		{
+			RegistryKey key;
+			string command = DocumentFolder + "\\ZalveNor.exe /min";
+			if (Settings.DS_iAutoStartType == 0)
+			{
+				key = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true);
+				if (key != null)
+				{
+					if (key.GetValue("ZalveNor") != null)
+					{
+						key.DeleteValue("ZalveNor");
+					}
+					key.Close();
+				}
+				key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true);
+				if (key != null)
+				{
+					if (key.GetValue("ZalveNor") != null)
+					{
+						key.DeleteValue("ZalveNor");
+					}
+					key.Close();
+				}
+			}
+			else if (Settings.DS_iAutoStartType == 1)
+			{
+				key = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true);
+				if (key != null)
+				{
+					key.SetValue("ZalveNor", command);
+					key.Close();
+				}
+				key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true);
+				if (key != null)
+				{
+					if (key.GetValue("ZalveNor") != null)
+					{
+						key.DeleteValue("ZalveNor");
+					}
+					key.Close();
+				}
+			}
+			else if (Settings.DS_iAutoStartType == 2)
+			{
+				key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true);
+				if (key != null)
+				{
+					key.SetValue("ZalveNor", command);
+					key.Close();
+				}
+				key = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true);
+				if (key != null)
+				{
+					if (key.GetValue("ZalveNor") != null)
+					{
+						key.DeleteValue("ZalveNor");
+					}
+					key.Close();
+				}
+			}
+		}
+    
+		private void OnAutoStartMachineSelected(object sender, EventArgs e)
+		{
+			Settings.DS_iAutoStartType = 2;
+			UpdateAutoStartRegistry();
+
+			SaveSettings();
+		}
+    
+		private void OnAutoStartUserSelected(object sender, EventArgs e)
+		{
+			Settings.DS_iAutoStartType = 1;
+			UpdateAutoStartRegistry();
+            
+			SaveSettings();
+		}
+    
+		private void OnAutoStartDisabledSelected(object sender, EventArgs e)
+		{
+			Settings.DS_iAutoStartType = 0;
+			UpdateAutoStartRegistry();
+
+			SaveSettings();
+		}
+
+		private void OnDiskUsagePaint(object sender, PaintEventArgs e)
+		{
+			if  (Settings != null && Archive != null)
+			{
+				long limitBytes = ((long)int.Parse(Settings.DS_sDiskLimitSpace) * 1024 * 1024);
+				float percent = (float)(Archive.ArchiveSize * 100L) / limitBytes;
+				int barWidth = (int)(DiskUsagePanel.Width * percent / 100.0f) - 2;
+				int barHeight = DiskUsagePanel.Height;
+				
+				barWidth = Math.Min(barWidth, DiskUsagePanel.Width);
+				
+				float textX;
+				SolidBrush barBrush;
+				SolidBrush textBrush;
+				
+				textX = barWidth + 5;
+				textBrush = new SolidBrush(Color.Gray);
+				
+				if (barWidth > (DiskUsagePanel.Width - 100)) 
+				{
+					textX = DiskUsagePanel.Width - 100; 
+				}
+
+				if (percent < 75.0)
+				{
+					barBrush = new SolidBrush(Color.Green);
+				}
+				else if (percent < 90.0)
+				{
+					barBrush = new SolidBrush(Color.Yellow);
+				}
+				else
+				{
+					barBrush = new SolidBrush(Color.Red);
+				}
+				
+				e.Graphics.FillRectangle(barBrush, 0, 0, barWidth, barHeight);
+
+				float sizeMb = (Archive.ArchiveSize / (float)(1048576));
+
+				e.Graphics.DrawString((int)percent + "%  (" + string.Format("{0:f}", sizeMb) + " Mb)" , new Font("Arial", 8, FontStyle.Bold), textBrush, textX, 0);
+
+				barBrush.Dispose();
+				textBrush.Dispose();
+
+				UpdateTrayText((int)percent);
+			}
+		}
+
+		private void UpdateTrayText(int percentUsed)
+		{
+			if (ActiveMenuItem.Checked)
+			{
+				TrayIcon.Text = "ZalveNor (Active)" + System.Environment.NewLine + "Archive at " + percentUsed + "%";
+			}
+			else
+			{
+				TrayIcon.Text = "ZalveNor (Disabled)" + System.Environment.NewLine + "Archive at " + percentUsed + "%";				
+			}
+		}
+
+		private void OnFormResize(object sender, EventArgs e)
+		{
+			StatusLabel.Width = this.Width - (75 + FtpProgressBar.Width);
+			FtpLabel.Location = new Point(StatusLabel.Location.X + StatusLabel.Width + 15, StatusLabel.Location.Y + 6);
+			FtpProgressBar.Location = new Point(FtpLabel.Location.X + 30, FtpLabel.Location.Y - 2);
+			
+			if (Settings != null)
+			{
+				Settings.DS_iWindowWidth = this.Width;
+				Settings.DS_iWindowHeight = this.Height;
+
+				SaveSettings();
+			}
+		}
+
+		private void RestoreFromTray(object sender, EventArgs e)
+		{
+			this.Show();
+			this.WindowState = FormWindowState.Normal;
+		}
+
+		public bool IsAllDigits(string value)
+		{
+			for (int i = 0; i < value.Length; i++)
+			{
+				if (!char.IsDigit(value[i])) 
+				{
+					return false;
+				}
+			}
+			return true;
+		}
+
+		private void OnDiskLimitChanged(object sender, EventArgs e)
+		{
+			if (SearchTextBox.Text.Length > 0)
+			{
+				Settings.DS_sDiskLimitSpace = SearchTextBox.Text;
+
+				SaveSettings();
+			}
+		}
+		
+		private void OnNumDaysChanged(object sender, EventArgs e)
+		{
+			if (PathTextBox.Text.Length > 0)
+			{
+				Settings.DS_sNumDays = PathTextBox.Text;
+
+				SaveSettings();
+			}
+		}
+		
+		private void OnOverflowIgnoreSelected(object sender, EventArgs e)
+		{
+			Settings.DS_iOverflowActionIndex = 0;
+			SaveSettings();
+		}
+		
+		
+		private void OnOverflowModeOneChecked(object sender, EventArgs e)
+		{
+			Settings.DS_iOverflowActionIndex = 1;
+			SaveSettings();
+		}
+		
+		private void OnOverflowModeTwoChecked(object sender, EventArgs e)
+		{
+			Settings.DS_iOverflowActionIndex = 2;
+
+			if (IsArchiveOverLimit())
+			{
+				HandleOverflowAction();
+			}
+
+			SaveSettings();
+		}
+
+		private void OnMinimizeToTray(object sender, EventArgs e)
+		{
+			if (Settings.DS_bSysTray)
+			{
+				this.Visible = false;
+			}
+			else
+			{
+				this.WindowState = FormWindowState.Minimized;
+			}
+		}
+
+		private void OnRefreshRequested(object sender, EventArgs e)
+		{
+			OpenSelectedDocumentDetails(null, null);
+		}
+
+		private void OnNoOpClicked(object sender, EventArgs e)
+		{
+			
+		}
+
+		private void OnListColumnClick(object sender, ColumnClickEventArgs e)
+		{
+			if (e.Column == ListSorter.SortColumn)
+			{
+				if (ListSorter.Order == SortOrder.Ascending)
+				{
+					ListSorter.Order = SortOrder.Descending;
+				}
+				else
+				{
+					ListSorter.Order = SortOrder.Ascending;
+				}
+			}
+			else
+			{
+				ListSorter.SortColumn = e.Column;
+				ListSorter.Order = SortOrder.Ascending;
+			}
+			DocumentListView.Sort();
+		}
+
+		private void OnRemoveDocumentsClicked(object sender, EventArgs e)
+		{
+			if (DocumentListView.SelectedItems.Count > 0)
+			{
+				DialogResult result = MessageBox.Show("Removal of documents will leave you no snapshots of those documents and thus unable to recover them.\nIf you simply do not want new snapshots, you may use 'De-Activate' instead.\n\nAre you sure you want to remove?", "Remove Document", MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation);
+
+				if (result.Equals(DialogResult.Yes))
+				{
+					FtpQueue.Enqueue(new ArchiveCommand(2, null));
+				}
+			}
+		}
+
+		private void OnDeactivateDocumentsClicked(object sender, EventArgs e)
+		{
+			if (DocumentListView.SelectedItems.Count > 0)
+			{
+				FtpQueue.Enqueue(new ArchiveCommand(3, null));
+			}
+		}
+
+		private void OnPlaceholderClicked(object sender, EventArgs e)
+		{
+		}
+
+		private void OnPlaceholderEventB(object sender, EventArgs e)
+		{
+		}
+
+		private void OnRefreshMenuClicked(object sender, EventArgs e)
+		{
+			OpenSelectedDocumentDetails(sender, e);			
+		}
+
+		private void OnRemoveMenuClicked(object sender, EventArgs e)
+		{
+			OnRemoveDocumentsClicked(sender, e);
+		}
+
+		private void OnMenuItemB(object sender, EventArgs e)
+		{
+			OnOpenOptionsClick(sender, e);
+		}
+
+		private void OnShowDetailMenuClicked(object sender, EventArgs e)
+		{
+			ShowMainWindow(sender, e);
+		}
+
+		private void OnSelectAllClicked(object sender, EventArgs e)
+		{
+			foreach (ListViewItem item in DocumentListView.Items)
+			{
+				item.Selected = true;
+			}
+		}
+
+		private void OnDeactivateMenuClicked(object sender, EventArgs e)
+		{
+			OnDeactivateDocumentsClicked(sender, e);
+		}
+
+		private void OnMenuItemC(object sender, EventArgs e)
+		{
+			OnAddFileClick(sender, e);
+		}
+
+		private void OnMenuItemD(object sender, EventArgs e)
+		{
+			OnOptionsClick(sender, e);
+		}
+
+		private void CopyLogToClipboard(object sender, EventArgs e)
+		{
+			string logText = "";
+
+			foreach(string entry in Settings.DS_logEntryList)
+			{
+				logText = logText + entry + System.Environment.NewLine;
+			}
+			
+			System.Windows.Forms.Clipboard.SetDataObject(logText);
+		}
+
+		private void OnDiskLimitValidating(object sender, EventArgs e)
+		{
+			if (NoteTextBox.Text.Length == 0)
+			{
+				NoteTextBox.Text = Settings.DS_sInterval;
+			}
+
+			try
+			{
+				int limit = int.Parse(SearchTextBox.Text);
+                
+				Settings.DS_sDiskLimitSpace = SearchTextBox.Text;
+
+				if (IsArchiveOverLimit())
+				{
+					HandleOverflowAction();
+				}
+			}
+			catch (Exception)
+			{
+				SearchTextBox.Undo();
+				MessageBox.Show("Invalid entry - must be a number greater than zero", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+			}
+
+			SaveSettings();
+		}
+
+		private void OnGridLinesToggled(object sender, EventArgs e)
+		{
+			if (GridLinesCheckBox.Checked)
+			{
+				DocumentListView.GridLines = true;
+				Settings.DS_bShowGrid = true;
+			}
+			else
+			{
+				DocumentListView.GridLines = false;
+				Settings.DS_bShowGrid = false;
+			}
+			
+			SaveSettings();
+		}
+		
+		private void OnDiskLimitKeyPress(object sender, KeyPressEventArgs e)
+		{
+			if (!char.IsControl(e.KeyChar) && !char.IsDigit(e.KeyChar))
+			{
+				e.Handled = true;
+			}
+		}
+
+		private void OnIntervalKeyPress(object sender, KeyPressEventArgs e)
+		{
+			if (!char.IsControl(e.KeyChar) && !char.IsDigit(e.KeyChar))
+			{
+				e.Handled = true;
+			}
+		}
+		
+		private void OnNumDaysKeyPress(object sender, KeyPressEventArgs e)
+		{
+			if (!char.IsControl(e.KeyChar) && !char.IsDigit(e.KeyChar))
+			{
+				e.Handled = true;
+			}
+		}
+
+		private void OnIntervalEnter(object sender, EventArgs e)
+		{
+			if (NoteTextBox.Text.Length == 0)
+			{
+				NoteTextBox.Text = Settings.DS_sInterval;
+			}
+		}
+		
+		private void OnNumDaysEnter(object sender, EventArgs e)
+		{
+			if (PathTextBox.Text.Length == 0)
+			{
+				PathTextBox.Text = Settings.DS_sNumDays;
+			}
+		}
+		
+		private void OnMaxLogEntriesEnter(object sender, EventArgs e)
+		{
+			if (TitleTextBox.Text.Length == 0)
+			{
+				TitleTextBox.Text = "" + Settings.DS_iMaxLogEntries;
+			}
+		}
+
+		private void OnMaxLogEntriesKeyPress(object sender, KeyPressEventArgs e)
+		{
+			if (!char.IsControl(e.KeyChar) && !char.IsDigit(e.KeyChar))
+			{
+				e.Handled = true;
+			}
+		}
+
+		private void ShowMainWindow(object sender, EventArgs e)
+		{
+			DetailPanel.Visible = true;
+		}
+
+		private void OnLogShowDetailChanged(object sender, EventArgs e)
+		{
+			Settings.DS_bLogShowDetail = LogShowDetailCheckBox.Checked;
+
+			SaveSettings();
+		}
+
+		private void OnAddDocumentTypeClicked(object sender, EventArgs e)
+		{
+			AddDocumentTypeDialog dialog = new AddDocumentTypeDialog();
+			DialogResult result = dialog.ShowDialog();
+			
+			if (result.Equals(DialogResult.OK))
+			{
+				string extension = dialog.ExtensionTextBox.Text;
+
+				if (!extension.StartsWith("."))
+				{
+					extension = "." + extension;
+				}
+
+				OptionsCheckList.Items.Add(dialog.DescriptionTextBox.Text + " (" + extension + ")", true);
+				
+				if (!Settings.DS_documentTypeList.Contains(dialog.DescriptionTextBox.Text + " (" + extension + ")"))
+				{
+					Settings.DS_documentTypeList.Add(dialog.DescriptionTextBox.Text + " (" + extension + ")");
+					Settings.DS_bDocumentTypeChecked[Settings.DS_documentTypeList.Count-1] = true;
+
+					SaveSettings();
+				}
+			}
+		}
+
+		private void OnRemoveDocumentTypeClicked(object sender, EventArgs e)
+		{
+			if (OptionsCheckList.SelectedItem != null)
+			{
+				string documentType = (string)OptionsCheckList.SelectedItem;
+				if (Settings.DS_documentTypeList.Contains(documentType))
+				{
+					Settings.DS_documentTypeList.Remove(documentType);
+					SaveSettings();
+				}
+				OptionsCheckList.Items.Remove(documentType);
+			}
+		}
+		
+		private void OnAddMonitoredFolderClicked(object sender, EventArgs e)
+		{
+			AddFolderDialog dialog = new AddFolderDialog("Add Monitored Folder", "In the field below, enter the name of a folder that ZalveNor will monitor to automatically add documents to the archive");
+			DialogResult result = dialog.ShowDialog();
+
+			if (result.Equals(DialogResult.OK))
+			{
+				if (!Settings.DS_autoFoldersList.Contains(dialog.FolderTextBox.Text))
+				{
+					Settings.DS_autoFoldersList.Add(dialog.FolderTextBox.Text);
+					RecentListBox.Items.Add(dialog.FolderTextBox.Text);
+
+					SaveSettings();
+				}
+			}
+		}
+
+		private void OnRemoveMonitoredFolderClicked(object sender, EventArgs e)
+		{
+			string folder = (string)RecentListBox.SelectedItem;
+			if (folder != null)
+			{
+				Settings.DS_autoFoldersList.Remove(folder);
+				RecentListBox.Items.Remove(folder);
+
+				SaveSettings();
+			}
+		}
+
+		private void OnAutoAddSubfoldersToggled(object sender, EventArgs e)
+		{
+			Settings.DS_bAutoAddSubfolders = AutoAddSubfoldersCheckBox.Checked;
+			if (Settings.DS_bAutoAddSubfolders)
+			{
+				ExcludedFoldersLabel.Enabled = true;
+				AddExcludedFolderButton.Enabled = true;
+				RemoveExcludedFolderButton.Enabled = true;
+				SubscriberListBox.Enabled = true;
+			}
+			else
+			{
+				ExcludedFoldersLabel.Enabled = false;
+				AddExcludedFolderButton.Enabled = false;
+				RemoveExcludedFolderButton.Enabled = false;
+				SubscriberListBox.Enabled = false;
+			}
+			SaveSettings();
+		}
+
+		private void OnDocumentTypeItemCheck(object sender, ItemCheckEventArgs e)
+		{
+			if (e.NewValue.Equals(CheckState.Checked))
+			{
+				Settings.DS_bDocumentTypeChecked[e.Index] = true;
+			}
+			else if (e.NewValue.Equals(CheckState.Unchecked))
+			{
+				Settings.DS_bDocumentTypeChecked[e.Index] = false;
+			}
+			SaveSettings();
+		}
+
+		private void OnBrowserBeforeNavigate(object sender, AxSHDocVw.DWebBrowserEvents2_BeforeNavigate2Event e)
+		{
+			string url = (string)e.uRL;
+			
+			if (url.Equals("http://www.vendor.example/purchase.html"))
+			{
+				Process.Start("IExplore.exe","http://www.vendor.example/purchase.html");
+				e.cancel = true;
+			}
+			else if (!url.StartsWith(DocumentFolder))
+			{
+				if (!url.StartsWith("file://"))
+				{
+					e.cancel = true;
+				}
+			}	
+		}
+
+		private void OnFileDragEnter(object sender, DragEventArgs e) 
+		{
+			if (!ActiveMenuItem.Checked)
+			{
+				e.Effect = DragDropEffects.None;
+			}
+			else
+			{
+				if (e.Data.GetDataPresent(DataFormats.FileDrop, false))
+				{
+					if (Archive == null)
+					{
+						e.Effect = DragDropEffects.None;
+					}
+					else
+					{
+						e.Effect = DragDropEffects.All;
+					}
+				}
+			}
+		}
+
+		private void OnFileDragDrop(object sender, DragEventArgs e) 
+		{
+			this.DroppedFiles = (string[])e.Data.GetData(DataFormats.FileDrop);
+			FtpQueue.Enqueue(new ArchiveCommand(8, null));
+		}
+
+		private void OnNotifyOverflowToggled(object sender, EventArgs e)
+		{
+			Settings.DS_bNotifyOverflow = NotifyOverflowCheckBox.Checked;
+			
+			SaveSettings();
+		}
+
+		private bool AreBytesEqual(byte[] first, byte[] second)
+		{
+			if (first.Length != second.Length)
+			{
+				return false;
+			}
+			for (int i = 0; i < first.Length; i++)
+			{
+				if (first[i] != second[i])
+				{
+					return false;
+				}
+			}
+			return true;
+		}
+
+		private bool IsArchiveAvailable()
+		{
+			if (Archive == null || ArchiveLocked)
+			{
+				return false;
+			}
+			return true;
+		}
+
+		private void OnApplyPasswordClicked(object sender, EventArgs e)
+		{
+			MD5 md5 = MD5.Create();
+
+			if (PreviewTextBox.Text.Equals(SizeTextBox.Text) && PreviewTextBox.Text.Equals(TagTextBox.Text))
+			{
+				return;
+			}
+
+			if ((TagTextBox.Text.Length == 0 && Settings.DS_bArrPasswordHash.Length != 0) || (TagTextBox.Text.Length != 0 && Settings.DS_bArrPasswordHash.Length == 0))
+			{
+				MessageBox.Show("Sorry, incorrect password", "Apply Password", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+				return;
+			}
+
+			byte[] storedHash = Settings.DS_bArrPasswordHash;
+			byte[] enteredHash = md5.ComputeHash(Encoding.GetEncoding(1252).GetBytes(TagTextBox.Text));
+
+			if (!AreBytesEqual(storedHash, enteredHash) && Settings.DS_bArrPasswordHash.Length != 0)
+			{
+				MessageBox.Show("Sorry, incorrect password", "Apply Password", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+			}
+			else if (PreviewTextBox.Text != SizeTextBox.Text)
+			{
+				MessageBox.Show("New passwords don't match", "Apply Password", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+			}
+			else
+			{
+				PreviousPasswordHash = Settings.DS_bArrPasswordHash;
+
+				if (PreviewTextBox.Text.Length == 0)
+				{
+					CurrentPasswordHash = new byte[0];
+					Settings.DS_bArrPasswordHash = new byte[0];
+					Archive.SetPasswordProtected(false);
+				}
+				else
+				{
+					CurrentPasswordHash = md5.ComputeHash(Encoding.GetEncoding(1252).GetBytes(PreviewTextBox.Text));
+					Settings.DS_bArrPasswordHash = CurrentPasswordHash;
+					ArchiveLocked = false;
+					Archive.SetPasswordProtected(true);
+				}
+
+				PreviewTextBox.Text = "";
+				SizeTextBox.Text = "";
+				TagTextBox.Text = "";
+
+				FtpQueue.Enqueue(new ArchiveCommand(5, null));
+				SaveSettings();
+
+				LogEvent("Password reset successfully");
+				MessageBox.Show("Password reset successfully!", "Apply Password", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+			}
+		}
+
+		private void OnEmailChanged(object sender, EventArgs e)
+		{
+			Settings.DS_sEmail = NameTextBox.Text;
+
+			SaveSettings();
+		}
+
+		private void OnNotifyEmailToggled(object sender, EventArgs e)
+		{
+			Settings.DS_bNotifyEmail = NotifyEmailCheckBox.Checked;
+
+			SaveSettings();
+		}
+
+		private void OnSmtpServerChanged(object sender, EventArgs e)
+		{
+			Settings.DS_sSMTPServer = CommentTextBox.Text;
+
+			SaveSettings();
+		}
+
+		private void OnAbortFtpClicked(object sender, EventArgs e)
+		{
+			if (FtpBusy)
+			{
+				DialogResult result = MessageBox.Show((IWin32Window)null, "There is an FTP transfer active.  If you abort it, the\ndestination archive file will be incomplete and corrupt.\n\nDo you want to abort the FTP transfer?", "Warning", MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation);
+
+				if (result.Equals(DialogResult.No))
+				{
+					return;
+				}
+			}
+			FtpAbortRequested = true;
+		}
+
+		private void OnSnapshotLimitChanged(object sender, EventArgs e)
+		{
+			switch (TypeComboBox.SelectedIndex)
+			{
+				case 0:
+					Settings.DS_iSnapshotLimit = 0;
+					break;
+				case 1:
+					Settings.DS_iSnapshotLimit = 1;
+					break;
+				case 2:
+					Settings.DS_iSnapshotLimit = 2;
+					break;
+				case 3:
+					Settings.DS_iSnapshotLimit = 3;
+					break;
+				case 4:
+					Settings.DS_iSnapshotLimit = 4;
+					break;
+				case 5:
+					Settings.DS_iSnapshotLimit = 5;
+					break;
+				case 6:
+					Settings.DS_iSnapshotLimit = 10;
+					break;
+				case 7:
+					Settings.DS_iSnapshotLimit = 20;
+					break;
+				case 8:
+					Settings.DS_iSnapshotLimit = 50;
+					break;
+				case 9:
+					Settings.DS_iSnapshotLimit = 100;
+					break;
+				case 10:
+					Settings.DS_iSnapshotLimit = 200;
+					break;
+			}
+
+			SaveSettings();
+		}
+
+		private void OnPlaceholderKeyPress(object sender, KeyPressEventArgs e)
+		{
+		}
+
+		private void OnListKeyDown(object sender, KeyEventArgs e)
+		{
+			if (DocumentListView.SelectedItems.Count > 0 && e.KeyCode.Equals(Keys.Delete))
+			{
+				OnRemoveDocumentsClicked(null, null);
+			}
+		}
+
+		private void OnPlaceholderEventC(object sender, EventArgs e)
+		{
+		}
+
+		private void OnAddExcludedFolderClicked(object sender, EventArgs e)
+		{
+			AddFolderDialog dialog = new AddFolderDialog("Add Excluded Folder", "In the field below, enter the name of a folder that ZalveNor will exclude when automatically adding documents to the archive");
+			DialogResult result = dialog.ShowDialog();
+
+			if (result.Equals(DialogResult.OK))
+			{
+				string folder = dialog.FolderTextBox.Text.ToLower();
+
+				if (!Settings.DS_autoExcludeFoldersList.Contains(folder))
+				{
+					Settings.DS_autoExcludeFoldersList.Add(folder);
+					SubscriberListBox.Items.Add(folder);
+
+					SaveSettings();
+				}
+			}
+		}
+
+		private void OnRemoveExcludedFolderClicked(object sender, EventArgs e)
+		{
+			string folder = (string)SubscriberListBox.SelectedItem;
+			if (folder != null)
+			{
+				if (Settings.DS_autoExcludeFoldersList.Contains(folder))
+				{
+					Settings.DS_autoExcludeFoldersList.Remove(folder);
+				}
+				SubscriberListBox.Items.Remove(folder);
+
+				SaveSettings();
+			}
+		}
+
+		private void UploadToFtp()
+		{
+			try
+			{
+				FileInfo fileInfo = new FileInfo(FtpTempFile);
+				FtpProgressBar.Maximum = (int)fileInfo.Length;
+
+				FtpTools.FtpConnection connection = new FtpTools.FtpConnection(FtpHost, FtpUser, FtpPassword);
+				connection.Connect();
+				connection.BeginUpload(FtpTempFile, "docshld2.dsv");
+
+				while (!FtpAbortRequested)
+				{
+					long sent = connection.UploadChunk();
+					FtpProgressBar.Increment((int)sent);
+					if (sent <= 0)
+					{
+						break;
+					}
+				}
+
+				connection.Disconnect();
+
+				File.SetAttributes(FtpTempFile, FileAttributes.Normal);
+				File.Delete(FtpTempFile);
+
+				if (FtpAbortRequested)
+				{
+					FtpAbortRequested = false;
+					LogEvent("FTP upload aborted by user");
+					FtpStatusMessage = "ZalveNor FTP upload aborted";
+				}
+				else
+				{
+					LogEvent("FTP upload finished without errors");
+					FtpStatusMessage = "ZalveNor FTP upload complete";
+				}
+
+				FtpWorkerThread = new Thread(new ThreadStart(ShowFtpStatus));
+				FtpWorkerThread.Start();
+			}
+			catch (Exception ex)
+			{
+				Message message = new Message();
+				message.Title = "FTP error";
+				message.Text = "Error copying to FTP server";
+				message.Buttons = MessageBoxButtons.OK;
+				message.Icon = MessageBoxIcon.Asterisk;
+				MessageQueue.Enqueue(message);
+
+				LogDebug("FTP send error: " + ex.Message);
+				LogEvent("Failed FTP upload");
+			}
+
+			FtpProgressBar.Value = 0;
+			FtpBusy = false;
+		}
+
+		private void DeleteFtpArchive()
+		{
+			try
+			{
+				FtpTools.FtpConnection connection = new FtpTools.FtpConnection(FtpHost, FtpUser, FtpPassword);
+				connection.Connect();
+				connection.DeleteFile("/docshld2.dsv");
+
+				LogEvent("Archive on FTP server deleted");
+				FtpStatusMessage = "ZalveNor FTP deletion complete";
+
+				FtpWorkerThread = new Thread(new ThreadStart(ShowFtpStatus));
+				FtpWorkerThread.Start();
+			}
+			catch (Exception ex)
+			{
+				Message message = new Message();
+				message.Title = "FTP error";
+				message.Text = "Error deleting archive file from FTP server";
+				message.Buttons = MessageBoxButtons.OK;
+				message.Icon = MessageBoxIcon.Asterisk;
+				MessageQueue.Enqueue(message);
+
+				LogDebug("FTP delete error: " + ex.Message);
+				LogEvent("Failed FTP delete");
+			}
+
+			FtpBusy = false;
+		}
+
+		private void DownloadFromFtp()
+		{
+			FtpBusy = true;
+
+			Random random = new Random();
+			FileInfo archiveInfo = new FileInfo(ArchiveFilePath);
+			this.FtpTempFile = archiveInfo.DirectoryName + "\\ftp" + random.Next(1000, 10000) + ".dsv";
+
+			try
+			{
+				FtpTools.FtpConnection connection = new FtpTools.FtpConnection(FtpHost, FtpUser, FtpPassword);
+				connection.Connect();
+				connection.BeginDownload("docshld2.dsv", FtpTempFile);
+				FtpProgressBar.Maximum = (int)connection.DownloadSize;
+
+				while (!FtpAbortRequested)
+				{
+					long received = connection.DownloadChunk();
+					FtpProgressBar.Increment((int)received);
+					if (received <= 0)
+					{
+						break;
+					}
+				}
+
+				connection.Disconnect();
+
+				if (File.Exists(ArchiveFilePath))
+				{
+					File.SetAttributes(ArchiveFilePath, FileAttributes.Normal);
+					File.Delete(ArchiveFilePath);
+				}
+
+				if (FtpAbortRequested)
+				{
+					FtpAbortRequested = false;
+					LogEvent("FTP download aborted by user");
+					FtpStatusMessage = "ZalveNor FTP download aborted";
+				}
+				else
+				{
+					File.Move(FtpTempFile, ArchiveFilePath);
+					LogEvent("FTP download finished without errors");
+					FtpStatusMessage = "ZalveNor FTP download complete";
+				}
+
+				FtpWorkerThread = new Thread(new ThreadStart(ShowFtpStatus));
+				FtpWorkerThread.Start();
+			}
+			catch (Exception ex)
+			{
+				Message message = new Message();
+				message.Title = "FTP error";
+				message.Text = "Error copying archive file from FTP server";
+				message.Buttons = MessageBoxButtons.OK;
+				message.Icon = MessageBoxIcon.Asterisk;
+				MessageQueue.Enqueue(message);
+
+				LogDebug("FTP download error: " + ex.Message);
+				LogEvent("Failed FTP download");
+			}
+
+			FtpProgressBar.Value = 0;
+			FtpBusy = false;
+		}
+
+		private void OnSaveFtpSettingsClicked(object sender, EventArgs e)
+		{
+			if (FtpServerTextBox.Text.Length == 0 || FtpUserTextBox.Text.Length == 0 || ConfirmPasswordTextBox.Text.Length == 0 || FtpPasswordTextBox.Text.Length == 0)
+			{
+				MessageBox.Show("You must enter information in all FTP fields");
+			}
+			else if (!FtpPasswordTextBox.Text.Equals(ConfirmPasswordTextBox.Text))
+			{
+				MessageBox.Show("Passwords don't match");
+			}
+			else
+			{
+				Settings.DS_sFtpServer = FtpServerTextBox.Text;
+				Settings.DS_sFtpUsername = FtpUserTextBox.Text;
+				Settings.DS_iFtpAutoPref = AutoPrefComboBox.SelectedIndex;
+				Settings.DS_iFtpAutoHour = AutoHourComboBox.SelectedIndex;
+				Settings.DS_bArrFtpPassword = Encoding.GetEncoding(1252).GetBytes(FtpPasswordTextBox.Text);
+
+				SaveSettings();
+				LoadFtpSettings();
+
+				MessageBox.Show("FTP settings saved!");
+			}
+		}
+
+		private void OnCopyToFtpClicked(object sender, EventArgs e)
+		{
+			if (FtpHost.Length == 0 || FtpUser.Length == 0 || FtpPassword.Length == 0)
+			{
+				MessageBox.Show("Cannot copy to FTP because you have not set up your FTP information.\n Please go to the Options tab and configure FTP settings", "Copy To FTP", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+			}
+			else if (!FtpBusy)
+			{
+				FtpStatusMessage = "ZalveNor starting FTP upload...";
+				FtpWorkerThread = new Thread(new ThreadStart(ShowFtpStatus));
+				FtpWorkerThread.Start();
+
+				LogEvent("User initiated an FTP upload");
+				FtpQueue.Enqueue(new ArchiveCommand(12, null));
+			}
+			else
+			{
+				MessageBox.Show("Cannot copy to FTP because you have another FTP operation in progress", "Copy To Ftp", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+			}
+		}
+
+		private void OnTestFtpConnectionClicked(object sender, EventArgs e)
+		{
+			if (FtpServerTextBox.Text.Length == 0 || FtpUserTextBox.Text.Length == 0 || ConfirmPasswordTextBox.Text.Length == 0 || FtpPasswordTextBox.Text.Length == 0)
+			{
+				MessageBox.Show("You must enter information in all FTP fields");
+			}
+			else if (!FtpPasswordTextBox.Text.Equals(ConfirmPasswordTextBox.Text))
+			{
+				MessageBox.Show("Passwords don't match");
+			}
+			else
+			{
+				string password = "";
+
+				if (FtpPasswordTextBox.Text == "**************")
+				{
+					password = Encoding.GetEncoding(1252).GetString(Settings.DS_bArrFtpPassword);
+				}
+				else
+				{
+					password = FtpPasswordTextBox.Text;
+				}
+
+				FtpTools.FtpConnection connection = new FtpTools.FtpConnection(FtpServerTextBox.Text, FtpUserTextBox.Text, password);
+
+				try
+				{
+					connection.Connect();
+					connection.Disconnect();
+					MessageBox.Show("FTP connection SUCCESS!");
+				}
+				catch (Exception)
+				{
+					MessageBox.Show("FTP connection FAILED");
+				}
+			}
+		}
+	}
+}

@@ -1,0 +1,906 @@
+using System;
+using System.Drawing;
+using System.Collections;
+using System.ComponentModel;
+using System.Windows.Forms;
+using System.Data;
+using System.IO;
+using System.Security;
+using System.Runtime.Serialization;
+using System.Runtime.Serialization.Formatters.Binary;
+using System.Threading;
+using System.Web;
+using System.Diagnostics;
+using System.Reflection;
+using AxSHDocVw;
+using Microsoft.Win32;
+
+
+namespace ZalveNor
+{
+	public partial class MainForm : System.Windows.Forms.Form
+	{
+		public MainForm(bool startMinimized)
+		{
+			intervalValue=0;
+			intervalSeconds=3600;
+			archive=null;
+			noDestinations=false;
+			Settings=null;
+			archiveOverLimit=false;
+			trayNotified=false;
+			initialized=false;
+			closing=false;
+			versionString="2.0.0";
+			expiryCheckInterval=600;
+			searchSleepSeconds=90;
+			dailyCheckInterval=86400;
+			maintenanceInterval=7200;
+			selectedEntry=null;
+			suspendUpdates=false;
+			queueThread=null;
+			FtpWorkerThread=null;
+			ftpAbort=false;
+			IsPremium=false;
+			backupThread=null;
+			searchThread=null;
+			messageThread=null;
+			expiryThread=null;
+			queuedFiles=null;
+			filesToLog=null;
+			foundFiles=null;
+			messageQueue=null;
+			FtpQueue=null;
+			tickCount=0;
+			statusText="";
+			stopRequested=false;
+			settingsDirty=false;
+			OverviewLoaded=false;
+			FtpBusy=false;
+			ftpPending=false;
+			firstRun=true;
+			exiting=false;
+
+			// Required for Windows Form Designer support
+			LogDebug("Entered Form1()");
+			InitializeComponent();
+			LogDebug("After InitializeComponent()");
+			SetStyle( ControlStyles.DoubleBuffer, true );
+			System.Windows.Forms.Control.CheckForIllegalCrossThreadCalls=false;
+			ActivationStatusTextBox.Visible=false;
+
+			try{
+				RegistryKey regKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\DraviNo\\ZalveNor",true);
+				if(regKey!=null){
+
+					debugMode=(((int)regKey.GetValue("Debug", 0))==0 ?false:true);
+
+					bool stressTest = (((int)regKey.GetValue("Stress", 0))==0 ?false:true);	// used for testing
+					if(stressTest){
+						expiryCheckInterval=60;
+						searchSleepSeconds=10;
+						dailyCheckInterval=60;
+						maintenanceInterval=60;
+					}
+
+					regKey.Close();
+
+
+				}
+
+				expiryCheckCountdown=expiryCheckInterval;
+				dailyCheckCountdown=dailyCheckInterval;
+				maintenanceCountdown=maintenanceInterval;
+			
+				if(debugMode){
+					FileStream debugFile = File.Create("c:\\dsdebug.txt");
+					debugFile.Close();
+				}
+				LogDebug("Form1() - Minimized: "+startMinimized);
+				
+				columnSorter=new ListViewColumnSorter();
+				DocumentListView.ListViewItemSorter=columnSorter;
+
+
+				fileEntries=new ArrayList();
+
+
+				ViewComboBox.Items.Add("seconds");
+				ViewComboBox.Items.Add("minutes");
+				ViewComboBox.Items.Add("hours");
+
+				intervalSeconds=300;
+
+				TypeComboBox.Items.Add("No limit");
+				TypeComboBox.Items.Add("Single most recent");
+				TypeComboBox.Items.Add("2 most recent");
+				TypeComboBox.Items.Add("3 most recent");
+				TypeComboBox.Items.Add("4 most recent");
+				TypeComboBox.Items.Add("5 most recent");
+				TypeComboBox.Items.Add("10 most recent");
+				TypeComboBox.Items.Add("20 most recent");
+				TypeComboBox.Items.Add("50 most recent");
+				TypeComboBox.Items.Add("100 most recent");
+				TypeComboBox.Items.Add("200 most recent");
+
+				AutoPrefComboBox.Items.Add("Never");
+				AutoPrefComboBox.Items.Add("Every hr (max)");
+				AutoPrefComboBox.Items.Add("Every 3 hrs (max)");
+				AutoPrefComboBox.Items.Add("Every 6 hrs (max)");
+				AutoPrefComboBox.Items.Add("Every 12 hrs (max)");
+				AutoPrefComboBox.Items.Add("Every 24 hrs (max)");
+				AutoPrefComboBox.Items.Add("Every 36 hrs (max)");
+				AutoPrefComboBox.Items.Add("Every 48 hrs (max)");
+				AutoPrefComboBox.Items.Add("Every 72 hrs (max)");
+
+				AutoHourComboBox.Items.Add("12 am");
+				AutoHourComboBox.Items.Add("1 am");
+				AutoHourComboBox.Items.Add("2 am");
+				AutoHourComboBox.Items.Add("3 am");
+				AutoHourComboBox.Items.Add("4 am");
+				AutoHourComboBox.Items.Add("5 am");
+				AutoHourComboBox.Items.Add("6 am");
+				AutoHourComboBox.Items.Add("7 am");
+				AutoHourComboBox.Items.Add("8 am");
+				AutoHourComboBox.Items.Add("9 am");
+				AutoHourComboBox.Items.Add("10 am");
+				AutoHourComboBox.Items.Add("11 am");
+				AutoHourComboBox.Items.Add("12 pm");
+				AutoHourComboBox.Items.Add("1 pm");
+				AutoHourComboBox.Items.Add("2 pm");
+				AutoHourComboBox.Items.Add("3 pm");
+				AutoHourComboBox.Items.Add("4 pm");
+				AutoHourComboBox.Items.Add("5 pm");
+				AutoHourComboBox.Items.Add("6 pm");
+				AutoHourComboBox.Items.Add("7 pm");
+				AutoHourComboBox.Items.Add("8 pm");
+				AutoHourComboBox.Items.Add("9 pm");
+				AutoHourComboBox.Items.Add("10 pm");
+				AutoHourComboBox.Items.Add("11 pm");
+
+				viewMenuItem = new MenuItem();
+				viewMenuItem.Text="view";
+				viewMenuItem.Click+=new EventHandler(OnRefreshMenuClicked);
+		
+				removeMenuItem = new MenuItem();
+				removeMenuItem.Text="remove";
+				removeMenuItem.Click+=new EventHandler(OnRemoveMenuClicked);
+		
+				extractMenuItem = new MenuItem();
+				extractMenuItem.Text="extract";
+				extractMenuItem.Click+=new EventHandler(OnMenuItemB);
+
+				toggleActiveMenuItem = new MenuItem();
+				toggleActiveMenuItem.Text="toggle active";
+				toggleActiveMenuItem.Click+=new EventHandler(OnDeactivateMenuClicked);
+		
+				markColorMenuItem = new MenuItem();
+				markColorMenuItem.Text="mark with color";
+				markColorMenuItem.Click+=new EventHandler(OnShowDetailMenuClicked);
+
+				selectAllMenuItem=new MenuItem();
+				selectAllMenuItem.Text="select all entries";
+				selectAllMenuItem.Click+=new EventHandler(OnSelectAllClicked);
+	
+				addSingleMenuItem = new MenuItem();
+				addSingleMenuItem.Text="add single document";
+				addSingleMenuItem.Click+=new EventHandler(OnMenuItemC);
+		
+				addGroupMenuItem = new MenuItem();
+				addGroupMenuItem.Text="add group of documents";
+				addGroupMenuItem.Click+=new EventHandler(OnMenuItemD);
+
+				
+				documentContextMenu.MenuItems.Add(viewMenuItem);
+				documentContextMenu.MenuItems.Add(removeMenuItem);
+				documentContextMenu.MenuItems.Add(extractMenuItem);
+				documentContextMenu.MenuItems.Add(toggleActiveMenuItem);
+				documentContextMenu.MenuItems.Add(markColorMenuItem);
+				documentContextMenu.MenuItems.Add(selectAllMenuItem);
+				documentContextMenu.MenuItems.Add(new MenuItem("-"));
+				documentContextMenu.MenuItems.Add(addSingleMenuItem);
+				documentContextMenu.MenuItems.Add(addGroupMenuItem);			
+
+				readBuffer = new byte[]{};
+				writeBuffer=new byte[]{};
+
+		
+				DocumentFolder = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetModules()[0].FullyQualifiedName);
+
+				filesToLog=new ArrayList();
+				foundFiles=new ArrayList();
+
+				
+				FtpQueue=new WorkQueue();
+				messageQueue=new WorkQueue();
+
+				queueThread = new Thread(new ThreadStart(ProcessQueue));
+				queueThread.Start();
+
+				messageThread = new Thread (new ThreadStart(ProcessMessages));
+				messageThread.Start ();
+
+				string workingDir = null;
+				regKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\DraviNo\\ZalveNor",true);
+				if(regKey!=null){
+					workingDir=(String)regKey.GetValue("WorkingDir");
+					regKey.Close();
+				}
+				if(workingDir==null){
+					// it's un-initialized at this point, so use launch directory
+					workingDir=DocumentFolder;
+				}
+				LogDebug("Last working dir: " + workingDir);
+
+
+				Stream settingsStream = null;
+				IFormatter formatter = new BinaryFormatter();
+
+				// show the splash screen
+				splash = new SplashForm();
+			
+				if(File.Exists(workingDir + "\\dsdata2.bin")){
+					// it's a newer version, attempt to load the settings
+					try{
+						LogDebug("Ready to read dsdata2.bin");
+						settingsStream = new FileStream(workingDir + "\\dsdata2.bin", FileMode.Open, FileAccess.Read, FileShare.Read);
+						Settings = (DS_DSSettings20)formatter.Deserialize(settingsStream);
+						LogDebug("Finished deserializing dsdata2.bin");
+						
+						TitleTextBox.Text="" + Settings.DS_iMaxLogEntries;
+						logRecentFirstCheckBox.Checked=Settings.DS_bLogMostRecentFirst;
+						RefreshLogList(); // updates combo box if they dont match
+						
+						if(!Settings.DS_bSysTray || !startMinimized){
+							LogDebug("Showing splash");
+							splash.StartAutoClose();
+							// causes the splash to dismiss with new windows
+							splash.ShowDialog();
+						}
+						AddLogEntry("ZalveNor application started");
+						AddLogEntry("Settings read successfully");
+						LogDebug("Read dsdata2.bin");
+					}
+					catch(Exception readError){
+						LogDebug("Exception reading dsdata2.bin: " + readError.Message);
+						Settings = null;
+						DialogResult answer = MessageBox.Show(null, "There was a problem reading your ZalveNor settings.  New settings must be created\nfor DocSield to continue.  This does not affect the integrity of your archive, but you\nmust re-add your archive destination(s) and reconfigure other options.\n\nDo you wish to create new settings?",
+							"Warning", MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation);
+						if(!answer.Equals(DialogResult.Yes)){
+							EnableLogging=true;
+							Close();
+							return;
+						}
+						Settings = new DS_DSSettings20();
+						TitleTextBox.Text="" + Settings.DS_iMaxLogEntries;
+						logRecentFirstCheckBox.Checked=Settings.DS_bLogMostRecentFirst;
+						RefreshLogList(); // updates combo box if they dont match
+						AddLogEntry("ZalveNor application started");
+						AddLogEntry("Error reading existing settings.  New settings created");
+					}
+					finally{
+
+						// Guarantee that CloseStream is the last method called to avoid a FileStream I/O error.				
+						if (settingsStream != null){
+							settingsStream.Close();					
+						}
+					}
+
+				}
+				else{
+					// it's a totally new installation, create new settings
+					Settings=null;
+					
+					// check for an older version
+					if(File.Exists(workingDir + "\\dsdata.bin")){
+						DialogResult answer = MessageBox.Show(null, "ZalveNor has detected that you were running a previous version of ZalveNor.\nNew settings must be created for ZalveNor to continue.  This does not affect\nthe integrity of your existing archive, but you must re-add your archive destination(s)\nand reconfigure other options.\n\nDo you wish to create new settings?",
+							"Warning", MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation);
+						if(!answer.Equals(DialogResult.Yes)){
+							EnableLogging=true;
+							Close();
+							return;
+						}
+					}
+					Settings = new DS_DSSettings20();
+					TitleTextBox.Text="" + Settings.DS_iMaxLogEntries;
+					logRecentFirstCheckBox.Checked=Settings.DS_bLogMostRecentFirst;
+					RefreshLogList(); // updates combo box if they dont match
+					LogDebug("Log populated");
+					AddLogEntry("ZalveNor application started");
+					AddLogEntry("No previous settings found.  New settings created successfully.");
+				}
+
+				LogDebug("Working Directory: " + DocumentFolder);
+
+				CheckImage = new Bitmap(imageList.Images[0]);
+
+				regKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\DraviNo\\ZalveNor",true);
+				if(regKey==null){
+					LogDebug("ZalveNor registry key not found");
+					regKey=Registry.LocalMachine.CreateSubKey("SOFTWARE\\DraviNo\\ZalveNor");
+				}
+				if(regKey!=null){
+					regKey.SetValue("WorkingDir", DocumentFolder);
+					regKey.Close();
+				}
+
+
+				// create the color selection dialog
+				LogDebug("Creating Colors dialog");
+				colorsDialog = new ColorsDialog(this);
+				colorsDialog.Visible=false;
+
+				LogDebug("Building list of destinations");
+				// load history from last time
+				foreach(Object entry in Settings.DS_destinationList){
+					String destination=(String)entry;
+					LogListBox.Items.Add(destination);
+				}
+
+				LogDebug("Setting misc settings");
+				
+				// do the rest of the settings
+				MainTabs.TabPages[0].BackColor=Color.FromArgb(Settings.l1010111011);
+				MainTabs.TabPages[1].BackColor=Color.FromArgb(Settings.l1010111011);
+				MainTabs.TabPages[2].BackColor=Color.FromArgb(Settings.l1010111011);
+				MainTabs.TabPages[3].BackColor=Color.FromArgb(Settings.l1010111011);
+				ThumbnailPanel.BackColor=Color.FromArgb(Settings.l1010111011);
+				
+				ApplyBackColor(Color.FromArgb(Settings.l1010111101));
+				ApplyForeColor(Color.FromArgb(Settings.l1010111111));
+				
+				NoteTextBox.Text=Settings.DS_sInterval;
+				ViewComboBox.SelectedIndex=Settings.DS_iIntervalIndex;
+				enabledCheckBox.Checked=Settings.DS_bEnabled;
+				sysTrayCheckBox.Checked=Settings.DS_bSysTray;
+				PathTextBox.Text=Settings.DS_sNumDays;
+				logShowDetailCheckBox.Checked=Settings.DS_bLogShowDetail;
+				DocumentListView.GridLines=Settings.DS_bShowGrid;
+				showGridCheckBox.Checked=Settings.DS_bShowGrid;
+				notifyOverflowCheckBox.Checked=Settings.DS_bNotifyOverflow;
+				notifyEmailCheckBox.Checked=Settings.DS_bNotifyEmail;
+				NameTextBox.Text=Settings.DS_sEmail;
+				CommentTextBox.Text=Settings.DS_sSMTPServer;
+				
+
+				// have to do this about owner draw for some reason since the VS.NET design is not applying it
+				regKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\DraviNo\\ZalveNor",true);
+				if(regKey!=null){
+					DocumentListView.OwnerDraw=(((int)regKey.GetValue("Ownerdraw", 0))==0 ?false:true);
+					regKey.Close();
+				}
+				LogDebug("Owner draw is " + DocumentListView.OwnerDraw);
+
+				LogDebug("Configuring FTP");
+				LoadFtpSettings();
+
+				switch(Settings.DS_iSnapshotLimit){
+					case 0:
+						TypeComboBox.SelectedIndex=0;
+						break;
+					case 1:
+						TypeComboBox.SelectedIndex=1;
+						break;
+					case 2:
+						TypeComboBox.SelectedIndex=2;
+						break;
+					case 3:
+						TypeComboBox.SelectedIndex=3;
+						break;
+					case 4:
+						TypeComboBox.SelectedIndex=4;
+						break;
+					case 5:
+						TypeComboBox.SelectedIndex=5;
+						break;
+					case 10:
+						TypeComboBox.SelectedIndex=6;
+						break;
+					case 20:
+						TypeComboBox.SelectedIndex=7;
+						break;
+					case 50:
+						TypeComboBox.SelectedIndex=8;
+						break;
+					case 100:
+						TypeComboBox.SelectedIndex=9;
+						break;
+					case 200:
+						TypeComboBox.SelectedIndex=10;
+						break;
+					default:
+						TypeComboBox.SelectedIndex=0;
+						break;
+				}
+				int typeIndex=0;
+				foreach(Object entry in Settings.DS_documentTypeList){
+					String destination=(String)entry;
+					OptionsCheckList.Items.Add(destination);
+					OptionsCheckList.SetItemChecked(typeIndex, Settings.DS_bDocumentTypeChecked[typeIndex]);
+					typeIndex++;
+				}
+
+				foreach(Object entry in Settings.DS_autoFoldersList){
+					String destination=(String)entry;
+					RecentListBox.Items.Add(destination);
+				}
+
+				foreach(Object entry in Settings.DS_autoExcludeFoldersList){
+					String destination=(String)entry;
+					SubscriberListBox.Items.Add(destination);
+				}
+
+				autoSubfoldersCheckBox.Checked=Settings.DS_bAutoAddSubfolders;
+
+
+				foreach(Object entry in Settings.l1011000001){
+					String destination=(String)entry;
+					FtpPathListBox.Items.Add(destination);
+				}
+
+				if (Settings.DS_iOverflowActionIndex == 0){
+					overflowFirstRadio.Checked=true;
+				}
+				else if (Settings.DS_iOverflowActionIndex == 1){
+					overflowSecondRadio.Checked=true;
+				}
+				else if (Settings.DS_iOverflowActionIndex == 2){
+					overflowThirdRadio.Checked=true;
+				}
+
+
+				if(Settings.DS_iAutoStartType==0){
+					autoStartFirstRadio.Checked=true;
+				}else if(Settings.DS_iAutoStartType==1){
+					autoStartSecondRadio.Checked=true;
+				}else if(Settings.DS_iAutoStartType==2){
+					autoStartThirdRadio.Checked=true;
+				}
+
+				SearchTextBox.Text=Settings.DS_sDiskLimitSpace;
+
+				DocumentListView.Columns[0].Width=Settings.DS_iColWidth0;
+				DocumentListView.Columns[1].Width=Settings.DS_iColWidth1;
+				DocumentListView.Columns[2].Width=Settings.DS_iColWidth2;
+				DocumentListView.Columns[3].Width=Settings.DS_iColWidth3;
+				DocumentListView.Columns[4].Width=Settings.DS_iColWidth4;
+				DocumentListView.Columns[5].Width=Settings.DS_iColWidth5;
+				DocumentListView.Columns[6].Width=Settings.DS_iColWidth6;
+				DocumentListView.Columns[7].Width=Settings.DS_iColWidth7;
+
+
+				headerPanel.Width=Width-25;
+
+				if (Settings.DS_iFtpAutoPref>0){
+					ScheduledTime = DateTime.Now;
+
+					if(Settings.DS_iFtpAutoPref>3){	// by the hour
+						ScheduledTime = new DateTime(ScheduledTime.Year, ScheduledTime.Month, ScheduledTime.Day, Settings.DS_iFtpAutoHour, 0, 0);
+					}else{
+						AdvanceFtpTime();
+					}
+				}else{
+					ScheduledTime = new DateTime(99, 1, 1);
+				}
+
+				
+				
+				this.Width=Settings.DS_iWindowWidth;
+				this.Height=Settings.DS_iWindowHeight;
+
+
+
+				folderBrowser = new FolderBrowserDialog();
+				TitleTextBox.TextChanged+=new System.EventHandler(OnMaxLogEntriesChanged);
+				
+				logRecentFirstCheckBox.CheckedChanged+=new System.EventHandler(OnLogOrderChanged);
+
+				
+				foreach(Object entry in Settings.DS_filesToDeleteList){
+					String destination=(String)entry;
+					if(File.Exists(destination)){
+						File.SetAttributes(destination, FileAttributes.Normal);
+						File.Delete(destination);
+					}
+				
+				}
+				Settings.DS_filesToDeleteList.Clear();
+
+				bool primaryMissing = false;
+				int oldPrimaryIndex = 0;
+
+				if (LogListBox.Items.Count == 0){
+					noDestinations = true;
+				}else{
+					bool primaryFound = false;
+					if(Settings.DS_iPrimaryDestIndex>=0 && Settings.DS_iPrimaryDestIndex<LogListBox.Items.Count){
+						String destination = (String)LogListBox.Items[Settings.DS_iPrimaryDestIndex];
+
+
+						if(File.Exists(destination + "\\docshld2.dsv")){
+							LogDebug("Ready to read archive");
+							archive = new ArchiveStore.SnapshotArchive(destination + "\\docshld2.dsv", fileEntries, this);
+
+							LogDebug("Archive read");
+							if(archive.isLoaded){
+								AddLogEntry("Primary archive found at destination '" + destination + "'");
+								primaryFound=true;
+							}
+						}
+						if(!primaryFound){
+							System.Windows.Forms.MessageBox.Show("Your primary archive is missing or corrupt.  Never delete or\nmodify ZalveNor archives.  These archives reside in your destination\nfolders and are named 'docshld2.dsv'\n\nPress OK to attempt to use an archive from another destination or to create a new one",
+								"Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+							primaryMissing=true;
+							oldPrimaryIndex=Settings.DS_iPrimaryDestIndex;	// save this index to use as a source if we find some other archive
+						}
+					}
+					if(!primaryFound){
+						for(int i=0; i<LogListBox.Items.Count; i++){
+							String destination = (String)LogListBox.Items[i];
+							if(File.Exists(destination + "\\docshld2.dsv")){
+								archive = new ArchiveStore.SnapshotArchive( ((String)LogListBox.Items[i]) + "\\docshld2.dsv", fileEntries, this);
+								// bug fix: beta 1.0 wasn't detecting archives older than 2.2, this bit of code would
+								// change the primary destination to the first one that an old archive existed, resulting
+								// in data loss.  We need to be smarter with beta2 since there are more people out
+								// there that will have problems
+								if(archive.isLoaded){
+									Settings.DS_iPrimaryDestIndex=i;
+									primaryFound=true;
+									AddLogEntry("New primary archive found at destination '" + destination + "'");
+									FtpQueue.Enqueue(new NotificationInfo(4, ((String)LogListBox.Items[oldPrimaryIndex]) + "\\docshld2.dsv"));
+									break;
+								}
+							}
+						}
+					}
+					if(primaryFound){
+						LogDebug("Primary is valid, building document list");
+						RefreshDocumentList();
+						LogDebug("Finished building document list");
+						FileInfo archiveFile=new FileInfo(((String)LogListBox.Items[Settings.DS_iPrimaryDestIndex]) + "\\docshld2.dsv");
+						long diskLimit=Int32.Parse(Settings.DS_sDiskLimitSpace);
+
+						// too big - log but don't take action yet
+						if(IsArchiveOverLimit()){
+							archiveOverLimit =  true;
+						}
+
+						// copy to any destinations we found missing archives for
+						for(int i=0; i<Settings.DS_destinationList.Count; i++){
+							if(i==Settings.DS_iPrimaryDestIndex){
+								continue;
+							}
+
+							String otherDestination = (String)Settings.DS_destinationList[i];
+							if(!File.Exists(otherDestination + "\\docshld2.dsv")){
+								AddLogEntry("At startup at least one destination was missing an archive, correcting...");
+								// could get better performance by passing the file path right now
+								// to this command since we already read it in
+								FtpQueue.Enqueue(new NotificationInfo(4, otherDestination + "\\docshld2.dsv" ));
+								break;
+							}
+						}
+					}
+					else{
+
+						// make a blank copy - check each destination until we find one that works
+						for(int i=0; i<LogListBox.Items.Count; i++){							
+
+							String destination = (String)LogListBox.Items[i];
+							if(!Directory.Exists(destination)){
+								Directory.CreateDirectory(destination);
+							}
+							archive = new ArchiveStore.SnapshotArchive(((String)LogListBox.Items[i]) + "\\docshld2.dsv", this);
+							if(archive.isLoaded){
+								Settings.DS_iPrimaryDestIndex=i;
+								AddLogEntry("Created archive at destination '" + destination + "' - using as primary archive");
+								primaryFound=true;
+								break;
+							}
+						}
+					}
+
+					if(!primaryFound){
+						System.Windows.Forms.MessageBox.Show("Unable to read or create an archive in any of the current destinations"
+							,"Fatal Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+						archive=null;
+					}
+
+
+
+				
+				}
+				
+				// establish default initial display state for configurational items
+				emailGroupLabel.Visible=true;
+				notifyEmailCheckBox.Visible=true;
+				NameTextBox.Visible=true;
+				LogListBox.Visible=true;
+				addDestinationButton.Visible=true;
+				removeDestinationButton.Visible=true;
+				smtpLabel.Visible=true;
+											
+			
+				if(!enabledCheckBox.Checked){
+					
+					DialogResult answer = System.Windows.Forms.MessageBox.Show(null, "ZalveNor is currently disabled.  Your documents\nare vulnerable to accidental erasure/overwrite.\n\nDo you want to enable ZalveNor?",
+						"Warning", MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation);
+					if(answer.Equals(DialogResult.Yes)){
+						enabledCheckBox.Checked=true;
+			
+					}else{
+						statusLabel.ForeColor=Color.OrangeRed;
+						statusLabel.Text="SHIELDING IS DISABLED!!!";
+					
+					}
+				}else{
+					statusLabel.ForeColor=Color.LightGreen;
+				}
+				Settings.DS_bEnabled=enabledCheckBox.Checked;
+
+
+				SaveSettings();
+
+				if(sysTrayCheckBox.Checked){
+					LogDebug("Setting notify icon visible");
+					notifyIcon.Visible=true;
+				}else{
+					LogDebug("Setting notify icon NOT visible");
+					notifyIcon.Visible=false;
+				}
+				
+
+				if(archive!=null){
+					long diskLimit=Int32.Parse(Settings.DS_sDiskLimitSpace);
+					diskLimit*=(1024*1024);
+					float percentUsed=(float)archive.archiveSize * 100 / (float)diskLimit;			
+					UpdateTrayText((int)percentUsed);
+				}
+			
+				// if there's other things in the archive but no files
+				if(archive!=null && archive.needsCompaction==true){
+					FtpQueue.Enqueue(new NotificationInfo(5, null));
+				}
+				
+				diskUsagePanel.Paint+=new System.Windows.Forms.PaintEventHandler(OnDiskUsagePaint);
+				LogDebug("Invalidating guage");
+				diskUsagePanel.Invalidate();
+
+				
+				if(Settings.DS_bSysTray && startMinimized){
+					LogDebug("DS_bSysTray is true, setting Visible to false");
+					this.WindowState=FormWindowState.Minimized;
+					// hide our window
+					Visible=false;
+				}else if(startMinimized){
+					// minimize our window
+					LogDebug("Setting windows state minimized");
+					this.WindowState=FormWindowState.Minimized;
+
+				}
+				
+				
+				
+				expiryThread = new Thread (new ThreadStart(CheckSubscriptionExpiry));
+				expiryThread.Start ();
+
+				searchThread = new Thread (new ThreadStart(SearchFilesLoop));
+				searchThread.Start ();
+
+				mainTimer.Interval=1000;
+				mainTimer.Start ();
+
+				
+				
+				initialized=true;
+			}catch(Exception startupError){
+				diskUsagePanel.Paint+=new System.Windows.Forms.PaintEventHandler(OnDiskUsagePaint);
+				LogDebug(startupError.Message);
+				return;
+			}
+		}
+
+	
+		public void LogDebug(String message){
+				
+			if(debugMode){
+				Monitor.Enter(this);
+				try{
+					DateTime now=DateTime.Now;
+					StreamWriter writer = new StreamWriter("c:\\dsdebug.txt", true);
+					writer.WriteLine(now.ToShortDateString() + " " + now.ToLongTimeString() + " - " + message);
+					writer.Flush();
+					writer.Close();
+				}catch(Exception){
+				}
+				finally{
+					Monitor.Exit(this);
+				}
+			}
+		}
+
+
+
+
+		private void AdvanceFtpTime(){
+			// deal with autobackup preference settings
+			switch(Settings.DS_iFtpAutoPref){
+				case 1:
+					ScheduledTime+=new TimeSpan(1, 0, 0);
+					break;
+				case 2:
+					ScheduledTime+=new TimeSpan(3, 0, 0);
+					break;
+				case 3:
+					ScheduledTime+=new TimeSpan(6, 0, 0);
+					break;
+				case 4:
+					ScheduledTime+=new TimeSpan(12, 0, 0);
+					break;
+				case 5:
+					ScheduledTime+=new TimeSpan(24, 0, 0);
+					break;
+				case 6:
+					ScheduledTime+=new TimeSpan(36, 0, 0);
+					break;
+				case 7:
+					ScheduledTime+=new TimeSpan(48, 0, 0);
+					break;
+				case 8:
+					ScheduledTime+=new TimeSpan(72, 0, 0);
+					break;
+				default:
+					break;
+			}
+		}
+
+		private void AddListEntry(FileEntry entry){
+			ListViewItem item = new ListViewItem(entry.sName);
+			
+			if(entry.Attributes!=0){
+				item.ForeColor=Color.FromArgb((int)entry.Attributes);
+			}
+			
+			item.Tag=entry;
+			if(entry.ShowIcon){
+				item.ImageIndex=0;
+			}
+			item.SubItems.Add(entry.Extension);
+			item.SubItems.Add(entry.SourcePath);
+			entry.ListItem = item;
+			item.SubItems.Add(String.Format("{0,5}", ("" + entry.Depth)));
+			
+			item.SubItems.Add(FormatPercentOfArchive(entry.SizeBytes, archive.archiveSize));
+			item.SubItems.Add(String.Format("{0,10}Kb",  (entry.SizeBytes < 1024? "<1" : "" + (entry.SizeBytes / 1024))  )  ); 
+			item.SubItems.Add(String.Format("{0:yyyy}.{0:MM}.{0:dd} {0:hh}:{0:mm}:{0:ss}",  entry.CreatedDate));
+			item.SubItems.Add(String.Format("{0:yyyy}.{0:MM}.{0:dd} {0:hh}:{0:mm}:{0:ss}",  entry.ModifiedDate));
+
+			DocumentListView.Items.Add(item);
+			
+		}
+
+		private void RefreshDocumentList(){
+			DocumentListView.Items.Clear();
+
+			foreach(FileEntry entry in fileEntries){
+				AddListEntry(entry);
+			} 
+
+		}
+
+
+
+
+
+		// The search files thread - monitors the directory for changes
+		private void SearchFilesLoop(){
+			while(true){		
+				if(stopRequested){
+					break;
+				}
+
+				if(enabledCheckBox.Checked){
+
+					foundFiles.Clear();
+
+					String[] extensions = new String[OptionsCheckList.CheckedItems.Count];
+		
+					int extensionCount=0;
+					if(OptionsCheckList.CheckedItems.Count>0 && RecentListBox.Items.Count>0){
+						// find the extensions
+						foreach(String typeName in OptionsCheckList.CheckedItems){
+							int openIndex=typeName.IndexOf("(");
+							int closeIndex=typeName.IndexOf(")");
+							String extension=typeName.Substring(openIndex+1, closeIndex-openIndex-1);
+							extensions[extensionCount++]=extension;
+					
+						}
+
+						// iterate through all the folders
+						foreach(String folder in RecentListBox.Items){
+
+							if(stopRequested){ 
+								break;
+							}
+
+							LogDebug("searchFilesThread - adding folder " + folder + "(" + extensions + ")");
+							SearchFolder(folder, extensions);
+						}
+					}
+
+					// see if we have any files to log yet
+					if(foundFiles.Count>0){
+						// much faster to clone an array
+						filesToLog=(ArrayList)foundFiles.Clone();
+						FtpQueue.Enqueue(new NotificationInfo(7, null));						
+					}
+
+					// sleep the search interval
+					Thread.Sleep(searchSleepSeconds*1000);
+					
+				}
+				else{
+					Thread.Sleep(1000);
+				}
+			}
+		}
+
+		
+		private bool AllStarsFrom(String text, int start){
+			int length=text.Length;
+			for(int i=start; i<length; i++){
+				if(text[i]!='*'){
+					return false;
+				}
+			}
+			return true;
+		}
+		
+		private bool MatchWildcardFrom(
+			string pattern,
+			int patternIndex,
+			string text,
+			int textIndex)
+		{
+			if ( textIndex == text.Length )
+			{
+				if ( patternIndex == pattern.Length ) return true;
+				return AllStarsFrom(pattern,patternIndex);
+			} 
+			else if ( patternIndex == pattern.Length ) return false; 
+			else 
+			{
+				switch ( pattern[patternIndex] ) 
+				{
+					case '?' :
+						return MatchWildcardFrom(pattern,patternIndex+1,
+							text,textIndex+1);
+					case '*' :
+						if ( patternIndex == pattern.Length-1 ) return true;
+						bool matched;
+						matched=MatchWildcardFrom(pattern,
+							patternIndex+1,
+							text,
+							textIndex);;
+						if ( ! matched ) 
+							matched=MatchWildcardFrom(pattern,
+								patternIndex,
+								text,
+								textIndex+1);
+						return matched;
+				}
+				if ( !( pattern[patternIndex] == text[textIndex] ) ) return false;
+				return MatchWildcardFrom(pattern,
+					patternIndex+1,
+					text,
+					textIndex+1);
+			}
+		}
+
+		public bool MatchesWildcard(string pattern,string text){ return MatchWildcardFrom(pattern,0,text,0); }
+	
+
+
+
+		}
+}
