@@ -4,13 +4,13 @@ using System.IO;
 using System.Runtime.CompilerServices;
 using System.Windows.Forms;
 using ZalveNor;
-using O11000100;
-using O11000100.Compression.LzmaCodec;
+using SevenZip;
+using SevenZip.Compression.LZMA;
 using Message = ZalveNor.Message;
 
 namespace ArchiveStore {
     /// <summary>
-    /// Class used to manage the ZalveNor archive.  An archive is simply a file on disk which has entries and each entry
+    /// Class used to manage the ZalveNor Archive.  An archive is simply a file on disk which has entries and each entry
     /// has a file chunk.
     /// </summary>
     public class SnapshotArchive {
@@ -58,15 +58,15 @@ namespace ArchiveStore {
         /// propIds and propValues are matched by position, so an entry added to one array needs its
         /// partner at the same index in the other.
         /// </summary>
-        private EncoderPropertyId[] propIds = new EncoderPropertyId[] {
-														  EncoderPropertyId.DictionarySize,
-														  EncoderPropertyId.PosStateBits,
-														  EncoderPropertyId.LitContextBits,
-														  EncoderPropertyId.LitPosBits,
-														  EncoderPropertyId.Algorithm,
-														  EncoderPropertyId.NumFastBytes,
-														  EncoderPropertyId.MatchFinder,
-														  EncoderPropertyId.EndMarker
+        private CoderPropID[] propIds = new CoderPropID[] {
+														  CoderPropID.DictionarySize,
+														  CoderPropID.PosStateBits,
+														  CoderPropID.LitContextBits,
+														  CoderPropID.LitPosBits,
+														  CoderPropID.Algorithm,
+														  CoderPropID.NumFastBytes,
+														  CoderPropID.MatchFinder,
+														  CoderPropID.EndMarker
 													  };
 
         /// <summary>
@@ -130,7 +130,7 @@ namespace ArchiveStore {
 				        {
 				            // The path match is case-insensitive, so records that differ only in
 				            // case collapse into one FileEntry.
-				            FileEntry tmpIdx = FindEntry(tmpEntry.GetFullPath(),fileEntries);
+				            FileEntry tmpIdx = FindFileEntry(tmpEntry.GetFullPath(),fileEntries);
 
 				            if (tmpIdx == null)
 				            {
@@ -200,7 +200,7 @@ namespace ArchiveStore {
                     msgError.Buttons = MessageBoxButtons.OK;
                     msgError.Icon = MessageBoxIcon.Information;          
                     mainForm.MessageQueue.Enqueue(msgError);
-                    mainForm.Log("Invalid or corrupt archive at location " + badArch.DirectoryName + ". Renamed to " + badArchName);
+                    mainForm.AddLogEntry("Invalid or corrupt archive at location " + badArch.DirectoryName + ". Renamed to " + badArchName);
                 }
 
 				fs                                    = new FileStream(sArchivePath, System.IO.FileMode.Create, System.IO.FileAccess.Write);
@@ -325,7 +325,7 @@ namespace ArchiveStore {
 
 
 
-        private ZalveNor.FileEntry FindEntry(string sFullPath, ArrayList fileEntries)
+        private ZalveNor.FileEntry FindFileEntry(string sFullPath, ArrayList fileEntries)
         {
             foreach (ZalveNor.FileEntry fileEntry in fileEntries)
             {
@@ -412,7 +412,7 @@ namespace ArchiveStore {
 		        // queue front holds the oldest snapshot.
 		        Queue q = new Queue();
 		        foreach(Object o in snapshots) {
-                    if (mainForm.CancelRequested)
+                    if (mainForm.stopRequested)
                     {
                         break;
                     }
@@ -427,7 +427,7 @@ namespace ArchiveStore {
 		        // With a limit of 3 and 5 matching records, the first two dequeued are removed.
 		        while(q.Count > mainForm.Settings.DS_iSnapshotLimit)
 		        {
-                    if (mainForm.CancelRequested)
+                    if (mainForm.stopRequested)
                     {
                         break;
                     }
@@ -589,7 +589,7 @@ namespace ArchiveStore {
                     }
                     
 	                sMessage = "Added snapshot of " + sFilePath + " to archive ";
-	                mainForm.ArchiveChanged = true;
+	                mainForm.FtpUploadPending = true;
 					if (bLZMACompressed)
 					{
 						// Integer percent of the original size. For example, 400 stored bytes out
@@ -601,8 +601,8 @@ namespace ArchiveStore {
 						sMessage += "(not compressed)";
 					}
 	                archiveSize += tmpEntry.GetSerializedSize() + tmpEntry.StoredSize;
-	                mainForm.ArchiveUsageBar.Invalidate();
-                    mainForm.Log(sMessage, true);
+	                mainForm.DiskUsagePanel.Invalidate();
+                    mainForm.AddLogEntry(sMessage, true);
                     // Trimming runs after the new snapshot is written, so the new one counts
                     // toward the limit.
                     EnforceSnapshotLimit(sFilePath);
@@ -615,7 +615,7 @@ namespace ArchiveStore {
                     if (mainForm.Settings.DS_destinationList.Count > 1)
                     {
                         SwitchPrimaryDestination();
-                        mainForm.Log("Add Snapshot Error - Switching to use destination " + mainForm.Settings.DS_destinationList[mainForm.Settings.DS_iPrimaryDestIndex] + " as primary archive location");
+                        mainForm.AddLogEntry("Add Snapshot Error - Switching to use destination " + mainForm.Settings.DS_destinationList[mainForm.Settings.DS_iPrimaryDestIndex] + " as primary archive location");
                         mainForm.LogDebug("Add snapshot exception: " + e);
                         Message msgError = new Message();
                         msgError.Text = "Switching to use destination " + mainForm.Settings.DS_destinationList[mainForm.Settings.DS_iPrimaryDestIndex] + " as primary archive location";
@@ -627,7 +627,7 @@ namespace ArchiveStore {
                     }
                     else
                     {
-                        mainForm.Log("Fatal archive error adding snapshot - could not switch to new destination because only a single destination is defined");
+                        mainForm.AddLogEntry("Fatal archive error adding snapshot - could not switch to new destination because only a single destination is defined");
                         Message msgError = new Message();
                         msgError.Text = "Error when adding snapshot.  Cannot switch to new destination because only a single destination is defined";
                         msgError.Caption = "Fatal Archive Error";
@@ -640,7 +640,7 @@ namespace ArchiveStore {
             catch (Exception e) 
             {
                 sMessage = "There was an error preparing a snapshot of " + sFilePath + " while trying to add to archive";
-                mainForm.Log(sMessage);
+                mainForm.AddLogEntry(sMessage);
                 mainForm.LogDebug("Add snapshot exception: " + e);
                 Message msgError = new Message();
                 msgError.Text = "There was an error preparing a snapshot of " + sFilePath + " while trying to add to archive";
@@ -664,11 +664,11 @@ namespace ArchiveStore {
             DateTime tmpLimitDate = DateTime.Now;
             tmpLimitDate    = tmpLimitDate.Subtract(tmpSpan);
 
-	        mainForm.Log("Removing entries older than " + iDays + " days...");
+	        mainForm.AddLogEntry("Removing entries older than " + iDays + " days...");
 
             foreach (SnapshotRecord entry in snapshots)
             {
-                if (mainForm.CancelRequested)
+                if (mainForm.stopRequested)
                 {
                     break;
                 }
@@ -686,12 +686,12 @@ namespace ArchiveStore {
 	                    // destinations here.
 	                    entry.IsEncrypted = true;
 	                    archiveSize -= entry.StoredSize + entry.GetSerializedSize();
-                        mainForm.ArchiveUsageBar.Invalidate();						
+                        mainForm.DiskUsagePanel.Invalidate();						
 						tmpIdx.SizeBytes -= entry.StoredSize;
 
                         if (mainForm.Settings.DS_bLogShowDetail)
                         {
-                            mainForm.Log("Overflow action - deleted old snapshot of " + tmpIdx.FullPath);
+                            mainForm.AddLogEntry("Overflow action - deleted old snapshot of " + tmpIdx.FullPath);
                         }
                         mainForm.UpdateDocumentListItem(tmpIdx);
 	                }
@@ -703,7 +703,7 @@ namespace ArchiveStore {
             }
             mainForm.NotifyEvent("ZalveNor Event Notification", "Archive overflow detected.  Processed archive to remove old entries.  Action " + ((bLimitReached) ? "succeeded in reducing the size of the archive" : "failed to reduce the size of the archive"));
             // Queues notification type 5 with no payload, whatever the outcome.
-            mainForm.FtpQueue.Enqueue(new NotificationInfo(5, null));
+            mainForm.FtpQueue.Enqueue(new FtpOperation(5, null));
         }
 
 
@@ -783,7 +783,7 @@ namespace ArchiveStore {
 
             //mark this snapshot as deleted
             archiveSize -= snapshot.StoredSize + snapshot.GetSerializedSize();                
-            mainForm.ArchiveUsageBar.Invalidate();
+            mainForm.DiskUsagePanel.Invalidate();
             snapshot.IsEncrypted                = true;
             foreach(String destination in mainForm.Settings.DS_destinationList) {
 	            File.SetAttributes(destination + "\\" + ArchiveFileName, FileAttributes.Normal);
@@ -798,14 +798,14 @@ namespace ArchiveStore {
 	            File.SetAttributes(destination + "\\" + ArchiveFileName, FileAttributes.ReadOnly);
             }
             
-            mainForm.ArchiveChanged = true;
+            mainForm.FtpUploadPending = true;
             }
             catch (Exception)
             {
                 if (mainForm.Settings.DS_destinationList.Count > 1)
                 {
                     SwitchPrimaryDestination();
-                    mainForm.Log("Snapshot Removal Error - Switching to use destination " + mainForm.Settings.DS_destinationList[mainForm.Settings.DS_iPrimaryDestIndex] + " as primary archive location");
+                    mainForm.AddLogEntry("Snapshot Removal Error - Switching to use destination " + mainForm.Settings.DS_destinationList[mainForm.Settings.DS_iPrimaryDestIndex] + " as primary archive location");
                     Message msgError = new Message();
                     msgError.Text = "Switching to use destination " + mainForm.Settings.DS_destinationList[mainForm.Settings.DS_iPrimaryDestIndex] + " as primary archive location";
                     msgError.Caption = "Snapshot Removal Error";
@@ -817,7 +817,7 @@ namespace ArchiveStore {
                 }
                 else
                 {
-                    mainForm.Log("Fatal archive error removing snapshot - could not switch to new destination because only a single destination is defined");
+                    mainForm.AddLogEntry("Fatal archive error removing snapshot - could not switch to new destination because only a single destination is defined");
                     Message msgError = new Message();
                     msgError.Text = "Error when removing snapshot.  Cannot switch to new destination because only a single destination is defined";
                     msgError.Caption = "Fatal Archive Error";
@@ -878,11 +878,11 @@ namespace ArchiveStore {
                     }
                     catch (Exception)
                     {
-                        mainForm.Log("Error changing 'active' flag for " + sFilePath + " in archive");
+                        mainForm.AddLogEntry("Error changing 'active' flag for " + sFilePath + " in archive");
                         if (mainForm.Settings.DS_destinationList.Count > 1)
                         {
                             SwitchPrimaryDestination();
-                            mainForm.Log("Archive error while toggling 'Active' (Operation Failed) - Switching to use destination " + mainForm.Settings.DS_destinationList[mainForm.Settings.DS_iPrimaryDestIndex] + " as primary archive location");
+                            mainForm.AddLogEntry("Archive error while toggling 'Active' (Operation Failed) - Switching to use destination " + mainForm.Settings.DS_destinationList[mainForm.Settings.DS_iPrimaryDestIndex] + " as primary archive location");
 
                             Message msgError = new Message();
                             msgError.Text = "Operation Failed.  Switching to use destination " + mainForm.Settings.DS_destinationList[mainForm.Settings.DS_iPrimaryDestIndex] + " as primary archive location";
@@ -894,7 +894,7 @@ namespace ArchiveStore {
                         }
                         else
                         {
-                            mainForm.Log("Fatal archive error while toggling 'Active' - could not switch to new destination because only a single destination is defined");
+                            mainForm.AddLogEntry("Fatal archive error while toggling 'Active' - could not switch to new destination because only a single destination is defined");
 
                             Message msgError = new Message();
                             msgError.Text = "Error while toggling 'Active'.  Cannot switch to new destination because only a single destination is defined";
@@ -938,11 +938,11 @@ namespace ArchiveStore {
                     }
                     catch (Exception)
                     {
-                        mainForm.Log("Error setting color for " + sFilePath + " in archive");
+                        mainForm.AddLogEntry("Error setting color for " + sFilePath + " in archive");
                         if (mainForm.Settings.DS_destinationList.Count > 1)
                         {
                             SwitchPrimaryDestination();
-                            mainForm.Log("Archive error while setting color (Operation Failed) - Switching to use destination " + mainForm.Settings.DS_destinationList[mainForm.Settings.DS_iPrimaryDestIndex] + " as primary archive location");
+                            mainForm.AddLogEntry("Archive error while setting color (Operation Failed) - Switching to use destination " + mainForm.Settings.DS_destinationList[mainForm.Settings.DS_iPrimaryDestIndex] + " as primary archive location");
 
                             Message msgError = new Message();
                             msgError.Text = "Operation Failed.  Switching to use destination " + mainForm.Settings.DS_destinationList[mainForm.Settings.DS_iPrimaryDestIndex] + " as primary archive location";
@@ -953,7 +953,7 @@ namespace ArchiveStore {
                         }
                         else
                         {
-                            mainForm.Log("Fatal archive error while setting color - could not switch to new destination because only a single destination is defined");
+                            mainForm.AddLogEntry("Fatal archive error while setting color - could not switch to new destination because only a single destination is defined");
 
                             Message msgError = new Message();
                             msgError.Text = "Error while setting color.  Cannot switch to new destination because only a single destination is defined";
@@ -1099,7 +1099,7 @@ namespace ArchiveStore {
                     if (mainForm.Settings.DS_destinationList.Count > 1)
                     {
                         SwitchPrimaryDestination();
-                        mainForm.Log("Error extracting document from archive (Operation Failed) - Switching to use destination " + mainForm.Settings.DS_destinationList[mainForm.Settings.DS_iPrimaryDestIndex] + " as primary archive location");
+                        mainForm.AddLogEntry("Error extracting document from archive (Operation Failed) - Switching to use destination " + mainForm.Settings.DS_destinationList[mainForm.Settings.DS_iPrimaryDestIndex] + " as primary archive location");
 
                         Message msgError = new Message();
                         msgError.Text = "Operation Failed.  Switching to use destination " + mainForm.Settings.DS_destinationList[mainForm.Settings.DS_iPrimaryDestIndex] + " as primary archive location";
@@ -1112,10 +1112,10 @@ namespace ArchiveStore {
                     }
                     else
                     {
-                        mainForm.Log("Fatal archive error while extracting document from archive - could not switch to new destination because only a single destination is defined");
+                        mainForm.AddLogEntry("Fatal archive error while extracting document from archive - could not switch to new destination because only a single destination is defined");
 
                         Message msgError = new Message();
-                        msgError.Text = "Error while extracting document from archive.  Cannot switch to new destination because only a single destination is defined";
+                        msgError.Text = "Error while extracting document from Archive.  Cannot switch to new destination because only a single destination is defined";
                         msgError.Caption = "Fatal Document Extract Error";
                         msgError.Buttons = MessageBoxButtons.OK;
                         msgError.Icon = MessageBoxIcon.Error;          
@@ -1154,7 +1154,7 @@ namespace ArchiveStore {
 		
                     foreach (SnapshotRecord entry in snapshots)
                     {
-                        if (mainForm.CancelRequested)
+                        if (mainForm.stopRequested)
                         {
                             break;
                         }
@@ -1220,7 +1220,7 @@ namespace ArchiveStore {
                     if (mainForm.Settings.DS_destinationList.Count > 1)
                     {
                         SwitchPrimaryDestination();
-                        mainForm.Log("Archive maintenance error.  Switching to use destination " + mainForm.Settings.DS_destinationList[mainForm.Settings.DS_iPrimaryDestIndex] + " as primary archive location");
+                        mainForm.AddLogEntry("Archive maintenance error.  Switching to use destination " + mainForm.Settings.DS_destinationList[mainForm.Settings.DS_iPrimaryDestIndex] + " as primary archive location");
 
                         Message msgError = new Message();
                         msgError.Text = "Switching to use destination " + mainForm.Settings.DS_destinationList[mainForm.Settings.DS_iPrimaryDestIndex] + " as primary archive location";
@@ -1233,7 +1233,7 @@ namespace ArchiveStore {
                     }
                     else
                     {
-                        mainForm.Log("Fatal archive maintenance error - cannot correct because only a single destination is defined");
+                        mainForm.AddLogEntry("Fatal archive maintenance error - cannot correct because only a single destination is defined");
 
                         Message msgError = new Message();
                         msgError.Text = "Cannot switch to new destination because only a single destination is defined";

@@ -13,10 +13,10 @@ namespace ZalveNor
 		private System.Windows.Forms.ColorDialog colorDialog1;
 		private System.Windows.Forms.ColorDialog colorPicker;
 		private System.Drawing.Color selectedColor;
-		private Form1 mainForm;
+		private MainForm mainForm;
 		private System.ComponentModel.Container components = null;
 
-		public ColorForm(Form1 parent)
+		public ColorForm(MainForm parent)
 		{
 			InitializeComponent();
 			mainForm = parent;
@@ -42,7 +42,6 @@ namespace ZalveNor
 		/// </summary>
 		private void InitializeComponent()
 		{
-			System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(ColorForm));
 			this.markSelectedButton = new System.Windows.Forms.Button();
 			this.markDocTypeButton = new System.Windows.Forms.Button();
 			this.colorPanel = new System.Windows.Forms.Panel();
@@ -98,7 +97,7 @@ namespace ZalveNor
 			this.Controls.Add(this.markSelectedButton);
 			this.Controls.Add(this.colorPanel);
 			this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.Fixed3D;
-			this.Icon = ((System.Drawing.Icon)(resources.GetObject("$this.Icon")));
+			this.Icon = new System.Drawing.Icon(typeof(MainForm).Assembly.GetManifestResourceStream("blank.ico"));
 			this.MaximizeBox = false;
 			this.MinimizeBox = false;
 			this.Name = "Colors";
@@ -126,7 +125,7 @@ namespace ZalveNor
 			mainForm.markColor = (uint)colorPicker.Color.ToArgb();
 			// The operation carries no data, so the colour must be set on the main form before it
 			// is queued.
-			mainForm.ActionQueue.Enqueue(new FtpOperation(DS_FMASK.MarkSelected, null));
+			mainForm.FtpQueue.Enqueue(new FtpOperation(6, null));
 			this.Visible = false;
 		}
 		
@@ -136,8 +135,11 @@ namespace ZalveNor
 		/// </summary>
 		private void ColorForm_Closing(object sender, System.ComponentModel.CancelEventArgs e)
 		{
-			this.Visible = false;
-			e.Cancel = true;
+			if(this.Visible)
+			{
+				this.Visible = false;
+				e.Cancel = true;
+			}
 		}
 
 		private void markDocTypeButton_Click(object sender, System.EventArgs e)
@@ -149,16 +151,16 @@ namespace ZalveNor
 			{
 				mainForm.markColor = (uint)colorPicker.Color.ToArgb();
 				mainForm.extensionFilter = extensionForm.SelectedExtension;
-				mainForm.ActionQueue.Enqueue(new FtpOperation(DS_FMASK.MarkByExtension, null));
+				mainForm.FtpQueue.Enqueue(new FtpOperation(14, null));
 				if(extensionForm.ApplyToFuture)
 				{
 					// Hashtable.Add throws on an existing key, so the old entry is removed first
 					// and the new colour replaces it.
-					if(mainForm.AppSettings.DS_htColorMappings.Contains(extensionForm.SelectedExtension))
+					if(mainForm.Settings.DS_htColorMappings.Contains(extensionForm.SelectedExtension))
 					{
-						mainForm.AppSettings.DS_htColorMappings.Remove(extensionForm.SelectedExtension);
+						mainForm.Settings.DS_htColorMappings.Remove(extensionForm.SelectedExtension);
 					}
-					mainForm.AppSettings.DS_htColorMappings.Add(extensionForm.SelectedExtension, mainForm.markColor);
+					mainForm.Settings.DS_htColorMappings.Add(extensionForm.SelectedExtension, mainForm.markColor);
 					
 				}
 			}

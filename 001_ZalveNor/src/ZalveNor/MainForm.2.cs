@@ -13,9 +13,9 @@ namespace ZalveNor
         /// </summary>
         private void AddFolderContents(string sFolder, string[] extensions)
         {
-            // Checked on entry to every call, including each recursive one, so setting StopScan
+            // Checked on entry to every call, including each recursive one, so setting stopRequested
             // halts the walk before the next folder is listed; files already queued stay queued.
-            if (StopScan)	//if set to true, need to stop now
+            if (stopRequested)	//if set to true, need to stop now
             {
                 return;
             }
@@ -30,7 +30,7 @@ namespace ZalveNor
             else
             {
                 // A file matching two extensions is listed twice; FindFileEntry only checks known
-                // entries, not autoAddFiles, so it can be queued twice.
+                // entries, not foundFiles, so it can be queued twice.
                 for (int i = 0; i < extensions.Length; i++)
                 {
                     // get the .tsif files
@@ -40,10 +40,10 @@ namespace ZalveNor
                     {
                         LogDebug("addFolderContents - processing file " + s);
                         // check each file to compare to the wildcards
-                        if (Settings.AutoExcludeWildcards.Count > 0)
+                        if (Settings.FtpPaths.Count > 0)
                         {
                             bool matched = false;
-                            foreach (string sWC in Settings.AutoExcludeWildcards)
+                            foreach (string sWC in Settings.FtpPaths)
                             {
                                 // Matches against the file name only, so a wildcard such as "~*"
                                 // skips temp files in any folder.
@@ -64,7 +64,7 @@ namespace ZalveNor
                                 {
                                     // Only files with no existing entry are queued, so a rescan
                                     // never re-adds known files.
-                                    autoAddFiles.Add(s);
+                                    foundFiles.Add(s);
                                 }
                             }
                         }
@@ -73,14 +73,14 @@ namespace ZalveNor
                             FileEntry entry = FindFileEntry(s);
                             if (entry == null)
                             {
-                                autoAddFiles.Add(s);
+                                foundFiles.Add(s);
                             }
                         }
 
                     }
                 }
                 // if recurse folders
-                if (chkRecurseFolders.Checked == true)
+                if (autoSubfoldersCheckBox.Checked == true)
                 {
                     // check folders
                     string[] sFiles = Directory.GetDirectories(sFolder);
@@ -100,7 +100,7 @@ namespace ZalveNor
         /// <summary>
         /// calculates how far progress bar should go
         /// </summary>
-        public string FormatProgressPercent(long current, long total)
+        public string FormatSizePercent(long current, long total)
         {
             string result = null;
             // Integer division truncates, e.g. 5 of 1000 gives 0 and shows "<1%"; total of zero

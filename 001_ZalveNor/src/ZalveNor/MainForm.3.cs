@@ -66,7 +66,7 @@ namespace ZalveNor
             FolderListBox.Items.Clear();
             foreach(String entry in Settings.DS_logEntryList)
             {
-                if (LogOrderCheckBox.Checked)
+                if (logRecentFirstCheckBox.Checked)
                 {
                     FolderListBox.Items.Insert(0, entry);
                 }
@@ -190,8 +190,8 @@ namespace ZalveNor
         {
             AddLogEntry(message);
             Message notification = new Message();
-            notification.Title = title;
-            notification.Body = message;
+            notification.Caption = title;
+            notification.Text = message;
             notification.Buttons = MessageBoxButtons.OK;
             notification.Icon = MessageBoxIcon.Asterisk;
             MessageQueue.Enqueue(notification);
@@ -208,8 +208,8 @@ namespace ZalveNor
             if (Settings.DS_bNotifyOverflow)
             {
                 Message notification = new Message();
-                notification.Title = title;
-                notification.Body = message;
+                notification.Caption = title;
+                notification.Text = message;
                 notification.Buttons = MessageBoxButtons.OK;
                 notification.Icon = MessageBoxIcon.Asterisk;
                 MessageQueue.Enqueue(notification);
@@ -239,14 +239,14 @@ namespace ZalveNor
                 }
                 else if (Settings.DS_iOverflowActionIndex == 1)
                 {
-                    FtpQueue.Enqueue(new ArchiveCommand(9,null));
+                    FtpQueue.Enqueue(new FtpOperation(9,null));
                     OverflowActionPending = true;
                 }
                 else if (Settings.DS_iOverflowActionIndex == 2)
                 {
                     // A non-numeric day count throws here before anything is queued.
                     int days = Int32.Parse(Settings.DS_sNumDays);
-                    FtpQueue.Enqueue(new ArchiveCommand(13, days));
+                    FtpQueue.Enqueue(new FtpOperation(13, days));
                     OverflowActionPending = true;
                 }
             }
@@ -284,7 +284,7 @@ namespace ZalveNor
             {
                 // Checked at every recursion level, so a shutdown or cancel stops the walk at the
                 // next path.
-                if (ShuttingDown) return;
+                if (stopRequested) return;
                 if (CancelAdding)
                 {
                     return;
@@ -305,14 +305,14 @@ namespace ZalveNor
                 }
                 else
                 {
-                    FileEntry entry = FindEntry(path);
+                    FileEntry entry = FindFileEntry(path);
                     if (entry == null)
                     {
                         FileInfo info = new FileInfo(path);
                         entry = new FileEntry(info.Name, info.DirectoryName);
                         StatusLabel.Text = "Adding " + entry.FullPath;
                         entry.Depth = 1;
-                        Entries.Add(entry);
+                        fileEntries.Add(entry);
 
                         // AddSnapshot reports the stored size through the ref parameter, and that
                         // size is copied onto the entry.
@@ -350,14 +350,14 @@ namespace ZalveNor
                     }
                     else
                     {
-                        FileEntry existing = FindEntry(ArchiveDialog.PathTextBox.Text);
+                        FileEntry existing = FindFileEntry(ArchiveDialog.PathTextBox.Text);
                         if (existing != null)
                         {
-                            MessageBox.Show("The document is already in the archive.  Setting to 'active'", "Add File", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                            MessageBox.Show("The document is already in the Archive.  Setting to 'active'", "Add File", MessageBoxButtons.OK, MessageBoxIcon.Information);
                         }
                         // The command is queued even when the entry already exists; the message
                         // tells the user it will be set active.
-                        FtpQueue.Enqueue(new ArchiveCommand(1, ArchiveDialog.PathTextBox.Text));
+                        FtpQueue.Enqueue(new FtpOperation(1, ArchiveDialog.PathTextBox.Text));
                     }
                 }
             }
@@ -378,7 +378,7 @@ namespace ZalveNor
         [MethodImpl(MethodImplOptions.Synchronized)]
         public void RefreshArchiveSizes()
         {
-            foreach (FileEntry entry in Entries)
+            foreach (FileEntry entry in fileEntries)
             {
                 ListViewItem item = entry.ListItem;
                 entry.NeedsRedraw = true;
@@ -412,7 +412,7 @@ namespace ZalveNor
         //! Warn the User when the FTP subscription has expired or is about to expire
         private void CheckSubscriptionExpiry()
         {
-            RefreshSubscriptionState();
+            LoadFtpSettings();
             if (SubscriptionActive)
             {
                 try
@@ -450,7 +450,7 @@ namespace ZalveNor
             DateTime now = DateTime.Now;
             string stamp = now.ToShortDateString() + " " + now.ToLongTimeString() + " - ";
             Settings.DS_logEntryList.Add(stamp + text);
-            if (LogOrderCheckBox.Checked)
+            if (logRecentFirstCheckBox.Checked)
             {
                 // In newest-first order the oldest line is at the bottom of the box, but
                 // DS_logEntryList always keeps the oldest entry at index 0, so the two removals
@@ -484,9 +484,9 @@ namespace ZalveNor
             }
         }
 
-        public FileEntry FindEntry(string path)
+        public FileEntry FindFileEntry(string path)
         {
-            foreach (FileEntry entry in Entries)
+            foreach (FileEntry entry in fileEntries)
             {
                 // Paths are matched case-insensitively by a linear scan, and the first match is
                 // returned.
@@ -504,18 +504,18 @@ namespace ZalveNor
         private void OnTimerTick(object sender, System.EventArgs e)
         {
             //Check if we detected an archive overflow at startup
-            if (StartupOverflowDetected)
+            if (archiveOverLimit)
             {
                 string message = "At startup, ZalveNor detected that the archive size limit was exceeded";
                 AddLogEntry(message);
                 NotifyEvent("ZalveNor Event Notification", message);
-                StartupOverflowDetected = false;
+                archiveOverLimit = false;
                 HandleOverflowAction();
             }
 
-            if (NoDestinationsAtStartup)
+            if (noDestinations)
             {
-                NoDestinationsAtStartup=false;
+                noDestinations=false;
                 ShieldStatusLabel.ForeColor = Color.OrangeRed;
                 ShieldStatusLabel.Text = "DISABLED - NO DESTINATIONS";
                 ShieldCheckBox.Enabled = false;
@@ -535,7 +535,7 @@ namespace ZalveNor
             ExpiryCheckCountdown--;
             if (ExpiryCheckCountdown == 0)
             {
-                ExpiryCheckCountdown = ExpiryCheckInterval;
+                ExpiryCheckCountdown = expiryCheckInterval;
                 ExpiryCheckThread = new Thread(new ThreadStart(CheckSubscriptionExpiry));
                 ExpiryCheckThread.Start();
             }
@@ -543,7 +543,7 @@ namespace ZalveNor
             FtpUpdateCountdown--;
             if (FtpUpdateCountdown == 0)
             {
-                FtpUpdateCountdown = FtpUpdateInterval;
+                FtpUpdateCountdown = dailyCheckInterval;
 
                 if (SubscriptionActive)
                 {
@@ -565,7 +565,7 @@ namespace ZalveNor
 
                 if (SecondsUntilCheck == 0)
                 {
-                    FtpQueue.Enqueue(new ArchiveCommand(10, null));
+                    FtpQueue.Enqueue(new FtpOperation(10, null));
                     ResetCountdown();
                 }
 
@@ -577,7 +577,7 @@ namespace ZalveNor
                     if (OverflowRecheckCountdown == 0)
                     {
                         OverflowActionPending=false;
-                        OverflowRecheckCountdown = OverflowRecheckInterval;
+                        OverflowRecheckCountdown = maintenanceInterval;
 
                         if (IsArchiveOverLimit())
                         {
@@ -596,7 +596,7 @@ namespace ZalveNor
                     if (ScheduledTime.Equals(currentHour) && FtpUploadPending)
                     {
                         AddLogEntry("Automatic FTP upload started");
-                        FtpQueue.Enqueue(new ArchiveCommand(12, null));
+                        FtpQueue.Enqueue(new FtpOperation(12, null));
                         FtpUploadPending = false;
                         AdvanceFtpTime();
                     }
@@ -670,7 +670,7 @@ namespace ZalveNor
                 // folder count as different destinations.
                 if (!Settings.DS_destinationList.Contains(folderDialog.FolderTextBox.Text))
                 {
-                    // The first destination becomes the primary one and holds the working archive.
+                    // The first destination becomes the primary one and holds the working Archive.
                     // Later destinations are handed to the queue as copies.
                     if (Settings.DS_destinationList.Count == 0)
                     {
@@ -682,12 +682,12 @@ namespace ZalveNor
                             result = MessageBox.Show("There is a ZalveNor archive already present at this destination.\nDo you want to use this as the archive?", "Add Destination Folder", MessageBoxButtons.YesNoCancel, MessageBoxIcon.Exclamation);
                             if (((object)result).Equals(DialogResult.Yes))
                             {
-                                Archive = new ArchiveStore.SnapshotArchive(folderDialog.FolderTextBox.Text + "\\docshld2.dsv",Entries,this);
+                                Archive = new ArchiveStore.SnapshotArchive(folderDialog.FolderTextBox.Text + "\\docshld2.dsv",fileEntries,this);
                                 if (Archive.isLoaded)
                                 {
                                     if(Archive.ValidateHeader()==true)
                                     {
-                                        MessageBox.Show("The archive is protected with a password.  You must enter\na valid matching password before adding, opening, or extracting documents\nin this archive.  Use the Options tab to set the password", "Add Destination Folder", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                                        MessageBox.Show("The archive is protected with a password.  You must enter\na valid matching password before adding, opening, or extracting documents\nin this Archive.  Use the Options tab to set the password", "Add Destination Folder", MessageBoxButtons.OK, MessageBoxIcon.Information);
                                         NeedPassword = true;
                                         ShieldStatusLabel.ForeColor = Color.OrangeRed;
                                         ShieldStatusLabel.Text = "DISABLED - NEED PASSWORD";                       
@@ -761,7 +761,7 @@ namespace ZalveNor
                             }
                         }
                         LogListBox.Items.Add(folderDialog.FolderTextBox.Text);
-                        FtpQueue.Enqueue(new ArchiveCommand(21, folderDialog.FolderTextBox.Text));
+                        FtpQueue.Enqueue(new FtpOperation(21, folderDialog.FolderTextBox.Text));
                     }
                 }
                 // These steps run after every OK, including when the folder was already listed or
@@ -843,15 +843,15 @@ namespace ZalveNor
             while (true)
             {
                 Thread.Sleep(100);
-                if (BackgroundThread != null && BackgroundThread.IsAlive)
+                if (searchThread != null && searchThread.IsAlive)
                 {
-                    BackgroundThread.Abort();
+                    searchThread.Abort();
                 }
                 else if (MessageThread != null && MessageThread.IsAlive)
                 {
                     MessageThread.Abort();
                 }
-                else if (ArchiveWorkThread != null && ArchiveWorkThread.IsAlive)
+                else if (queueThread != null && queueThread.IsAlive)
                 {
                     LogDebug("Exit app thread - waiting on archive work thread");
                     // don't close archive worker thread directly
@@ -872,7 +872,8 @@ namespace ZalveNor
             ShowDiagnostics = true;
             TrayIcon.Visible = false;
             TrayIcon.Icon = null;
-            Application.Exit();
+            // Exit runs on the window's own thread, which owns the message loop.
+            BeginInvoke(new MethodInvoker(Application.Exit));
         }
 
         private void OnFormClosing(object sender, CancelEventArgs e)
@@ -893,14 +894,14 @@ namespace ZalveNor
                 }
 
                 FtpStatusMessage = "Exiting ZalveNor...";
-                FtpWorkerThread = new Thread(new ThreadStart(ShowStatusDialog));
+                FtpWorkerThread = new Thread(new ThreadStart(ShowFtpStatus));
                 FtpWorkerThread.Start();
 
-                ShuttingDown = true;
+                stopRequested = true;
 
-                if (FtpQueue != null) FtpQueue.Enqueue(new ArchiveCommand(19, null));
+                if (FtpQueue != null) FtpQueue.Enqueue(new FtpOperation(19, null));
 
-                MainTimer.Stop();
+                mainTimer.Stop();
 
                 Thread exitThread = new Thread(new ThreadStart(ExitAppThread));
                 exitThread.Start();
@@ -1012,12 +1013,12 @@ namespace ZalveNor
             else if (((object)result).Equals(DialogResult.Yes))
             {
                 DeleteRemovedArchive = true;
-                FtpQueue.Enqueue(new ArchiveCommand(11, null));
+                FtpQueue.Enqueue(new FtpOperation(11, null));
                 SaveSettings();
             }
             else
             {
-                FtpQueue.Enqueue(new ArchiveCommand(11, null));
+                FtpQueue.Enqueue(new FtpOperation(11, null));
                 SaveSettings();
             }
         }
@@ -1047,12 +1048,12 @@ namespace ZalveNor
         private void OnShieldNowClick(object sender, System.EventArgs e)
         {
             AddLogEntry("User initiated shielding action");
-            FtpQueue.Enqueue(new ArchiveCommand(10, null));
+            FtpQueue.Enqueue(new FtpOperation(10, null));
         }
 
         private void OnLogOrderChanged(object sender, System.EventArgs e)
         {
-            Settings.DS_bLogMostRecentFirst = LogOrderCheckBox.Checked;
+            Settings.DS_bLogMostRecentFirst = logRecentFirstCheckBox.Checked;
             RefreshLogList();
             SaveSettings();
         }
@@ -1138,7 +1139,7 @@ namespace ZalveNor
     
         private void OnSysTrayToggled(object sender, System.EventArgs e)
         {
-        if (SysTrayCheckBox.Checked)
+        if (sysTrayCheckBox.Checked)
             {
                 TrayIcon.Visible = true;
             }
@@ -1153,7 +1154,7 @@ namespace ZalveNor
                 long limit = (long)Int32.Parse(Settings.DS_sDiskLimitSpace) * 1024 * 1024;
                 float percent = (float)(Archive.archiveSize * 100) / (float)limit;
                 UpdateTrayText((int)percent);
-                Settings.DS_bSysTray = SysTrayCheckBox.Checked;
+                Settings.DS_bSysTray = sysTrayCheckBox.Checked;
                 SaveSettings();
             }
         }

@@ -107,7 +107,7 @@ namespace ZalveNor
 			if  (Settings != null && Archive != null)
 			{
 				long limitBytes = ((long)int.Parse(Settings.DS_sDiskLimitSpace) * 1024 * 1024);
-				float percent = (float)(Archive.ArchiveSize * 100L) / limitBytes;
+				float percent = (float)(Archive.archiveSize * 100L) / limitBytes;
 				int barWidth = (int)(DiskUsagePanel.Width * percent / 100.0f) - 2;
 				int barHeight = DiskUsagePanel.Height;
 				
@@ -140,7 +140,7 @@ namespace ZalveNor
 				
 				e.Graphics.FillRectangle(barBrush, 0, 0, barWidth, barHeight);
 
-				float sizeMb = (Archive.ArchiveSize / (float)(1048576));
+				float sizeMb = (Archive.archiveSize / (float)(1048576));
 
 				e.Graphics.DrawString((int)percent + "%  (" + string.Format("{0:f}", sizeMb) + " Mb)" , new Font("Arial", 8, FontStyle.Bold), textBrush, textX, 0);
 
@@ -153,7 +153,7 @@ namespace ZalveNor
 
 		private void UpdateTrayText(int percentUsed)
 		{
-			if (ActiveMenuItem.Checked)
+			if (ShieldCheckBox.Checked)
 			{
 				TrayIcon.Text = "ZalveNor (Active)" + System.Environment.NewLine + "Archive at " + percentUsed + "%";
 			}
@@ -292,7 +292,7 @@ namespace ZalveNor
 
 				if (result.Equals(DialogResult.Yes))
 				{
-					FtpQueue.Enqueue(new ArchiveCommand(2, null));
+					FtpQueue.Enqueue(new FtpOperation(2, null));
 				}
 			}
 		}
@@ -301,7 +301,7 @@ namespace ZalveNor
 		{
 			if (DocumentListView.SelectedItems.Count > 0)
 			{
-				FtpQueue.Enqueue(new ArchiveCommand(3, null));
+				FtpQueue.Enqueue(new FtpOperation(3, null));
 			}
 		}
 
@@ -397,7 +397,7 @@ namespace ZalveNor
 
 		private void OnGridLinesToggled(object sender, EventArgs e)
 		{
-			if (GridLinesCheckBox.Checked)
+			if (showGridCheckBox.Checked)
 			{
 				DocumentListView.GridLines = true;
 				Settings.DS_bShowGrid = true;
@@ -469,12 +469,12 @@ namespace ZalveNor
 
 		private void ShowMainWindow(object sender, EventArgs e)
 		{
-			DetailPanel.Visible = true;
+			colorsDialog.Visible = true;
 		}
 
 		private void OnLogShowDetailChanged(object sender, EventArgs e)
 		{
-			Settings.DS_bLogShowDetail = LogShowDetailCheckBox.Checked;
+			Settings.DS_bLogShowDetail = logShowDetailCheckBox.Checked;
 
 			SaveSettings();
 		}
@@ -550,7 +550,7 @@ namespace ZalveNor
 
 		private void OnAutoAddSubfoldersToggled(object sender, EventArgs e)
 		{
-			Settings.DS_bAutoAddSubfolders = AutoAddSubfoldersCheckBox.Checked;
+			Settings.DS_bAutoAddSubfolders = autoSubfoldersCheckBox.Checked;
 			if (Settings.DS_bAutoAddSubfolders)
 			{
 				ExcludedFoldersLabel.Enabled = true;
@@ -601,7 +601,7 @@ namespace ZalveNor
 
 		private void OnFileDragEnter(object sender, DragEventArgs e) 
 		{
-			if (!ActiveMenuItem.Checked)
+			if (!ShieldCheckBox.Checked)
 			{
 				e.Effect = DragDropEffects.None;
 			}
@@ -624,12 +624,12 @@ namespace ZalveNor
 		private void OnFileDragDrop(object sender, DragEventArgs e) 
 		{
 			this.DroppedFiles = (string[])e.Data.GetData(DataFormats.FileDrop);
-			FtpQueue.Enqueue(new ArchiveCommand(8, null));
+			FtpQueue.Enqueue(new FtpOperation(8, null));
 		}
 
 		private void OnNotifyOverflowToggled(object sender, EventArgs e)
 		{
-			Settings.DS_bNotifyOverflow = NotifyOverflowCheckBox.Checked;
+			Settings.DS_bNotifyOverflow = notifyOverflowCheckBox.Checked;
 			
 			SaveSettings();
 		}
@@ -652,7 +652,7 @@ namespace ZalveNor
 
 		private bool IsArchiveAvailable()
 		{
-			if (Archive == null || ArchiveLocked)
+			if (Archive == null || NeedPassword)
 			{
 				return false;
 			}
@@ -687,30 +687,30 @@ namespace ZalveNor
 			}
 			else
 			{
-				PreviousPasswordHash = Settings.DS_bArrPasswordHash;
+				OldPasswordHash = Settings.DS_bArrPasswordHash;
 
 				if (PreviewTextBox.Text.Length == 0)
 				{
-					CurrentPasswordHash = new byte[0];
+					NewPasswordHash = new byte[0];
 					Settings.DS_bArrPasswordHash = new byte[0];
-					Archive.SetPasswordProtected(false);
+					Archive.WriteProtectionFlag(false);
 				}
 				else
 				{
-					CurrentPasswordHash = md5.ComputeHash(Encoding.GetEncoding(1252).GetBytes(PreviewTextBox.Text));
-					Settings.DS_bArrPasswordHash = CurrentPasswordHash;
-					ArchiveLocked = false;
-					Archive.SetPasswordProtected(true);
+					NewPasswordHash = md5.ComputeHash(Encoding.GetEncoding(1252).GetBytes(PreviewTextBox.Text));
+					Settings.DS_bArrPasswordHash = NewPasswordHash;
+					NeedPassword = false;
+					Archive.WriteProtectionFlag(true);
 				}
 
 				PreviewTextBox.Text = "";
 				SizeTextBox.Text = "";
 				TagTextBox.Text = "";
 
-				FtpQueue.Enqueue(new ArchiveCommand(5, null));
+				FtpQueue.Enqueue(new FtpOperation(5, null));
 				SaveSettings();
 
-				LogEvent("Password reset successfully");
+				AddLogEntry("Password reset successfully");
 				MessageBox.Show("Password reset successfully!", "Apply Password", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
 			}
 		}
@@ -724,7 +724,7 @@ namespace ZalveNor
 
 		private void OnNotifyEmailToggled(object sender, EventArgs e)
 		{
-			Settings.DS_bNotifyEmail = NotifyEmailCheckBox.Checked;
+			Settings.DS_bNotifyEmail = notifyEmailCheckBox.Checked;
 
 			SaveSettings();
 		}
@@ -871,12 +871,12 @@ namespace ZalveNor
 				if (FtpAbortRequested)
 				{
 					FtpAbortRequested = false;
-					LogEvent("FTP upload aborted by user");
+					AddLogEntry("FTP upload aborted by user");
 					FtpStatusMessage = "ZalveNor FTP upload aborted";
 				}
 				else
 				{
-					LogEvent("FTP upload finished without errors");
+					AddLogEntry("FTP upload finished without errors");
 					FtpStatusMessage = "ZalveNor FTP upload complete";
 				}
 
@@ -886,14 +886,14 @@ namespace ZalveNor
 			catch (Exception ex)
 			{
 				Message message = new Message();
-				message.Title = "FTP error";
+				message.Caption = "FTP error";
 				message.Text = "Error copying to FTP server";
 				message.Buttons = MessageBoxButtons.OK;
 				message.Icon = MessageBoxIcon.Asterisk;
 				MessageQueue.Enqueue(message);
 
 				LogDebug("FTP send error: " + ex.Message);
-				LogEvent("Failed FTP upload");
+				AddLogEntry("Failed FTP upload");
 			}
 
 			FtpProgressBar.Value = 0;
@@ -908,7 +908,7 @@ namespace ZalveNor
 				connection.Connect();
 				connection.DeleteFile("/docshld2.dsv");
 
-				LogEvent("Archive on FTP server deleted");
+				AddLogEntry("Archive on FTP server deleted");
 				FtpStatusMessage = "ZalveNor FTP deletion complete";
 
 				FtpWorkerThread = new Thread(new ThreadStart(ShowFtpStatus));
@@ -917,14 +917,14 @@ namespace ZalveNor
 			catch (Exception ex)
 			{
 				Message message = new Message();
-				message.Title = "FTP error";
+				message.Caption = "FTP error";
 				message.Text = "Error deleting archive file from FTP server";
 				message.Buttons = MessageBoxButtons.OK;
 				message.Icon = MessageBoxIcon.Asterisk;
 				MessageQueue.Enqueue(message);
 
 				LogDebug("FTP delete error: " + ex.Message);
-				LogEvent("Failed FTP delete");
+				AddLogEntry("Failed FTP delete");
 			}
 
 			FtpBusy = false;
@@ -966,13 +966,13 @@ namespace ZalveNor
 				if (FtpAbortRequested)
 				{
 					FtpAbortRequested = false;
-					LogEvent("FTP download aborted by user");
+					AddLogEntry("FTP download aborted by user");
 					FtpStatusMessage = "ZalveNor FTP download aborted";
 				}
 				else
 				{
 					File.Move(FtpTempFile, ArchiveFilePath);
-					LogEvent("FTP download finished without errors");
+					AddLogEntry("FTP download finished without errors");
 					FtpStatusMessage = "ZalveNor FTP download complete";
 				}
 
@@ -982,14 +982,14 @@ namespace ZalveNor
 			catch (Exception ex)
 			{
 				Message message = new Message();
-				message.Title = "FTP error";
+				message.Caption = "FTP error";
 				message.Text = "Error copying archive file from FTP server";
 				message.Buttons = MessageBoxButtons.OK;
 				message.Icon = MessageBoxIcon.Asterisk;
 				MessageQueue.Enqueue(message);
 
 				LogDebug("FTP download error: " + ex.Message);
-				LogEvent("Failed FTP download");
+				AddLogEntry("Failed FTP download");
 			}
 
 			FtpProgressBar.Value = 0;
@@ -1033,8 +1033,8 @@ namespace ZalveNor
 				FtpWorkerThread = new Thread(new ThreadStart(ShowFtpStatus));
 				FtpWorkerThread.Start();
 
-				LogEvent("User initiated an FTP upload");
-				FtpQueue.Enqueue(new ArchiveCommand(12, null));
+				AddLogEntry("User initiated an FTP upload");
+				FtpQueue.Enqueue(new FtpOperation(12, null));
 			}
 			else
 			{

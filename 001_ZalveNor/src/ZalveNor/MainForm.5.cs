@@ -448,10 +448,10 @@ namespace ZalveNor
 				}
 
 				FtpStatusMessage="ZalveNor starting FTP download...";
-				FtpWorkerThread=new Thread(new ThreadStart(RunFtpOperation));
+				FtpWorkerThread=new Thread(new ThreadStart(ShowFtpStatus));
 				FtpWorkerThread.Start();
 				
-				FtpQueue.Enqueue(new ArchiveCommand(18, ArchiveDialog.PathTextBox.Text));
+				FtpQueue.Enqueue(new FtpOperation(18, ArchiveDialog.PathTextBox.Text));
 			}
 		}
 
@@ -505,11 +505,11 @@ namespace ZalveNor
 				return;
 			}
 
-			FtpStatusMessage="Deleting ZalveNor FTP archive...";
-			FtpWorkerThread=new Thread(new ThreadStart(RunFtpOperation));
+			FtpStatusMessage="Deleting ZalveNor FTP Archive...";
+			FtpWorkerThread=new Thread(new ThreadStart(ShowFtpStatus));
 			FtpWorkerThread.Start();
 				
-			FtpQueue.Enqueue(new ArchiveCommand(20, null));
+			FtpQueue.Enqueue(new FtpOperation(20, null));
 		}
 
 		private void OnChooseTabColorClick(object sender, System.EventArgs e)
@@ -523,7 +523,7 @@ namespace ZalveNor
 				MainTabs.TabPages[3].BackColor=ColorPicker.Color;
 
 				ThumbnailPanel.BackColor=ColorPicker.Color;
-				Settings.TabColor=ColorPicker.Color.ToArgb();
+				Settings.l1010111011=ColorPicker.Color.ToArgb();
 				SaveSettings();
 			}
 		}
@@ -590,7 +590,7 @@ namespace ZalveNor
 			if(result.Equals(DialogResult.OK))
 			{
 				ApplyBackColor(ColorPicker.Color);
-				Settings.ListBackColor=ColorPicker.Color.ToArgb();
+				Settings.l1010111101=ColorPicker.Color.ToArgb();
 				SaveSettings();
 			}
 		}
@@ -601,7 +601,7 @@ namespace ZalveNor
 			if(result.Equals(DialogResult.OK))
 			{
 				ApplyForeColor(ColorPicker.Color);
-				Settings.ListForeColor=ColorPicker.Color.ToArgb();
+				Settings.l1010111111=ColorPicker.Color.ToArgb();
 				SaveSettings();
 			}
 		}

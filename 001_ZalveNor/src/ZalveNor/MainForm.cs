@@ -24,12 +24,12 @@ namespace ZalveNor
 		{
 			intervalValue=0;
 			intervalSeconds=3600;
-			archive=null;
+			Archive=null;
 			noDestinations=false;
 			Settings=null;
 			archiveOverLimit=false;
 			trayNotified=false;
-			initialized=false;
+			Initialized=false;
 			closing=false;
 			versionString="2.0.0";
 			expiryCheckInterval=600;
@@ -40,24 +40,24 @@ namespace ZalveNor
 			suspendUpdates=false;
 			queueThread=null;
 			FtpWorkerThread=null;
-			ftpAbort=false;
+			FtpAbortRequested=false;
 			IsPremium=false;
 			backupThread=null;
 			searchThread=null;
-			messageThread=null;
-			expiryThread=null;
+			MessageThread=null;
+			ExpiryCheckThread=null;
 			queuedFiles=null;
 			filesToLog=null;
 			foundFiles=null;
-			messageQueue=null;
+			MessageQueue=null;
 			FtpQueue=null;
 			tickCount=0;
-			statusText="";
+			FtpStatusMessage="";
 			stopRequested=false;
 			settingsDirty=false;
 			OverviewLoaded=false;
 			FtpBusy=false;
-			ftpPending=false;
+			FtpUploadPending=false;
 			firstRun=true;
 			exiting=false;
 
@@ -88,9 +88,9 @@ namespace ZalveNor
 
 				}
 
-				expiryCheckCountdown=expiryCheckInterval;
-				dailyCheckCountdown=dailyCheckInterval;
-				maintenanceCountdown=maintenanceInterval;
+				ExpiryCheckCountdown=expiryCheckInterval;
+				FtpUpdateCountdown=dailyCheckInterval;
+				OverflowRecheckCountdown=maintenanceInterval;
 			
 				if(debugMode){
 					FileStream debugFile = File.Create("c:\\dsdebug.txt");
@@ -98,8 +98,8 @@ namespace ZalveNor
 				}
 				LogDebug("Form1() - Minimized: "+startMinimized);
 				
-				columnSorter=new ListViewColumnSorter();
-				DocumentListView.ListViewItemSorter=columnSorter;
+				ListSorter=new ListViewColumnSorter();
+				DocumentListView.ListViewItemSorter=ListSorter;
 
 
 				fileEntries=new ArrayList();
@@ -212,13 +212,13 @@ namespace ZalveNor
 
 				
 				FtpQueue=new WorkQueue();
-				messageQueue=new WorkQueue();
+				MessageQueue=new WorkQueue();
 
 				queueThread = new Thread(new ThreadStart(ProcessQueue));
 				queueThread.Start();
 
-				messageThread = new Thread (new ThreadStart(ProcessMessages));
-				messageThread.Start ();
+				MessageThread = new Thread (new ThreadStart(ProcessMessages));
+				MessageThread.Start ();
 
 				string workingDir = null;
 				regKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\DraviNo\\ZalveNor",true);
@@ -327,7 +327,7 @@ namespace ZalveNor
 
 				// create the color selection dialog
 				LogDebug("Creating Colors dialog");
-				colorsDialog = new ColorsDialog(this);
+				colorsDialog = new ColorForm(this);
 				colorsDialog.Visible=false;
 
 				LogDebug("Building list of destinations");
@@ -351,7 +351,7 @@ namespace ZalveNor
 				
 				NoteTextBox.Text=Settings.DS_sInterval;
 				ViewComboBox.SelectedIndex=Settings.DS_iIntervalIndex;
-				enabledCheckBox.Checked=Settings.DS_bEnabled;
+				ShieldCheckBox.Checked=Settings.DS_bEnabled;
 				sysTrayCheckBox.Checked=Settings.DS_bSysTray;
 				PathTextBox.Text=Settings.DS_sNumDays;
 				logShowDetailCheckBox.Checked=Settings.DS_bLogShowDetail;
@@ -433,7 +433,7 @@ namespace ZalveNor
 				autoSubfoldersCheckBox.Checked=Settings.DS_bAutoAddSubfolders;
 
 
-				foreach(Object entry in Settings.l1011000001){
+				foreach(Object entry in Settings.FtpPaths){
 					String destination=(String)entry;
 					FtpPathListBox.Items.Add(destination);
 				}
@@ -519,10 +519,10 @@ namespace ZalveNor
 
 						if(File.Exists(destination + "\\docshld2.dsv")){
 							LogDebug("Ready to read archive");
-							archive = new ArchiveStore.SnapshotArchive(destination + "\\docshld2.dsv", fileEntries, this);
+							Archive = new ArchiveStore.SnapshotArchive(destination + "\\docshld2.dsv", fileEntries, this);
 
 							LogDebug("Archive read");
-							if(archive.isLoaded){
+							if(Archive.isLoaded){
 								AddLogEntry("Primary archive found at destination '" + destination + "'");
 								primaryFound=true;
 							}
@@ -538,16 +538,16 @@ namespace ZalveNor
 						for(int i=0; i<LogListBox.Items.Count; i++){
 							String destination = (String)LogListBox.Items[i];
 							if(File.Exists(destination + "\\docshld2.dsv")){
-								archive = new ArchiveStore.SnapshotArchive( ((String)LogListBox.Items[i]) + "\\docshld2.dsv", fileEntries, this);
+								Archive = new ArchiveStore.SnapshotArchive( ((String)LogListBox.Items[i]) + "\\docshld2.dsv", fileEntries, this);
 								// bug fix: beta 1.0 wasn't detecting archives older than 2.2, this bit of code would
 								// change the primary destination to the first one that an old archive existed, resulting
 								// in data loss.  We need to be smarter with beta2 since there are more people out
 								// there that will have problems
-								if(archive.isLoaded){
+								if(Archive.isLoaded){
 									Settings.DS_iPrimaryDestIndex=i;
 									primaryFound=true;
 									AddLogEntry("New primary archive found at destination '" + destination + "'");
-									FtpQueue.Enqueue(new NotificationInfo(4, ((String)LogListBox.Items[oldPrimaryIndex]) + "\\docshld2.dsv"));
+									FtpQueue.Enqueue(new FtpOperation(4, ((String)LogListBox.Items[oldPrimaryIndex]) + "\\docshld2.dsv"));
 									break;
 								}
 							}
@@ -576,7 +576,7 @@ namespace ZalveNor
 								AddLogEntry("At startup at least one destination was missing an archive, correcting...");
 								// could get better performance by passing the file path right now
 								// to this command since we already read it in
-								FtpQueue.Enqueue(new NotificationInfo(4, otherDestination + "\\docshld2.dsv" ));
+								FtpQueue.Enqueue(new FtpOperation(4, otherDestination + "\\docshld2.dsv" ));
 								break;
 							}
 						}
@@ -590,8 +590,8 @@ namespace ZalveNor
 							if(!Directory.Exists(destination)){
 								Directory.CreateDirectory(destination);
 							}
-							archive = new ArchiveStore.SnapshotArchive(((String)LogListBox.Items[i]) + "\\docshld2.dsv", this);
-							if(archive.isLoaded){
+							Archive = new ArchiveStore.SnapshotArchive(((String)LogListBox.Items[i]) + "\\docshld2.dsv", this);
+							if(Archive.isLoaded){
 								Settings.DS_iPrimaryDestIndex=i;
 								AddLogEntry("Created archive at destination '" + destination + "' - using as primary archive");
 								primaryFound=true;
@@ -603,7 +603,7 @@ namespace ZalveNor
 					if(!primaryFound){
 						System.Windows.Forms.MessageBox.Show("Unable to read or create an archive in any of the current destinations"
 							,"Fatal Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
-						archive=null;
+						Archive=null;
 					}
 
 
@@ -621,50 +621,50 @@ namespace ZalveNor
 				smtpLabel.Visible=true;
 											
 			
-				if(!enabledCheckBox.Checked){
+				if(!ShieldCheckBox.Checked){
 					
 					DialogResult answer = System.Windows.Forms.MessageBox.Show(null, "ZalveNor is currently disabled.  Your documents\nare vulnerable to accidental erasure/overwrite.\n\nDo you want to enable ZalveNor?",
 						"Warning", MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation);
 					if(answer.Equals(DialogResult.Yes)){
-						enabledCheckBox.Checked=true;
+						ShieldCheckBox.Checked=true;
 			
 					}else{
-						statusLabel.ForeColor=Color.OrangeRed;
-						statusLabel.Text="SHIELDING IS DISABLED!!!";
+						ShieldStatusLabel.ForeColor=Color.OrangeRed;
+						ShieldStatusLabel.Text="SHIELDING IS DISABLED!!!";
 					
 					}
 				}else{
-					statusLabel.ForeColor=Color.LightGreen;
+					ShieldStatusLabel.ForeColor=Color.LightGreen;
 				}
-				Settings.DS_bEnabled=enabledCheckBox.Checked;
+				Settings.DS_bEnabled=ShieldCheckBox.Checked;
 
 
 				SaveSettings();
 
 				if(sysTrayCheckBox.Checked){
 					LogDebug("Setting notify icon visible");
-					notifyIcon.Visible=true;
+					TrayIcon.Visible=true;
 				}else{
 					LogDebug("Setting notify icon NOT visible");
-					notifyIcon.Visible=false;
+					TrayIcon.Visible=false;
 				}
 				
 
-				if(archive!=null){
+				if(Archive!=null){
 					long diskLimit=Int32.Parse(Settings.DS_sDiskLimitSpace);
 					diskLimit*=(1024*1024);
-					float percentUsed=(float)archive.archiveSize * 100 / (float)diskLimit;			
+					float percentUsed=(float)Archive.archiveSize * 100 / (float)diskLimit;			
 					UpdateTrayText((int)percentUsed);
 				}
 			
 				// if there's other things in the archive but no files
-				if(archive!=null && archive.needsCompaction==true){
-					FtpQueue.Enqueue(new NotificationInfo(5, null));
+				if(Archive!=null && Archive.needsCompaction==true){
+					FtpQueue.Enqueue(new FtpOperation(5, null));
 				}
 				
-				diskUsagePanel.Paint+=new System.Windows.Forms.PaintEventHandler(OnDiskUsagePaint);
+				DiskUsagePanel.Paint+=new System.Windows.Forms.PaintEventHandler(OnDiskUsagePaint);
 				LogDebug("Invalidating guage");
-				diskUsagePanel.Invalidate();
+				DiskUsagePanel.Invalidate();
 
 				
 				if(Settings.DS_bSysTray && startMinimized){
@@ -681,8 +681,8 @@ namespace ZalveNor
 				
 				
 				
-				expiryThread = new Thread (new ThreadStart(CheckSubscriptionExpiry));
-				expiryThread.Start ();
+				ExpiryCheckThread = new Thread (new ThreadStart(CheckSubscriptionExpiry));
+				ExpiryCheckThread.Start ();
 
 				searchThread = new Thread (new ThreadStart(SearchFilesLoop));
 				searchThread.Start ();
@@ -692,9 +692,9 @@ namespace ZalveNor
 
 				
 				
-				initialized=true;
+				Initialized=true;
 			}catch(Exception startupError){
-				diskUsagePanel.Paint+=new System.Windows.Forms.PaintEventHandler(OnDiskUsagePaint);
+				DiskUsagePanel.Paint+=new System.Windows.Forms.PaintEventHandler(OnDiskUsagePaint);
 				LogDebug(startupError.Message);
 				return;
 			}
@@ -770,7 +770,7 @@ namespace ZalveNor
 			entry.ListItem = item;
 			item.SubItems.Add(String.Format("{0,5}", ("" + entry.Depth)));
 			
-			item.SubItems.Add(FormatPercentOfArchive(entry.SizeBytes, archive.archiveSize));
+			item.SubItems.Add(FormatSizePercent(entry.SizeBytes, Archive.archiveSize));
 			item.SubItems.Add(String.Format("{0,10}Kb",  (entry.SizeBytes < 1024? "<1" : "" + (entry.SizeBytes / 1024))  )  ); 
 			item.SubItems.Add(String.Format("{0:yyyy}.{0:MM}.{0:dd} {0:hh}:{0:mm}:{0:ss}",  entry.CreatedDate));
 			item.SubItems.Add(String.Format("{0:yyyy}.{0:MM}.{0:dd} {0:hh}:{0:mm}:{0:ss}",  entry.ModifiedDate));
@@ -799,7 +799,7 @@ namespace ZalveNor
 					break;
 				}
 
-				if(enabledCheckBox.Checked){
+				if(ShieldCheckBox.Checked){
 
 					foundFiles.Clear();
 
@@ -824,7 +824,7 @@ namespace ZalveNor
 							}
 
 							LogDebug("searchFilesThread - adding folder " + folder + "(" + extensions + ")");
-							SearchFolder(folder, extensions);
+							AddFolderContents(folder, extensions);
 						}
 					}
 
@@ -832,7 +832,7 @@ namespace ZalveNor
 					if(foundFiles.Count>0){
 						// much faster to clone an array
 						filesToLog=(ArrayList)foundFiles.Clone();
-						FtpQueue.Enqueue(new NotificationInfo(7, null));						
+						FtpQueue.Enqueue(new FtpOperation(7, null));						
 					}
 
 					// sleep the search interval

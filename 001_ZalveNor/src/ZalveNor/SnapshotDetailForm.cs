@@ -5,7 +5,6 @@ using System.Collections;
 using System.ComponentModel;
 using System.Windows.Forms;
 using AxSHDocVw;
-using SHDocVw;
 
 using ArchiveStore;
 namespace ZalveNor
@@ -71,7 +70,8 @@ namespace ZalveNor
           );
         
       }
-      this.snapshotListBox.SelectedIndex=0;
+      if(snapshotListBox.Items.Count>0)
+        this.snapshotListBox.SelectedIndex=0;
     }
 		/// <summary>
 		/// Clean up any resources being used.
@@ -95,7 +95,6 @@ namespace ZalveNor
 		/// </summary>
 		private void InitializeComponent()
 		{
-      System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(SnapshotDetailForm));
       this.snapshotsGroupBox = new System.Windows.Forms.GroupBox();
       this.snapshotListBox = new System.Windows.Forms.ListBox();
       this.saveAsButton = new System.Windows.Forms.Button();
@@ -248,7 +247,7 @@ namespace ZalveNor
       this.Controls.Add(this.snapshotsGroupBox);
       this.Font = new System.Drawing.Font("Microsoft Sans Serif", 9.75F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
       this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.Fixed3D;
-      this.Icon = ((System.Drawing.Icon)(resources.GetObject("$this.Icon")));
+      this.Icon = new System.Drawing.Icon(typeof(MainForm).Assembly.GetManifestResourceStream("blank.ico"));
       this.MaximizeBox = false;
       this.MinimizeBox = false;
       this.Name = "RecoverForm";
@@ -338,7 +337,7 @@ namespace ZalveNor
     {
       if(mainForm.Settings.DS_bLogShowDetail)
       {
-        this.mainForm.Log("Saved snapshot of "+fileEntry.FullPath+" to "+this.saveFileDialog.FileName);
+        this.mainForm.AddLogEntry("Saved snapshot of "+fileEntry.FullPath+" to "+this.saveFileDialog.FileName);
       }
       if (!this.mainForm.Archive.ExtractSnapshot(fileEntry.FullPath, (DateTime)this.snapshotDates[this.snapshotListBox.SelectedIndex],
         this.saveFileDialog.FileName, 
@@ -484,7 +483,7 @@ namespace ZalveNor
       }
       if (this.mainForm.Settings.DS_bLogShowDetail)
       {
-        this.mainForm.Log("Removing "+this.snapshotListBox.SelectedItems.Count+" snapshot(s) of "+this.fileEntry.FullPath);
+        this.mainForm.AddLogEntry("Removing "+this.snapshotListBox.SelectedItems.Count+" snapshot(s) of "+this.fileEntry.FullPath);
       }
       // Arguments are the entry, this form, and the selected dates. Code 16 hands the removal to
       // the main form's queue instead of doing it here.
@@ -500,7 +499,7 @@ namespace ZalveNor
           );        
       }
 
-      this.mainForm.FtpQueue.Enqueue(new NotificationInfo(16,commandArgs));
+      this.mainForm.FtpQueue.Enqueue(new FtpOperation(16,commandArgs));
     }
     /// <summary>
     /// Runs on a worker thread. The rundll32 OpenAs_RunDLL call shows the Windows "Open with"

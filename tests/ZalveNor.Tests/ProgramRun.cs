@@ -1,0 +1,134 @@
+using System;
+using System.IO;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using Microsoft.Win32;
+using Xunit;
+using ZalveNor;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ZalveNor.Tests
+{
+	/// <summary>
+	/// Runs MainForm as Main does (Application.Run on its own thread) in the test's program
+	/// folder, answers its modal message boxes, and closes it through its exit path.
+	/// </summary>
+	public sealed class ProgramRun : IDisposable
+	{
+		public static readonly string Folder = Path.GetDirectoryName(typeof(MainForm).Assembly.Location);
+		public MainForm Form;
+		public Thread UiThread;
+		public DialogResult Answer = DialogResult.No;
+
+		public ProgramRun(bool freshSettings)
+		{
+			if (freshSettings && File.Exists(Path.Combine(Folder, "dsdata2.bin")))
+			{
+				File.Delete(Path.Combine(Folder, "dsdata2.bin"));
+			}
+			RegistryKey key = Registry.LocalMachine.CreateSubKey("SOFTWARE\\DraviNo\\ZalveNor");
+			key.SetValue("WorkingDir", Folder);
+			key.Close();
+			MainForm.EnableLogging = true;
+			MainForm.ShowDiagnostics = false;
+			ManualResetEvent ready = new ManualResetEvent(false);
+			Exception failure = null;
+			UiThread = new Thread(() =>
+			{
+				try
+				{
+					Form = new MainForm(false);
+					Form.Load += delegate { ready.Set(); };
+					Application.Idle += AnswerDialogs;
+					Application.Run(Form);
+				}
+				catch (Exception e)
+				{
+					failure = e;
+					ready.Set();
+				}
+			});
+			UiThread.SetApartmentState(ApartmentState.STA);
+			UiThread.Start();
+			Assert.True(ready.WaitOne(60000), "main window did not open");
+			Assert.Null(failure);
+		}
+
+		// A modal box (message box or dialog) on top of the main window is answered with Answer.
+		private void AnswerDialogs(object sender, EventArgs e)
+		{
+			foreach (Form open in Application.OpenForms)
+			{
+				if (open != Form && open.Modal && open.Visible)
+				{
+					open.DialogResult = Answer;
+					return;
+				}
+			}
+		}
+
+		public object Get(string name)
+		{
+			return typeof(MainForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(Form);
+		}
+
+		public object Call(string name, params object[] args)
+		{
+			object result = null;
+			Form.Invoke((MethodInvoker)delegate
+			{
+				result = typeof(MainForm).GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).Invoke(Form, args);
+			});
+			return result;
+		}
+
+		/// <summary>Queues a job and waits until the queue consumer has taken every job.</summary>
+		public void Run(int code, object payload)
+		{
+			Form.FtpQueue.Enqueue(new FtpOperation(code, payload));
+			WaitIdle();
+		}
+
+		/// <summary>Waits until the queue is empty and its consumer waits for the next job.</summary>
+		public void WaitIdle()
+		{
+			System.Collections.Queue items = (System.Collections.Queue)typeof(WorkQueue).GetField("items", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Form.FtpQueue);
+			Thread consumer = (Thread)Get("queueThread");
+			int idle = 0;
+			Assert.True(WaitFor(() =>
+			{
+				bool waiting;
+				lock (items) { waiting = items.Count == 0; }
+				idle = waiting && (consumer.ThreadState & ThreadState.WaitSleepJoin) != 0 ? idle + 1 : 0;
+				return idle >= 3;
+			}, 60000), "the queue did not finish");
+		}
+
+		public static bool WaitFor(Func<bool> condition, int milliseconds)
+		{
+			DateTime end = DateTime.Now.AddMilliseconds(milliseconds);
+			while (DateTime.Now < end)
+			{
+				if (condition()) return true;
+				Thread.Sleep(50);
+			}
+			return condition();
+		}
+
+		/// <summary>Closes the window as the user does and waits until the program has ended.</summary>
+		public void Exit()
+		{
+			if (Form == null || !UiThread.IsAlive) return;
+			Form.BeginInvoke((MethodInvoker)delegate { Form.Close(); });
+			Assert.True(UiThread.Join(60000), "the program did not end");
+		}
+
+		public void Dispose()
+		{
+			Exit();
+			Application.Idle -= AnswerDialogs;
+		}
+	}
+}
