@@ -21,6 +21,10 @@ namespace ZalveNor.Tests
 		public MainForm Form;
 		public Thread UiThread;
 		public DialogResult Answer = DialogResult.No;
+		/// <summary>When set, fills in each modal box shown (on the window's thread) and gives its answer.</summary>
+		public Func<Form, DialogResult> OnDialog;
+		/// <summary>The captions of the modal boxes answered so far.</summary>
+		public System.Collections.Generic.List<string> Dialogs = new System.Collections.Generic.List<string>();
 
 		public ProgramRun(bool freshSettings)
 		{
@@ -63,7 +67,8 @@ namespace ZalveNor.Tests
 			{
 				if (open != Form && open.Modal && open.Visible)
 				{
-					open.DialogResult = Answer;
+					Dialogs.Add(open.Text);
+					open.DialogResult = OnDialog != null ? OnDialog(open) : Answer;
 					return;
 				}
 			}

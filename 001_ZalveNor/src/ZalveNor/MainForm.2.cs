@@ -47,7 +47,7 @@ namespace ZalveNor
                             {
                                 // Matches against the file name only, so a wildcard such as "~*"
                                 // skips temp files in any folder.
-                                string ss = s.Substring(s.LastIndexOf("\\") + 1);
+                                string ss = s.Substring(s.LastIndexOfAny(new char[] { '\\', '/' }) + 1);
                                 LogDebug("addFolderContents - matching '" + sWC + "' and '" + ss + "'");
                                 if (MatchesWildcard(sWC, ss))
                                 {

@@ -489,8 +489,8 @@ namespace ZalveNor
             foreach (FileEntry entry in fileEntries)
             {
                 // Paths are matched case-insensitively by a linear scan, and the first match is
-                // returned.
-                if (entry.FullPath.ToLower().Equals(path.ToLower()))
+                // returned. Either separator may stand in a path (Mono gives '/', entries hold '\\').
+                if (entry.FullPath.ToLower().Replace('/', '\\').Equals(path.ToLower().Replace('/', '\\')))
                 {
                     return entry;
                 }

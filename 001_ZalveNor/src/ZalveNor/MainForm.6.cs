@@ -401,6 +401,7 @@ namespace ZalveNor
 							        foreach(Object o in DropFiles)
 							        {
 								        String filename = (String) o;
+								        ArchiveOptionsDialog.DetailTextBox.Text = filename;
 								        // Stop on the progress form is a one-shot request. It is
 								        // cleared here and turned into CancelAdding for the rest
 								        // of this job.
