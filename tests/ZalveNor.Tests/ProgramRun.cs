@@ -128,12 +128,12 @@ namespace ZalveNor.Tests
 			if (Form == null || !UiThread.IsAlive) return;
 			Form.BeginInvoke((MethodInvoker)delegate { Form.Close(); });
 			Assert.True(UiThread.Join(60000), "the program did not end");
+			Application.Idle -= AnswerDialogs;
 		}
 
 		public void Dispose()
 		{
 			Exit();
-			Application.Idle -= AnswerDialogs;
 		}
 	}
 }
