@@ -485,8 +485,8 @@ namespace ZalveNor
 
 				
 				
-				this.Width=Settings.DS_iWindowWidth;
-				this.Height=Settings.DS_iWindowHeight;
+				// both at once: OnFormResize saves Width and Height at every resize
+				this.Size=new Size(Settings.DS_iWindowWidth, Settings.DS_iWindowHeight);
 
 
 
