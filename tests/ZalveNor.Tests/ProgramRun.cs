@@ -134,6 +134,7 @@ namespace ZalveNor.Tests
 		public void Dispose()
 		{
 			Exit();
+			Application.Idle -= AnswerDialogs;
 		}
 	}
 }
