@@ -460,7 +460,7 @@ namespace ZalveNor
                 {
                     try
                     {
-                        if (FolderListBox.Items.Count > Int32.Parse(TitleTextBox.Text))
+                        while (FolderListBox.Items.Count > Int32.Parse(TitleTextBox.Text))
                         {
                             FolderListBox.Items.RemoveAt(FolderListBox.Items.Count - 1);
                             Settings.DS_logEntryList.RemoveAt(0);
@@ -476,7 +476,7 @@ namespace ZalveNor
                 FolderListBox.Items.Add(stamp + text);
                 int maxEntries;
                 // TryParse means an empty or non-numeric limit simply skips the trimming.
-                if (Int32.TryParse(TitleTextBox.Text, out maxEntries) && FolderListBox.Items.Count > maxEntries)
+                while (Int32.TryParse(TitleTextBox.Text, out maxEntries) && FolderListBox.Items.Count > maxEntries)
                 {
                     FolderListBox.Items.RemoveAt(0);
                     Settings.DS_logEntryList.RemoveAt(0);
@@ -590,14 +590,18 @@ namespace ZalveNor
                 if (ScheduledTime.Year != 99)//First time = 99
                 {
                     DateTime now = DateTime.Now;
-                    // The current time is truncated to the hour to match ScheduledTime.
-                    // FtpUploadPending makes the upload start only once within that hour.
+                    // The current time is truncated to the hour to match ScheduledTime. When that
+                    // hour has come, the upload starts only if the archive changed since the last
+                    // upload (FtpUploadPending), and the schedule moves on to the next time either way.
                     DateTime currentHour = new DateTime(now.Year, now.Month, now.Day, now.Hour, 0, 0);
-                    if (ScheduledTime.Equals(currentHour) && FtpUploadPending)
+                    if (ScheduledTime <= currentHour)
                     {
-                        AddLogEntry("Automatic FTP upload started");
-                        FtpQueue.Enqueue(new FtpOperation(12, null));
-                        FtpUploadPending = false;
+                        if (FtpUploadPending)
+                        {
+                            AddLogEntry("Automatic FTP upload started");
+                            FtpQueue.Enqueue(new FtpOperation(12, null));
+                            FtpUploadPending = false;
+                        }
                         AdvanceFtpTime();
                     }
                 }

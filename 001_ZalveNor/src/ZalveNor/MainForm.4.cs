@@ -856,7 +856,7 @@ namespace ZalveNor
 				while (!FtpAbortRequested)
 				{
 					long sent = connection.UploadChunk();
-					FtpProgressBar.Increment((int)sent);
+					FtpProgressBar.Invoke((MethodInvoker)delegate { FtpProgressBar.Increment((int)sent); });
 					if (sent <= 0)
 					{
 						break;
@@ -948,7 +948,7 @@ namespace ZalveNor
 				while (!FtpAbortRequested)
 				{
 					long received = connection.DownloadChunk();
-					FtpProgressBar.Increment((int)received);
+					FtpProgressBar.Invoke((MethodInvoker)delegate { FtpProgressBar.Increment((int)received); });
 					if (received <= 0)
 					{
 						break;
@@ -1012,7 +1012,11 @@ namespace ZalveNor
 				Settings.DS_sFtpUsername = FtpUserTextBox.Text;
 				Settings.DS_iFtpAutoPref = AutoPrefComboBox.SelectedIndex;
 				Settings.DS_iFtpAutoHour = AutoHourComboBox.SelectedIndex;
-				Settings.DS_bArrFtpPassword = Encoding.GetEncoding(1252).GetBytes(FtpPasswordTextBox.Text);
+				// The placeholder LoadFtpSettings shows keeps the stored password.
+				if (FtpPasswordTextBox.Text != "**************")
+				{
+					Settings.DS_bArrFtpPassword = Encoding.GetEncoding(1252).GetBytes(FtpPasswordTextBox.Text);
+				}
 
 				SaveSettings();
 				LoadFtpSettings();

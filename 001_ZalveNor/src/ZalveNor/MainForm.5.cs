@@ -24,16 +24,21 @@ namespace ZalveNor
 		private void OnAutoPrefChanged(object sender, System.EventArgs e)
 		{
 			Settings.DS_iFtpAutoPref=AutoPrefComboBox.SelectedIndex;
+			DateTime now = DateTime.Now;
 
 			if(AutoPrefComboBox.SelectedIndex>3)
 			{
 				AutoHourComboBox.Visible=true;
 				AutoHourLabel.Visible=true;
+				ScheduledTime=new DateTime(now.Year, now.Month, now.Day, AutoHourComboBox.SelectedIndex, 0, 0);
 			}
 			else
 			{
 				AutoHourComboBox.Visible=false;
 				AutoHourLabel.Visible=false;
+				// Every N hours from this hour; "Never" (0) keeps the unset year 99.
+				ScheduledTime=AutoPrefComboBox.SelectedIndex>0 ? new DateTime(now.Year, now.Month, now.Day, now.Hour, 0, 0) : new DateTime(99, 1, 1);
+				AdvanceFtpTime();
 			}
 			SaveSettings();
 		}

@@ -472,7 +472,7 @@ namespace ZalveNor
 				headerPanel.Width=Width-25;
 
 				if (Settings.DS_iFtpAutoPref>0){
-					ScheduledTime = DateTime.Now;
+					ScheduledTime = DateTime.Today.AddHours(DateTime.Now.Hour);
 
 					if(Settings.DS_iFtpAutoPref>3){	// by the hour
 						ScheduledTime = new DateTime(ScheduledTime.Year, ScheduledTime.Month, ScheduledTime.Day, Settings.DS_iFtpAutoHour, 0, 0);
