@@ -12,7 +12,7 @@ namespace ZalveNor.Tests
 	/// <summary>
 	/// Activity log, notifications, FTP copies and the licence checks (jobs 11 to 14). The FTP and
 	/// mail tests use the servers .ci/run starts: pyftpdlib on 127.0.0.1:2121 (zalve/nor, folder
-	/// /tmp/zalvenor-ftp) and the SMTP receiver on 127.0.0.1:2525 logging to /tmp/zalvenor-smtp.log.
+	/// /tmp/zalvenor-ftp) and the SMTP receiver on 127.0.0.1 logging to /tmp/zalvenor-smtp.log.
 	/// </summary>
 	public class LogFtpTests : IDisposable
 	{
@@ -175,7 +175,7 @@ namespace ZalveNor.Tests
 				{
 					((CheckBox)run.Get("notifyOverflowCheckBox")).Checked = false;
 					((TextBox)run.Get("NameTextBox")).Text = address;
-					((TextBox)run.Get("CommentTextBox")).Text = "127.0.0.1:2525";
+					((TextBox)run.Get("CommentTextBox")).Text = "127.0.0.1";
 					((CheckBox)run.Get("notifyEmailCheckBox")).Checked = true;
 				});
 				run.Call("OnTestNotificationClick", null, null);

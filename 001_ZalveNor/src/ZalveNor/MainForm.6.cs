@@ -1032,9 +1032,7 @@ namespace ZalveNor
                 SmtpClient oClient = new SmtpClient();
                 if (Settings.DS_sSMTPServer.Length > 0)
                 {
-                    // "host" uses port 25; "host:port" names another port.
-                    String[] server = Settings.DS_sSMTPServer.Split(':');
-                    oClient = server.Length == 2 ? new SmtpClient(server[0], Int32.Parse(server[1])) : new SmtpClient(Settings.DS_sSMTPServer);
+                    oClient = new SmtpClient(Settings.DS_sSMTPServer);
                 }
 
                 oClient.Send(oMail);
