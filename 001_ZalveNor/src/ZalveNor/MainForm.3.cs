@@ -235,7 +235,8 @@ namespace ZalveNor
             {
                 if (Settings.DS_iOverflowActionIndex == 0)
                 {
-                    ShowOverflowPanel();
+                    // ProcessQueue calls this on its own thread: the panel is made on the window's thread.
+                    Invoke(new MethodInvoker(ShowOverflowPanel));
                 }
                 else if (Settings.DS_iOverflowActionIndex == 1)
                 {

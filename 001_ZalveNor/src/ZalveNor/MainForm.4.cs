@@ -699,6 +699,8 @@ namespace ZalveNor
 				{
 					NewPasswordHash = md5.ComputeHash(Encoding.GetEncoding(1252).GetBytes(PreviewTextBox.Text));
 					Settings.DS_bArrPasswordHash = NewPasswordHash;
+					// An archive found with a password is already encrypted with it: compaction keeps its key.
+					if (NeedPassword) OldPasswordHash = NewPasswordHash;
 					NeedPassword = false;
 					Archive.WriteProtectionFlag(true);
 				}

@@ -208,11 +208,18 @@ namespace ZalveNor
 						        for(int i = 0 ; i < LogListBox.Items.Count ; i++)
 						        {
 							        String sDestination = (String)LogListBox.Items[i];
-							        // This move must come before the new archive is created under
+							        // Every move must come before the new archive is created under
 							        // the old name, or the creation would target the file still in
-							        // place.
+							        // place. AddSnapshot writes to every destination, so each other
+							        // one starts the same empty archive as the primary.
 							        File.Move(Path.Combine(sDestination, "docshld2.dsv"),
 								        Path.Combine(sDestination, newPath));
+							        if(i != Settings.DS_iPrimaryDestIndex)
+								        new ArchiveStore.SnapshotArchive(Path.Combine(sDestination, "docshld2.dsv"), this);
+						        }
+						        for(int i = 0 ; i < LogListBox.Items.Count ; i++)
+						        {
+							        String sDestination = (String)LogListBox.Items[i];
 							        if(i == Settings.DS_iPrimaryDestIndex)
 							        {
 								        // The new primary archive is refilled with one current
