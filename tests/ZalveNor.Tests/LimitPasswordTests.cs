@@ -66,6 +66,7 @@ namespace ZalveNor.Tests
 			using (ProgramRun run = Start(true))
 			{
 				AddDestination(run, Dest2);
+				SetPassword(run, "", "pw1", "pw1");
 				run.Run(1, gone);
 				run.Run(1, a);
 				run.Run(1, Doc("c.bin", 700000));
@@ -82,11 +83,12 @@ namespace ZalveNor.Tests
 				Assert.True(ProgramRun.WaitFor(() => File.Exists(Path.Combine(Dest, "dsa001.dsv")), 20000));
 				run.WaitIdle();
 				Assert.Contains(run.Form.Settings.DS_logEntryList.ToArray(), e => ((string)e).EndsWith("At startup, ZalveNor detected that the archive size limit was exceeded"));
-				// renamed unchanged in both destinations; the new archive (copied to both) holds one
-				// snapshot of each document still on disk
+				// renamed unchanged in both destinations; the new archive (copied to both, marked as
+				// protected) holds one encrypted snapshot of each document still on disk
 				Assert.Equal(3, Read(run, Path.Combine(Dest, "dsa001.dsv")).Count);
 				Assert.Equal(File.ReadAllBytes(Path.Combine(Dest, "dsa001.dsv")), File.ReadAllBytes(Path.Combine(Dest2, "dsa001.dsv")));
 				Assert.Equal(File.ReadAllBytes(Archive), File.ReadAllBytes(Path.Combine(Dest2, "docshld2.dsv")));
+				Assert.True(Open(run, Archive).ValidateHeader());
 				ArrayList entries = Read(run, Archive);
 				Assert.Equal(new[] { "a.bin", "c.bin" }, entries.Cast<FileEntry>().Select(e => e.sName).OrderBy(n => n));
 				Assert.All(entries.Cast<FileEntry>(), e => Assert.Equal(1, e.Depth));

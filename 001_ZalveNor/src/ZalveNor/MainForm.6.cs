@@ -229,6 +229,10 @@ namespace ZalveNor
 								        Archive = new ArchiveStore.SnapshotArchive(Path.Combine(sDestination, "docshld2.dsv"), this);
 								        if(Archive.isLoaded)
 								        {
+									        // With a password set the snapshots below are encrypted, and the
+									        // header of the new archive says so.
+									        if(Settings.DS_bArrPasswordHash.Length > 0)
+										        Archive.WriteProtectionFlag(true);
 									        ArrayList badFileList = new ArrayList();
 									        foreach(Object docObj in fileEntries)
 									        {
