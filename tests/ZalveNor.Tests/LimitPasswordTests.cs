@@ -24,23 +24,6 @@ namespace ZalveNor.Tests
 			Directory.CreateDirectory(Path.Combine(dir, "dest"));
 			Directory.CreateDirectory(Path.Combine(dir, "dest2"));
 			Directory.CreateDirectory(Path.Combine(dir, "docs"));
-			DropStaleAnswerers();
-		}
-
-		/// <summary>
-		/// Mono keeps one Application.Idle for every thread, so the dialog answerer of a ProgramRun
-		/// that was never disposed (StartTests.ExitEndsEveryWorkerThread) would answer this run's
-		/// dialogs before its own does.
-		/// </summary>
-		private static void DropStaleAnswerers()
-		{
-			object driver = typeof(Form).Assembly.GetType("System.Windows.Forms.XplatUI").GetField("driver", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
-			FieldInfo idle = driver == null ? null : driver.GetType().GetField("Idle", BindingFlags.Instance | BindingFlags.NonPublic);
-			EventHandler handlers = idle == null ? null : (EventHandler)idle.GetValue(driver);
-			foreach (Delegate handler in handlers == null ? new Delegate[0] : handlers.GetInvocationList())
-			{
-				if (handler.Target is ProgramRun) Application.Idle -= (EventHandler)handler;
-			}
 		}
 
 		public void Dispose()
