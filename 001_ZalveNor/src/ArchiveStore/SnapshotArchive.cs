@@ -136,8 +136,9 @@ namespace ArchiveStore {
 				            {
 				                // The first record for a path creates its entry with Depth 1.
 				                // Every later record raises Depth, so Depth counts the live
-				                // snapshots of that path.
-				                tmpIdx = new FileEntry(tmpEntry.sName, tmpEntry.FolderPath);
+				                // snapshots of that path. The record's folder ends in a backslash; the entry
+				                // takes it without, as FileInfo.DirectoryName gives it when a document is added.
+				                tmpIdx = new FileEntry(tmpEntry.sName, tmpEntry.FolderPath.TrimEnd('\\'));
                                 tmpIdx.Depth = 1;
                                 tmpIdx.ShowIcon = tmpEntry.IsValid;
                                 tmpIdx.SizeBytes = tmpEntry.StoredSize;

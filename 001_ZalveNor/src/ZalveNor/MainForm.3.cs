@@ -124,9 +124,8 @@ namespace ZalveNor
                 item.SubItems.Add(String.Format("{0,10}Kb", "" + entry.SizeBytes / 1024));
             }
             
-            // hh is the 12-hour clock with no AM/PM marker, so 01:00 and 13:00 show the same text.
-            item.SubItems.Add(String.Format("{0:yyyy}.{0:MM}.{0:dd} {0:hh}:{0:mm}:{0:ss}", entry.CreatedDate));
-            item.SubItems.Add(String.Format("{0:yyyy}.{0:MM}.{0:dd} {0:hh}:{0:mm}:{0:ss}", entry.ModifiedDate));
+            item.SubItems.Add(String.Format("{0:yyyy}.{0:MM}.{0:dd} {0:HH}:{0:mm}:{0:ss}", entry.CreatedDate));
+            item.SubItems.Add(String.Format("{0:yyyy}.{0:MM}.{0:dd} {0:HH}:{0:mm}:{0:ss}", entry.ModifiedDate));
 
             if (entry.Attributes != 0)
             {
@@ -316,7 +315,7 @@ namespace ZalveNor
 
                         // AddSnapshot reports the stored size through the ref parameter, and that
                         // size is copied onto the entry.
-                        Archive.AddSnapshot(entry.FullPath,ref size,entry);
+                        entry.ModifiedDate = entry.CreatedDate = Archive.AddSnapshot(entry.FullPath,ref size,entry);
                         entry.SizeBytes = size;
 
                         AddListEntry(entry);

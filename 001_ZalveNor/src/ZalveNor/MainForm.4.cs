@@ -512,6 +512,9 @@ namespace ZalveNor
 				string documentType = (string)OptionsCheckList.SelectedItem;
 				if (Settings.DS_documentTypeList.Contains(documentType))
 				{
+					// The checked flags are kept by position, so those after the removed type move up one.
+					int index = Settings.DS_documentTypeList.IndexOf(documentType);
+					Array.Copy(Settings.DS_bDocumentTypeChecked, index + 1, Settings.DS_bDocumentTypeChecked, index, Settings.DS_bDocumentTypeChecked.Length - index - 1);
 					Settings.DS_documentTypeList.Remove(documentType);
 					SaveSettings();
 				}

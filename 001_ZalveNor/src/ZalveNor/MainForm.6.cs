@@ -365,7 +365,7 @@ namespace ZalveNor
 								        fileEntries.Add(dEntry);
 								        // The entry is added to fileEntries before AddSnapshot,
 								        // which also receives the entry.
-								        dEntry.CreatedDate = Archive.AddSnapshot(filename, ref lUncompressedOldFileLength, dEntry);
+								        dEntry.ModifiedDate = dEntry.CreatedDate = Archive.AddSnapshot(filename, ref lUncompressedOldFileLength, dEntry);
 								        dEntry.SizeBytes = lUncompressedOldFileLength;
 								        AddListEntry(dEntry);
 								        AddLogEntry("User added file " + dEntry.FullPath + " to archive", true);
@@ -418,7 +418,7 @@ namespace ZalveNor
 									        dEntry = new FileEntry(fi.Name, fi.DirectoryName);
 									        dEntry.Depth = 1;
 									        fileEntries.Add(dEntry);
-									        Archive.AddSnapshot(dEntry.FullPath, ref lUncompressedOldFileLength, dEntry);
+									        dEntry.ModifiedDate = dEntry.CreatedDate = Archive.AddSnapshot(dEntry.FullPath, ref lUncompressedOldFileLength, dEntry);
 									        dEntry.SizeBytes = lUncompressedOldFileLength;
 									        AddListEntry(dEntry);
 								        }
@@ -675,7 +675,7 @@ namespace ZalveNor
 						        StatusLabel.Text = "Auto-adding " + autoEntry.FullPath;
 						        autoEntry.Depth = 1;
 						        fileEntries.Add(autoEntry);
-						        autoEntry.CreatedDate = Archive.AddSnapshot(autoPath, ref lAutoAddLength, autoEntry);
+						        autoEntry.ModifiedDate = autoEntry.CreatedDate = Archive.AddSnapshot(autoPath, ref lAutoAddLength, autoEntry);
 						        autoEntry.SizeBytes = lAutoAddLength;
 						        DiskUsagePanel.Invalidate();
 						        AddListEntry(autoEntry);
@@ -903,6 +903,11 @@ namespace ZalveNor
 								        File.Copy(Path.Combine(RemovedDestination, "docshld2.dsv"), s5, true);
 								        File.SetAttributes(s5, FileAttributes.ReadOnly);
 								        Archive.archivePath = s5;
+							        }
+							        else if(RemovedDestinationIndex < Settings.DS_iPrimaryDestIndex)
+							        {
+								        // A folder listed before the primary moves the primary up by one.
+								        Settings.DS_iPrimaryDestIndex--;
 							        }
 							        if(DeleteRemovedArchive == true)
 							        {

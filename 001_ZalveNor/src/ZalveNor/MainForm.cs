@@ -772,8 +772,8 @@ namespace ZalveNor
 			
 			item.SubItems.Add(FormatSizePercent(entry.SizeBytes, Archive.archiveSize));
 			item.SubItems.Add(String.Format("{0,10}Kb",  (entry.SizeBytes < 1024? "<1" : "" + (entry.SizeBytes / 1024))  )  ); 
-			item.SubItems.Add(String.Format("{0:yyyy}.{0:MM}.{0:dd} {0:hh}:{0:mm}:{0:ss}",  entry.CreatedDate));
-			item.SubItems.Add(String.Format("{0:yyyy}.{0:MM}.{0:dd} {0:hh}:{0:mm}:{0:ss}",  entry.ModifiedDate));
+			item.SubItems.Add(String.Format("{0:yyyy}.{0:MM}.{0:dd} {0:HH}:{0:mm}:{0:ss}",  entry.CreatedDate));
+			item.SubItems.Add(String.Format("{0:yyyy}.{0:MM}.{0:dd} {0:HH}:{0:mm}:{0:ss}",  entry.ModifiedDate));
 
 			DocumentListView.Items.Add(item);
 			
@@ -799,7 +799,8 @@ namespace ZalveNor
 					break;
 				}
 
-				if(ShieldCheckBox.Checked){
+				// No search while an auto-add batch (code 7) runs, or its files not yet added are queued again.
+				if(ShieldCheckBox.Checked && !autoAddDisabled){
 
 					foundFiles.Clear();
 
