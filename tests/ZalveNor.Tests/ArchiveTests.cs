@@ -313,52 +313,11 @@ namespace ZalveNor.Tests
 
 		private static ProgramRun Start(bool fresh)
 		{
-			DropEndedAnswerers();
-			// ProgramRun answers boxes once the window runs; a box MainForm's constructor shows
-			// (primary archive missing, shielding disabled) is answered No here (under Mono,
-			// Application.Idle is raised in every thread's message loop).
-			EventHandler early = delegate
-			{
-				foreach (Form open in Application.OpenForms)
-				{
-					if (open.Modal && open.Visible)
-					{
-						open.DialogResult = DialogResult.No;
-						return;
-					}
-				}
-			};
-			Application.Idle += early;
-			ProgramRun run;
-			try
-			{
-				run = new ProgramRun(fresh);
-			}
-			finally
-			{
-				Application.Idle -= early;
-			}
+			ProgramRun run = new ProgramRun(fresh);
 			// The first tick reports a missing destination; let it pass before adding one.
 			Assert.True(ProgramRun.WaitFor(() => !(bool)run.Get("noDestinations"), 10000));
 			run.WaitIdle();
 			return run;
-		}
-
-		// A ProgramRun that is exited but not disposed (StartTests.ExitEndsEveryWorkerThread) leaves
-		// its box answerer on Application.Idle, which Mono keeps in one list for every thread, so it
-		// would answer this run's boxes first. The answerers of ended runs are taken off.
-		private static void DropEndedAnswerers()
-		{
-			FieldInfo driverField = typeof(Form).Assembly.GetType("System.Windows.Forms.XplatUI").GetField("driver", BindingFlags.Static | BindingFlags.NonPublic);
-			object driver = driverField == null ? null : driverField.GetValue(null);
-			FieldInfo idleField = driver == null ? null : driver.GetType().GetField("Idle", BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
-			EventHandler idle = idleField == null ? null : (EventHandler)idleField.GetValue(driver);
-			if (idle == null) return;
-			foreach (EventHandler handler in idle.GetInvocationList())
-			{
-				ProgramRun ended = handler.Target as ProgramRun;
-				if (ended != null && !ended.UiThread.IsAlive) Application.Idle -= handler;
-			}
 		}
 
 		private static void AddDestination(ProgramRun run, string folder)

@@ -43,9 +43,10 @@ namespace ZalveNor.Tests
 			{
 				try
 				{
+					// Boxes that the constructor itself shows are answered too.
+					Application.Idle += AnswerDialogs;
 					Form = new MainForm(false);
 					Form.Load += delegate { ready.Set(); };
-					Application.Idle += AnswerDialogs;
 					Application.Run(Form);
 				}
 				catch (Exception e)
