@@ -25,6 +25,7 @@ namespace ZalveNor.Tests
 		public Func<Form, DialogResult> OnDialog;
 		/// <summary>The captions of the modal boxes answered so far.</summary>
 		public System.Collections.Generic.List<string> Dialogs = new System.Collections.Generic.List<string>();
+		private System.Collections.Generic.List<Form> shown = new System.Collections.Generic.List<Form>();
 
 		public ProgramRun(bool freshSettings)
 		{
@@ -64,6 +65,10 @@ namespace ZalveNor.Tests
 		// A modal box (message box or dialog) on top of the main window is answered with Answer.
 		private void AnswerDialogs(object sender, EventArgs e)
 		{
+			foreach (Form open in Application.OpenForms)
+			{
+				if (!shown.Contains(open)) shown.Add(open);
+			}
 			foreach (Form open in Application.OpenForms)
 			{
 				if (open != Form && open.Modal && open.Visible)
@@ -127,7 +132,16 @@ namespace ZalveNor.Tests
 		public void Exit()
 		{
 			if (Form == null || !UiThread.IsAlive) return;
-			Form.BeginInvoke((MethodInvoker)delegate { Form.Close(); });
+			Form.BeginInvoke((MethodInvoker)delegate
+			{
+				// Under Mono a dialog left undisposed lays out its owner when the finalizer thread
+				// disposes it, after this window is gone: the closed dialogs are disposed here instead.
+				foreach (Form open in shown)
+				{
+					if (open.Owner != null && !open.Visible && !open.IsDisposed) open.Dispose();
+				}
+				Form.Close();
+			});
 			Assert.True(UiThread.Join(60000), "the program did not end");
 			Application.Idle -= AnswerDialogs;
 		}
