@@ -551,8 +551,9 @@ namespace ArchiveStore {
                 tmpEntry.FileSize            = lIntialSize;
     		    tmpEntry.IsCompressed         = bLZMACompressed;
                     
-			    String sSnapshotID = tmpEntry.GetExtension();
-			    // The colour is looked up by the record's extension in DS_htColorMappings.
+			    String sSnapshotID = tmpEntry.GetExtension().ToLower();
+			    // The colour is looked up by the record's extension, lower-case as the Colors
+			    // window stores it, in DS_htColorMappings.
 			    if (mainForm.Settings.DS_htColorMappings.ContainsKey(sSnapshotID))
 			    {
 				    tmpEntry.Checksum = (uint) mainForm.Settings.DS_htColorMappings[sSnapshotID];
@@ -1027,11 +1028,12 @@ namespace ArchiveStore {
                         toSave = entry;
 				        break;
 			        }
-			        else if ((matchType == MatchClosest) && (timestamp >= entry.LastWriteTime))
+			        // MatchClosest keeps the latest record at or before the timestamp.
+			        else if ((matchType == MatchClosest) && (timestamp >= entry.LastWriteTime)
+				        && (toSave == null || entry.LastWriteTime > toSave.LastWriteTime))
 			        {
                         mainForm.LogDebug("extracting closest");
                         toSave = entry;
-				        break;
 			        }
 		        }
             }

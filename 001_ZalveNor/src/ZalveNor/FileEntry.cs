@@ -42,14 +42,12 @@ namespace ZalveNor
 				Extension=name.Substring(dotIndex+1).ToLower();
 			}
 
+			// The folder without its drive; a folder with no drive (a Linux path) is used whole.
 			int colonIndex=SourcePath.IndexOf(':');
-			if(colonIndex>=0)
+			LocalPath=SourcePath.Substring(colonIndex+1);
+			if(LocalPath.StartsWith("\\") || LocalPath.StartsWith("/"))
 			{
-				LocalPath=SourcePath.Substring(colonIndex+1);
-				if(LocalPath.StartsWith("\\"))
-				{
-					LocalPath=LocalPath.Substring(1);
-				}
+				LocalPath=LocalPath.Substring(1);
 			}
 
 		}

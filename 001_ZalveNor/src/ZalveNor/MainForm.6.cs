@@ -1055,16 +1055,21 @@ namespace ZalveNor
 		}
 
 		/// <summary>
-		/// Shows FtpStatusMessage in the tray and the status text.
+		/// Shows FtpStatusMessage in the tray and the status text. It runs on a thread of its own,
+		/// so the balloon is handed to the window's thread: shown from this thread it deadlocks
+		/// Mono's window system.
 		/// </summary>
 		private void ShowFtpStatus()
 		{
 			string text = FtpStatusMessage;
 			StatusLabel.Text = text;
-			if (TrayIcon.Visible)
+			BeginInvoke((MethodInvoker)delegate
 			{
-				TrayIcon.ShowBalloonTip(3000, "ZalveNor", text, ToolTipIcon.Info);
-			}
+				if (TrayIcon.Visible)
+				{
+					TrayIcon.ShowBalloonTip(3000, "ZalveNor", text, ToolTipIcon.Info);
+				}
+			});
 		}
 	}
 }
