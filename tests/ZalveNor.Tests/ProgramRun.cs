@@ -144,6 +144,10 @@ namespace ZalveNor.Tests
 			});
 			Assert.True(UiThread.Join(60000), "the program did not end");
 			Application.Idle -= AnswerDialogs;
+			// Mono's drawing library is not thread-safe: the drawing objects this run left to the
+			// finalizer thread are finalized now, while no window draws.
+			GC.Collect();
+			GC.WaitForPendingFinalizers();
 		}
 
 		public void Dispose()

@@ -876,8 +876,8 @@ namespace ZalveNor
             ShowDiagnostics = true;
             TrayIcon.Visible = false;
             TrayIcon.Icon = null;
-            // Exit runs on the window's own thread, which owns the message loop.
-            BeginInvoke(new MethodInvoker(Application.Exit));
+            // Exit runs on the window's own thread, which owns the message loop (if it still runs).
+            if (IsHandleCreated) BeginInvoke(new MethodInvoker(Application.Exit));
         }
 
         private void OnFormClosing(object sender, CancelEventArgs e)

@@ -852,7 +852,7 @@ namespace ZalveNor
 			try
 			{
 				FileInfo fileInfo = new FileInfo(FtpTempFile);
-				FtpProgressBar.Maximum = (int)fileInfo.Length;
+				FtpProgressBar.Invoke((MethodInvoker)delegate { FtpProgressBar.Maximum = (int)fileInfo.Length; });
 
 				FtpTools.FtpConnection connection = new FtpTools.FtpConnection(FtpHost, FtpUser, FtpPassword);
 				connection.Connect();
@@ -901,7 +901,7 @@ namespace ZalveNor
 				AddLogEntry("Failed FTP upload");
 			}
 
-			FtpProgressBar.Value = 0;
+			FtpProgressBar.Invoke((MethodInvoker)delegate { FtpProgressBar.Value = 0; });
 			FtpBusy = false;
 		}
 
@@ -948,7 +948,7 @@ namespace ZalveNor
 				FtpTools.FtpConnection connection = new FtpTools.FtpConnection(FtpHost, FtpUser, FtpPassword);
 				connection.Connect();
 				connection.BeginDownload("docshld2.dsv", FtpTempFile);
-				FtpProgressBar.Maximum = (int)connection.DownloadSize;
+				FtpProgressBar.Invoke((MethodInvoker)delegate { FtpProgressBar.Maximum = (int)connection.DownloadSize; });
 
 				while (!FtpAbortRequested)
 				{
@@ -997,7 +997,7 @@ namespace ZalveNor
 				AddLogEntry("Failed FTP download");
 			}
 
-			FtpProgressBar.Value = 0;
+			FtpProgressBar.Invoke((MethodInvoker)delegate { FtpProgressBar.Value = 0; });
 			FtpBusy = false;
 		}
 
