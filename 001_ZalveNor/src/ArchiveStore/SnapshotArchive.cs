@@ -10,7 +10,7 @@ using Message = ZalveNor.Message;
 
 namespace ArchiveStore {
     /// <summary>
-    /// Class used to manage the ZalveNor Archive.  An archive is simply a file on disk which has entries and each entry
+    /// Class used to manage the ZalveNor archive.  An archive is simply a file on disk which has entries and each entry
     /// has a file chunk.
     /// </summary>
     public class SnapshotArchive {
@@ -130,7 +130,7 @@ namespace ArchiveStore {
 				        {
 				            // The path match is case-insensitive, so records that differ only in
 				            // case collapse into one FileEntry.
-				            FileEntry tmpIdx = FindFileEntry(tmpEntry.GetFullPath(),fileEntries);
+				            FileEntry tmpIdx = FindEntry(tmpEntry.GetFullPath(),fileEntries);
 
 				            if (tmpIdx == null)
 				            {
@@ -326,7 +326,7 @@ namespace ArchiveStore {
 
 
 
-        private ZalveNor.FileEntry FindFileEntry(string sFullPath, ArrayList fileEntries)
+        private ZalveNor.FileEntry FindEntry(string sFullPath, ArrayList fileEntries)
         {
             foreach (ZalveNor.FileEntry fileEntry in fileEntries)
             {
@@ -1118,7 +1118,7 @@ namespace ArchiveStore {
                         mainForm.AddLogEntry("Fatal archive error while extracting document from archive - could not switch to new destination because only a single destination is defined");
 
                         Message msgError = new Message();
-                        msgError.Text = "Error while extracting document from Archive.  Cannot switch to new destination because only a single destination is defined";
+                        msgError.Text = "Error while extracting document from archive.  Cannot switch to new destination because only a single destination is defined";
                         msgError.Caption = "Fatal Document Extract Error";
                         msgError.Buttons = MessageBoxButtons.OK;
                         msgError.Icon = MessageBoxIcon.Error;          

@@ -353,7 +353,7 @@ namespace ZalveNor
                         FileEntry existing = FindFileEntry(ArchiveDialog.PathTextBox.Text);
                         if (existing != null)
                         {
-                            MessageBox.Show("The document is already in the Archive.  Setting to 'active'", "Add File", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                            MessageBox.Show("The document is already in the archive.  Setting to 'active'", "Add File", MessageBoxButtons.OK, MessageBoxIcon.Information);
                         }
                         // The command is queued even when the entry already exists; the message
                         // tells the user it will be set active.
@@ -674,7 +674,7 @@ namespace ZalveNor
                 // folder count as different destinations.
                 if (!Settings.DS_destinationList.Contains(folderDialog.FolderTextBox.Text))
                 {
-                    // The first destination becomes the primary one and holds the working Archive.
+                    // The first destination becomes the primary one and holds the working archive.
                     // Later destinations are handed to the queue as copies.
                     if (Settings.DS_destinationList.Count == 0)
                     {
@@ -691,7 +691,7 @@ namespace ZalveNor
                                 {
                                     if(Archive.ValidateHeader()==true)
                                     {
-                                        MessageBox.Show("The archive is protected with a password.  You must enter\na valid matching password before adding, opening, or extracting documents\nin this Archive.  Use the Options tab to set the password", "Add Destination Folder", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                                        MessageBox.Show("The archive is protected with a password.  You must enter\na valid matching password before adding, opening, or extracting documents\nin this archive.  Use the Options tab to set the password", "Add Destination Folder", MessageBoxButtons.OK, MessageBoxIcon.Information);
                                         NeedPassword = true;
                                         ShieldStatusLabel.ForeColor = Color.OrangeRed;
                                         ShieldStatusLabel.Text = "DISABLED - NEED PASSWORD";                       

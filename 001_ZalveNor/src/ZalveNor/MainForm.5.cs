@@ -510,7 +510,7 @@ namespace ZalveNor
 				return;
 			}
 
-			FtpStatusMessage="Deleting ZalveNor FTP Archive...";
+			FtpStatusMessage="Deleting ZalveNor FTP archive...";
 			FtpWorkerThread=new Thread(new ThreadStart(ShowFtpStatus));
 			FtpWorkerThread.Start();
 				
