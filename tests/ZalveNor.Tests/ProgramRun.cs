@@ -110,9 +110,7 @@ namespace ZalveNor.Tests
 			int idle = 0;
 			Assert.True(WaitFor(() =>
 			{
-				bool waiting;
-				lock (items) { waiting = items.Count == 0; }
-				idle = waiting && (consumer.ThreadState & ThreadState.WaitSleepJoin) != 0 ? idle + 1 : 0;
+				idle = items.Count == 0 && (consumer.ThreadState & ThreadState.WaitSleepJoin) != 0 ? idle + 1 : 0;
 				return idle >= 3;
 			}, 60000), "the queue did not finish");
 		}
