@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
@@ -286,6 +287,11 @@ namespace ZalveNor.Tests
 				Assert.Equal(Path.Combine(auto, "sub"), Row(run, "r4.txt")[2]);
 				Assert.Empty(SearchPass(run));
 				Assert.Equal(2, run.Form.fileEntries.Count);
+
+				// A monitored folder that does not exist is reported and skipped.
+				string gone = Path.Combine(auto, "gone");
+				run.Call("AddFolderContents", gone, new[] { ".txt" });
+				Assert.Contains(run.Form.Settings.DS_logEntryList.Cast<string>(), e => e.EndsWith("Auto-add folder " + gone + " does not exist.  Please check your Auto-add configuration"));
 			}
 		}
 

@@ -150,6 +150,15 @@ namespace ZalveNor.Tests
 			}
 		}
 
+		// Picks the colour in the Colors window's colour dialog and confirms it with OK.
+		private static void PickColour(ProgramRun run, ColorForm colors, Color colour)
+		{
+			Field<ColorDialog>(colors, "colorPicker").Color = colour;
+			run.Answer = DialogResult.OK;
+			colors.Invoke((MethodInvoker)Field<Button>(colors, "selectColorButton").PerformClick);
+			run.Answer = DialogResult.No;
+		}
+
 		[Fact]
 		public void ColourActiveFlagRemovalAndGridLinesAreKeptAcrossReopening()
 		{
@@ -164,10 +173,11 @@ namespace ZalveNor.Tests
 				SelectRow(run, "a.txt");
 				run.Call("ShowMainWindow", null, null);
 				Assert.True(colors.Visible);
-				Field<ColorDialog>(colors, "colorPicker").Color = Color.Red;
+				PickColour(run, colors, Color.Red);
 				colors.Invoke((MethodInvoker)Field<Button>(colors, "markSelectedButton").PerformClick);
 				run.WaitIdle();
-				Field<ColorDialog>(colors, "colorPicker").Color = Color.Blue;
+				run.Call("ShowMainWindow", null, null);
+				PickColour(run, colors, Color.Blue);
 				run.OnDialog = f =>
 				{
 					Field<ComboBox>(f, "extensionComboBox").Text = "doc";
@@ -175,7 +185,6 @@ namespace ZalveNor.Tests
 					Field<Button>(f, "okButton").PerformClick();
 					return DialogResult.OK;
 				};
-				run.Call("ShowMainWindow", null, null);
 				colors.Invoke((MethodInvoker)Field<Button>(colors, "markDocTypeButton").PerformClick);
 				run.OnDialog = null;
 				run.WaitIdle();
@@ -292,7 +301,7 @@ namespace ZalveNor.Tests
 			run.OnDialog = f => Reply(f, null);
 			run.Form.BeginInvoke((MethodInvoker)delegate { typeof(MainForm).GetMethod("OnRefreshRequested", Private).Invoke(run.Form, new object[] { null, null }); });
 			SnapshotDetailForm details = null;
-			Assert.True(ProgramRun.WaitFor(() => (details = Find<SnapshotDetailForm>()) != null, 20000), "details open");
+			Assert.True(ProgramRun.WaitFor(() => (details = Find<SnapshotDetailForm>()) != null && details.IsHandleCreated, 20000), "details open");
 			return details;
 		}
 

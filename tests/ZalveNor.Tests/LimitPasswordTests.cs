@@ -40,7 +40,20 @@ namespace ZalveNor.Tests
 		{
 			using (ProgramRun run = Start(true))
 			{
-				OnUi(run, () => ((TextBox)run.Get("SearchTextBox")).Text = "1");
+				// The limit field keeps only a whole number greater than zero; anything else is
+				// refused and the saved limit comes back.
+				TextBox limit = (TextBox)run.Get("SearchTextBox");
+				foreach (string refused in new[] { "0", "99999999999" })
+				{
+					OnUi(run, () => limit.Text = refused);
+					run.Call("OnDiskLimitValidating", null, null);
+					Assert.Equal("500", limit.Text);
+					Assert.Equal("500", run.Form.Settings.DS_sDiskLimitSpace);
+				}
+				Assert.Equal(new[] { "Error", "Error" }, run.Dialogs.Where(d => d == "Error"));
+				Assert.True(run.Form.ShieldCheckBox.Checked);
+
+				OnUi(run, () => limit.Text = "1");
 				run.Run(1, Doc("a.bin", 700000));
 				Assert.Null(run.Get("OverflowWarningPanel"));
 				run.Run(1, Doc("c.bin", 700000));

@@ -207,6 +207,8 @@ namespace ZalveNor.Tests
 				SaveFtp(run, "nor", "nor");
 				byte[] archive = File.ReadAllBytes(Path.Combine(folder, "docshld2.dsv"));
 
+				// Abort pressed while nothing is transferring asks nothing and spoils no later transfer.
+				run.Call("OnAbortFtpClicked", null, null);
 				RunFtp(run, 12, null);
 				Assert.Equal(archive, File.ReadAllBytes(remote));
 

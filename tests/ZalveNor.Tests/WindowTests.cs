@@ -104,9 +104,9 @@ namespace ZalveNor.Tests
 		[Fact]
 		public void AutoStartWritesAndDeletesTheRunValues()
 		{
-			// Windows always has both Run keys; Mono's own registry may not have them yet.
-			Registry.CurrentUser.CreateSubKey(RunKey).Close();
-			Registry.LocalMachine.CreateSubKey(RunKey).Close();
+			// A fresh Mono registry has no Run keys yet; the program makes the one it writes to.
+			Registry.CurrentUser.DeleteSubKeyTree(RunKey, false);
+			Registry.LocalMachine.DeleteSubKeyTree(RunKey, false);
 			using (ProgramRun run = new ProgramRun(true))
 			{
 				string command = ProgramRun.Folder + "\\ZalveNor.exe /min";
@@ -137,7 +137,7 @@ namespace ZalveNor.Tests
 		{
 			using (RegistryKey key = root.OpenSubKey(RunKey))
 			{
-				return key.GetValue("ZalveNor");
+				return key == null ? null : key.GetValue("ZalveNor");
 			}
 		}
 

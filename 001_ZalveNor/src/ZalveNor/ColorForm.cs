@@ -21,7 +21,7 @@ namespace ZalveNor
 			InitializeComponent();
 			mainForm = parent;
 			colorPicker = new System.Windows.Forms.ColorDialog();
-			colorPicker.Color = System.Drawing.Color.Lime;
+			colorPicker.Color = selectedColor = System.Drawing.Color.Lime;
 		}
 
 		protected override void Dispose( bool disposing )
@@ -120,9 +120,9 @@ namespace ZalveNor
 
 		private void markSelectedButton_Click(object sender, System.EventArgs e)
 		{
-			// The colour comes from the picker rather than the panel. The ARGB int is cast to uint
+			// The colour is the one last confirmed with OK in the picker. The ARGB int is cast to uint
 			// bit for bit, so Lime 0xFF00FF00 becomes 4278255360.
-			mainForm.markColor = (uint)colorPicker.Color.ToArgb();
+			mainForm.markColor = (uint)selectedColor.ToArgb();
 			// The operation carries no data, so the colour must be set on the main form before it
 			// is queued.
 			mainForm.FtpQueue.Enqueue(new FtpOperation(6, null));
@@ -149,7 +149,7 @@ namespace ZalveNor
 			// On Cancel nothing is marked or saved, but the form still hides.
 			if(result.Equals(System.Windows.Forms.DialogResult.OK))
 			{
-				mainForm.markColor = (uint)colorPicker.Color.ToArgb();
+				mainForm.markColor = (uint)selectedColor.ToArgb();
 				mainForm.extensionFilter = extensionForm.SelectedExtension;
 				mainForm.FtpQueue.Enqueue(new FtpOperation(14, null));
 				if(extensionForm.ApplyToFuture)

@@ -19,6 +19,21 @@ namespace ZalveNor
             {
                 return;
             }
+            // A folder that does not exist is reported once and skipped, and logged at each later search.
+            if (!Directory.Exists(sFolder))
+            {
+                string errStr = "Auto-add folder " + sFolder + " does not exist.  Please check your Auto-add configuration";
+                if (!ReportedErrors.ContainsKey(errStr))
+                {
+                    ReportedErrors.Add(errStr, "");
+                    NotifyEvent("ZalveNor Auto-add Error", errStr);
+                }
+                else
+                {
+                    AddLogEntry(errStr);
+                }
+                return;
+            }
 
             LogDebug("addFolderContents - Exclude count= " + Settings.DS_autoExcludeFoldersList.Count + ", sFolder=" + sFolder);
             // The exclude list is matched against the lower-cased full path, so entries must be

@@ -312,7 +312,6 @@ namespace ZalveNor
                         entry = new FileEntry(info.Name, info.DirectoryName);
                         StatusLabel.Text = "Adding " + entry.FullPath;
                         entry.Depth = 1;
-                        fileEntries.Add(entry);
 
                         // AddSnapshot reports the stored size through the ref parameter, and that
                         // size is copied onto the entry.
@@ -320,6 +319,7 @@ namespace ZalveNor
                         entry.SizeBytes = size;
 
                         AddListEntry(entry);
+                        fileEntries.Add(entry);
                     }
                 }
                 DiskUsagePanel.Invalidate();
@@ -874,10 +874,9 @@ namespace ZalveNor
             // Setting this flag lets the close raised by Application.Exit pass through
             // OnFormClosing without starting shutdown again.
             ShowDiagnostics = true;
-            TrayIcon.Visible = false;
-            TrayIcon.Icon = null;
-            // Exit runs on the window's own thread, which owns the message loop (if it still runs).
-            if (IsHandleCreated) BeginInvoke(new MethodInvoker(Application.Exit));
+            // The tray icon goes and Exit runs on the window's own thread, which owns the message
+            // loop (if it still runs) and the icon.
+            if (IsHandleCreated) BeginInvoke((MethodInvoker)delegate { TrayIcon.Visible = false; TrayIcon.Icon = null; Application.Exit(); });
         }
 
         private void OnFormClosing(object sender, CancelEventArgs e)

@@ -42,7 +42,7 @@ namespace ZalveNor
 			}
 			else if (Settings.DS_iAutoStartType == 1)
 			{
-				key = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true);
+				key = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run");
 				if (key != null)
 				{
 					key.SetValue("ZalveNor", command);
@@ -60,7 +60,7 @@ namespace ZalveNor
 			}
 			else if (Settings.DS_iAutoStartType == 2)
 			{
-				key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true);
+				key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run");
 				if (key != null)
 				{
 					key.SetValue("ZalveNor", command);
@@ -198,7 +198,9 @@ namespace ZalveNor
 
 		private void OnDiskLimitChanged(object sender, EventArgs e)
 		{
-			if (SearchTextBox.Text.Length > 0)
+			// Only a whole number greater than zero is saved.
+			int limit;
+			if (int.TryParse(SearchTextBox.Text, out limit) && limit > 0)
 			{
 				Settings.DS_sDiskLimitSpace = SearchTextBox.Text;
 
@@ -377,7 +379,10 @@ namespace ZalveNor
 
 			try
 			{
-				int limit = int.Parse(SearchTextBox.Text);
+				if (int.Parse(SearchTextBox.Text) <= 0)
+				{
+					throw new FormatException();
+				}
                 
 				Settings.DS_sDiskLimitSpace = SearchTextBox.Text;
 
@@ -388,7 +393,7 @@ namespace ZalveNor
 			}
 			catch (Exception)
 			{
-				SearchTextBox.Undo();
+				SearchTextBox.Text = Settings.DS_sDiskLimitSpace;
 				MessageBox.Show("Invalid entry - must be a number greater than zero", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
 			}
 
@@ -752,7 +757,11 @@ namespace ZalveNor
 					return;
 				}
 			}
-			FtpAbortRequested = true;
+			// The flag is set only while a transfer runs, as only an aborted transfer clears it.
+			if (FtpBusy)
+			{
+				FtpAbortRequested = true;
+			}
 		}
 
 		private void OnSnapshotLimitChanged(object sender, EventArgs e)

@@ -44,6 +44,7 @@ namespace ZalveNor
 		private ArrayList filesToLog;
 		private ArrayList foundFiles;
 		private ArrayList queuedFiles;
+		private Hashtable ReportedErrors = new Hashtable();
 		private bool archiveOverLimit;
 		private bool noDestinations;
 		private bool Initialized;
@@ -373,12 +374,12 @@ namespace ZalveNor
 								        dEntry = new FileEntry(fi.Name, fi.DirectoryName);
 								        StatusLabel.Text = "Adding " + dEntry.FullPath;
 								        dEntry.Depth = 1;
-								        fileEntries.Add(dEntry);
-								        // The entry is added to fileEntries before AddSnapshot,
-								        // which also receives the entry.
+								        // The entry joins fileEntries once its row exists, as
+								        // RefreshArchiveSizes reads the row of every entry.
 								        dEntry.ModifiedDate = dEntry.CreatedDate = Archive.AddSnapshot(filename, ref lUncompressedOldFileLength, dEntry);
 								        dEntry.SizeBytes = lUncompressedOldFileLength;
 								        AddListEntry(dEntry);
+								        fileEntries.Add(dEntry);
 								        AddLogEntry("User added file " + dEntry.FullPath + " to archive", true);
 								        StatusLabel.Text = "Idle";
 							        }
@@ -428,10 +429,10 @@ namespace ZalveNor
 									        FileInfo fi = new FileInfo(filename);
 									        dEntry = new FileEntry(fi.Name, fi.DirectoryName);
 									        dEntry.Depth = 1;
-									        fileEntries.Add(dEntry);
 									        dEntry.ModifiedDate = dEntry.CreatedDate = Archive.AddSnapshot(dEntry.FullPath, ref lUncompressedOldFileLength, dEntry);
 									        dEntry.SizeBytes = lUncompressedOldFileLength;
 									        AddListEntry(dEntry);
+									        fileEntries.Add(dEntry);
 								        }
 								        else
 								        {
@@ -479,7 +480,7 @@ namespace ZalveNor
 					        }
 					        else
 					        {
-						        DocumentListView.Items.Remove(dEntryA.ListItem);
+						        Invoke((MethodInvoker)delegate { DocumentListView.Items.Remove(dEntryA.ListItem); });
 						        fileEntries.Remove(dEntryA);
 						        RefreshArchiveSizes();
 						        snapshotForm.Close();
@@ -685,11 +686,11 @@ namespace ZalveNor
 						        FileEntry autoEntry = new FileEntry(autoInfo.Name, autoInfo.DirectoryName);
 						        StatusLabel.Text = "Auto-adding " + autoEntry.FullPath;
 						        autoEntry.Depth = 1;
-						        fileEntries.Add(autoEntry);
 						        autoEntry.ModifiedDate = autoEntry.CreatedDate = Archive.AddSnapshot(autoPath, ref lAutoAddLength, autoEntry);
 						        autoEntry.SizeBytes = lAutoAddLength;
 						        DiskUsagePanel.Invalidate();
 						        AddListEntry(autoEntry);
+						        fileEntries.Add(autoEntry);
 					        }
 					        RefreshArchiveSizes();
 					        StatusLabel.Text = "";
@@ -716,8 +717,9 @@ namespace ZalveNor
 							        FileEntry dEntry = (FileEntry)lvItem.Tag;
 							        // The list item is removed before the archive call. Removing
 							        // from SelectedItems while iterating it is what the loop
-							        // relies on, so the order of these two steps matters.
-							        DocumentListView.Items.Remove(lvItem);
+							        // relies on, so the order of these two steps matters. The row
+							        // goes on the window's thread, which paints the list.
+							        Invoke((MethodInvoker)delegate { DocumentListView.Items.Remove(lvItem); });
 							        // The final true removes all snapshots of the document, not
 							        // only the one at DateTime.Now.
 							        Archive.RemoveSnapshots(dEntry.FullPath, DateTime.Now, true);
