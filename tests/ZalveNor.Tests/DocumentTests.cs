@@ -28,11 +28,7 @@ namespace ZalveNor.Tests
 
 		public void Dispose()
 		{
-			foreach (string file in Directory.GetFiles(root, "*", SearchOption.AllDirectories))
-			{
-				File.SetAttributes(file, FileAttributes.Normal);
-			}
-			Directory.Delete(root, true);
+			ProgramRun.DeleteFolder(root);
 		}
 
 		[Fact]

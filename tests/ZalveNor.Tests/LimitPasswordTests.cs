@@ -28,11 +28,7 @@ namespace ZalveNor.Tests
 
 		public void Dispose()
 		{
-			foreach (string file in Directory.GetFiles(dir, "*", SearchOption.AllDirectories))
-			{
-				File.SetAttributes(file, FileAttributes.Normal);
-			}
-			Directory.Delete(dir, true);
+			ProgramRun.DeleteFolder(dir);
 		}
 
 		[Fact]

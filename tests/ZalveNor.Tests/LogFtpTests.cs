@@ -27,11 +27,7 @@ namespace ZalveNor.Tests
 
 		public void Dispose()
 		{
-			foreach (string file in Directory.GetFiles(folder, "*", SearchOption.AllDirectories))
-			{
-				File.SetAttributes(file, FileAttributes.Normal);
-			}
-			Directory.Delete(folder, true);
+			ProgramRun.DeleteFolder(folder);
 		}
 
 		private static void Ui(ProgramRun run, Action action)

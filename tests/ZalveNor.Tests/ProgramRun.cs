@@ -115,6 +115,16 @@ namespace ZalveNor.Tests
 			}, 60000), "the queue did not finish");
 		}
 
+		/// <summary>Deletes a test's folder, read-only archive copies included.</summary>
+		public static void DeleteFolder(string folder)
+		{
+			foreach (string file in Directory.GetFiles(folder, "*", SearchOption.AllDirectories))
+			{
+				File.SetAttributes(file, FileAttributes.Normal);
+			}
+			Directory.Delete(folder, true);
+		}
+
 		public static bool WaitFor(Func<bool> condition, int milliseconds)
 		{
 			DateTime end = DateTime.Now.AddMilliseconds(milliseconds);

@@ -49,15 +49,6 @@ namespace ZalveNor.Tests
 			return folder;
 		}
 
-		private static void Remove(string folder)
-		{
-			foreach (string file in Directory.GetFiles(folder, "*", SearchOption.AllDirectories))
-			{
-				File.SetAttributes(file, FileAttributes.Normal);
-			}
-			Directory.Delete(folder, true);
-		}
-
 		private static void OnUi(ProgramRun run, MethodInvoker action)
 		{
 			run.Form.Invoke(action);
@@ -97,7 +88,7 @@ namespace ZalveNor.Tests
 			}
 			finally
 			{
-				Remove(folder);
+				ProgramRun.DeleteFolder(folder);
 			}
 		}
 
@@ -283,7 +274,7 @@ namespace ZalveNor.Tests
 			finally
 			{
 				File.Delete(utility);
-				Remove(folder);
+				ProgramRun.DeleteFolder(folder);
 			}
 		}
 	}
