@@ -219,6 +219,46 @@ namespace ZalveNor.Tests
 		}
 
 		[Fact]
+		public void CompactionThatFailsOrIsStoppedByExitKeepsEverySnapshot()
+		{
+			string a = Doc("a.bin", 300000);
+			File.SetLastWriteTime(a, DateTime.Now.AddDays(-1));
+			byte[] newer = Bytes(300000);
+			using (ProgramRun run = Start(true))
+			{
+				AddDestination(run, Dest2);
+				SetPassword(run, "", "pw1", "pw1");
+				run.Run(1, a);
+				File.WriteAllBytes(a, newer);
+				run.Run(10, null);
+				string path = run.Form.FindFileEntry(a).FullPath;
+				string copy = Path.Combine(Dest2, "docshld2.dsv");
+
+				// every destination unreachable while compacting
+				File.Move(Archive, Archive + ".away");
+				File.Move(copy, copy + ".away");
+				run.Run(5, null);
+				File.Move(Archive + ".away", Archive);
+				File.Move(copy + ".away", copy);
+				Assert.Equal(2, run.Form.Archive.GetSnapshotDates(path).Count);
+
+				// the first destination's copy is cut short: it fails after its first record, the second is rewritten
+				File.SetAttributes(Archive, FileAttributes.Normal);
+				using (FileStream cut = new FileStream(Archive, FileMode.Open)) cut.SetLength(cut.Length - 100);
+				SetPassword(run, "pw1", "pw2", "pw2");
+				Assert.Equal(2, run.Form.Archive.GetSnapshotDates(path).Count);
+				Assert.Equal(newer, Extract(run, a));
+
+				// the user exits while compaction runs
+				byte[] kept = File.ReadAllBytes(copy);
+				run.Form.stopRequested = true;
+				run.Form.FtpQueue.Enqueue(new FtpOperation(5, null));
+				run.Exit();
+				Assert.Equal(kept, File.ReadAllBytes(copy));
+			}
+		}
+
+		[Fact]
 		public void ArchiveFoundWithAPasswordIsDisabledUntilThePasswordIsEntered()
 		{
 			string a = Doc("a.bin", 300000);

@@ -279,13 +279,14 @@ namespace ArchiveStore {
             
             foreach (String destination in mainForm.Settings.DS_destinationList)
             {
+                FileStream fs = null;
                 try
                 {
                     File.SetAttributes(destination + "\\" + ArchiveFileName, FileAttributes.Normal);
                     // FileMode.Open with Write access overwrites bytes in place from the start
                     // without truncating, so the header must serialise to the same size it had
                     // before.
-                    FileStream fs = new FileStream(destination + "\\" + ArchiveFileName, System.IO.FileMode.Open, System.IO.FileAccess.Write);
+                    fs = new FileStream(destination + "\\" + ArchiveFileName, System.IO.FileMode.Open, System.IO.FileAccess.Write);
                     BinaryWriter bw = new BinaryWriter(fs);
                     header.WriteTo(bw);
                     bw.Close();
@@ -293,6 +294,7 @@ namespace ArchiveStore {
                     File.SetAttributes(destination + "\\" + ArchiveFileName, FileAttributes.ReadOnly);
                 }
                 catch(Exception) {
+                    if (fs != null) fs.Close();
                 }
             }
 
@@ -612,6 +614,7 @@ namespace ArchiveStore {
                 }
                 catch (Exception e)
                 {
+                    if (fs != null) fs.Close();
                     // Switching destinations only repoints archivePath. This snapshot is not
                     // written again.
                     if (mainForm.Settings.DS_destinationList.Count > 1)
@@ -677,7 +680,7 @@ namespace ArchiveStore {
 
                 // A positive result means the entry is older than the cutoff, which is now minus
                 // iDays.
-                if (tmpLimitDate.CompareTo(entry.LastWriteTime)> 0)
+                if (tmpLimitDate.CompareTo(entry.LastWriteTime)> 0 && !entry.IsEncrypted)
                 {
                     ZalveNor.FileEntry tmpIdx = mainForm.FindFileEntry(entry.GetFullPath());
                     if (tmpIdx != null && tmpIdx.Depth > 1)
@@ -770,6 +773,7 @@ namespace ArchiveStore {
         /// </summary>
         private void RemoveSnapshot(SnapshotRecord snapshot, bool bUpdateFileEntry) {
 
+            FileStream fs = null;
             try
             {
             ZalveNor.FileEntry fileEntry;
@@ -789,7 +793,7 @@ namespace ArchiveStore {
             snapshot.IsEncrypted                = true;
             foreach(String destination in mainForm.Settings.DS_destinationList) {
 	            File.SetAttributes(destination + "\\" + ArchiveFileName, FileAttributes.Normal);
-	            FileStream fs            = new FileStream(destination + "\\" + ArchiveFileName, System.IO.FileMode.Open, System.IO.FileAccess.ReadWrite);
+	            fs            = new FileStream(destination + "\\" + ArchiveFileName, System.IO.FileMode.Open, System.IO.FileAccess.ReadWrite);
 	            BinaryWriter bw = new BinaryWriter(fs);
 	            // Seeks to the record's own position, so the rewrite overwrites only its header
 	            // and must serialise to the same size.
@@ -804,6 +808,7 @@ namespace ArchiveStore {
             }
             catch (Exception)
             {
+                if (fs != null) fs.Close();
                 if (mainForm.Settings.DS_destinationList.Count > 1)
                 {
                     SwitchPrimaryDestination();
@@ -831,7 +836,7 @@ namespace ArchiveStore {
         }
         
         /// <summary>
-        /// Path comparison is exact and counts case. With bRemoveAll every snapshot of the path is
+        /// Path comparison is exact and counts case. With bRemoveAll every live snapshot of the path is
         /// marked removed. Otherwise only those whose LastWriteTime equals timestamp are.
         /// </summary>
         [MethodImpl(MethodImplOptions.Synchronized)]
@@ -839,7 +844,7 @@ namespace ArchiveStore {
         {
             foreach (SnapshotRecord entry in snapshots)
             {
-                if (sFilePath.Equals(entry.FolderPath + entry.sName))
+                if (sFilePath.Equals(entry.FolderPath + entry.sName) && !entry.IsEncrypted)
                 {
                     if (bRemoveAll)
                     {
@@ -864,12 +869,13 @@ namespace ArchiveStore {
             {
                 if (sFilePath.Equals(entry.FolderPath + entry.sName))
                 {
+                    FileStream fs = null;
                     try
                     {
                         entry.IsValid = bActive;
                         foreach(String destination in mainForm.Settings.DS_destinationList) {
 	                        File.SetAttributes(destination + "\\" + ArchiveFileName, FileAttributes.Normal);
-	                        FileStream fs                 = new FileStream(destination + "\\" + ArchiveFileName, System.IO.FileMode.Open, System.IO.FileAccess.ReadWrite);
+	                        fs                 = new FileStream(destination + "\\" + ArchiveFileName, System.IO.FileMode.Open, System.IO.FileAccess.ReadWrite);
 	                        BinaryWriter bw = new BinaryWriter(fs);
 	                        fs.Seek((long) entry.ContentLength, SeekOrigin.Begin);
  		                    entry.WriteTo(bw);
@@ -880,6 +886,7 @@ namespace ArchiveStore {
                     }
                     catch (Exception)
                     {
+                        if (fs != null) fs.Close();
                         mainForm.AddLogEntry("Error changing 'active' flag for " + sFilePath + " in archive");
                         if (mainForm.Settings.DS_destinationList.Count > 1)
                         {
@@ -924,12 +931,13 @@ namespace ArchiveStore {
             {
                 if (sFilePath.Equals(entry.FolderPath + entry.sName))
                 {
+                    FileStream fs = null;
                     try
                     {
                         entry.Checksum = color;
                         foreach (String destination in mainForm.Settings.DS_destinationList) {
 	                        File.SetAttributes(destination + "\\" + ArchiveFileName, FileAttributes.Normal);
-	                        FileStream fs           = new FileStream(destination + "\\" + ArchiveFileName, System.IO.FileMode.Open, System.IO.FileAccess.ReadWrite);
+	                        fs           = new FileStream(destination + "\\" + ArchiveFileName, System.IO.FileMode.Open, System.IO.FileAccess.ReadWrite);
 	                        BinaryWriter bw         = new BinaryWriter(fs);
 	                        fs.Seek((long) entry.ContentLength, SeekOrigin.Begin);
                             entry.WriteTo(bw);
@@ -940,6 +948,7 @@ namespace ArchiveStore {
                     }
                     catch (Exception)
                     {
+                        if (fs != null) fs.Close();
                         mainForm.AddLogEntry("Error setting color for " + sFilePath + " in archive");
                         if (mainForm.Settings.DS_destinationList.Count > 1)
                         {
@@ -1099,6 +1108,7 @@ namespace ArchiveStore {
                 }
                 catch (Exception)
                 {                                        
+                    if (fs != null) fs.Close();
                     if (mainForm.Settings.DS_destinationList.Count > 1)
                     {
                         SwitchPrimaryDestination();
@@ -1131,7 +1141,8 @@ namespace ArchiveStore {
 
         /// <summary>
         /// Rewrites every destination without removed records, re-encrypting from OldPasswordHash
-        /// to NewPasswordHash, and swaps each rewrite in for the original.
+        /// to NewPasswordHash, and swaps each rewrite in for the original. A stop requested part-way
+        /// leaves the original of that destination and of those after it.
         /// </summary>
         public void CompactArchive() {
         
@@ -1143,10 +1154,12 @@ namespace ArchiveStore {
 	            // The temp name takes a random number from 0 to 9999 in the same folder, so the
 	            // move below stays on one volume.
 	            String sTempPath                = destination + "\\dstmp" + r.Next(10000) + ".bin";
+                FileStream oldStream = null;
+                FileStream newStream = null;
                 try
                 {
-                    FileStream oldStream = new FileStream(destination + "\\" + ArchiveFileName, System.IO.FileMode.Open, System.IO.FileAccess.Read);
-	                FileStream newStream = new FileStream(sTempPath, System.IO.FileMode.Create, System.IO.FileAccess.Write);
+                    oldStream = new FileStream(destination + "\\" + ArchiveFileName, System.IO.FileMode.Open, System.IO.FileAccess.Read);
+	                newStream = new FileStream(sTempPath, System.IO.FileMode.Create, System.IO.FileAccess.Write);
                     BinaryReader br = new BinaryReader(oldStream);
 	                BinaryWriter bw = new BinaryWriter(newStream);
 		
@@ -1209,6 +1222,13 @@ namespace ArchiveStore {
                     oldStream.Close();
                     newStream.Close();
 
+                    // A stop part-way keeps the original and drops the unfinished copy.
+                    if (mainForm.stopRequested)
+                    {
+                        File.Delete(sTempPath);
+                        break;
+                    }
+
 	                File.SetAttributes(destination + "\\" + ArchiveFileName, FileAttributes.Normal);
                     // The original is deleted before the move, so a failure between the two leaves
                     // only the temp file in that destination.
@@ -1220,6 +1240,13 @@ namespace ArchiveStore {
                 }
                 catch (Exception)
                 {
+                    if (oldStream != null) oldStream.Close();
+                    if (newStream != null) newStream.Close();
+                    // Records a failed destination added are dropped, so the next one adds them once.
+                    if (count == 0)
+                    {
+                        newArray.Clear();
+                    }
                     if (mainForm.Settings.DS_destinationList.Count > 1)
                     {
                         SwitchPrimaryDestination();
@@ -1247,9 +1274,11 @@ namespace ArchiveStore {
                     }
                 }
             }
-            // snapshots is replaced even when every destination failed, and the list is then
-            // empty.
-            snapshots = newArray;
+            // snapshots is replaced only when a destination was rewritten.
+            if (count > 0)
+            {
+                snapshots = newArray;
+            }
             mainForm.OldPasswordHash = new byte[0];
             mainForm.NewPasswordHash = new byte[0];
         }

@@ -123,12 +123,12 @@ namespace ZalveNor.Archive
 			{
 				if(File.Exists(archivePath))
 				{
+					File.SetAttributes(archivePath, FileAttributes.Normal);		// the archive is kept read-only
 					if(!overwrite)
 					{
 						System.Random random = new System.Random();
 						string newName = "dserr" + random.Next(10000) + ".dsv";
 						FileInfo archiveInfo = new FileInfo(archivePath);
-						File.SetAttributes(archivePath, FileAttributes.Normal);
 						File.Move(archivePath, Path.Combine(archiveInfo.DirectoryName, newName));		// file already exists and is to be overwritten
 
 						ZalveNor.Message message = new ZalveNor.Message();
@@ -239,11 +239,12 @@ namespace ZalveNor.Archive
 
 			foreach(string destination in mainForm.AppSettings.DS_destinationList)
 			{
+				FileStream stream = null;
 				try
 				{
 					File.SetAttributes(Path.Combine(destination, "docshld2.dsv"), FileAttributes.Normal);
 
-					FileStream stream = new FileStream(Path.Combine(destination, "docshld2.dsv"), FileMode.Open, FileAccess.Write);		// overwrite with new header
+					stream = new FileStream(Path.Combine(destination, "docshld2.dsv"), FileMode.Open, FileAccess.Write);		// overwrite with new header
 
 					BinaryWriter writer = new BinaryWriter(stream);
 
@@ -259,6 +260,10 @@ namespace ZalveNor.Archive
 
 				catch(Exception ex)
 				{
+					if(stream != null)
+					{
+						stream.Close();
+					}
 					destResults[destIndex] = false;
 					destIndex++;
 					allSucceeded = false;
@@ -591,6 +596,10 @@ namespace ZalveNor.Archive
 					}
 					catch(Exception ex)
 					{
+						if(stream != null)
+						{
+							stream.Close();
+						}
 						destResults[destIndex] = false;
 						destIndex++;
 						allSucceeded = false;
@@ -667,7 +676,7 @@ namespace ZalveNor.Archive
 					break;
 				}
 
-				if(cutoff.CompareTo(entry.Timestamp) > 0)
+				if(cutoff.CompareTo(entry.Timestamp) > 0 && !entry.IsDeleted)
 				{
 					info = mainForm.FindFileEntry(entry.GetPathName());
 
@@ -799,12 +808,13 @@ namespace ZalveNor.Archive
 
 			foreach(string destination in mainForm.AppSettings.DS_destinationList)
 			{
+				FileStream stream = null;
 				try
 				{
 					mainForm.WriteDebugLog("removeSnapshot() - changing archive attribute to Normal");
 					File.SetAttributes(Path.Combine(destination, "docshld2.dsv"), FileAttributes.Normal);
 
-					FileStream stream = new FileStream(Path.Combine(destination, "docshld2.dsv"), FileMode.Open, FileAccess.ReadWrite);
+					stream = new FileStream(Path.Combine(destination, "docshld2.dsv"), FileMode.Open, FileAccess.ReadWrite);
 
 					BinaryWriter writer = new BinaryWriter(stream);
 					mainForm.WriteDebugLog("removeSnapshot() - seeking...");
@@ -822,6 +832,10 @@ namespace ZalveNor.Archive
 				}
 				catch(Exception ex)
 				{
+					if(stream != null)
+					{
+						stream.Close();
+					}
 					destResults[destIndex] = false;
 					destIndex++;
 					allSucceeded = false;
@@ -862,7 +876,7 @@ namespace ZalveNor.Archive
 
 			foreach(ArchiveEntry entry in entries)
 			{
-				if(fileName.Equals(entry.DirectoryName + entry.sName))
+				if(fileName.Equals(entry.DirectoryName + entry.sName) && !entry.IsDeleted)
 				{
 					if(deleteAll)
 					{
@@ -888,7 +902,7 @@ namespace ZalveNor.Archive
 			{
 				try
 				{
-					mainForm.Archive = new ArchiveFile(destination, mainForm, true);
+					mainForm.Archive = new ArchiveFile(Path.Combine(destination, "docshld2.dsv"), mainForm, true);
 				}
 				catch(Exception)
 				{
@@ -916,11 +930,12 @@ namespace ZalveNor.Archive
 
 					foreach(string destination in mainForm.AppSettings.DS_destinationList)
 					{
+						FileStream stream = null;
 						try
 						{
 							File.SetAttributes(Path.Combine(destination, "docshld2.dsv"), FileAttributes.Normal);
 
-							FileStream stream = new FileStream(Path.Combine(destination, "docshld2.dsv"), FileMode.Open, FileAccess.ReadWrite);
+							stream = new FileStream(Path.Combine(destination, "docshld2.dsv"), FileMode.Open, FileAccess.ReadWrite);
 
 							BinaryWriter writer = new BinaryWriter(stream);
 							stream.Seek(entry.EntryOffset, System.IO.SeekOrigin.Begin);
@@ -934,6 +949,10 @@ namespace ZalveNor.Archive
 						}
 						catch(Exception ex)
 						{
+							if(stream != null)
+							{
+								stream.Close();
+							}
 							destResults[destIndex] = false;
 							destIndex++;
 							allSucceeded = false;
@@ -968,11 +987,12 @@ namespace ZalveNor.Archive
 
 					foreach(string destination in mainForm.AppSettings.DS_destinationList)
 					{
+						FileStream stream = null;
 						try
 						{
 							File.SetAttributes(Path.Combine(destination, "docshld2.dsv"), FileAttributes.Normal);
 
-							FileStream stream = new FileStream(Path.Combine(destination, "docshld2.dsv"), FileMode.Open, FileAccess.ReadWrite);
+							stream = new FileStream(Path.Combine(destination, "docshld2.dsv"), FileMode.Open, FileAccess.ReadWrite);
 
 							BinaryWriter writer = new BinaryWriter(stream);
 							stream.Seek(entry.EntryOffset, System.IO.SeekOrigin.Begin);
@@ -986,6 +1006,10 @@ namespace ZalveNor.Archive
 						}
 						catch(Exception ex)
 						{
+							if(stream != null)
+							{
+								stream.Close();
+							}
 							destResults[destIndex] = false;
 							destIndex++;
 							allSucceeded = false;
@@ -1052,11 +1076,11 @@ namespace ZalveNor.Archive
 						selected = entry;
 						break;
 					}
-					else if(extractMode == ExtractClosest && timestamp >= entry.Timestamp)
+					else if(extractMode == ExtractClosest && timestamp >= entry.Timestamp && (selected == null || entry.Timestamp > selected.Timestamp))
 					{
+						// the latest snapshot at or before the timestamp
 						mainForm.WriteDebugLog("extracting closest");
 						selected = entry;
-						break;
 					}
 				}
 			}
@@ -1132,6 +1156,10 @@ namespace ZalveNor.Archive
 					}
 					catch(Exception ex)
 					{
+						if(stream != null)
+						{
+							stream.Close();
+						}
 						destResults[destIndex] = false;
 						destIndex++;
 						allSucceeded = false;
@@ -1144,7 +1172,7 @@ namespace ZalveNor.Archive
 					RecoverFailedDestinations(destResults, "Fatal error extracting from archive");
 				}
 			}
-			return true;
+			return Array.IndexOf(destResults, true) >= 0;		// false when nothing was written
 		}
 
 		/// <summary>
@@ -1155,17 +1183,20 @@ namespace ZalveNor.Archive
 			ArrayList newEntries = new ArrayList();
 			bool[] destResults = new bool[mainForm.AppSettings.DS_destinationList.Count];
 			int destIndex = 0;
+			int succeededCount = 0;			// destinations rewritten so far
 			bool allSucceeded = true;
 
 			foreach(string destination in mainForm.AppSettings.DS_destinationList)
 			{
 				System.Random random = new System.Random();
 				string tempPath = Path.Combine(destination, "dstmp") + random.Next(10000) + ".bin";		// create a temp binary file
+				FileStream inputStream = null;
+				FileStream outputStream = null;
 
 				try
 				{
-					FileStream inputStream = new FileStream(Path.Combine (destination, "docshld2.dsv"), FileMode.Open, FileAccess.Read);
-					FileStream outputStream = new FileStream(tempPath, FileMode.Create, FileAccess.Write);
+					inputStream = new FileStream(Path.Combine (destination, "docshld2.dsv"), FileMode.Open, FileAccess.Read);
+					outputStream = new FileStream(tempPath, FileMode.Create, FileAccess.Write);
 
 					BinaryReader reader = new BinaryReader(inputStream);
 					BinaryWriter writer = new BinaryWriter(outputStream);
@@ -1215,7 +1246,7 @@ namespace ZalveNor.Archive
 							long endPosition = writer.Seek(0, System.IO.SeekOrigin.End);
 							newEntry.DataOffset = endPosition + newEntry.GetSize();
 
-							if(destIndex == 0)
+							if(succeededCount == 0)
 							{
 								newEntries.Add(newEntry);
 							}
@@ -1230,15 +1261,35 @@ namespace ZalveNor.Archive
 					inputStream.Close();
 					outputStream.Close();
 
+					if(mainForm.StopRequested)
+					{
+						// stopped part-way: keep the original and drop the unfinished copy
+						File.Delete(tempPath);
+						break;
+					}
+
 					File.SetAttributes(Path.Combine(destination, "docshld2.dsv"), FileAttributes.Normal);
 					File.Delete(Path.Combine(destination, "docshld2.dsv"));
 					File.Move(tempPath, Path.Combine(destination, "docshld2.dsv"));
 					File.SetAttributes(Path.Combine(destination, "docshld2.dsv"), FileAttributes.ReadOnly);
 					destResults[destIndex] = true;
 					destIndex++;
+					succeededCount++;
 				}
 				catch(Exception ex)
 				{
+					if(inputStream != null)
+					{
+						inputStream.Close();
+					}
+					if(outputStream != null)
+					{
+						outputStream.Close();
+					}
+					if(succeededCount == 0)
+					{
+						newEntries.Clear();			// drop the entries of a failed destination
+					}
 					mainForm.WriteDebugLog("Maintenance exception on destination " + destination + ": " + ex.Message);
 					mainForm.LogMessage("Error performing maintenance on destination: " + destination);
 					allSucceeded = false;
@@ -1250,7 +1301,10 @@ namespace ZalveNor.Archive
 			{
 				RecoverFailedDestinations(destResults, "Fatal archive maintenance error");
 			}
-			entries = newEntries;
+			if(succeededCount > 0)
+			{
+				entries = newEntries;
+			}
 			mainForm.PreviousPasswordHash = new byte[0];
 			mainForm.NewPasswordHash = new byte[0];
 			HasDeletedEntries = false;
