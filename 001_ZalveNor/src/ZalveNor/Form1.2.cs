@@ -23,9 +23,8 @@ namespace ZalveNor {
 			// Sizes under 1 KB show as "<1". Otherwise the value is whole kilobytes rounded down,
 			// so 3000 bytes shows as 2.
 			lvItem.SubItems.Add(string.Format("{0,10}Kb", (info.bytes_read_during_search < 1024) ? "<1" : "" + info.bytes_read_during_search / 1024));
-			// "hh" is the 12-hour clock and no AM/PM marker is written.
-			lvItem.SubItems.Add(string.Format("{0:yyyy}.{0:MM}.{0:dd} {0:hh}:{0:mm}:{0:ss}", info.docdate));
-			lvItem.SubItems.Add(string.Format("{0:yyyy}.{0:MM}.{0:dd} {0:hh}:{0:mm}:{0:ss}", info.documentlastmodified));
+			lvItem.SubItems.Add(string.Format("{0:yyyy}.{0:MM}.{0:dd} {0:HH}:{0:mm}:{0:ss}", info.docdate));
+			lvItem.SubItems.Add(string.Format("{0:yyyy}.{0:MM}.{0:dd} {0:HH}:{0:mm}:{0:ss}", info.documentlastmodified));
 			FileListView.Items.Add(lvItem);
 		}
 
@@ -80,7 +79,7 @@ namespace ZalveNor {
 							if (StopRequested) {
 								break;
 							}
-							WriteDebugLog("searchFilesThread - adding folder "+location_item+"("+tosearch_file_extensions+")");
+							WriteDebugLog("searchFilesThread - adding folder "+location_item+"("+string.Join(",",tosearch_file_extensions)+")");
 							AddFolderContents(location_item,tosearch_file_extensions,searchForAllFiles);
 						}
 						if (hasAccessErrors) {
@@ -215,8 +214,9 @@ namespace ZalveNor {
 						}
 					}
 				}
-				// Oversized files are skipped only while a limit above zero is set.
-				if (!excludeFile && (maxDocumentBytes>0 && finfo.Length > maxDocumentBytes) ) {
+				// A file gone since the listing is skipped. Oversized files are skipped only while a
+				// limit above zero is set.
+				if (!excludeFile && (!finfo.Exists || (maxDocumentBytes>0 && finfo.Length > maxDocumentBytes)) ) {
 					excludeFile=true;
 				}
 				if (!excludeFile) {

@@ -129,8 +129,8 @@ namespace ZalveNor {
             listItem.SubItems.Add(string.Format("{0,5}", entry.numVersions));
             listItem.SubItems.Add(FormatPercent(entry.fileSize, Archive.TotalSize));
             listItem.SubItems.Add(string.Format("{0,10}Kb", entry.fileSize < 1024L ? "<1" : (entry.fileSize / 1024L).ToString()));
-            listItem.SubItems.Add(string.Format("{0:yyyy}.{0:MM}.{0:dd} {0:hh}:{0:mm}:{0:ss}", entry.firstArchived));
-            listItem.SubItems.Add(string.Format("{0:yyyy}.{0:MM}.{0:dd} {0:hh}:{0:mm}:{0:ss}", entry.lastArchived));
+            listItem.SubItems.Add(string.Format("{0:yyyy}.{0:MM}.{0:dd} {0:HH}:{0:mm}:{0:ss}", entry.firstArchived));
+            listItem.SubItems.Add(string.Format("{0:yyyy}.{0:MM}.{0:dd} {0:HH}:{0:mm}:{0:ss}", entry.lastArchived));
             if (entry.textColor != 0u) {
                 listItem.ForeColor = Color.FromArgb((int)entry.textColor);
             }
@@ -279,7 +279,8 @@ namespace ZalveNor {
                             }
                         }
                     }
-                    if (!skipFile && maxDocumentBytes > 0L && aFileInfo.Length > maxDocumentBytes) {
+                    // A file gone since it was dropped is skipped.
+                    if (!skipFile && (!aFileInfo.Exists || (maxDocumentBytes > 0L && aFileInfo.Length > maxDocumentBytes))) {
                         skipFile = true;
                     }
                     if (!skipFile) {
@@ -388,7 +389,7 @@ namespace ZalveNor {
                 IgnoreList.Items.Insert(0, timeStamp + text);
                 if (DescriptionBox.Text.Length > 0) {
                     try {
-                        if (IgnoreList.Items.Count > int.Parse(DescriptionBox.Text)) {
+                        while (IgnoreList.Items.Count > int.Parse(DescriptionBox.Text)) {
                             IgnoreList.Items.RemoveAt(IgnoreList.Items.Count - 1);
                             AppSettings.DS_logEntryList.RemoveAt(0);
                         }
@@ -400,7 +401,7 @@ namespace ZalveNor {
             else {
                 IgnoreList.Items.Add(timeStamp + text);
                 int maxEntries;
-                if (int.TryParse(DescriptionBox.Text, out maxEntries) && IgnoreList.Items.Count > maxEntries) {
+                while (int.TryParse(DescriptionBox.Text, out maxEntries) && IgnoreList.Items.Count > maxEntries) {
                     IgnoreList.Items.RemoveAt(0);
                     AppSettings.DS_logEntryList.RemoveAt(0);
                 }
@@ -437,11 +438,15 @@ namespace ZalveNor {
                     overflowAtStartup = false;
                     HandleOverflowAction();
                 }
-                if (noDestinationsAtStartup) {
+                // This loop runs on its own thread: the controls change on the window's thread,
+                // once the window exists.
+                if (noDestinationsAtStartup && IsHandleCreated) {
                     noDestinationsAtStartup = false;
-                    StatusLabel.ForeColor = Color.OrangeRed;
-                    StatusLabel.Text = "DISABLED - NO DESTINATIONS";
-                    AutoAddCheckBox.Enabled = false;
+                    Invoke((MethodInvoker)delegate {
+                        StatusLabel.ForeColor = Color.OrangeRed;
+                        StatusLabel.Text = "DISABLED - NO DESTINATIONS";
+                        AutoAddCheckBox.Enabled = false;
+                    });
                     ShowNotification("ZalveNor Notification", "ZalveNor cannot protect your documents because there are no archive destination folders defined. Please go to the Options tab and add at least one destination folder");
                 }
                 if (checkForUpdates) {
@@ -462,8 +467,11 @@ namespace ZalveNor {
                     int hours = secondsToNextCheck / 3600;
                     int minutes = (secondsToNextCheck - hours * 3600) / 60;
                     int seconds = secondsToNextCheck % 60;
-                    StatusLabel.Text = "Next check: " + hours + " h " + minutes + " m " + seconds + " s";
-                    secondsToNextCheck--;
+                    if (IsHandleCreated) Invoke((MethodInvoker)delegate { StatusLabel.Text = "Next check: " + hours + " h " + minutes + " m " + seconds + " s"; });
+                    // The count stops at zero, so a check that falls due during a shielding run is
+                    // queued once the run ends.
+                    if (secondsToNextCheck > 0)
+                        secondsToNextCheck--;
                     if (secondsToNextCheck == 0 && !shieldingInProgress) {
                         ActionQueue.enqueue(new FtpOperation(ActionCheckNow, null));
                         ComputeCheckInterval();
@@ -544,8 +552,13 @@ namespace ZalveNor {
                                 if (Archive.CheckHeader()) {
                                     PasswordForm passwordDlg = new PasswordForm(this, "The files in the archive that you want to use as your primary archive are protected with a password.  If you wish to use this archive, you must now set the matching application password.  If the password that you enter does not match that of the archived documents, you will not be able to again view or extract those documents.");
                                     DialogResult passwordResult = passwordDlg.ShowDialog();
-                                    if (passwordResult != DialogResult.OK)
+                                    // Without the password the archive is not used: the window keeps
+                                    // no archive and none of its entries.
+                                    if (passwordResult != DialogResult.OK) {
+                                        Archive = null;
+                                        DocumentList.Clear();
                                         return;
+                                    }
                                     MD5 md5 = MD5.Create();
                                     AppSettings.DS_bArrPasswordHash = md5.ComputeHash(Encoding.GetEncoding(1252).GetBytes(passwordDlg.Password));
                                     SaveSettings();
@@ -614,8 +627,11 @@ namespace ZalveNor {
                 }
             }
             DocumentPanel.Invalidate();
-            AutoAddCheckBox.Enabled = true;
-            StatusLabel.ForeColor = Color.LightGreen;
+            // Shielding is offered only once there is a primary archive.
+            if (Archive != null) {
+                AutoAddCheckBox.Enabled = true;
+                StatusLabel.ForeColor = Color.LightGreen;
+            }
             SaveSettings();
         }
         
@@ -694,9 +710,9 @@ namespace ZalveNor {
             }
             WriteDebugLog("Exit app thread - finished");
             LoggingEnabled = true;
-            trayIcon.Visible = false;
-            trayIcon.Icon = null;
-            Application.Exit();
+            // The tray icon goes and Exit runs on the window's own thread, which owns the message
+            // loop (if it still runs) and the icon.
+            if (IsHandleCreated) BeginInvoke((MethodInvoker)delegate { trayIcon.Visible = false; trayIcon.Icon = null; Application.Exit(); });
         }
   
         /// <summary>
@@ -735,7 +751,9 @@ namespace ZalveNor {
         /// User changed folder check frequency
         /// </summary>
         private void ApplyIntervalText(object sender, System.EventArgs e) {
-            if (NameTextBox.Text.Length > 0) {
+            // Only a whole number greater than zero is saved.
+            int interval;
+            if (int.TryParse(NameTextBox.Text, out interval) && interval > 0) {
                 AppSettings.DS_sInterval = NameTextBox.Text;
                 ComputeCheckInterval();
                 SaveSettings();

@@ -65,7 +65,7 @@ namespace ZalveNor
 			}
 			else if (AppSettings.DS_iAutoStartType == 1)
 			{
-				rk = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run",true);
+				rk = Microsoft.Win32.Registry.CurrentUser.CreateSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run");
 				if (rk != null)
 				{
 					rk.SetValue("ZalveNor",runStr);
@@ -102,11 +102,13 @@ namespace ZalveNor
 
                 e.Graphics.FillRectangle(brush, 0, 0, max, height);
                 float fo= ((float) Archive.LengthInBytes) / ((float) (1024*1024));
+                Font font = new Font("Arial",8,FontStyle.Bold);
                 e.Graphics.DrawString(((int)percent) + "%  (" + String.Format("{0:f}",fo) + " Mb)", 
-                    new Font("Arial",8,FontStyle.Bold), fontBrush, fontStart, 0);
+                    font, fontBrush, fontStart, 0);
 
                 brush.Dispose();
                 fontBrush.Dispose();
+                font.Dispose();
 
                 // set the icon change
                 UpdateTrayText((int)percent);
@@ -158,7 +160,9 @@ namespace ZalveNor
         // the disk limit value was changed
         private void OnDiskLimitChanged(object sender, System.EventArgs e)
         {
-            if (PathTextBox.Text.Length > 0)
+            // Only a whole number greater than zero is saved.
+            int limit;
+            if (int.TryParse(PathTextBox.Text, out limit) && limit > 0)
             {
                 AppSettings.DS_sDiskLimitSpace = PathTextBox.Text;
                 SaveSettings();
@@ -168,7 +172,9 @@ namespace ZalveNor
         // the number of days was changed
         private void OnNumDaysChanged(object sender, System.EventArgs e)
         {
-			if (LogTextBox.Text.Length > 0)
+			// Only a whole number is saved.
+			int days;
+			if (int.TryParse(LogTextBox.Text, out days))
 			{
 				AppSettings.DS_sNumDays = LogTextBox.Text;
 				SaveSettings();
@@ -372,7 +378,10 @@ namespace ZalveNor
 				NameTextBox.Text = AppSettings.DS_sInterval;
 			try
 			{
-				int test = Int32.Parse(PathTextBox.Text);
+				if (Int32.Parse(PathTextBox.Text) <= 0)
+				{
+					throw new FormatException();
+				}
 				AppSettings.DS_sDiskLimitSpace = PathTextBox.Text;
 				if (IsArchiveOverLimit())
 				{
@@ -381,7 +390,7 @@ namespace ZalveNor
 			}
 			catch (Exception)
 			{
-				PathTextBox.Undo();
+				PathTextBox.Text = AppSettings.DS_sDiskLimitSpace;
 				MessageBox.Show("Invalid entry - must be a number greater than zero","Error",
 					MessageBoxButtons.OK,MessageBoxIcon.Error);
 			}
@@ -507,6 +516,9 @@ namespace ZalveNor
 				string str = (string) ExcludeList.SelectedItem;
 				if (AppSettings.DS_documentTypeList.Contains(str))
 				{
+					// The checked flags are kept by position, so those after the removed type move up one.
+					int index = AppSettings.DS_documentTypeList.IndexOf(str);
+					Array.Copy(AppSettings.DS_bDocumentTypeChecked, index + 1, AppSettings.DS_bDocumentTypeChecked, index, AppSettings.DS_bDocumentTypeChecked.Length - index - 1);
 					AppSettings.DS_documentTypeList.Remove(str);
 					SaveSettings();
 				}
@@ -669,7 +681,8 @@ namespace ZalveNor
 			SaveSettings();
 			writeToLog("Password reset successfully");
 						
-			ActionQueue.Enqueue(new FtpOperation(CommandEnum.COPY_TO_FTP,null));
+			// Maintenance (code 5) rewrites the archive from the old password to the new one.
+			ActionQueue.Enqueue(new FtpOperation(5,null));
 			MessageBox.Show("Password reset successfully!","Apply Password",
 				MessageBoxButtons.OK,MessageBoxIcon.Information);
 		}
@@ -708,7 +721,12 @@ namespace ZalveNor
 					return;
 				}
 			}
-			abortRequested = true;
+			// The flag is set only while a transfer runs; set at any other time, it would stop the
+			// next transfer.
+			if (FtpBusy)
+			{
+				abortRequested = true;
+			}
 		}
 
 		private void OnSnapshotLimitChanged(object sender, System.EventArgs e)
@@ -841,7 +859,7 @@ namespace ZalveNor
 				if (!abortFlag)
 					ftpClientMan.RenameFTPFile(Path.Combine(destDir,tmpFile), Path.Combine(destDir,"docshld2.dsv"));
 				ftpClientMan.FTPDisconnect();
-				if (abortRequested)
+				if (abortFlag)
 				{
 					abortRequested = false;
 					writeToLog("FTP upload aborted by user");
@@ -885,6 +903,7 @@ namespace ZalveNor
 				ftpClientMan.Connect();
 				string destDir = AppSettings.DS_sFtpFolder;
 				ftpClientMan.DeleteFTP(Path.Combine(destDir,"docshld2.dsv"));
+				ftpClientMan.FTPDisconnect();
 				writeToLog("Archive on FTP server deleted");
 				StatusMessage = "ZalveNor FTP deletion complete";
 				ExtractThread = new Thread(new ThreadStart(this.BackgroundTask));
@@ -923,10 +942,12 @@ namespace ZalveNor
 				ftpOperationString = "Downloading";
 				FTPPercent = 0;
 				totalDownloaded = 0;
+				bool abortFlag = false;
 				while (true)
 				{
 					if (abortRequested || StopRequested)
 					{
+						abortFlag = true;
 						break;
 					}
 					long bytesDownloaded = ftpClientMan.DownloadOneK();
@@ -937,12 +958,13 @@ namespace ZalveNor
 						break;
 				}
 				ftpClientMan.FTPDisconnect();
-				if (File.Exists(FtpLocalPath))
+				// Only a finished download replaces the local file.
+				if (!abortFlag && File.Exists(FtpLocalPath))
 				{
 					File.SetAttributes(FtpLocalPath,FileAttributes.Normal);
 					File.Delete(FtpLocalPath);
 				}
-				if (abortRequested)
+				if (abortFlag)
 				{
 					abortRequested = false;
 					writeToLog("FTP download aborted by user");

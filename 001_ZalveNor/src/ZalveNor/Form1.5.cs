@@ -259,7 +259,10 @@ namespace ZalveNor
 			}
 			else
 			{
-				e.Graphics.FillRectangle(new SolidBrush(FileListView.BackColor), e.Bounds);
+				using (SolidBrush backBrush = new SolidBrush(FileListView.BackColor))
+				{
+					e.Graphics.FillRectangle(backBrush, e.Bounds);
+				}
 			}
 
 			using (StringFormat sf = new StringFormat())
@@ -293,6 +296,7 @@ namespace ZalveNor
 				// Selected rows get white text over the gray fill drawn above.
 				if ((item != null) && (item.Selected))
 				{
+					brush.Dispose();
 					brush = new SolidBrush(Color.White);
 				}
 
@@ -833,12 +837,16 @@ namespace ZalveNor
 			
 			if(isSeparator){
 
-					e.Graphics.DrawLine(new Pen(Color.DarkGray),e.Bounds.Location.X + 2,e.Bounds.Location.Y + 2,e.Bounds.Location.X + e.Bounds.Width - 2,e.Bounds.Location.Y + 2);
+					Pen p = new Pen(Color.DarkGray);
+					e.Graphics.DrawLine(p,e.Bounds.Location.X + 2,e.Bounds.Location.Y + 2,e.Bounds.Location.X + e.Bounds.Width - 2,e.Bounds.Location.Y + 2);
+					p.Dispose();
 				}
 				else{
 					// The text starts 29 pixels in to clear the icon drawn at X+3. The Y offset
 					// centres a line about 20 pixels high.
-					e.Graphics.DrawString(ItemText,new Font("Arial",9,FontStyle.Regular),Brushes.Black,new PointF(e.Bounds.Location.X + 29,e.Bounds.Location.Y + 2 + (e.Bounds.Height - 20) / 2));
+					Font f = new Font("Arial",9,FontStyle.Regular);
+					e.Graphics.DrawString(ItemText,f,Brushes.Black,new PointF(e.Bounds.Location.X + 29,e.Bounds.Location.Y + 2 + (e.Bounds.Height - 20) / 2));
+					f.Dispose();
 				}
 
 
