@@ -64,6 +64,45 @@ namespace ZalveNor.Tests
 		}
 
 		[Fact]
+		public void OpenAndOpenWithClickedAtOnceEachKeepTheirOwnSnapshotAndCopy()
+		{
+			string temp = Path.Combine(ProgramRun.Folder, "temp");
+			if (Directory.Exists(temp)) ProgramRun.DeleteFolder(temp);
+			using (ProgramRun run = Start())
+			{
+				run.Run(1, Write("a.bin", Bytes(0), 1));
+				Write("a.bin", Bytes(7), 2);
+				run.Run(10, null);
+				SnapshotDetailForm details = OpenDetails(run, "a.bin");
+
+				// The newest is opened, then the oldest opened with, while the archive is held busy so
+				// that both opens wait in it. No program takes a document here (the start fails), so
+				// each copy is left read-only and listed for deletion.
+				lock (run.Form.Archive)
+				{
+					details.Invoke((MethodInvoker)delegate
+					{
+						Select(details, 0);
+						Field<Button>(details, "openButton").PerformClick();
+						Select(details, 1);
+						Field<Button>(details, "openWithButton").PerformClick();
+					});
+				}
+				bool done = ProgramRun.WaitFor(() => run.Form.Settings.DS_filesToDeleteList.Count == 2 && Directory.GetFiles(temp).Length == 2, 20000);
+				details.Invoke((MethodInvoker)details.Close);
+				Assert.True(done, "two copies");
+				foreach (string copy in Directory.GetFiles(temp))
+				{
+					Assert.True(run.Form.Settings.DS_filesToDeleteList.Contains(ProgramRun.Folder + "\\temp\\" + Path.GetFileName(copy)), copy + " listed");
+					Assert.Equal(FileAttributes.ReadOnly, File.GetAttributes(copy) & FileAttributes.ReadOnly);
+				}
+				Assert.Contains(Directory.GetFiles(temp), f => Equal(File.ReadAllBytes(f), Bytes(7)));
+				Assert.Contains(Directory.GetFiles(temp), f => Equal(File.ReadAllBytes(f), Bytes(0)));
+			}
+			ProgramRun.DeleteFolder(temp);
+		}
+
+		[Fact]
 		public void RemovingOneSnapshotAndThenTheLastRemovesTheDocument()
 		{
 			using (ProgramRun run = Start())

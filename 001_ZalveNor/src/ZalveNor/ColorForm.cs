@@ -164,6 +164,7 @@ namespace ZalveNor
 					
 				}
 			}
+			extensionForm.Dispose();
 			this.Visible = false;
 		}
 

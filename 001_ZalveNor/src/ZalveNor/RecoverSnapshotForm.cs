@@ -287,13 +287,13 @@ namespace ZalveNor
         /// <summary>
         /// Actually open the file
         /// </summary>
-        private void OpenSnapshot()
+        private void OpenSnapshot(string tempFileName, DateTime snapshotTime)
         {
-            // This uses the first selected index. Callers start it only when exactly one snapshot
-            // is selected.
+            // The copy name and the snapshot time are taken by the click handler, on the window's
+            // thread, when exactly one snapshot is selected.
             Message message;
             if ( mainForm.Archive.ExtractFile(docInfo.FullPath,
-                (DateTime)timeList[snapshotListBox.SelectedIndices[0]], tempFileName, Archive.ArchiveFile.ExtractExact) )
+                snapshotTime, tempFileName, Archive.ArchiveFile.ExtractExact) )
             {
                 try
                 {
@@ -338,18 +338,18 @@ namespace ZalveNor
         /// <summary>
         /// Actually save the file
         /// </summary>
-        private void SaveSnapshot()
+        private void SaveSnapshot(DateTime snapshotTime, string fileName)
         {
             if (mainForm.AppSettings.DS_bLogShowDetail)
             {
                 // This is logged before extraction, so the entry appears even if the extraction
                 // then fails.
-                mainForm.WriteLog("Saved snapshot of " + docInfo.FullPath + " to " + saveFileDialog.FileName);
+                mainForm.WriteLog("Saved snapshot of " + docInfo.FullPath + " to " + fileName);
             }
-            // SaveSnapshot uses SelectedIndex, which is the first selected item. The button
-            // handler has already required a single selection.
+            // The snapshot time (of SelectedIndex, the single selected item) and the file name are
+            // taken by the button handler, on the window's thread.
             if ( !mainForm.Archive.ExtractFile(docInfo.FullPath, 
-                (DateTime)timeList[snapshotListBox.SelectedIndex], saveFileDialog.FileName, Archive.ArchiveFile.ExtractExact) )
+                snapshotTime, fileName, Archive.ArchiveFile.ExtractExact) )
             {
                 Message message = new Message();
                 message.Text = "There was an error retrieving the snapshot from the archive,\npossibly due to an overflow action to remove old snapshots";
@@ -396,7 +396,9 @@ namespace ZalveNor
 
             if (saveResult.Equals(DialogResult.OK))
             {
-                saveThread                 = new System.Threading.Thread(new System.Threading.ThreadStart(this.SaveSnapshot));
+                DateTime snapshotTime      = (DateTime)timeList[snapshotListBox.SelectedIndex];
+                string   fileName          = saveFileDialog.FileName;
+                saveThread                 = new System.Threading.Thread(new System.Threading.ThreadStart(delegate() { SaveSnapshot(snapshotTime, fileName); }));
                 saveThread.Start();
             }
         }
@@ -440,7 +442,11 @@ namespace ZalveNor
 
                 // Extraction and launch run on a separate thread, so the UI thread is not held
                 // while the snapshot is extracted.
-                openThread             = new System.Threading.Thread(new System.Threading.ThreadStart(this.OpenSnapshot));
+                // The copy name and the snapshot are taken here, so a later click or selection
+                // does not change what this open works on.
+                string   copyName     = tempFileName;
+                DateTime snapshotTime = (DateTime)timeList[snapshotListBox.SelectedIndices[0]];
+                openThread             = new System.Threading.Thread(new System.Threading.ThreadStart(delegate() { OpenSnapshot(copyName, snapshotTime); }));
                 openThread.Start();
             }
         }
@@ -538,13 +544,13 @@ namespace ZalveNor
         /// This matches OpenSnapshot, except the user picks the program. It also resets the main
         /// form's unlock countdown to 60 first.
         /// </summary>
-        private void OpenSnapshotWith()
+        private void OpenSnapshotWith(string tempFileName, DateTime snapshotTime)
         {
             mainForm.UnlockCountdown = 60;
 
             Message message;
             if ( mainForm.Archive.ExtractFile(docInfo.FullPath,
-                (DateTime)timeList[snapshotListBox.SelectedIndices[0]], tempFileName, Archive.ArchiveFile.ExtractExact) )
+                snapshotTime, tempFileName, Archive.ArchiveFile.ExtractExact) )
             {
                 try
                 {
@@ -616,7 +622,11 @@ namespace ZalveNor
                 Random random = new Random();
                 tempFileName = Path.Combine(tempFileName, "dst" + random.Next(10000) + extension);
 
-                openThread             = new System.Threading.Thread(new System.Threading.ThreadStart(this.OpenSnapshotWith));
+                // The copy name and the snapshot are taken here, so a later click or selection
+                // does not change what this open works on.
+                string   copyName     = tempFileName;
+                DateTime snapshotTime = (DateTime)timeList[snapshotListBox.SelectedIndices[0]];
+                openThread             = new System.Threading.Thread(new System.Threading.ThreadStart(delegate() { OpenSnapshotWith(copyName, snapshotTime); }));
                 openThread.Start();
             }
         }

@@ -269,41 +269,50 @@ namespace ZalveNor
       this.Close();
     }
     /// <summary>
-    /// Runs on a worker thread. The temp path is recorded in the delete list and settings are saved
-    /// before the viewer starts, so a copy that cannot be wiped here can still be removed later.
+    /// Runs on a worker thread, on the temp path and snapshot date taken by the click. The temp path
+    /// is recorded in the delete list and settings are saved before the viewer starts, so a copy
+    /// that cannot be wiped here can still be removed later.
     /// </summary>
-    private void OpenSnapshot()
+    private void OpenSnapshot(string tempFilePath, DateTime snapshotDate)
     {
       if (this.mainForm.Archive.ExtractSnapshot(this.fileEntry.FullPath, 
-        (DateTime)this.snapshotDates[this.snapshotListBox.SelectedIndices[0]], this.tempFilePath, 
+        snapshotDate, tempFilePath, 
         ArchiveStore.SnapshotArchive.MatchExact))
       {
         try
         {
-          this.mainForm.Settings.DS_filesToDeleteList.Add(this.tempFilePath);
+          this.mainForm.Settings.DS_filesToDeleteList.Add(tempFilePath);
           this.mainForm.SaveSettings();
           // The copy is marked read-only while the viewer has it open.
-          System.IO.File.SetAttributes(this.tempFilePath, System.IO.FileAttributes.ReadOnly);
-          System.Diagnostics.Process process=System.Diagnostics.Process.Start(this.tempFilePath);
+          System.IO.File.SetAttributes(tempFilePath, System.IO.FileAttributes.ReadOnly);
+          System.Diagnostics.Process process=System.Diagnostics.Process.Start(tempFilePath);
           // Waits at most three seconds and then carries on, even if the viewer still has the file
-          // open.
-          process.WaitForExit(3000);
-          System.IO.File.SetAttributes(this.tempFilePath, System.IO.FileAttributes.Normal);
+          // open. No process is returned when the shell hands the file to a program already
+          // running; the three seconds are waited then too.
+          if (process != null)
+          {
+            process.WaitForExit(3000);
+          }
+          else
+          {
+            System.Threading.Thread.Sleep(3000);
+          }
+          System.IO.File.SetAttributes(tempFilePath, System.IO.FileAttributes.Normal);
           try
           {
-            System.IO.File.SetAttributes(this.tempFilePath, FileAttributes.Normal);
+            System.IO.File.SetAttributes(tempFilePath, FileAttributes.Normal);
             System.IO.FileStream stream;
-            stream = System.IO.File.OpenWrite(this.tempFilePath);
+            stream = System.IO.File.OpenWrite(tempFilePath);
             // Only the first wipePattern.Length bytes are overwritten before the file is deleted.
             stream.Write(wipePattern, 0, wipePattern.Length);
             stream.Close();
-            System.IO.File.Delete(this.tempFilePath);
+            System.IO.File.Delete(tempFilePath);
           }
           catch (Exception)
           {
             // If the file is still locked, it is set back to read-only and left for the saved
             // delete list to handle.
-            System.IO.File.SetAttributes(this.tempFilePath, FileAttributes.ReadOnly);
+            System.IO.File.SetAttributes(tempFilePath, FileAttributes.ReadOnly);
           }
         }
         catch (System.Exception ex)
@@ -331,16 +340,17 @@ namespace ZalveNor
       }
     }
     /// <summary>
-    /// Runs on a worker thread. It uses the file name already chosen in saveFileDialog.
+    /// Runs on a worker thread. It uses the snapshot date and the file name chosen in saveFileDialog,
+    /// both taken by the click.
     /// </summary>
-    private void SaveSnapshot()
+    private void SaveSnapshot(DateTime snapshotDate, string fileName)
     {
       if(mainForm.Settings.DS_bLogShowDetail)
       {
-        this.mainForm.AddLogEntry("Saved snapshot of "+fileEntry.FullPath+" to "+this.saveFileDialog.FileName);
+        this.mainForm.AddLogEntry("Saved snapshot of "+fileEntry.FullPath+" to "+fileName);
       }
-      if (!this.mainForm.Archive.ExtractSnapshot(fileEntry.FullPath, (DateTime)this.snapshotDates[this.snapshotListBox.SelectedIndex],
-        this.saveFileDialog.FileName, 
+      if (!this.mainForm.Archive.ExtractSnapshot(fileEntry.FullPath, snapshotDate,
+        fileName, 
         ArchiveStore.SnapshotArchive.MatchExact))
       {
         Message message = new Message();
@@ -382,7 +392,10 @@ namespace ZalveNor
       {        
         return;
       }
-      saveThread = new System.Threading.Thread(new System.Threading.ThreadStart(this.SaveSnapshot));
+      // The snapshot and the file name are taken here, on the window's thread.
+      DateTime snapshotDate = (DateTime)this.snapshotDates[this.snapshotListBox.SelectedIndex];
+      string fileName = this.saveFileDialog.FileName;
+      saveThread = new System.Threading.Thread(new System.Threading.ThreadStart(delegate() { this.SaveSnapshot(snapshotDate, fileName); }));
       saveThread.Start();
       
 
@@ -426,7 +439,11 @@ namespace ZalveNor
       Random random = new Random();
       this.tempFilePath = this.tempFilePath + "dst" + random.Next(10000).ToString() + extension;
 
-      this.openThread = new System.Threading.Thread(new System.Threading.ThreadStart(this.OpenSnapshot));
+      // The temp path and the snapshot are taken here, on the window's thread, so a later click or
+      // selection does not change what this open works on.
+      string tempFilePath = this.tempFilePath;
+      DateTime snapshotDate = (DateTime)this.snapshotDates[this.snapshotListBox.SelectedIndices[0]];
+      this.openThread = new System.Threading.Thread(new System.Threading.ThreadStart(delegate() { this.OpenSnapshot(tempFilePath, snapshotDate); }));
       this.openThread.Start();
 
     }
@@ -502,28 +519,27 @@ namespace ZalveNor
       this.mainForm.FtpQueue.Enqueue(new FtpOperation(16,commandArgs));
     }
     /// <summary>
-    /// Runs on a worker thread. The rundll32 OpenAs_RunDLL call shows the Windows "Open with"
-    /// chooser, and WaitForExit blocks until that chooser process ends. The copy is then deleted
-    /// without being overwritten. If the delete fails, the path is still in the saved delete list.
+    /// Runs on a worker thread, on the temp path and snapshot date taken by the click. The rundll32
+    /// OpenAs_RunDLL call shows the Windows "Open with" chooser, and WaitForExit blocks until that
+    /// chooser process ends. The chooser ends as soon as it has started the chosen program, so the
+    /// copy is left read-only for the saved delete list, which removes it later.
     /// </summary>
-    private void OpenSnapshotWith()
+    private void OpenSnapshotWith(string tempFilePath, DateTime snapshotDate)
     {      
       if (this.mainForm.Archive.ExtractSnapshot(this.fileEntry.FullPath, 
-        (DateTime)this.snapshotDates[this.snapshotListBox.SelectedIndices[0]], this.tempFilePath,
+        snapshotDate, tempFilePath,
         ArchiveStore.SnapshotArchive.MatchExact))
       {
         try
         {
-          this.mainForm.Settings.DS_filesToDeleteList.Add(this.tempFilePath);
+          this.mainForm.Settings.DS_filesToDeleteList.Add(tempFilePath);
           this.mainForm.SaveSettings();
-          System.IO.File.SetAttributes(this.tempFilePath, System.IO.FileAttributes.ReadOnly);
+          System.IO.File.SetAttributes(tempFilePath, System.IO.FileAttributes.ReadOnly);
           System.Diagnostics.Process process = new System.Diagnostics.Process();
           process.StartInfo.FileName = "rundll32.exe";
-          process.StartInfo.Arguments = "shell32.dll,OpenAs_RunDLL " + this.tempFilePath;
+          process.StartInfo.Arguments = "shell32.dll,OpenAs_RunDLL " + tempFilePath;
           process.Start();
           process.WaitForExit();
-          System.IO.File.SetAttributes(this.tempFilePath, System.IO.FileAttributes.Normal);
-          System.IO.File.Delete(this.tempFilePath);
         }
         catch (System.Exception ex)
         {
@@ -579,7 +595,11 @@ namespace ZalveNor
       Random random = new Random();
       this.tempFilePath = this.tempFilePath + "dst" + random.Next(10000).ToString() + extension;
 
-      this.openThread = new System.Threading.Thread(new System.Threading.ThreadStart(this.OpenSnapshotWith));
+      // The temp path and the snapshot are taken here, on the window's thread, so a later click or
+      // selection does not change what this open works on.
+      string tempFilePath = this.tempFilePath;
+      DateTime snapshotDate = (DateTime)this.snapshotDates[this.snapshotListBox.SelectedIndices[0]];
+      this.openThread = new System.Threading.Thread(new System.Threading.ThreadStart(delegate() { this.OpenSnapshotWith(tempFilePath, snapshotDate); }));
       this.openThread.Start();
 
     }

@@ -62,6 +62,7 @@ namespace ObteRix
             }
             Size = other.Size;
             Offset = other.Offset;
+            PackedSize = other.PackedSize;
             LastWriteTime = other.LastWriteTime;
             CompressedSize = other.CompressedSize;
             IsStored = other.IsStored;

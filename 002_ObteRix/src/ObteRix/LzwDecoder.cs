@@ -100,7 +100,12 @@ namespace ObteRix
         {
             while (bitCount <= 24)
             {
-                bitBuffer |= (uint)input[inputPos++] << (24 - bitCount);
+                // Past the end of the input the buffer is filled with zero bits.
+                if (inputPos < input.Length)
+                {
+                    bitBuffer |= (uint)input[inputPos] << (24 - bitCount);
+                }
+                inputPos++;
                 bitCount += 8;
             }
             ushort code = (ushort)(bitBuffer >> (32 - codeBits));

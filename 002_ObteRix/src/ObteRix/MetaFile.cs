@@ -121,7 +121,8 @@ namespace ObteRix
 				}
 				catch (Exception)
 				{
-					// die silently
+					// die silently, but let go of the archive file
+					if (fs != null) fs.Close();
 				}
 			}
 		}
@@ -138,8 +139,8 @@ namespace ObteRix
 		private bool fileNotCompressedType(string sfile)
 		{
 			FileInfo fi = new FileInfo(sfile);
-			if (fi.Extension.Equals("jpg") || fi.Extension.Equals("jpeg")
-				|| fi.Extension.Equals("gif") || fi.Extension.Equals("zip")) return false;
+			if (fi.Extension.Equals(".jpg") || fi.Extension.Equals(".jpeg")
+				|| fi.Extension.Equals(".gif") || fi.Extension.Equals(".zip")) return false;
 			return true;
 		}
 
@@ -189,7 +190,7 @@ namespace ObteRix
 			int offset = 0; int read = 0; int count = 0;
 			while (true)
 			{
-				read = stream.Read(buffer, offset, 100);
+				read = stream.Read(buffer, offset, Math.Min(100, buffer.Length - offset));
 				if (read == 0)
 					break;
 				offset += read; count += read;
