@@ -291,6 +291,39 @@ namespace ZalveNor.Tests
 			}
 		}
 
+		[Fact]
+		public void MonitoredFoldersChangedDuringASearchLeaveTheSearchGoingOn()
+		{
+			string auto = Folder("auto");
+			for (int i = 0; i < 300; i++) Folder("auto/f" + i);
+			string other = Folder("other");
+			using (ProgramRun run = Start(true))
+			{
+				AddDestination(run, Folder("dest"));
+				AddDocumentType(run, "Text", "txt");
+				Fill(run, auto);
+				run.Call("OnAddMonitoredFolderClicked", null, null);
+				UI(run, () => ((CheckBox)run.Get("autoSubfoldersCheckBox")).Checked = true);
+				// The search loop as the program runs it, with no pause between its (long) passes.
+				typeof(MainForm).GetField("searchSleepSeconds", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(run.Form, 0);
+				Exception error = null;
+				new System.Threading.Thread(() =>
+				{
+					try { typeof(MainForm).GetMethod("SearchFilesLoop", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(run.Form, null); }
+					catch (Exception e) { error = e.InnerException; }
+				}).Start();
+				for (int i = 0; i < 10; i++)
+				{
+					Fill(run, other);
+					run.Call("OnAddMonitoredFolderClicked", null, null);
+					UI(run, () => ((ListBox)run.Get("RecentListBox")).SelectedItem = other);
+					run.Call("OnRemoveMonitoredFolderClicked", null, null);
+				}
+				Document("auto/f7/late.txt", T0, "late");
+				Assert.True(ProgramRun.WaitFor(() => Entry(run, "late.txt") != null, 20000), "the search stopped: " + error);
+			}
+		}
+
 		// One pass of SearchFilesLoop for the checked type: the folder search, then code 7 with
 		// the files found. Returns the names added.
 		private static string[] SearchPass(ProgramRun run)

@@ -220,6 +220,34 @@ namespace ZalveNor.Tests
 		}
 
 		[Fact]
+		public void AbortedCopyBackKeepsTheFileItWasToReplace()
+		{
+			string remote = Path.Combine(FtpFolder, "docshld2.dsv");
+			File.WriteAllBytes(remote, new byte[64 * 1024 * 1024]);
+			string kept = Path.Combine(folder, "kept.dsv");
+			File.WriteAllText(kept, "the file kept");
+			using (ProgramRun run = new ProgramRun(true))
+			{
+				SaveFtp(run, "nor", "nor");
+				run.Answer = DialogResult.Yes;
+				run.Form.FtpQueue.Enqueue(new FtpOperation(18, kept));
+				// The window's thread is held until the transfer has begun (it waits there to set
+				// its progress bar); Abort is pressed then.
+				Ui(run, () =>
+				{
+					ProgramRun.WaitFor(() => Directory.GetFiles(folder, "ftp*.dsv").Length > 0, 30000);
+					run.Call("OnAbortFtpClicked", null, null);
+				});
+				run.WaitIdle();
+				Assert.True(((Thread)run.Get("DownloadThread")).Join(60000), "the FTP transfer did not end");
+				Assert.Equal("the file kept", File.ReadAllText(kept));
+				Assert.Empty(Directory.GetFiles(folder, "ftp*.dsv"));
+				Assert.EndsWith("FTP download aborted by user", Log(run).Last());
+			}
+			File.Delete(remote);
+		}
+
+		[Fact]
 		public void SavingFtpSettingsKeepsTheStoredPasswordBehindThePlaceholder()
 		{
 			using (ProgramRun run = new ProgramRun(true))

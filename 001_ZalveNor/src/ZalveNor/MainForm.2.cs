@@ -58,7 +58,8 @@ namespace ZalveNor
                         if (Settings.FtpPaths.Count > 0)
                         {
                             bool matched = false;
-                            foreach (string sWC in Settings.FtpPaths)
+                            // A copy is read: the user may add a wildcard while this thread searches.
+                            foreach (string sWC in Settings.FtpPaths.ToArray())
                             {
                                 // Matches against the file name only, so a wildcard such as "~*"
                                 // skips temp files in any folder.

@@ -187,7 +187,8 @@ namespace ZalveNor
         */
         public void ShowNotification(string title, string message)
         {
-            AddLogEntry(message);
+            // Worker threads (the expiry check, the FTP account update) log on the window's thread, which owns the log box.
+            if (InvokeRequired) Invoke((MethodInvoker)delegate { AddLogEntry(message); }); else AddLogEntry(message);
             Message notification = new Message();
             notification.Caption = title;
             notification.Text = message;
@@ -203,7 +204,7 @@ namespace ZalveNor
         */
         public void NotifyEvent(string title, string message)
         {
-            AddLogEntry(message);
+            if (InvokeRequired) Invoke((MethodInvoker)delegate { AddLogEntry(message); }); else AddLogEntry(message);
             if (Settings.DS_bNotifyOverflow)
             {
                 Message notification = new Message();
@@ -486,7 +487,8 @@ namespace ZalveNor
 
         public FileEntry FindFileEntry(string path)
         {
-            foreach (FileEntry entry in fileEntries)
+            // A copy is scanned: the search thread calls this while the queue thread adds entries.
+            foreach (FileEntry entry in fileEntries.ToArray())
             {
                 // Paths are matched case-insensitively by a linear scan, and the first match is
                 // returned. Either separator may stand in a path (Mono gives '/', entries hold '\\').
@@ -768,11 +770,14 @@ namespace ZalveNor
                         FtpQueue.Enqueue(new FtpOperation(21, folderDialog.FolderTextBox.Text));
                     }
                 }
-                // These steps run after every OK, including when the folder was already listed or
-                // the archive could not be set up.
+                // These steps run after every OK, including when the folder was already listed; the
+                // shield box is offered only once there is an archive.
                 DiskUsagePanel.Invalidate();
-                ShieldCheckBox.Enabled = true;
-                ShieldStatusLabel.ForeColor = Color.LightGreen;
+                if (Archive != null)
+                {
+                    ShieldCheckBox.Enabled = true;
+                    ShieldStatusLabel.ForeColor = Color.LightGreen;
+                }
                 SaveSettings();
             }
         }
@@ -921,7 +926,9 @@ namespace ZalveNor
         private void OnIntervalTextChanged(object sender, System.EventArgs e)
         {
 
-            if (NoteTextBox.Text.Length > 0)
+            // Only a whole number above zero is taken; from zero the countdown would never come round.
+            int interval;
+            if (Int32.TryParse(NoteTextBox.Text, out interval) && interval > 0)
             {
                 Settings.DS_sInterval = NoteTextBox.Text;
                 ResetCountdown();

@@ -30,7 +30,15 @@ namespace ZalveNor
 					}
 					key.Close();
 				}
-				key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true);
+				try
+				{
+					key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true);
+				}
+				catch (System.Security.SecurityException)
+				{
+					// A user who is not an administrator cannot write the machine key; its value stays.
+					key = null;
+				}
 				if (key != null)
 				{
 					if (key.GetValue("ZalveNor") != null)
@@ -48,7 +56,15 @@ namespace ZalveNor
 					key.SetValue("ZalveNor", command);
 					key.Close();
 				}
-				key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true);
+				try
+				{
+					key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true);
+				}
+				catch (System.Security.SecurityException)
+				{
+					// A user who is not an administrator cannot write the machine key; its value stays.
+					key = null;
+				}
 				if (key != null)
 				{
 					if (key.GetValue("ZalveNor") != null)
@@ -142,7 +158,10 @@ namespace ZalveNor
 
 				float sizeMb = (Archive.archiveSize / (float)(1048576));
 
-				e.Graphics.DrawString((int)percent + "%  (" + string.Format("{0:f}", sizeMb) + " Mb)" , new Font("Arial", 8, FontStyle.Bold), textBrush, textX, 0);
+				using (Font font = new Font("Arial", 8, FontStyle.Bold))
+				{
+					e.Graphics.DrawString((int)percent + "%  (" + string.Format("{0:f}", sizeMb) + " Mb)" , font, textBrush, textX, 0);
+				}
 
 				barBrush.Dispose();
 				textBrush.Dispose();
@@ -210,7 +229,9 @@ namespace ZalveNor
 		
 		private void OnNumDaysChanged(object sender, EventArgs e)
 		{
-			if (PathTextBox.Text.Length > 0)
+			// Only a whole number greater than zero is saved: the queue thread parses it.
+			int days;
+			if (int.TryParse(PathTextBox.Text, out days) && days > 0)
 			{
 				Settings.DS_sNumDays = PathTextBox.Text;
 
@@ -498,10 +519,9 @@ namespace ZalveNor
 					extension = "." + extension;
 				}
 
-				OptionsCheckList.Items.Add(dialog.DescriptionTextBox.Text + " (" + extension + ")", true);
-				
 				if (!Settings.DS_documentTypeList.Contains(dialog.DescriptionTextBox.Text + " (" + extension + ")"))
 				{
+					OptionsCheckList.Items.Add(dialog.DescriptionTextBox.Text + " (" + extension + ")", true);
 					Settings.DS_documentTypeList.Add(dialog.DescriptionTextBox.Text + " (" + extension + ")");
 					Settings.DS_bDocumentTypeChecked[Settings.DS_documentTypeList.Count-1] = true;
 
@@ -858,12 +878,13 @@ namespace ZalveNor
 
 		private void UploadToFtp()
 		{
+			FtpTools.FtpConnection connection = null;
 			try
 			{
 				FileInfo fileInfo = new FileInfo(FtpTempFile);
 				FtpProgressBar.Invoke((MethodInvoker)delegate { FtpProgressBar.Maximum = (int)fileInfo.Length; });
 
-				FtpTools.FtpConnection connection = new FtpTools.FtpConnection(FtpHost, FtpUser, FtpPassword);
+				connection = new FtpTools.FtpConnection(FtpHost, FtpUser, FtpPassword);
 				connection.Connect();
 				connection.BeginUpload(FtpTempFile, "docshld2.dsv");
 
@@ -908,6 +929,13 @@ namespace ZalveNor
 
 				LogDebug("FTP send error: " + ex.Message);
 				AddLogEntry("Failed FTP upload");
+				// A failed transfer also ends its connection and leaves no copy behind.
+				if (connection != null) connection.Disconnect();
+				if (File.Exists(FtpTempFile))
+				{
+					File.SetAttributes(FtpTempFile, FileAttributes.Normal);
+					File.Delete(FtpTempFile);
+				}
 			}
 
 			FtpProgressBar.Invoke((MethodInvoker)delegate { FtpProgressBar.Value = 0; });
@@ -921,6 +949,7 @@ namespace ZalveNor
 				FtpTools.FtpConnection connection = new FtpTools.FtpConnection(FtpHost, FtpUser, FtpPassword);
 				connection.Connect();
 				connection.DeleteFile("/docshld2.dsv");
+				connection.Disconnect();
 
 				AddLogEntry("Archive on FTP server deleted");
 				FtpStatusMessage = "ZalveNor FTP deletion complete";
@@ -952,9 +981,10 @@ namespace ZalveNor
 			FileInfo archiveInfo = new FileInfo(ArchiveFilePath);
 			this.FtpTempFile = archiveInfo.DirectoryName + "\\ftp" + random.Next(1000, 10000) + ".dsv";
 
+			FtpTools.FtpConnection connection = null;
 			try
 			{
-				FtpTools.FtpConnection connection = new FtpTools.FtpConnection(FtpHost, FtpUser, FtpPassword);
+				connection = new FtpTools.FtpConnection(FtpHost, FtpUser, FtpPassword);
 				connection.Connect();
 				connection.BeginDownload("docshld2.dsv", FtpTempFile);
 				FtpProgressBar.Invoke((MethodInvoker)delegate { FtpProgressBar.Maximum = (int)connection.DownloadSize; });
@@ -971,20 +1001,21 @@ namespace ZalveNor
 
 				connection.Disconnect();
 
-				if (File.Exists(ArchiveFilePath))
-				{
-					File.SetAttributes(ArchiveFilePath, FileAttributes.Normal);
-					File.Delete(ArchiveFilePath);
-				}
-
 				if (FtpAbortRequested)
 				{
+					// The part received goes; the file it was to replace is kept.
+					File.Delete(FtpTempFile);
 					FtpAbortRequested = false;
 					AddLogEntry("FTP download aborted by user");
 					FtpStatusMessage = "ZalveNor FTP download aborted";
 				}
 				else
 				{
+					if (File.Exists(ArchiveFilePath))
+					{
+						File.SetAttributes(ArchiveFilePath, FileAttributes.Normal);
+						File.Delete(ArchiveFilePath);
+					}
 					File.Move(FtpTempFile, ArchiveFilePath);
 					AddLogEntry("FTP download finished without errors");
 					FtpStatusMessage = "ZalveNor FTP download complete";
@@ -1004,6 +1035,11 @@ namespace ZalveNor
 
 				LogDebug("FTP download error: " + ex.Message);
 				AddLogEntry("Failed FTP download");
+				if (connection != null) connection.Disconnect();
+				if (File.Exists(FtpTempFile))
+				{
+					File.Delete(FtpTempFile);
+				}
 			}
 
 			FtpProgressBar.Invoke((MethodInvoker)delegate { FtpProgressBar.Value = 0; });

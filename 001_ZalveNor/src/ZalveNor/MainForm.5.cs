@@ -156,7 +156,8 @@ namespace ZalveNor
 			}
 			else
 			{
-				e.Graphics.FillRectangle(new SolidBrush(DocumentListView.BackColor), e.Bounds);	
+				using(SolidBrush backBrush = new SolidBrush(DocumentListView.BackColor))
+					e.Graphics.FillRectangle(backBrush, e.Bounds);	
 			}
 
 			using(System.Drawing.StringFormat format= new System.Drawing.StringFormat())
@@ -188,6 +189,7 @@ namespace ZalveNor
 				System.Drawing.SolidBrush textBrush = new SolidBrush(e.Item.ForeColor);
 				if (item!=null && item.Selected)
 				{
+					textBrush.Dispose();
 					textBrush = new SolidBrush(Color.White);
 				}
 

@@ -268,7 +268,8 @@ namespace ZalveNor
 							"Warning", MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation);
 						if(!answer.Equals(DialogResult.Yes)){
 							EnableLogging=true;
-							Close();
+							// A window not yet shown cannot close: it closes, and the program ends, once it is up.
+							Load+=delegate{ Close(); };
 							return;
 						}
 						Settings = new DS_DSSettings20();
@@ -297,7 +298,8 @@ namespace ZalveNor
 							"Warning", MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation);
 						if(!answer.Equals(DialogResult.Yes)){
 							EnableLogging=true;
-							Close();
+							// A window not yet shown cannot close: it closes, and the program ends, once it is up.
+							Load+=delegate{ Close(); };
 							return;
 						}
 					}
@@ -696,6 +698,10 @@ namespace ZalveNor
 			}catch(Exception startupError){
 				DiskUsagePanel.Paint+=new System.Windows.Forms.PaintEventHandler(OnDiskUsagePaint);
 				LogDebug(startupError.Message);
+				// A start that failed part-way is reported, and the program ends (without asking) once its window is up.
+				System.Windows.Forms.MessageBox.Show(null, "ZalveNor could not start:\n" + startupError.Message, "Fatal Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+				EnableLogging=true;
+				Load+=delegate{ Close(); };
 				return;
 			}
 		}
@@ -800,16 +806,21 @@ namespace ZalveNor
 				}
 
 				// No search while an auto-add batch (code 7) runs, or its files not yet added are queued again.
-				if(ShieldCheckBox.Checked && !autoAddDisabled){
+				// The window's handle is needed to read its lists.
+				if(ShieldCheckBox.Checked && !autoAddDisabled && IsHandleCreated){
 
 					foundFiles.Clear();
 
-					String[] extensions = new String[OptionsCheckList.CheckedItems.Count];
+					// The lists are copied on the window's thread, where the user adds and removes their items.
+					ArrayList typeNames=null, folders=null;
+					Invoke((MethodInvoker)delegate{ typeNames=new ArrayList(OptionsCheckList.CheckedItems); folders=new ArrayList(RecentListBox.Items); });
+
+					String[] extensions = new String[typeNames.Count];
 		
 					int extensionCount=0;
-					if(OptionsCheckList.CheckedItems.Count>0 && RecentListBox.Items.Count>0){
+					if(typeNames.Count>0 && folders.Count>0){
 						// find the extensions
-						foreach(String typeName in OptionsCheckList.CheckedItems){
+						foreach(String typeName in typeNames){
 							int openIndex=typeName.IndexOf("(");
 							int closeIndex=typeName.IndexOf(")");
 							String extension=typeName.Substring(openIndex+1, closeIndex-openIndex-1);
@@ -818,7 +829,7 @@ namespace ZalveNor
 						}
 
 						// iterate through all the folders
-						foreach(String folder in RecentListBox.Items){
+						foreach(String folder in folders){
 
 							if(stopRequested){ 
 								break;
