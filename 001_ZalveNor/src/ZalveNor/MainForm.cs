@@ -835,7 +835,7 @@ namespace ZalveNor
 								break;
 							}
 
-							LogDebug("searchFilesThread - adding folder " + folder + "(" + extensions + ")");
+							LogDebug("searchFilesThread - adding folder " + folder + "(" + string.Join(",", extensions) + ")");
 							AddFolderContents(folder, extensions);
 						}
 					}
