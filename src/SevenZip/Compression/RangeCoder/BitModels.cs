@@ -1,6 +1,6 @@
 using System;
 
-namespace Archive.Compression.RangeCoding
+namespace SevenZip.Compression.RangeCoder
 {
      /// <summary>
      /// Probability that the next bit is 0, in 11-bit fixed point; Init sets 1024 of 2048, one
@@ -34,22 +34,22 @@ namespace Archive.Compression.RangeCoding
         {
             // The lower bound-sized part codes a 0; this must mirror BitDecoder.Decode step for
             // step.
-            UInt32 bound = (encoder.O1100010100 >> NumBitModelTotalBits) * Prob;
+            UInt32 bound = (encoder.Range >> NumBitModelTotalBits) * Prob;
             if (symbol == 0)
             {
-                encoder.O1100010100 = bound;
+                encoder.Range = bound;
                 Prob += (BitModelTotal - Prob) >> NumMoveBits;
             }
             else
             {
-                encoder.l1100010011 += bound;
-                encoder.O1100010100 -= bound;
+                encoder.Low += bound;
+                encoder.Range -= bound;
                 Prob -= (Prob) >> NumMoveBits;
             }
-            if (encoder.O1100010100 < TopValue)
+            if (encoder.Range < TopValue)
             {
-                encoder.O1100010100 <<= 8;
-                encoder.l1100010111();
+                encoder.Range <<= 8;
+                encoder.ShiftLow();
             }
         }
         /// <summary>
@@ -110,29 +110,29 @@ namespace Archive.Compression.RangeCoding
 
         public uint Decode(Decoder decoder)
         {
-            UInt32 bound = (decoder.O1100010100 >> NumBitModelTotalBits) * Prob;
-            if (decoder.l10110001 < bound)
+            UInt32 bound = (decoder.Range >> NumBitModelTotalBits) * Prob;
+            if (decoder.Code < bound)
             {
-                decoder.O1100010100 = bound;
+                decoder.Range = bound;
                 Prob += (BitModelTotal - Prob) >> NumMoveBits;
-                if (decoder.O1100010100 < TopValue)
+                if (decoder.Range < TopValue)
                 {
 
                     // At end of stream ReadByte gives -1, which the byte cast turns into 0xFF.
-                    decoder.l10110001 = (decoder.l10110001 << 8) | (byte)decoder.Stream.ReadByte();
-                    decoder.O1100010100 <<= 8;
+                    decoder.Code = (decoder.Code << 8) | (byte)decoder.Stream.ReadByte();
+                    decoder.Range <<= 8;
                 }
                 return 0;
             }
             else
             {
-                decoder.O1100010100 -= bound;
-                decoder.l10110001 -= bound;
+                decoder.Range -= bound;
+                decoder.Code -= bound;
                 Prob -= (Prob) >> NumMoveBits;
-                if (decoder.O1100010100 < TopValue)
+                if (decoder.Range < TopValue)
                 {
-                    decoder.l10110001 = (decoder.l10110001 << 8) | (byte)decoder.Stream.ReadByte();
-                    decoder.O1100010100 <<= 8;
+                    decoder.Code = (decoder.Code << 8) | (byte)decoder.Stream.ReadByte();
+                    decoder.Range <<= 8;
                 }
                 return 1;
             }

@@ -1,6 +1,6 @@
 using System;
 
-namespace Archive
+namespace SevenZip
 {
    /// <summary>
    /// Fixed message, with no detail on which parameter was invalid.

@@ -1,5 +1,5 @@
 using System;
-namespace Archive
+namespace SevenZip
 {
    class DataErrorException:System.ApplicationException
 	{
