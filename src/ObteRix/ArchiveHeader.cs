@@ -58,7 +58,6 @@ namespace ObteRix
 		/// <returns>返回文件起始位置</returns>
         public  long WriteTo(BinaryWriter writer)
         {
-            long position = 0;
             // Always written at offset 0, so a rewrite with a different size overlaps the entries
             // that follow.
             writer.BaseStream.Seek(0, SeekOrigin.Begin);
@@ -69,8 +68,7 @@ namespace ObteRix
             writer.Write(EntryCount);
             writer.Write(Version);
             writer.Flush();//保存缓冲的数据
-            position = writer.Seek(0, SeekOrigin.Current);
-            return position;
+            return writer.Seek(0, SeekOrigin.Current);
         }
 		/// <summary>
 		/// 把该数据流中的给读出赋值

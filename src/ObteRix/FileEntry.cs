@@ -108,9 +108,9 @@ namespace ObteRix
             short minute = reader.ReadInt16();
             short second = reader.ReadInt16();
             Attributes = (uint)reader.ReadInt32();
-            Checksum = (int)reader.ReadInt32();
-            Flags = (int)reader.ReadInt32();
-            Revision = (int)reader.ReadInt32();
+            Checksum = reader.ReadInt32();
+            Flags = reader.ReadInt32();
+            Revision = reader.ReadInt32();
 
             // Throws if the stored parts form no valid date; milliseconds come back as zero.
             LastWriteTime = new DateTime(year, month, day, hour, minute, second, 0);
@@ -125,7 +125,6 @@ namespace ObteRix
 		//把该个写进写数据流中，返回加后的数据流长度
         public long WriteTo(BinaryWriter writer)
         {
-            long position = 0;
             writer.Write(sName);
             writer.Write(Directory);
 
@@ -149,8 +148,7 @@ namespace ObteRix
             writer.Write(Revision);
             writer.Flush();
             // Position after this entry, where the next record starts; needs a seekable stream.
-            position = writer.Seek(0, SeekOrigin.Current);
-            return position;
+            return writer.Seek(0, SeekOrigin.Current);
         }
     }
 }

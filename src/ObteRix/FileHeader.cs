@@ -48,9 +48,6 @@ namespace ObteRix
         //Writes header to specified BinaryWriter and returns total size
         public long write(BinaryWriter writer)
         {
-            long data_ptr = 0;
-
-
             // The header is always written at the start of the stream, whatever the current
             // position.
             writer.BaseStream.Seek(0, SeekOrigin.Begin);
@@ -63,9 +60,7 @@ namespace ObteRix
             writer.Write(iEncryptionType);
             writer.Write(iNumRecs);
             writer.Flush();
-            data_ptr = writer.Seek(0, SeekOrigin.Current);
-
-            return data_ptr;
+            return writer.Seek(0, SeekOrigin.Current);
         }
 
 

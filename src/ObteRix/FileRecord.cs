@@ -136,8 +136,6 @@ namespace ObteRix
 
         public long write(BinaryWriter writer)
         {
-            long data_ptr = 0;
-
             writer.Write(sName);
             writer.Write(sPath);
             writer.Write(lSize);
@@ -165,8 +163,7 @@ namespace ObteRix
             // this record.
             writer.Flush();
             // The returned value is the stream position just after this record.
-            data_ptr = writer.Seek(0, SeekOrigin.Current);
-            return data_ptr;
+            return writer.Seek(0, SeekOrigin.Current);
         }
 
     }

@@ -49,12 +49,12 @@ namespace ObteRix
 																 };
 
 		private object[] properties = {
-																	(Int32)(dictionary),
-																	(Int32)(posStateBits),
-																	(Int32)(litContextBits),
-																	(Int32)(litPosBits),
-																	(Int32)(algorithm),
-																	(Int32)(numFastBytes),
+																	dictionary,
+																	posStateBits,
+																	litContextBits,
+																	litPosBits,
+																	algorithm,
+																	numFastBytes,
 																	"bt4",
 																	false
 															};
@@ -223,8 +223,8 @@ namespace ObteRix
 						string str;
 						str = Encoding.GetEncoding(1252).GetString(
 										buffer, 0, (int)file.lCompressedSize);
-						string str50 = Encoding.GetEncoding(1252).GetString(mainForm.bArrPasswordHash);
-						str = RC4.Decrypt((string)str50 + file.sName, str, false);
+						string passwordHash = Encoding.GetEncoding(1252).GetString(mainForm.bArrPasswordHash);
+						str = RC4.Decrypt(passwordHash + file.sName, str, false);
 						buffer = Encoding.GetEncoding(
 							1252).GetBytes(str);
 					}
@@ -232,24 +232,24 @@ namespace ObteRix
 					// Try to uncompress the buffer read from file
 					try {
 						if (file.bIsCompressed && file.iCompressionType == 1) {
-							MemoryStream Stream = new MemoryStream(buffer);
+							MemoryStream inStream = new MemoryStream(buffer);
 							MemoryStream outStream = new MemoryStream();
 
-							byte[] properties2 = new byte[5];
-							if (Stream.Read(properties2, 0, 5) != 5)
+							byte[] decoderProperties = new byte[5];
+							if (inStream.Read(decoderProperties, 0, 5) != 5)
 								throw (new Exception("input .lzma is too short"));
 							SevenZip.Compression.LZMA.Decoder decoder = new SevenZip.Compression.LZMA.Decoder();
-							decoder.SetDecoderProperties(properties2);
+							decoder.SetDecoderProperties(decoderProperties);
 
 							long outSize = 0;
 							for (int i = 0; i < 8; i++) {
-								int v = Stream.ReadByte(); 
+								int v = inStream.ReadByte(); 
 								if (v < 0)
 									throw (new Exception("Can't Read 1"));
 								outSize |= ((long)(byte)v) << (8 * i);
 							}
-							long compressedSize = Stream.Length - Stream.Position;
-							decoder.Code(Stream, outStream, compressedSize, outSize, null);
+							long compressedSize = inStream.Length - inStream.Position;
+							decoder.Code(inStream, outStream, compressedSize, outSize, null);
 							buffer = outStream.GetBuffer();
 						}
 
