@@ -124,36 +124,36 @@ namespace ArchiveStore {
                     // make sure no documents are duped
 				    foreach (SnapshotRecord tmpEntry in snapshots)
 				    {
-                        // Records with IsEncrypted set are left out of the file list and out of
+                        // Records with IsDeleted set are left out of the file list and out of
                         // archiveSize.
-                        if (!tmpEntry.IsEncrypted)
+                        if (!tmpEntry.IsDeleted)
 				        {
 				            // The path match is case-insensitive, so records that differ only in
 				            // case collapse into one FileEntry.
-				            FileEntry tmpIdx = FindEntry(tmpEntry.GetFullPath(),fileEntries);
+				            FileEntry fileEntry = FindEntry(tmpEntry.GetFullPath(),fileEntries);
 
-				            if (tmpIdx == null)
+				            if (fileEntry == null)
 				            {
 				                // The first record for a path creates its entry with Depth 1.
 				                // Every later record raises Depth, so Depth counts the live
 				                // snapshots of that path. The record's folder ends in a backslash; the entry
 				                // takes it without, as FileInfo.DirectoryName gives it when a document is added.
-				                tmpIdx = new FileEntry(tmpEntry.sName, tmpEntry.FolderPath.TrimEnd('\\'));
-                                tmpIdx.Depth = 1;
-                                tmpIdx.ShowIcon = tmpEntry.IsValid;
-                                tmpIdx.SizeBytes = tmpEntry.StoredSize;
-                                tmpIdx.ModifiedDate = tmpIdx.CreatedDate =  tmpEntry.LastWriteTime;
-                                tmpIdx.Attributes = tmpEntry.Checksum;
+				                fileEntry = new FileEntry(tmpEntry.sName, tmpEntry.FolderPath.TrimEnd('\\'));
+                                fileEntry.Depth = 1;
+                                fileEntry.ShowIcon = tmpEntry.IsActive;
+                                fileEntry.SizeBytes = tmpEntry.StoredSize;
+                                fileEntry.ModifiedDate = fileEntry.CreatedDate =  tmpEntry.LastWriteTime;
+                                fileEntry.Attributes = tmpEntry.Color;
 
-				                fileEntries.Add(tmpIdx);
+				                fileEntries.Add(fileEntry);
 				            }
 				            else
 				            {
-                                tmpIdx.Depth++;
-                                tmpIdx.SizeBytes += tmpEntry.StoredSize;
+                                fileEntry.Depth++;
+                                fileEntry.SizeBytes += tmpEntry.StoredSize;
                                 // Records are read in archive order, so CreatedDate ends up as the
                                 // LastWriteTime of the last record read for the path.
-                                tmpIdx.CreatedDate = tmpEntry.LastWriteTime;
+                                fileEntry.CreatedDate = tmpEntry.LastWriteTime;
 				            }
                             // archiveSize counts each live record's header plus its stored bytes,
                             // matching RecalculateSize.
@@ -245,15 +245,15 @@ namespace ArchiveStore {
                     }
 
                     foreach (SnapshotRecord entry in snapshots) {
-                        // ContentLength holds the position of the record itself, not a length. The
+                        // EntryOffset holds the position of the record itself. The
                         // data starts at ArchiveOffset.
-                        fs.Seek((long) entry.ContentLength, SeekOrigin.Begin);
+                        fs.Seek(entry.EntryOffset, SeekOrigin.Begin);
                         SnapshotRecord diskEntry = new SnapshotRecord();
                         diskEntry.ReadFrom(br);
                         if (diskEntry.sName != entry.sName || diskEntry.ArchiveOffset != entry.ArchiveOffset) {
                             return false;
                         }
-                        if (fs.Seek((long) entry.ArchiveOffset, SeekOrigin.Begin) <= 0) {
+                        if (fs.Seek(entry.ArchiveOffset, SeekOrigin.Begin) <= 0) {
                             return false;
                         }
                     }
@@ -274,8 +274,7 @@ namespace ArchiveStore {
         public void WriteProtectionFlag(bool bEncrypted)
         {
             
-            string  tmpFmt = (bEncrypted) ? EncryptedFormatKey : PlainFormatKey;
-            header.Key = tmpFmt;
+            header.Key = (bEncrypted) ? EncryptedFormatKey : PlainFormatKey;
             
             foreach (String destination in mainForm.Settings.DS_destinationList)
             {
@@ -304,7 +303,7 @@ namespace ArchiveStore {
 
 
         public bool ValidateHeader() {
-            return header.IsKeyValid();
+            return header.IsPasswordProtected();
         }
 
         /// <summary>
@@ -316,7 +315,7 @@ namespace ArchiveStore {
 		    long tmpLen = header.GetSerializedSize();
             foreach (SnapshotRecord entry in snapshots)
             {
-                if (!entry.IsEncrypted)
+                if (!entry.IsDeleted)
                 {
                     tmpLen += entry.GetSerializedSize();
                     tmpLen += entry.StoredSize;
@@ -378,9 +377,9 @@ namespace ArchiveStore {
             foreach (SnapshotRecord entry in snapshots)
             {
                 if (entry.GetFullPath().Equals(sFilePath) &&
-                    !entry.IsEncrypted)
+                    !entry.IsDeleted)
                 {
-                    lLen += (long) entry.StoredSize;
+                    lLen += entry.StoredSize;
                 }
             }
             return lLen;
@@ -421,7 +420,7 @@ namespace ArchiveStore {
                     }
 
 		            SnapshotRecord tmpSnap = (SnapshotRecord) o;
-                    if (!tmpSnap.IsEncrypted && sFilePath.Equals(tmpSnap.FolderPath + tmpSnap.sName))
+                    if (!tmpSnap.IsDeleted && sFilePath.Equals(tmpSnap.FolderPath + tmpSnap.sName))
 			        {
 				        q.Enqueue(tmpSnap);
 			        }
@@ -471,7 +470,7 @@ namespace ArchiveStore {
 				// FileShare.ReadWrite lets a file that another program still has open be read.
 				fs               = new FileStream(sFilePath, System.IO.FileMode.Open, System.IO.FileAccess.Read, FileShare.ReadWrite);
 				
-				lIntialSize      = (long) fs.Length;
+				lIntialSize      = fs.Length;
             	fileData = new byte[0];
 				if (lIntialSize > 0)
 				{
@@ -509,7 +508,7 @@ namespace ArchiveStore {
 					
 					encoder.Code(inStream, outStream, -1, -1, null);
 					compressedData = outStream.ToArray();
-					storedLength = (long) compressedData.Length;
+					storedLength = compressedData.Length;
 					iCompressionMethod = 1;
 					// The compressed form is kept only when it is strictly smaller. Otherwise the
 					// raw bytes are stored and IsCompressed stays false.
@@ -548,20 +547,20 @@ namespace ArchiveStore {
 			    storedSize                 = storedLength;
                 SnapshotRecord tmpEntry = new SnapshotRecord(tmpFi.Name, tmpFi.DirectoryName);
                 tmpEntry.StoredSize              = storedLength;
-                // PartNumber 1 marks LZMA. ExtractSnapshot decompresses only when this value is 1
+                // CompressionMethod 1 marks LZMA. ExtractSnapshot decompresses only when this value is 1
                 // and IsCompressed is set.
-                tmpEntry.PartNumber             = iCompressionMethod;
+                tmpEntry.CompressionMethod             = iCompressionMethod;
                 tmpEntry.FileSize            = lIntialSize;
     		    tmpEntry.IsCompressed         = bLZMACompressed;
                     
-			    String sSnapshotID = tmpEntry.GetExtension().ToLower();
+			    String sExtension = tmpEntry.GetExtension().ToLower();
 			    // The colour is looked up by the record's extension, lower-case as the Colors
 			    // window stores it, in DS_htColorMappings.
-			    if (mainForm.Settings.DS_htColorMappings.ContainsKey(sSnapshotID))
+			    if (mainForm.Settings.DS_htColorMappings.ContainsKey(sExtension))
 			    {
-				    tmpEntry.Checksum = (uint) mainForm.Settings.DS_htColorMappings[sSnapshotID];
+				    tmpEntry.Color = (uint) mainForm.Settings.DS_htColorMappings[sExtension];
 					if (fileEntry != null) {
-						fileEntry.Attributes = tmpEntry.Checksum;
+						fileEntry.Attributes = tmpEntry.Color;
 					}
 			    }
                 // The record is added to memory before any disk write. If a write throws, it stays
@@ -573,12 +572,12 @@ namespace ArchiveStore {
 	                    File.SetAttributes(destination + "\\" + ArchiveFileName, FileAttributes.Normal);
 	                    fs = new FileStream(destination + "\\" + ArchiveFileName, System.IO.FileMode.Open, System.IO.FileAccess.Write);
 	                    bw = new BinaryWriter(fs);
-	     	            // The record is appended at the end of each file, so ContentLength and
+	     	            // The record is appended at the end of each file, so EntryOffset and
 	     	            // ArchiveOffset are reset for each destination. They keep the last
 	     	            // destination's values, which are right for the others only when every
 	     	            // copy has the same length.
 	     	            long tmpStart = bw.Seek(0, SeekOrigin.End);
-	    		        tmpEntry.ContentLength = tmpStart;
+	    		        tmpEntry.EntryOffset = tmpStart;
 	        		    // Data follows the record header directly. A record at 5000 with a 60-byte
 	        		    // header has its data at 5060.
 	        		    tmpEntry.ArchiveOffset = tmpStart + tmpEntry.GetSerializedSize();
@@ -680,25 +679,25 @@ namespace ArchiveStore {
 
                 // A positive result means the entry is older than the cutoff, which is now minus
                 // iDays.
-                if (tmpLimitDate.CompareTo(entry.LastWriteTime)> 0 && !entry.IsEncrypted)
+                if (tmpLimitDate.CompareTo(entry.LastWriteTime)> 0 && !entry.IsDeleted)
                 {
-                    ZalveNor.FileEntry tmpIdx = mainForm.FindFileEntry(entry.GetFullPath());
-                    if (tmpIdx != null && tmpIdx.Depth > 1)
+                    ZalveNor.FileEntry fileEntry = mainForm.FindFileEntry(entry.GetFullPath());
+                    if (fileEntry != null && fileEntry.Depth > 1)
 	                {
-                        mainForm.StatusLabel.Text = "Overflow action - deleting old snapshot of " + tmpIdx.FullPath;
-						tmpIdx.Depth--;
+                        mainForm.StatusLabel.Text = "Overflow action - deleting old snapshot of " + fileEntry.FullPath;
+						fileEntry.Depth--;
 	                    // Only the in-memory flag is set, and nothing is written to the
 	                    // destinations here.
-	                    entry.IsEncrypted = true;
+	                    entry.IsDeleted = true;
 	                    archiveSize -= entry.StoredSize + entry.GetSerializedSize();
                         mainForm.DiskUsagePanel.Invalidate();						
-						tmpIdx.SizeBytes -= entry.StoredSize;
+						fileEntry.SizeBytes -= entry.StoredSize;
 
                         if (mainForm.Settings.DS_bLogShowDetail)
                         {
-                            mainForm.AddLogEntry("Overflow action - deleted old snapshot of " + tmpIdx.FullPath);
+                            mainForm.AddLogEntry("Overflow action - deleted old snapshot of " + fileEntry.FullPath);
                         }
-                        mainForm.UpdateDocumentListItem(tmpIdx);
+                        mainForm.UpdateDocumentListItem(fileEntry);
 	                }
                 }
              }
@@ -727,7 +726,7 @@ namespace ArchiveStore {
 
              //make sure that every time stamp in this file > every timestamp of every snapshot of this file 
              foreach (SnapshotRecord entry in snapshots) {
-                 // Records with IsEncrypted set are also counted, so their times still take part
+                 // Records with IsDeleted set are also counted, so their times still take part
                  // in the check.
                  if (entry.GetFullPath().ToLower().Equals(sFilePath.ToLower())) {
                      totalDocs++;
@@ -735,9 +734,9 @@ namespace ArchiveStore {
                                 // Milliseconds are dropped from both sides, so a write in the same
                                 // second as a snapshot does not count as newer.
                                 DateTime tmpOrigDT = new DateTime(entry.LastWriteTime.Year, entry.LastWriteTime.Month, entry.LastWriteTime.Day, entry.LastWriteTime.Hour, entry.LastWriteTime.Minute, entry.LastWriteTime.Second, 0);
-                                DateTime tmpFileDTIgnoreSeconds = new DateTime(tmpFileDT.Year, tmpFileDT.Month, tmpFileDT.Day, tmpFileDT.Hour, tmpFileDT.Minute, tmpFileDT.Second, 0);
+                                DateTime tmpFileDTWholeSeconds = new DateTime(tmpFileDT.Year, tmpFileDT.Month, tmpFileDT.Day, tmpFileDT.Hour, tmpFileDT.Minute, tmpFileDT.Second, 0);
 
-                                int diff = tmpFileDTIgnoreSeconds.CompareTo(tmpOrigDT);
+                                int diff = tmpFileDTWholeSeconds.CompareTo(tmpOrigDT);
                                 if (diff > 0) {
                                      snapDocs++;
                                 }
@@ -759,7 +758,7 @@ namespace ArchiveStore {
             ArrayList al = new ArrayList();
             foreach (SnapshotRecord entry in snapshots)
             {
-                if (!entry.IsEncrypted && entry.GetFullPath().ToLower().Equals(sFilePath.ToLower()))
+                if (!entry.IsDeleted && entry.GetFullPath().ToLower().Equals(sFilePath.ToLower()))
                 {
                     al.Add(entry.LastWriteTime);
                 }
@@ -790,14 +789,14 @@ namespace ArchiveStore {
             //mark this snapshot as deleted
             archiveSize -= snapshot.StoredSize + snapshot.GetSerializedSize();                
             mainForm.DiskUsagePanel.Invalidate();
-            snapshot.IsEncrypted                = true;
+            snapshot.IsDeleted                = true;
             foreach(String destination in mainForm.Settings.DS_destinationList) {
 	            File.SetAttributes(destination + "\\" + ArchiveFileName, FileAttributes.Normal);
 	            fs            = new FileStream(destination + "\\" + ArchiveFileName, System.IO.FileMode.Open, System.IO.FileAccess.ReadWrite);
 	            BinaryWriter bw = new BinaryWriter(fs);
 	            // Seeks to the record's own position, so the rewrite overwrites only its header
 	            // and must serialise to the same size.
-	            fs.Seek((long) snapshot.ContentLength, SeekOrigin.Begin);
+	            fs.Seek(snapshot.EntryOffset, SeekOrigin.Begin);
 		        snapshot.WriteTo(bw);
 	            bw.Close();
                 fs.Close();
@@ -844,7 +843,7 @@ namespace ArchiveStore {
         {
             foreach (SnapshotRecord entry in snapshots)
             {
-                if (sFilePath.Equals(entry.FolderPath + entry.sName) && !entry.IsEncrypted)
+                if (sFilePath.Equals(entry.FolderPath + entry.sName) && !entry.IsDeleted)
                 {
                     if (bRemoveAll)
                     {
@@ -859,7 +858,7 @@ namespace ArchiveStore {
         }
 
         /// <summary>
-        /// Sets IsValid on every record of the path and rewrites each header in place in all
+        /// Sets IsActive on every record of the path and rewrites each header in place in all
         /// destinations.
         /// </summary>
         [MethodImpl(MethodImplOptions.Synchronized)]
@@ -872,12 +871,12 @@ namespace ArchiveStore {
                     FileStream fs = null;
                     try
                     {
-                        entry.IsValid = bActive;
+                        entry.IsActive = bActive;
                         foreach(String destination in mainForm.Settings.DS_destinationList) {
 	                        File.SetAttributes(destination + "\\" + ArchiveFileName, FileAttributes.Normal);
 	                        fs                 = new FileStream(destination + "\\" + ArchiveFileName, System.IO.FileMode.Open, System.IO.FileAccess.ReadWrite);
 	                        BinaryWriter bw = new BinaryWriter(fs);
-	                        fs.Seek((long) entry.ContentLength, SeekOrigin.Begin);
+	                        fs.Seek(entry.EntryOffset, SeekOrigin.Begin);
  		                    entry.WriteTo(bw);
 	                        bw.Close();
                             fs.Close();
@@ -921,7 +920,7 @@ namespace ArchiveStore {
 
 
         /// <summary>
-        /// Stores the colour in Checksum for every record of the path and rewrites each header in
+        /// Sets Color on every record of the path and rewrites each header in
         /// place.
         /// </summary>
         [MethodImpl(MethodImplOptions.Synchronized)]
@@ -934,12 +933,12 @@ namespace ArchiveStore {
                     FileStream fs = null;
                     try
                     {
-                        entry.Checksum = color;
+                        entry.Color = color;
                         foreach (String destination in mainForm.Settings.DS_destinationList) {
 	                        File.SetAttributes(destination + "\\" + ArchiveFileName, FileAttributes.Normal);
 	                        fs           = new FileStream(destination + "\\" + ArchiveFileName, System.IO.FileMode.Open, System.IO.FileAccess.ReadWrite);
 	                        BinaryWriter bw         = new BinaryWriter(fs);
-	                        fs.Seek((long) entry.ContentLength, SeekOrigin.Begin);
+	                        fs.Seek(entry.EntryOffset, SeekOrigin.Begin);
                             entry.WriteTo(bw);
 	                        bw.Close();
                             fs.Close();
@@ -992,8 +991,6 @@ namespace ArchiveStore {
             int totalBytesRead       = 0;
             int bytesRead=0;
             
-            int len = 0;
-            
             do
             {
                 bytesRead = stream.Read(buffer, totalBytesRead, Math.Min(100, buffer.Length - totalBytesRead));
@@ -1002,10 +999,9 @@ namespace ArchiveStore {
                     break;
                 }
                 totalBytesRead += bytesRead;
-                len += bytesRead;
             } while (true);
 
-            return len;
+            return totalBytesRead;
         }
         
         /// <summary>
@@ -1053,10 +1049,10 @@ namespace ArchiveStore {
                 // Only the primary archivePath is read. Opening it is outside the try, so an error
                 // there goes to the caller.
                 fs = new FileStream(archivePath, System.IO.FileMode.Open, System.IO.FileAccess.Read);
-                BinaryReader br2 = new BinaryReader(fs);
-                br2.BaseStream.Seek((long) toSave.ArchiveOffset, SeekOrigin.Begin);
-                data = br2.ReadBytes((int) toSave.StoredSize);
-                br2.Close();
+                BinaryReader br = new BinaryReader(fs);
+                br.BaseStream.Seek(toSave.ArchiveOffset, SeekOrigin.Begin);
+                data = br.ReadBytes((int) toSave.StoredSize);
+                br.Close();
                 fs.Close();
 
                 // Decryption depends on the current password setting, not on the header key.
@@ -1073,7 +1069,7 @@ namespace ArchiveStore {
                 {
                     if (toSave.IsCompressed)
                     {
-		                if (toSave.PartNumber == 1)
+		                if (toSave.CompressionMethod == 1)
 		                {
 			                MemoryStream inStream = new MemoryStream(data);
 			                MemoryStream outStream = new MemoryStream();
@@ -1175,9 +1171,9 @@ namespace ArchiveStore {
                             break;
                         }
 
-			            if (!entry.IsEncrypted)
+			            if (!entry.IsDeleted)
 			            {
-				            br.BaseStream.Seek((long) entry.ArchiveOffset, SeekOrigin.Begin);
+				            br.BaseStream.Seek(entry.ArchiveOffset, SeekOrigin.Begin);
 				            byte[] tmpCopy	= br.ReadBytes((int) entry.StoredSize);
 
 				            // The old key is taken off first and the new one put on after, so a
@@ -1203,9 +1199,8 @@ namespace ArchiveStore {
 				            SnapshotRecord newEntry = new SnapshotRecord(entry);
 				            // The writer only appends, so Position equals the end of the file and
 				            // both give the record's start.
-				            newEntry.ContentLength = newStream.Position;
-                            long tmpNewIndex = bw.Seek(0, SeekOrigin.End);
-				            newEntry.ArchiveOffset  = tmpNewIndex + newEntry.GetSerializedSize();
+				            newEntry.EntryOffset = newStream.Position;
+				            newEntry.ArchiveOffset  = bw.Seek(0, SeekOrigin.End) + newEntry.GetSerializedSize();
                             // Only the first destination that succeeds fills the new in-memory
                             // list. The offsets are the same in the others because they are
                             // written the same way.
@@ -1297,11 +1292,11 @@ namespace ArchiveStore {
                     SnapshotRecord tmpEntry      = new SnapshotRecord();
                     // The record's start position is saved so its header can be rewritten in place
                     // later.
-                    tmpEntry.ContentLength     = reader.BaseStream.Position;
+                    tmpEntry.EntryOffset     = reader.BaseStream.Position;
                     tmpEntry.ReadFrom(reader);
-		            if (tmpEntry.IsEncrypted)
+		            if (tmpEntry.IsDeleted)
 		            {
-			            // Any record with IsEncrypted set means there is dead space, so a
+			            // Any record with IsDeleted set means there is dead space, so a
 			            // compaction is flagged.
 			            needsCompaction        = true;
 		            }

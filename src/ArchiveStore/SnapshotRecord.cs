@@ -13,7 +13,7 @@ namespace ArchiveStore
     {
         public System.DateTime LastWriteTime;
         public long ArchiveOffset;
-        public int PartNumber,PartCount,RevisionNumber;
+        public int CompressionMethod,PartCount,RevisionNumber;
         
         #region constructor
         /// <summary>
@@ -54,11 +54,11 @@ namespace ArchiveStore
         public string FolderPath=null;
         public long FileSize = 0;
         public long StoredSize = 0;
-        public long ContentLength = 0;
+        public long EntryOffset = 0;
         public bool IsCompressed = false;
-        public bool IsEncrypted = false;
-        public bool IsValid = true;
-        public uint Checksum = 0;
+        public bool IsDeleted = false;
+        public bool IsActive = true;
+        public uint Color = 0;
 
        
         /// <summary>
@@ -77,10 +77,10 @@ namespace ArchiveStore
             LastWriteTime = other.LastWriteTime;
             ArchiveOffset = other.ArchiveOffset;
             IsCompressed = other.IsCompressed;
-            IsEncrypted = other.IsEncrypted;
-            IsValid = other.IsValid;
-            Checksum = other.Checksum;
-            PartNumber = other.PartNumber;
+            IsDeleted = other.IsDeleted;
+            IsActive = other.IsActive;
+            Color = other.Color;
+            CompressionMethod = other.CompressionMethod;
             PartCount = other.PartCount;
             RevisionNumber = other.RevisionNumber;
         }
@@ -122,8 +122,8 @@ namespace ArchiveStore
                 StoredSize = reader.ReadInt64();
                 ArchiveOffset = reader.ReadInt64();
 
-                IsEncrypted = reader.ReadBoolean();
-                IsValid = reader.ReadBoolean();
+                IsDeleted = reader.ReadBoolean();
+                IsActive = reader.ReadBoolean();
 
                 // The date is stored as six Int16 values and rebuilt with zero milliseconds. An
                 // out-of-range value makes the DateTime constructor throw.
@@ -136,9 +136,9 @@ namespace ArchiveStore
 
                 // Written as a uint and read back as an Int32. The four bytes are the same, so the
                 // cast restores the original value.
-                Checksum = (uint) reader.ReadInt32();
+                Color = (uint) reader.ReadInt32();
 
-                PartNumber = reader.ReadInt32();
+                CompressionMethod = reader.ReadInt32();
                 PartCount = reader.ReadInt32();
                 RevisionNumber = reader.ReadInt32();
 
@@ -168,8 +168,8 @@ namespace ArchiveStore
                 writer.Write(this.IsCompressed);
                 writer.Write(StoredSize);
                 writer.Write(ArchiveOffset);
-                writer.Write(IsEncrypted);
-                writer.Write(IsValid);
+                writer.Write(IsDeleted);
+                writer.Write(IsActive);
                 // Only whole seconds are stored, so a round trip drops milliseconds and
                 // DateTimeKind.
                 writer.Write((Int16) LastWriteTime.Year);
@@ -178,8 +178,8 @@ namespace ArchiveStore
                 writer.Write((Int16) LastWriteTime.Hour);
                 writer.Write((Int16) LastWriteTime.Minute);
                 writer.Write((Int16) LastWriteTime.Second);
-                writer.Write(Checksum);
-                writer.Write(PartNumber);
+                writer.Write(Color);
+                writer.Write(CompressionMethod);
                 writer.Write(PartCount);
                 writer.Write(RevisionNumber);
                 writer.Flush();
@@ -223,7 +223,7 @@ namespace ArchiveStore
         /// <summary>
         /// Exact, case-sensitive comparison of Key against a fixed literal.
         /// </summary>
-        public bool IsKeyValid()
+        public bool IsPasswordProtected()
         {
             if (this.Key.Equals("6916-l3l11sa-p821"))
             {

@@ -2,7 +2,7 @@ using System;
 using System.Windows.Forms;
 using System.Collections;
 using System.IO;
-using l11000111.Compression.O100111000;
+using SevenZip.Compression.LZMA;
 using Cryptography;
 
 namespace ZalveNor.Archive
@@ -16,16 +16,16 @@ namespace ZalveNor.Archive
 		private static int algorithm = 2;
 		private static int numFastBytes = (1 << 7);
 
-		private l11000111.CoderPropId[] propIds = new l11000111.CoderPropId[] 
+		private SevenZip.CoderPropID[] propIds = new SevenZip.CoderPropID[] 
 		{
-			l11000111.CoderPropId.DictionarySize, 
-			l11000111.CoderPropId.PosStateBits,
-			l11000111.CoderPropId.LitContextBits, 
-			l11000111.CoderPropId.LitPosBits, 
-			l11000111.CoderPropId.Algorithm, 
-			l11000111.CoderPropId.NumFastBytes, 
-			l11000111.CoderPropId.MatchFinderType, 
-			l11000111.CoderPropId.EndMarker
+			SevenZip.CoderPropID.DictionarySize, 
+			SevenZip.CoderPropID.PosStateBits,
+			SevenZip.CoderPropID.LitContextBits, 
+			SevenZip.CoderPropID.LitPosBits, 
+			SevenZip.CoderPropID.Algorithm, 
+			SevenZip.CoderPropID.NumFastBytes, 
+			SevenZip.CoderPropID.MatchFinder, 
+			SevenZip.CoderPropID.EndMarker
 		};
 		private object[] properties = new object[] { dictionarySize, posStateBits, litContextBits, litPosBits, algorithm, numFastBytes, "bt4", false };
 		private System.Collections.ArrayList entries;			// file entries in the archive
@@ -730,7 +730,6 @@ namespace ZalveNor.Archive
 
 			foreach(ArchiveEntry entry in entries)
 			{
-				string entryPath = entry.GetPathName();
 				if(entry.GetPathName().ToLower().Equals(pathName.ToLower()))
 				{
 					matchCount++;
@@ -1028,7 +1027,6 @@ namespace ZalveNor.Archive
 		public int ReadFully(System.IO.Stream stream, byte[] buffer)
 		{
 			int offset = 0;
-			int total = 0;
 			while(true)
 			{
 				int read = stream.Read(buffer, offset, Math.Min(100, buffer.Length - offset));
@@ -1037,9 +1035,8 @@ namespace ZalveNor.Archive
 					break;
 				}
 				offset += read;
-				total += read;
 			}
-			return total;
+			return offset;
 		}
 
 		/// <summary>
