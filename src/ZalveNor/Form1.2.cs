@@ -50,18 +50,18 @@ namespace ZalveNor {
 					maxDocumentBytes = 0;
 				}
 
-				if (AutoAddCheckBox.Checked && !autoAddDisabled) {
+				if (ShieldCheckBox.Checked && !autoAddDisabled) {
 					matchedFiles.Clear();
-					string[] tosearch_file_extensions=new string[ExcludeList.CheckedItems.Count];
+					string[] tosearch_file_extensions=new string[DocumentTypeList.CheckedItems.Count];
 					int ii=0;
 					// Scanning happens only when at least one type entry is checked and at least
 					// one folder is listed.
-					if (ExcludeList.CheckedItems.Count>0 && AttachmentList.Items.Count>0) {
+					if (DocumentTypeList.CheckedItems.Count>0 && MonitoredFolderList.Items.Count>0) {
 						searchForAllFiles=false;
 						// Each type entry other than "All file types" must contain "(ext)". The
 						// text between the first "(" and the first ")" becomes a GetFiles suffix,
 						// as in "*" + ext.
-						foreach (string checked_item in ExcludeList.CheckedItems) {
+						foreach (string checked_item in DocumentTypeList.CheckedItems) {
 							if (checked_item.Equals("All file types")) {
 								searchForAllFiles=true;
 								break;
@@ -75,7 +75,7 @@ namespace ZalveNor {
 
 						hasAccessErrors=false;
 
-						foreach (string location_item in AttachmentList.Items) {
+						foreach (string location_item in MonitoredFolderList.Items) {
 							if (StopRequested) {
 								break;
 							}
@@ -190,8 +190,7 @@ namespace ZalveNor {
 						// is added to tempFiles twice.
 						string[] dir_list = Directory.GetFiles(location_item, "*" + file_extensions[ii]);
 						foreach (string part in dir_list) {
-							string temp = part;
-							tempFiles.Add(temp);
+							tempFiles.Add(part);
 						}
 					} catch {
 						hasAccessErrors=true;
@@ -220,10 +219,10 @@ namespace ZalveNor {
 					excludeFile=true;
 				}
 				if (!excludeFile) {
-					ArchiveItemTag fileInfo = FindFileEntry(full_path);
+					ArchiveItemTag entry = FindFileEntry(full_path);
 
 					// Only files with no archive entry yet are queued.
-					if (fileInfo == null) {
+					if (entry == null) {
 						matchedFiles.Add(full_path);
 					}
 				}

@@ -38,11 +38,11 @@ namespace ZalveNor {
         /// Main Function. Check for other instance first, then start
         /// </summary>
         [STAThread]
-        static void Main(string[] a) {
+        static void Main(string[] args) {
             bool enableAutoMinimize = false;  // minimize app at startup
             bool debugMode = false;
 
-            foreach (string arg in a) {
+            foreach (string arg in args) {
                 if (arg.Equals("/min")) {
                     enableAutoMinimize = true;
                 }
@@ -66,7 +66,7 @@ namespace ZalveNor {
                 }
             }
             Application.Run(new Form1(enableAutoMinimize, debugMode));
-            if ( VerboseLog || LoggingEnabled ) {
+            if ( ExitWithoutConfirm || ShutdownComplete ) {
                 Application.Exit();
             }
         }
@@ -76,14 +76,14 @@ namespace ZalveNor {
         /// Clear the listview and reload it with log entries from the settings structure
         /// </summary>
         public void RefreshLogView() {
-            IgnoreList.Items.Clear();
+            LogListBox.Items.Clear();
             for (int i = 0; i < AppSettings.DS_logEntryList.Count; i++) {
                 string refStr = (string)AppSettings.DS_logEntryList[i];
                 if (logRecentFirstCheckbox.Checked) {
-                    IgnoreList.Items.Insert(0, refStr);
+                    LogListBox.Items.Insert(0, refStr);
                 }
                 else {
-                    IgnoreList.Items.Add(refStr);
+                    LogListBox.Items.Add(refStr);
                 }
             }
         }
@@ -386,11 +386,11 @@ namespace ZalveNor {
             string timeStamp = now.ToShortDateString() + " " + now.ToLongTimeString() + " - ";
             AppSettings.DS_logEntryList.Add(timeStamp + text);
             if (logRecentFirstCheckbox.Checked) {
-                IgnoreList.Items.Insert(0, timeStamp + text);
-                if (DescriptionBox.Text.Length > 0) {
+                LogListBox.Items.Insert(0, timeStamp + text);
+                if (MaxLogEntriesBox.Text.Length > 0) {
                     try {
-                        while (IgnoreList.Items.Count > int.Parse(DescriptionBox.Text)) {
-                            IgnoreList.Items.RemoveAt(IgnoreList.Items.Count - 1);
+                        while (LogListBox.Items.Count > int.Parse(MaxLogEntriesBox.Text)) {
+                            LogListBox.Items.RemoveAt(LogListBox.Items.Count - 1);
                             AppSettings.DS_logEntryList.RemoveAt(0);
                         }
                     }
@@ -399,10 +399,10 @@ namespace ZalveNor {
                 }
             }
             else {
-                IgnoreList.Items.Add(timeStamp + text);
+                LogListBox.Items.Add(timeStamp + text);
                 int maxEntries;
-                while (int.TryParse(DescriptionBox.Text, out maxEntries) && IgnoreList.Items.Count > maxEntries) {
-                    IgnoreList.Items.RemoveAt(0);
+                while (int.TryParse(MaxLogEntriesBox.Text, out maxEntries) && LogListBox.Items.Count > maxEntries) {
+                    LogListBox.Items.RemoveAt(0);
                     AppSettings.DS_logEntryList.RemoveAt(0);
                 }
             }
@@ -445,7 +445,7 @@ namespace ZalveNor {
                     Invoke((MethodInvoker)delegate {
                         StatusLabel.ForeColor = Color.OrangeRed;
                         StatusLabel.Text = "DISABLED - NO DESTINATIONS";
-                        AutoAddCheckBox.Enabled = false;
+                        ShieldCheckBox.Enabled = false;
                     });
                     ShowNotification("ZalveNor Notification", "ZalveNor cannot protect your documents because there are no archive destination folders defined. Please go to the Options tab and add at least one destination folder");
                 }
@@ -463,7 +463,7 @@ namespace ZalveNor {
                         ActionQueue.enqueue(new FtpOperation(ActionDeletePending, null));
                     }
                 }
-                if (AutoAddCheckBox.Checked && Archive != null) {
+                if (ShieldCheckBox.Checked && Archive != null) {
                     int hours = secondsToNextCheck / 3600;
                     int minutes = (secondsToNextCheck - hours * 3600) / 60;
                     int seconds = secondsToNextCheck % 60;
@@ -518,13 +518,13 @@ namespace ZalveNor {
         /// </summary>
         private void ComputeCheckInterval() {
             int interval = int.Parse(AppSettings.DS_sInterval);
-            if (ViewComboBox.SelectedIndex == 0) {
+            if (IntervalUnitComboBox.SelectedIndex == 0) {
                 secondsToNextCheck = interval;
             }
-            else if (ViewComboBox.SelectedIndex == 1) {
+            else if (IntervalUnitComboBox.SelectedIndex == 1) {
                 secondsToNextCheck = interval * 60;
             }
-            else if (ViewComboBox.SelectedIndex == 2) {
+            else if (IntervalUnitComboBox.SelectedIndex == 2) {
                 secondsToNextCheck = interval * 3600;
             }
         }
@@ -629,7 +629,7 @@ namespace ZalveNor {
             DocumentPanel.Invalidate();
             // Shielding is offered only once there is a primary archive.
             if (Archive != null) {
-                AutoAddCheckBox.Enabled = true;
+                ShieldCheckBox.Enabled = true;
                 StatusLabel.ForeColor = Color.LightGreen;
             }
             SaveSettings();
@@ -652,7 +652,7 @@ namespace ZalveNor {
                     AppSettings.DS_iColWidth6 = FileListView.Columns[6].Width;
                     AppSettings.DS_iColWidth7 = FileListView.Columns[7].Width;
                     IFormatter formatter = new BinaryFormatter();
-                    Stream stream = new FileStream(System.IO.Path.Combine(DebugFolder, "dsdata2.bin"), FileMode.Create, FileAccess.Write, FileShare.None);
+                    Stream stream = new FileStream(System.IO.Path.Combine(DataFolder, "dsdata2.bin"), FileMode.Create, FileAccess.Write, FileShare.None);
                     formatter.Serialize(stream, AppSettings);
                     stream.Close();
                 }
@@ -709,7 +709,7 @@ namespace ZalveNor {
                 }
             }
             WriteDebugLog("Exit app thread - finished");
-            LoggingEnabled = true;
+            ShutdownComplete = true;
             // The tray icon goes and Exit runs on the window's own thread, which owns the message
             // loop (if it still runs) and the icon.
             if (IsHandleCreated) BeginInvoke((MethodInvoker)delegate { trayIcon.Visible = false; trayIcon.Icon = null; Application.Exit(); });
@@ -722,9 +722,9 @@ namespace ZalveNor {
         /// <param name="e"></param>
         private void HandleFormClosing(object sender, System.ComponentModel.CancelEventArgs e) {
             // skip confirmation stuff if app is exiting on its own
-            if ( !LoggingEnabled ) {
+            if ( !ShutdownComplete ) {
                 DialogResult result;
-                if ( !VerboseLog ) {
+                if ( !ExitWithoutConfirm ) {
                     if ( !bEndingSession ) {
                         result = MessageBox.Show(null, "If you exit ZalveNor, your documents will no longer be protected\nand will be vulnerable to accidental erasure/overwrite.\n\nAre you sure you want to exit?", "Exit ZalveNor", MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation);
                         if (!result.Equals(DialogResult.Yes) ) {
@@ -734,8 +734,8 @@ namespace ZalveNor {
                     }
                 }
                 StatusMessage = "Exiting ZalveNor...";
-                ExtractThread = new Thread(new ThreadStart(exitUpdateThreadRun));
-                ExtractThread.Start();
+                StatusThread = new Thread(new ThreadStart(exitUpdateThreadRun));
+                StatusThread.Start();
                 StopRequested = true;
                 if ( ActionQueue != null ) 
                     ActionQueue.enqueue(new FtpOperation(ActionStopAll, null));
@@ -753,8 +753,8 @@ namespace ZalveNor {
         private void ApplyIntervalText(object sender, System.EventArgs e) {
             // Only a whole number greater than zero is saved.
             int interval;
-            if (int.TryParse(NameTextBox.Text, out interval) && interval > 0) {
-                AppSettings.DS_sInterval = NameTextBox.Text;
+            if (int.TryParse(IntervalTextBox.Text, out interval) && interval > 0) {
+                AppSettings.DS_sInterval = IntervalTextBox.Text;
                 ComputeCheckInterval();
                 SaveSettings();
             }
@@ -764,7 +764,7 @@ namespace ZalveNor {
         /// User changed folder check frequency index
         /// </summary>
         private void ApplyIntervalIndex(object sender, System.EventArgs e) {
-            AppSettings.DS_iIntervalIndex = ViewComboBox.SelectedIndex;
+            AppSettings.DS_iIntervalIndex = IntervalUnitComboBox.SelectedIndex;
             ComputeCheckInterval();
             SaveSettings();
         }
@@ -839,7 +839,7 @@ namespace ZalveNor {
             DialogResult result = MessageBox.Show("Are you sure you want to clear the activity log?", "Clear Activity Log", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
             if (result.Equals(DialogResult.No))
                 return;
-            IgnoreList.Items.Clear();
+            LogListBox.Items.Clear();
             AppSettings.DS_logEntryList.Clear();   // delete settings too
             SaveSettings();
         }
@@ -871,14 +871,14 @@ namespace ZalveNor {
         /// Handle user changing max number of log entries recorded.
         /// </summary>
         private void ApplyMaxLogEntries(object sender, System.EventArgs e) {
-            if (DescriptionBox.Text.Length > 0) {
+            if (MaxLogEntriesBox.Text.Length > 0) {
                 try {
-                    int i = int.Parse(DescriptionBox.Text);                    
+                    int i = int.Parse(MaxLogEntriesBox.Text);                    
                     AppSettings.DS_iMaxLogEntries = i;
                     SaveSettings();
                 }
                 catch (System.Exception) {
-                    DescriptionBox.Text = "" + AppSettings.DS_iMaxLogEntries;  // revert, data in box is bad
+                    MaxLogEntriesBox.Text = "" + AppSettings.DS_iMaxLogEntries;  // revert, data in box is bad
                 }
             }
             return;
@@ -895,8 +895,8 @@ namespace ZalveNor {
             if (!HasArchiveLoaded())
                 return;
 
-            progressForm = new ArchiveOptionsForm(this);
-            progressForm.ShowDialog();
+            optionsForm = new ArchiveOptionsForm(this);
+            optionsForm.ShowDialog();
             RefreshFileSizes();
         }
         
@@ -908,7 +908,7 @@ namespace ZalveNor {
             DialogResult result;
 
             result = DialogResult.None;
-            if (!AutoAddCheckBox.Checked) {
+            if (!ShieldCheckBox.Checked) {
                 if ( (overflowForm == null) || !overflowForm.Visible ) {
                     result = MessageBox.Show(null, "If you disable ZalveNor, your documents will no longer be protected\nand will be vulnerable to accidental erasure/overwrite.\n\nAre you sure you want to disable?", "Warning", MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation);
                 }
@@ -920,7 +920,7 @@ namespace ZalveNor {
                         addToLog("Shielding DISABLED by user");
                 }
                 else {
-                    AutoAddCheckBox.Checked = true;    // user answered No, stays enabled
+                    ShieldCheckBox.Checked = true;    // user answered No, stays enabled
                 }
             }
             else {
@@ -931,10 +931,10 @@ namespace ZalveNor {
             if (Archive != null) {
                 long diskLimitBytes = int.Parse(AppSettings.DS_sDiskLimitSpace) * 1024L * 1024L;
                 
-                float pct = (float)(Archive.TotalSize * 100L) / (float)diskLimitBytes;
+                float pct = (float)(Archive.TotalSize * 100L) / diskLimitBytes;
                 int ipct = (int)pct;
                 UpdateTrayText(ipct);
-                AppSettings.DS_bEnabled = AutoAddCheckBox.Checked;
+                AppSettings.DS_bEnabled = ShieldCheckBox.Checked;
                 SaveSettings();
             }
             

@@ -16,7 +16,7 @@ namespace ZalveNor
         // All change-checked status settings are now saved
         private void UpdateDiskUsageAndTray(object sender, System.EventArgs e)
         {
-            if (OptionEnableAuto.Checked)
+            if (OptionSysTray.Checked)
             {
                 TrayIcon.Visible = true;
             }
@@ -36,7 +36,7 @@ namespace ZalveNor
                     UpdateTrayText((int)percent);
 
                 // set other values
-                AppSettings.DS_bSysTray = OptionEnableAuto.Checked;
+                AppSettings.DS_bSysTray = OptionSysTray.Checked;
 
                 // save settings
                 SaveSettings();
@@ -101,9 +101,9 @@ namespace ZalveNor
                     brush = new SolidBrush(Color.Red);
 
                 e.Graphics.FillRectangle(brush, 0, 0, max, height);
-                float fo= ((float) Archive.LengthInBytes) / ((float) (1024*1024));
+                float sizeMb= ((float) Archive.LengthInBytes) / (1024*1024);
                 Font font = new Font("Arial",8,FontStyle.Bold);
-                e.Graphics.DrawString(((int)percent) + "%  (" + String.Format("{0:f}",fo) + " Mb)", 
+                e.Graphics.DrawString(((int)percent) + "%  (" + String.Format("{0:f}",sizeMb) + " Mb)", 
                     font, fontBrush, fontStart, 0);
 
                 brush.Dispose();
@@ -119,7 +119,7 @@ namespace ZalveNor
 
         private void UpdateTrayText(int i)
         {
-            if (AutoAddCheckBox.Checked)
+            if (ShieldCheckBox.Checked)
                 TrayIcon.Text = "ZalveNor (Active)" + Environment.NewLine + "Archive at " + i + "%";
             else
                 TrayIcon.Text = "ZalveNor (Disabled)" + Environment.NewLine + "Archive at " + i + "%";
@@ -128,8 +128,8 @@ namespace ZalveNor
 		private void LayoutControlsOnResize(object sender, System.EventArgs e)
         {
             ActivityBox.Width = this.Width - (75 + FTPBox.Width);
-            RemoveButton.Location = new Point(ActivityBox.Location.X + ActivityBox.Width + 15, ActivityBox.Location.Y + 6);
-            FTPBox.Location = new Point(RemoveButton.Location.X + 30, RemoveButton.Location.Y - 5);
+            FtpLabel.Location = new Point(ActivityBox.Location.X + ActivityBox.Width + 15, ActivityBox.Location.Y + 6);
+            FTPBox.Location = new Point(FtpLabel.Location.X + 30, FtpLabel.Location.Y - 5);
 
             if (AppSettings != null)
             {
@@ -162,9 +162,9 @@ namespace ZalveNor
         {
             // Only a whole number greater than zero is saved.
             int limit;
-            if (int.TryParse(PathTextBox.Text, out limit) && limit > 0)
+            if (int.TryParse(DiskLimitTextBox.Text, out limit) && limit > 0)
             {
-                AppSettings.DS_sDiskLimitSpace = PathTextBox.Text;
+                AppSettings.DS_sDiskLimitSpace = DiskLimitTextBox.Text;
                 SaveSettings();
             }
         }
@@ -174,9 +174,9 @@ namespace ZalveNor
         {
 			// Only a whole number is saved.
 			int days;
-			if (int.TryParse(LogTextBox.Text, out days))
+			if (int.TryParse(NumDaysTextBox.Text, out days))
 			{
-				AppSettings.DS_sNumDays = LogTextBox.Text;
+				AppSettings.DS_sNumDays = NumDaysTextBox.Text;
 				SaveSettings();
             }
         }
@@ -211,7 +211,7 @@ namespace ZalveNor
                 this.WindowState = FormWindowState.Minimized;
         }
 
-        private void OnRefreshClick(object sender, System.EventArgs e)
+        private void OnShowDetailsClick(object sender, System.EventArgs e)
         {
             ShowSelectedFileDetails(null, null);
         }
@@ -268,8 +268,8 @@ namespace ZalveNor
 			}
 			if ((UnlockedKey==null) && (AppSettings.DS_bArrPasswordHash.Length>0))
 			{
-                PasswordDialog epwd = new PasswordDialog(this);
-                DialogResult result = epwd.ShowDialog();
+                PasswordDialog passwordDlg = new PasswordDialog(this);
+                DialogResult result = passwordDlg.ShowDialog();
                 if (!result.Equals(DialogResult.OK))
 				{
 					return;
@@ -290,7 +290,7 @@ namespace ZalveNor
 			}
 		}
 
-        private void OnSecondaryDocumentAction(object sender, EventArgs e)
+        private void OnDeactivateDocumentsClick(object sender, EventArgs e)
         {
 			if (!this.HasArchiveLoaded())
 			{
@@ -298,8 +298,8 @@ namespace ZalveNor
 			}
 			if ((UnlockedKey==null) && (AppSettings.DS_bArrPasswordHash.Length>0))
 			{
-                PasswordDialog epwd = new PasswordDialog(this);
-                DialogResult result = epwd.ShowDialog();
+                PasswordDialog passwordDlg = new PasswordDialog(this);
+                DialogResult result = passwordDlg.ShowDialog();
                 if (!result.Equals(DialogResult.OK))
 				{
 					return;
@@ -315,7 +315,7 @@ namespace ZalveNor
 		{
 		}
 
-		private void OnRefreshButtonClick(object sender, EventArgs e)
+		private void OnDetailsButtonClick(object sender, EventArgs e)
 		{
 			ShowSelectedFileDetails(sender,e);
 		}
@@ -325,7 +325,7 @@ namespace ZalveNor
 			OnRemoveDocumentsClick(sender,e);
 		}
 
-		private void OnCommandButtonClick(object sender, EventArgs e)
+		private void OnSettingsButtonClick(object sender, EventArgs e)
 		{
 			OpenSettingsDialog(sender,e);
 		}
@@ -346,15 +346,15 @@ namespace ZalveNor
 
 		private void OnDeactivateButtonClick(object sender, EventArgs e)
 		{
-			this.OnSecondaryDocumentAction(sender,e);
+			this.OnDeactivateDocumentsClick(sender,e);
 		}
 
-		private void OnForwardCommandClick(object sender, EventArgs e)
+		private void OnAddDocumentButtonClick(object sender, EventArgs e)
 		{
 			this.AddSingleDocument(sender,e);
 		}
 
-		private void OnForwardSettingsClick(object sender, EventArgs e)
+		private void OnArchiveOptionsButtonClick(object sender, EventArgs e)
 		{
 			this.ShowOptionsDialog(sender,e);
 		}
@@ -374,15 +374,15 @@ namespace ZalveNor
 		// the disk limit text was changed
 		private void OnDiskLimitLeave(object sender, System.EventArgs e)
 		{
-			if (NameTextBox.Text.Length == 0)
-				NameTextBox.Text = AppSettings.DS_sInterval;
+			if (IntervalTextBox.Text.Length == 0)
+				IntervalTextBox.Text = AppSettings.DS_sInterval;
 			try
 			{
-				if (Int32.Parse(PathTextBox.Text) <= 0)
+				if (Int32.Parse(DiskLimitTextBox.Text) <= 0)
 				{
 					throw new FormatException();
 				}
-				AppSettings.DS_sDiskLimitSpace = PathTextBox.Text;
+				AppSettings.DS_sDiskLimitSpace = DiskLimitTextBox.Text;
 				if (IsArchiveOverLimit())
 				{
 					HandleOverflowAction();
@@ -390,7 +390,7 @@ namespace ZalveNor
 			}
 			catch (Exception)
 			{
-				PathTextBox.Text = AppSettings.DS_sDiskLimitSpace;
+				DiskLimitTextBox.Text = AppSettings.DS_sDiskLimitSpace;
 				MessageBox.Show("Invalid entry - must be a number greater than zero","Error",
 					MessageBoxButtons.OK,MessageBoxIcon.Error);
 			}
@@ -438,20 +438,20 @@ namespace ZalveNor
 
 		private void OnIntervalEnter(object sender, System.EventArgs e)
 		{
-			if (NameTextBox.Text.Length == 0)
-				NameTextBox.Text = AppSettings.DS_sInterval;
+			if (IntervalTextBox.Text.Length == 0)
+				IntervalTextBox.Text = AppSettings.DS_sInterval;
 		}
 
 		private void OnNumDaysEnter(object sender, System.EventArgs e)
 		{
-			if (LogTextBox.Text.Length == 0)
-				LogTextBox.Text = AppSettings.DS_sNumDays;
+			if (NumDaysTextBox.Text.Length == 0)
+				NumDaysTextBox.Text = AppSettings.DS_sNumDays;
 		}
 
 		private void OnMaxLogEntriesEnter(object sender, System.EventArgs e)
 		{
-			if (DescriptionBox.Text.Length == 0)
-				DescriptionBox.Text = ""+AppSettings.DS_iMaxLogEntries;
+			if (MaxLogEntriesBox.Text.Length == 0)
+				MaxLogEntriesBox.Text = ""+AppSettings.DS_iMaxLogEntries;
 		}
 
 
@@ -472,8 +472,8 @@ namespace ZalveNor
 			}
 			if ((UnlockedKey==null) && (AppSettings.DS_bArrPasswordHash.Length>0))
 			{
-                PasswordDialog epwd = new PasswordDialog(this);
-                DialogResult result = epwd.ShowDialog();
+                PasswordDialog passwordDlg = new PasswordDialog(this);
+                DialogResult result = passwordDlg.ShowDialog();
                 if (!result.Equals(DialogResult.OK))
 				{
 					return;
@@ -491,17 +491,17 @@ namespace ZalveNor
 		// add a doc type
 		private void OnAddDocumentTypeClick(object sender, System.EventArgs e)
 		{
-			DocTypeForm DTDialog = new DocTypeForm();
-			DialogResult result = DTDialog.ShowDialog();
+			DocTypeForm docTypeDlg = new DocTypeForm();
+			DialogResult result = docTypeDlg.ShowDialog();
 			if (result.Equals(DialogResult.OK))
 			{
-				string str = DTDialog.ExtensionTextBox.Text;
+				string str = docTypeDlg.ExtensionTextBox.Text;
 				if (str==null || str.Length==0)  return;
 				if (!str.StartsWith(".")) str = "."+str;
-				ExcludeList.Items.Add(DTDialog.DescriptionTextBox.Text+" ("+str+")", true);
-				if (!AppSettings.DS_documentTypeList.Contains(DTDialog.DescriptionTextBox.Text+" ("+str+")"))
+				DocumentTypeList.Items.Add(docTypeDlg.DescriptionTextBox.Text+" ("+str+")", true);
+				if (!AppSettings.DS_documentTypeList.Contains(docTypeDlg.DescriptionTextBox.Text+" ("+str+")"))
 				{
-					AppSettings.DS_documentTypeList.Add(DTDialog.DescriptionTextBox.Text+" ("+str+")");
+					AppSettings.DS_documentTypeList.Add(docTypeDlg.DescriptionTextBox.Text+" ("+str+")");
 					AppSettings.DS_bDocumentTypeChecked[AppSettings.DS_documentTypeList.Count-1] = true;
 					SaveSettings();
 				}
@@ -510,10 +510,10 @@ namespace ZalveNor
 
 		private void OnRemoveDocumentTypeClick(object sender, System.EventArgs e)
 		{
-			object obj = ExcludeList.SelectedItem;
-			if ((obj!=null) && (ExcludeList.SelectedIndex!=0))
+			object obj = DocumentTypeList.SelectedItem;
+			if ((obj!=null) && (DocumentTypeList.SelectedIndex!=0))
 			{
-				string str = (string) ExcludeList.SelectedItem;
+				string str = (string) DocumentTypeList.SelectedItem;
 				if (AppSettings.DS_documentTypeList.Contains(str))
 				{
 					// The checked flags are kept by position, so those after the removed type move up one.
@@ -522,20 +522,20 @@ namespace ZalveNor
 					AppSettings.DS_documentTypeList.Remove(str);
 					SaveSettings();
 				}
-				ExcludeList.Items.Remove(str);
+				DocumentTypeList.Items.Remove(str);
 			}
 		}
 
 		private void OnAddMonitoredFolderClick(object sender, System.EventArgs e)
 		{
-			FolderEntryDialog tbDialog = new FolderEntryDialog("Add Monitored Folder","In the field below, enter the name of a folder that ZalveNor will monitor to automatically add documents to the archive");
-			DialogResult result = tbDialog.ShowDialog();
+			FolderEntryDialog folderDlg = new FolderEntryDialog("Add Monitored Folder","In the field below, enter the name of a folder that ZalveNor will monitor to automatically add documents to the archive");
+			DialogResult result = folderDlg.ShowDialog();
 			if (result.Equals(DialogResult.OK))
 			{
-				if (!AppSettings.DS_autoFoldersList.Contains(tbDialog.filename.Text))
+				if (!AppSettings.DS_autoFoldersList.Contains(folderDlg.filename.Text))
 				{
-					AppSettings.DS_autoFoldersList.Add(tbDialog.filename.Text);
-					AttachmentList.Items.Add(tbDialog.filename.Text);
+					AppSettings.DS_autoFoldersList.Add(folderDlg.filename.Text);
+					MonitoredFolderList.Items.Add(folderDlg.filename.Text);
 					SaveSettings();
 				}
 			}
@@ -543,14 +543,14 @@ namespace ZalveNor
 
 		private void OnRemoveMonitoredFolderClick(object sender, System.EventArgs e)
 		{
-			string str = (string) AttachmentList.SelectedItem;
+			string str = (string) MonitoredFolderList.SelectedItem;
 			if (str != null)
 			{
 				if (AppSettings.DS_autoFoldersList.Contains(str))
 				{
 					AppSettings.DS_autoFoldersList.Remove(str);
 				}
-				AttachmentList.Items.Remove(str);
+				MonitoredFolderList.Items.Remove(str);
 				SaveSettings();
 			}
 		}
@@ -564,14 +564,14 @@ namespace ZalveNor
 				OptionAutoFolderAdd.Enabled = true;
 				OptionAutoFolderView.Enabled = true;
 				OptionAutoFolderExclude.Enabled = true;
-				ScheduleList.Enabled = true;
+				ExcludedFolderList.Enabled = true;
 			}
 			else
 			{
 				OptionAutoFolderAdd.Enabled = false;
 				OptionAutoFolderView.Enabled = false;
 				OptionAutoFolderExclude.Enabled = false;
-				ScheduleList.Enabled = false;
+				ExcludedFolderList.Enabled = false;
 			}
 			SaveSettings();
 		}
@@ -609,7 +609,7 @@ namespace ZalveNor
 
 		private void OnNotifyOverflowChanged(object sender, System.EventArgs e)
 		{
-			AppSettings.DS_bNotifyOverflow = OptionShowBalloon.Checked;
+			AppSettings.DS_bNotifyOverflow = OptionNotifyOverflow.Checked;
 			SaveSettings();
 		}
 
@@ -638,46 +638,46 @@ namespace ZalveNor
 		private void OnApplyPasswordClick(object sender, System.EventArgs e)
 		{
 			MD5 md5 = MD5.Create();
-			if (NotesBox.Text.Equals(TitleBox.Text) &&
-				NotesBox.Text.Equals(SubjectBox.Text))
+			if (NewPasswordBox.Text.Equals(ConfirmNewPasswordBox.Text) &&
+				NewPasswordBox.Text.Equals(CurrentPasswordBox.Text))
 				return;
-			if ((SubjectBox.Text.Length == 0) && (AppSettings.DS_bArrPasswordHash.Length != 0) 
-				|| (SubjectBox.Text.Length != 0) && (AppSettings.DS_bArrPasswordHash.Length == 0))
+			if ((CurrentPasswordBox.Text.Length == 0) && (AppSettings.DS_bArrPasswordHash.Length != 0) 
+				|| (CurrentPasswordBox.Text.Length != 0) && (AppSettings.DS_bArrPasswordHash.Length == 0))
 			{
 				MessageBox.Show("Sorry, incorrect password","Apply Password",
 					MessageBoxButtons.OK,MessageBoxIcon.Warning);
 				return;
 			}
 			byte[] oldHash = AppSettings.DS_bArrPasswordHash;
-			byte[] oldHashToCompare = md5.ComputeHash(Encoding.GetEncoding(1252).GetBytes(SubjectBox.Text));
+			byte[] oldHashToCompare = md5.ComputeHash(Encoding.GetEncoding(1252).GetBytes(CurrentPasswordBox.Text));
 			if ( (!AreHashesEqual(oldHash,oldHashToCompare)) && (AppSettings.DS_bArrPasswordHash.Length!=0) )
 			{
 				MessageBox.Show("Sorry, incorrect password","Apply Password",
 					MessageBoxButtons.OK,MessageBoxIcon.Warning);
 				return;
 			}
-			else if (NotesBox.Text != TitleBox.Text)
+			else if (NewPasswordBox.Text != ConfirmNewPasswordBox.Text)
 			{
 				MessageBox.Show("New passwords don't match","Apply Password",
 					MessageBoxButtons.OK,MessageBoxIcon.Warning);
 				return;
 			}
-			oldPasswordHash = AppSettings.DS_bArrPasswordHash;
-			if (NotesBox.Text.Length == 0)
+			PreviousPasswordHash = AppSettings.DS_bArrPasswordHash;
+			if (NewPasswordBox.Text.Length == 0)
 			{
-				newPasswordHash = new byte[0];
+				NewPasswordHash = new byte[0];
 				AppSettings.DS_bArrPasswordHash = new byte[0];
 				Archive.PrintArchive(false);
 			}
 			else
 			{
-				newPasswordHash = md5.ComputeHash(Encoding.GetEncoding(1252).GetBytes(NotesBox.Text));
-				AppSettings.DS_bArrPasswordHash = newPasswordHash;
+				NewPasswordHash = md5.ComputeHash(Encoding.GetEncoding(1252).GetBytes(NewPasswordBox.Text));
+				AppSettings.DS_bArrPasswordHash = NewPasswordHash;
 				Archive.PrintArchive(true);
 			}
-			NotesBox.Text="";
-			TitleBox.Text="";
-			SubjectBox.Text="";
+			NewPasswordBox.Text="";
+			ConfirmNewPasswordBox.Text="";
+			CurrentPasswordBox.Text="";
 			SaveSettings();
 			writeToLog("Password reset successfully");
 						
@@ -689,7 +689,7 @@ namespace ZalveNor
 
 		private void OnEmailChanged(object sender, System.EventArgs e)
 		{
-			AppSettings.DS_sEmail = SearchTextBox.Text;
+			AppSettings.DS_sEmail = EmailTextBox.Text;
 			SaveSettings();
 		}
 
@@ -702,7 +702,7 @@ namespace ZalveNor
 
 		private void OnSmtpServerChanged(object sender, System.EventArgs e)
 		{
-			AppSettings.DS_sSMTPServer = AuthorBox.Text;
+			AppSettings.DS_sSMTPServer = SmtpServerBox.Text;
 			SaveSettings();
 		}
 
@@ -731,7 +731,7 @@ namespace ZalveNor
 
 		private void OnSnapshotLimitChanged(object sender, System.EventArgs e)
 		{
-			switch (KindComboBox.SelectedIndex)
+			switch (SnapshotLimitComboBox.SelectedIndex)
 			{
 				case 0: AppSettings.DS_iSnapshotLimit = 0;
 					break;
@@ -783,15 +783,15 @@ namespace ZalveNor
 
 		private void OnAddExcludedFolderClick(object sender, System.EventArgs e)
 		{
-			FolderEntryDialog tbDialog = new FolderEntryDialog("Add Excluded Folder","In the field below, enter the name of a folder that ZalveNor will exclude when automatically adding documents to the archive");
-			DialogResult result = tbDialog.ShowDialog();
+			FolderEntryDialog folderDlg = new FolderEntryDialog("Add Excluded Folder","In the field below, enter the name of a folder that ZalveNor will exclude when automatically adding documents to the archive");
+			DialogResult result = folderDlg.ShowDialog();
 			if (result.Equals(DialogResult.OK))
 			{
-				string folder = tbDialog.filename.Text.ToLower();
+				string folder = folderDlg.filename.Text.ToLower();
 				if (!AppSettings.DS_autoExcludeFoldersList.Contains(folder))
 				{
 					AppSettings.DS_autoExcludeFoldersList.Add(folder);
-					ScheduleList.Items.Add(folder);
+					ExcludedFolderList.Items.Add(folder);
 					SaveSettings();
 				}
 			}
@@ -799,14 +799,14 @@ namespace ZalveNor
 
 		private void OnRemoveExcludedFolderClick(object sender, System.EventArgs e)
 		{
-			string str = (string) ScheduleList.SelectedItem;
+			string str = (string) ExcludedFolderList.SelectedItem;
 			if (str != null)
 			{
 				if (AppSettings.DS_autoExcludeFoldersList.Contains(str))
 				{
 					AppSettings.DS_autoExcludeFoldersList.Remove(str);
 				}
-				ScheduleList.Items.Remove(str);
+				ExcludedFolderList.Items.Remove(str);
 				SaveSettings();
 			}
 		}
@@ -840,7 +840,7 @@ namespace ZalveNor
 				ftpClientMan.UploadFTP(ftpTempPath,Path.Combine(destDir,tmpFile));
 				ftpOperationString = "Uploading";
 				FTPPercent = 0;
-				totalDownloaded = 0;
+				totalTransferred = 0;
 				bool abortFlag = false;
 				while (true)
 				{
@@ -849,11 +849,11 @@ namespace ZalveNor
 						abortFlag = true;
 						break;
 					}
-					long bytesDownloaded = ftpClientMan.UploadOneK();
-					totalDownloaded += bytesDownloaded;
-					FTPPercent = (int)((totalDownloaded * 100)/localFile.Length);
+					long bytesUploaded = ftpClientMan.UploadOneK();
+					totalTransferred += bytesUploaded;
+					FTPPercent = (int)((totalTransferred * 100)/localFile.Length);
 					FTPBox.Invalidate();
-					if (bytesDownloaded <= 0)
+					if (bytesUploaded <= 0)
 						break;
 				}
 				if (!abortFlag)
@@ -870,8 +870,8 @@ namespace ZalveNor
 					writeToLog("FTP upload finished without errors");
 					StatusMessage = "ZalveNor FTP upload complete";
 				}
-				ExtractThread = new Thread(new ThreadStart(this.BackgroundTask));
-				ExtractThread.Start();
+				StatusThread = new Thread(new ThreadStart(this.BackgroundTask));
+				StatusThread.Start();
 			}
 			catch (Exception ex)
 			{
@@ -906,8 +906,8 @@ namespace ZalveNor
 				ftpClientMan.FTPDisconnect();
 				writeToLog("Archive on FTP server deleted");
 				StatusMessage = "ZalveNor FTP deletion complete";
-				ExtractThread = new Thread(new ThreadStart(this.BackgroundTask));
-				ExtractThread.Start();
+				StatusThread = new Thread(new ThreadStart(this.BackgroundTask));
+				StatusThread.Start();
 			}
 			catch (Exception ex)
 			{
@@ -941,7 +941,7 @@ namespace ZalveNor
 				ftpClientMan.DownloadFTP(Path.Combine(destDir,"docshld2.dsv"),ftpTempPath);
 				ftpOperationString = "Downloading";
 				FTPPercent = 0;
-				totalDownloaded = 0;
+				totalTransferred = 0;
 				bool abortFlag = false;
 				while (true)
 				{
@@ -951,8 +951,8 @@ namespace ZalveNor
 						break;
 					}
 					long bytesDownloaded = ftpClientMan.DownloadOneK();
-					totalDownloaded += bytesDownloaded;
-					FTPPercent = (int)((totalDownloaded * 100)/byteSize);
+					totalTransferred += bytesDownloaded;
+					FTPPercent = (int)((totalTransferred * 100)/byteSize);
 					FTPBox.Invalidate();
 					if (bytesDownloaded <= 0)
 						break;
@@ -976,8 +976,8 @@ namespace ZalveNor
 					writeToLog("FTP download finished without errors");
 					StatusMessage = "ZalveNor FTP download complete";
 				}
-				ExtractThread = new Thread(new ThreadStart(this.BackgroundTask));
-				ExtractThread.Start();
+				StatusThread = new Thread(new ThreadStart(this.BackgroundTask));
+				StatusThread.Start();
 			}
 			catch (Exception ex)
 			{
@@ -1013,7 +1013,7 @@ namespace ZalveNor
 			AppSettings.DS_sFtpUsername = UserNameBox.Text;
 			AppSettings.DS_iFtpAutoPref = AutoFtpCombo.SelectedIndex;
 			AppSettings.DS_iFtpAutoHour = AutoHourCombo.SelectedIndex;
-			AppSettings.DS_sFtpFolder = FooterBox.Text;
+			AppSettings.DS_sFtpFolder = FtpFolderBox.Text;
 			AppSettings.DS_bArrFtpPassword = Encoding.GetEncoding(1252).GetBytes(PasswordBox.Text);
 			PasswordBox.Text = "";
 			ConfirmBox.Text = "";

@@ -14,8 +14,8 @@ namespace ZalveNor
 {
 	public partial class Form1 : System.Windows.Forms.Form
 	{
-		public static bool VerboseLog = false;
-		public static bool LoggingEnabled = false;
+		public static bool ExitWithoutConfirm = false;
+		public static bool ShutdownComplete = false;
 
 		/// <summary>
 		/// Needs an archive loaded and FTP credentials set. The upload runs on the queue consumer;
@@ -35,8 +35,8 @@ namespace ZalveNor
 			else if (!FtpBusy)
 			{
 				StatusMessage = "ZalveNor starting FTP upload...";
-				ExtractThread = new Thread(new ThreadStart(DisplayStatus));
-				ExtractThread.Start();
+				StatusThread = new Thread(new ThreadStart(DisplayStatus));
+				StatusThread.Start();
 
 				LogEntry("User initiated an FTP upload");
 				// The upload goes through ActionQueue, so it runs after any work already queued.
@@ -171,7 +171,7 @@ namespace ZalveNor
 
 		private void RemoveSelectedItem(object sender, EventArgs e)
 		{
-			string item = (string)SelectedFilesList.SelectedItem;
+			string item = (string)WildcardList.SelectedItem;
 
 		    if (item != null) 
 			{
@@ -180,10 +180,10 @@ namespace ZalveNor
 				if (AppSettings.autoWildcardList.Contains(item))
 											AppSettings.autoWildcardList.Remove(item);
 
-				SelectedFilesList.Items.Remove(item);
+				WildcardList.Items.Remove(item);
 				// After a removal the first entry is reselected, but only when entries remain.
-				if (SelectedFilesList.Items.Count > 0)
-					SelectedFilesList.SelectedIndex = 0;
+				if (WildcardList.Items.Count > 0)
+					WildcardList.SelectedIndex = 0;
 
 				SaveSettings();
 	               
@@ -202,14 +202,14 @@ namespace ZalveNor
 				if (!AppSettings.autoWildcardList.Contains(frm.ItemText))
 				{
 					AppSettings.autoWildcardList.Add(frm.ItemText);
-					SelectedFilesList.Items.Add(frm.ItemText);
+					WildcardList.Items.Add(frm.ItemText);
 					SaveSettings();
 				}
 
 			}
 		}
 
-		private void ToggleFlagOnClick(object sender, MouseEventArgs e)
+		private void ClearHoverOnClick(object sender, MouseEventArgs e)
 		{
 			ListViewItem item = FileListView.GetItemAt(e.X, e.Y);
 
@@ -435,8 +435,8 @@ namespace ZalveNor
                     }
 
 					StatusMessage = "ZalveNor starting FTP download...";
-					ExtractThread = new Thread(new ThreadStart(DisplayStatus));
-					ExtractThread.Start();
+					StatusThread = new Thread(new ThreadStart(DisplayStatus));
+					StatusThread.Start();
 
 					try
 					{
@@ -529,8 +529,8 @@ namespace ZalveNor
 					if (!FtpBusy)
 					{
 						StatusMessage = "Deleting ZalveNor FTP archive...";
-						ExtractThread = new Thread(new ThreadStart(DisplayStatus));
-						ExtractThread.Start();
+						StatusThread = new Thread(new ThreadStart(DisplayStatus));
+						StatusThread.Start();
 
 	                    ActionQueue.Enqueue(new FtpOperation(FtpOperation.DeleteArchive, null));
 					}
@@ -557,10 +557,10 @@ namespace ZalveNor
 
 		private void ApplyForeColor(Color c)
 		{
-			Control[] fields = { DestinationListBox, NameTextBox, ViewComboBox, IgnoreList, PathTextBox, DescriptionBox,
-				FileListView, LogTextBox, AttachmentList, ExcludeList, NotesBox, TitleBox, SearchTextBox, AuthorBox,
-				SubjectBox, KindComboBox, AutoFtpCombo, ConfirmBox, PasswordBox, FtpServerBox, UserNameBox,
-				ScheduleList, AutoHourCombo, SelectedFilesList, FooterBox, MaxSizeBox };
+			Control[] fields = { DestinationListBox, IntervalTextBox, IntervalUnitComboBox, LogListBox, DiskLimitTextBox, MaxLogEntriesBox,
+				FileListView, NumDaysTextBox, MonitoredFolderList, DocumentTypeList, NewPasswordBox, ConfirmNewPasswordBox, EmailTextBox, SmtpServerBox,
+				CurrentPasswordBox, SnapshotLimitComboBox, AutoFtpCombo, ConfirmBox, PasswordBox, FtpServerBox, UserNameBox,
+				ExcludedFolderList, AutoHourCombo, WildcardList, FtpFolderBox, MaxSizeBox };
 
 			foreach (Control field in fields)
 				field.ForeColor = c;
@@ -568,10 +568,10 @@ namespace ZalveNor
 
 		private void ApplyBackColor(Color c)
 		{
-			Control[] fields = { DestinationListBox, NameTextBox, ViewComboBox, IgnoreList, PathTextBox, DescriptionBox,
-				FileListView, LogTextBox, AttachmentList, ExcludeList, NotesBox, TitleBox, SearchTextBox, AuthorBox,
-				SubjectBox, KindComboBox, AutoFtpCombo, ConfirmBox, PasswordBox, FtpServerBox, UserNameBox,
-				ScheduleList, AutoHourCombo, SelectedFilesList, FooterBox, MaxSizeBox };
+			Control[] fields = { DestinationListBox, IntervalTextBox, IntervalUnitComboBox, LogListBox, DiskLimitTextBox, MaxLogEntriesBox,
+				FileListView, NumDaysTextBox, MonitoredFolderList, DocumentTypeList, NewPasswordBox, ConfirmNewPasswordBox, EmailTextBox, SmtpServerBox,
+				CurrentPasswordBox, SnapshotLimitComboBox, AutoFtpCombo, ConfirmBox, PasswordBox, FtpServerBox, UserNameBox,
+				ExcludedFolderList, AutoHourCombo, WildcardList, FtpFolderBox, MaxSizeBox };
 
 			foreach (Control field in fields)
 				field.BackColor = c;
@@ -605,7 +605,7 @@ namespace ZalveNor
 
 		private void FileDragEnter(object sender, DragEventArgs e)
 		{
-			if (!AutoAddCheckBox.Checked)
+			if (!ShieldCheckBox.Checked)
 			{
 				e.Effect = DragDropEffects.None;
 			}
@@ -728,9 +728,9 @@ namespace ZalveNor
 				{
 					this.DebugMode = true;
 
-					FileStream newStream = File.Create(Path.Combine(DebugFolder, "dsdebug.txt"));
+					FileStream newStream = File.Create(Path.Combine(DataFolder, "dsdebug.txt"));
 					newStream.Close();
-					MessageBox.Show("Debug mode ON.  Debug file created in " + Path.Combine(DebugFolder, "dsdebug.txt"));
+					MessageBox.Show("Debug mode ON.  Debug file created in " + Path.Combine(DataFolder, "dsdebug.txt"));
 				}
 			}
 		}

@@ -16,7 +16,7 @@ namespace ZalveNor
 	public partial class Form1 : System.Windows.Forms.Form
 	{
 
-        public System.Windows.Forms.CheckBox AutoAddCheckBox;
+        public System.Windows.Forms.CheckBox ShieldCheckBox;
         private System.Windows.Forms.ListBox DestinationListBox;
         private System.Windows.Forms.Label StatusLabel;
         private Boolean dragDropFailed;
@@ -32,11 +32,11 @@ namespace ZalveNor
         public String CurrentVersion;
         public Boolean IsProcessing;
         private byte[] wipeBuffer;
-        public Thread ExtractThread;
+        public Thread StatusThread;
         private String removedDestination;
         private int removedDestinationIndex;
         private Boolean deleteArchiveFile;
-        private ArchiveOptionsForm progressForm;
+        private ArchiveOptionsForm optionsForm;
         public String StatusMessage;
         public Thread DownloadThread;
         public Thread monitorThread;
