@@ -78,11 +78,11 @@ namespace ZalveNor
 			this.colorPanel.Size = new System.Drawing.Size(136, 56);
 			this.colorPanel.TabIndex = 4;
 			// 
-			// selectColorbutton
+			// selectColorButton
 			// 
 			this.selectColorButton.BackColor = System.Drawing.SystemColors.Control;
 			this.selectColorButton.Location = new System.Drawing.Point(21, 15);
-			this.selectColorButton.Name = "selectColorbutton";
+			this.selectColorButton.Name = "selectColorButton";
 			this.selectColorButton.Size = new System.Drawing.Size(91, 23);
 			this.selectColorButton.TabIndex = 6;
 			this.selectColorButton.Text = "Change Color";
@@ -125,7 +125,7 @@ namespace ZalveNor
 			mainForm.markColor = (uint)selectedColor.ToArgb();
 			// The operation carries no data, so the colour must be set on the main form before it
 			// is queued.
-			mainForm.FtpQueue.Enqueue(new FtpOperation(6, null));
+			mainForm.FtpQueue.Enqueue(new FtpOperation(FtpOperation.ColorSelected, null));
 			this.Visible = false;
 		}
 		
@@ -151,7 +151,7 @@ namespace ZalveNor
 			{
 				mainForm.markColor = (uint)selectedColor.ToArgb();
 				mainForm.extensionFilter = extensionForm.SelectedExtension;
-				mainForm.FtpQueue.Enqueue(new FtpOperation(14, null));
+				mainForm.FtpQueue.Enqueue(new FtpOperation(FtpOperation.ColorByExtension, null));
 				if(extensionForm.ApplyToFuture)
 				{
 					// Hashtable.Add throws on an existing key, so the old entry is removed first

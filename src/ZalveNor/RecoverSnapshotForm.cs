@@ -11,9 +11,9 @@ namespace ZalveNor
     /// </summary>
     public class RecoverSnapshotForm : System.Windows.Forms.Form
 	{
-		private System.Windows.Forms.GroupBox                       groupBox1;
+		private System.Windows.Forms.GroupBox                       snapshotsGroupBox;
 		private System.Windows.Forms.ListBox                        snapshotListBox;
-		private System.Windows.Forms.Button                         recoverButton;
+		private System.Windows.Forms.Button                         saveAsButton;
 		private System.Windows.Forms.Button                         closeButton;
 		private System.Windows.Forms.Button                         openButton;
 		private System.Windows.Forms.SaveFileDialog                 saveFileDialog;
@@ -21,10 +21,10 @@ namespace ZalveNor
 		private System.Collections.ArrayList                        timeList;
 		private System.Windows.Forms.Button                         removeButton;
 		private Form1                                               mainForm;
-		private System.Windows.Forms.GroupBox                       groupBox2;
-        private System.Windows.Forms.GroupBox                       groupBox3;
-		private System.Windows.Forms.TextBox                        docNameLabel;
-        private System.Windows.Forms.TextBox                        folderLabel;
+		private System.Windows.Forms.GroupBox                       nameGroupBox;
+        private System.Windows.Forms.GroupBox                       folderGroupBox;
+		private System.Windows.Forms.TextBox                        docNameTextBox;
+        private System.Windows.Forms.TextBox                        folderTextBox;
 		private ProtectedDocumentInfo                               docInfo;
 		private string                                              tempFileName;
 		private System.Threading.Thread                             openThread;
@@ -42,8 +42,8 @@ namespace ZalveNor
             docInfo  = info;
             listItem = info.ListItem;
 
-            docNameLabel.Text = info.sName;
-            folderLabel.Text = info.Folder;
+            docNameTextBox.Text = info.sName;
+            folderTextBox.Text = info.Folder;
 
             // Without an archive, the list is never built, timeList stays null and the list box
             // stays empty.
@@ -65,7 +65,7 @@ namespace ZalveNor
                 timeList.Reverse();
 
             // The group title shows the snapshot count, for example " 3 Available Snapshots ".
-            groupBox1.Text = " " + timeList.Count + " Available Snapshots ";
+            snapshotsGroupBox.Text = " " + timeList.Count + " Available Snapshots ";
 
                 snapshotListBox.Items.Clear();
                 foreach (DateTime time in timeList)
@@ -106,33 +106,33 @@ namespace ZalveNor
 		private void InitializeComponent()
 		{
 			System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(RecoverSnapshotForm));
-			this.groupBox1                      = new System.Windows.Forms.GroupBox();
+			this.snapshotsGroupBox                      = new System.Windows.Forms.GroupBox();
 			this.snapshotListBox                = new System.Windows.Forms.ListBox();
-			this.recoverButton                     = new System.Windows.Forms.Button();
+			this.saveAsButton                     = new System.Windows.Forms.Button();
 			this.closeButton                    = new System.Windows.Forms.Button();
 			this.openButton  = new System.Windows.Forms.Button();
             this.saveFileDialog = new System.Windows.Forms.SaveFileDialog();
 			this.removeButton                   = new System.Windows.Forms.Button();
-            this.groupBox2 = new System.Windows.Forms.GroupBox();
-            this.docNameLabel = new System.Windows.Forms.TextBox();
-            this.groupBox3 = new System.Windows.Forms.GroupBox();
-            this.folderLabel = new System.Windows.Forms.TextBox();
+            this.nameGroupBox = new System.Windows.Forms.GroupBox();
+            this.docNameTextBox = new System.Windows.Forms.TextBox();
+            this.folderGroupBox = new System.Windows.Forms.GroupBox();
+            this.folderTextBox = new System.Windows.Forms.TextBox();
             this.openWithButton = new System.Windows.Forms.Button();
-            this.groupBox1.SuspendLayout();
-            this.groupBox2.SuspendLayout();
-            this.groupBox3.SuspendLayout();
+            this.snapshotsGroupBox.SuspendLayout();
+            this.nameGroupBox.SuspendLayout();
+            this.folderGroupBox.SuspendLayout();
             this.SuspendLayout();
             // 
-            // groupBox1
+            // snapshotsGroupBox
             // 
-            this.groupBox1.Controls.Add(this.snapshotListBox);
-            this.groupBox1.Font = new System.Drawing.Font("Microsoft Sans Serif", 9.75F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
-            this.groupBox1.Location = new System.Drawing.Point(8, 159);
-            this.groupBox1.Name = "groupBox1";
-            this.groupBox1.Size = new System.Drawing.Size(440, 232);
-            this.groupBox1.TabIndex = 1;
-            this.groupBox1.TabStop = false;
-            this.groupBox1.Text = "Available Snapshots";
+            this.snapshotsGroupBox.Controls.Add(this.snapshotListBox);
+            this.snapshotsGroupBox.Font = new System.Drawing.Font("Microsoft Sans Serif", 9.75F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
+            this.snapshotsGroupBox.Location = new System.Drawing.Point(8, 159);
+            this.snapshotsGroupBox.Name = "snapshotsGroupBox";
+            this.snapshotsGroupBox.Size = new System.Drawing.Size(440, 232);
+            this.snapshotsGroupBox.TabIndex = 1;
+            this.snapshotsGroupBox.TabStop = false;
+            this.snapshotsGroupBox.Text = "Available Snapshots";
             // 
             // snapshotListBox
             // 
@@ -145,15 +145,15 @@ namespace ZalveNor
             this.snapshotListBox.TabIndex = 0;
             this.snapshotListBox.DoubleClick += new System.EventHandler(this.snapshotListBox_DoubleClick);
             // 
-            // recoverButton
+            // saveAsButton
             // 
-            this.recoverButton.FlatStyle = System.Windows.Forms.FlatStyle.System;
-            this.recoverButton.Location = new System.Drawing.Point(192, 398);
-            this.recoverButton.Name = "recoverButton";
-            this.recoverButton.Size = new System.Drawing.Size(64, 23);
-            this.recoverButton.TabIndex = 2;
-            this.recoverButton.Text = "Save As";
-            this.recoverButton.Click += new System.EventHandler(this.recoverButton_Click);
+            this.saveAsButton.FlatStyle = System.Windows.Forms.FlatStyle.System;
+            this.saveAsButton.Location = new System.Drawing.Point(192, 398);
+            this.saveAsButton.Name = "saveAsButton";
+            this.saveAsButton.Size = new System.Drawing.Size(64, 23);
+            this.saveAsButton.TabIndex = 2;
+            this.saveAsButton.Text = "Save As";
+            this.saveAsButton.Click += new System.EventHandler(this.saveAsButton_Click);
             // 
             // closeButton
             // 
@@ -170,7 +170,7 @@ namespace ZalveNor
             // 
             this.openButton.FlatStyle = System.Windows.Forms.FlatStyle.System;
             this.openButton.Location = new System.Drawing.Point(8, 398);
-            this.openButton.Name = "button1";
+            this.openButton.Name = "openButton";
             this.openButton.Size = new System.Drawing.Size(75, 23);
             this.openButton.TabIndex = 1;
             this.openButton.Text = "Open";
@@ -186,52 +186,52 @@ namespace ZalveNor
             this.removeButton.Text = "Remove";
             this.removeButton.Click += new System.EventHandler(this.removeButton_Click);
             // 
-            // groupBox2
+            // nameGroupBox
             // 
-            this.groupBox2.Controls.Add(this.docNameLabel);
-            this.groupBox2.Location = new System.Drawing.Point(8, 8);
-            this.groupBox2.Name = "groupBox2";
-            this.groupBox2.Size = new System.Drawing.Size(440, 72);
-            this.groupBox2.TabIndex = 9;
-            this.groupBox2.TabStop = false;
-            this.groupBox2.Text = "Name";
+            this.nameGroupBox.Controls.Add(this.docNameTextBox);
+            this.nameGroupBox.Location = new System.Drawing.Point(8, 8);
+            this.nameGroupBox.Name = "nameGroupBox";
+            this.nameGroupBox.Size = new System.Drawing.Size(440, 72);
+            this.nameGroupBox.TabIndex = 9;
+            this.nameGroupBox.TabStop = false;
+            this.nameGroupBox.Text = "Name";
             // 
-            // docNameLabel
+            // docNameTextBox
             // 
-            this.docNameLabel.BorderStyle = System.Windows.Forms.BorderStyle.None;
+            this.docNameTextBox.BorderStyle = System.Windows.Forms.BorderStyle.None;
 
-            this.docNameLabel.Font = new System.Drawing.Font("Microsoft Sans Serif", 9.75F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
-            this.docNameLabel.Location = new System.Drawing.Point(8, 24);
-            this.docNameLabel.Multiline = true;
-            this.docNameLabel.Name = "docNameLabel";
-            this.docNameLabel.ReadOnly = true;
-            this.docNameLabel.Size = new System.Drawing.Size(424, 40);
-            this.docNameLabel.TabIndex = 1;
-            this.docNameLabel.TabStop = false;
-            this.docNameLabel.TextAlign = System.Windows.Forms.HorizontalAlignment.Center;
+            this.docNameTextBox.Font = new System.Drawing.Font("Microsoft Sans Serif", 9.75F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
+            this.docNameTextBox.Location = new System.Drawing.Point(8, 24);
+            this.docNameTextBox.Multiline = true;
+            this.docNameTextBox.Name = "docNameTextBox";
+            this.docNameTextBox.ReadOnly = true;
+            this.docNameTextBox.Size = new System.Drawing.Size(424, 40);
+            this.docNameTextBox.TabIndex = 1;
+            this.docNameTextBox.TabStop = false;
+            this.docNameTextBox.TextAlign = System.Windows.Forms.HorizontalAlignment.Center;
             // 
-            // groupBox3
+            // folderGroupBox
             // 
-            this.groupBox3.Controls.Add(this.folderLabel);
-            this.groupBox3.Location = new System.Drawing.Point(8, 83);
-            this.groupBox3.Name = "groupBox3";
-            this.groupBox3.Size = new System.Drawing.Size(440, 72);
-            this.groupBox3.TabIndex = 10;
-            this.groupBox3.TabStop = false;
-            this.groupBox3.Text = "Folder";
+            this.folderGroupBox.Controls.Add(this.folderTextBox);
+            this.folderGroupBox.Location = new System.Drawing.Point(8, 83);
+            this.folderGroupBox.Name = "folderGroupBox";
+            this.folderGroupBox.Size = new System.Drawing.Size(440, 72);
+            this.folderGroupBox.TabIndex = 10;
+            this.folderGroupBox.TabStop = false;
+            this.folderGroupBox.Text = "Folder";
             // 
-            // folderLabel
+            // folderTextBox
             // 
-            this.folderLabel.BorderStyle = System.Windows.Forms.BorderStyle.None;
-            this.folderLabel.Font = new System.Drawing.Font("Microsoft Sans Serif", 9.75F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
-            this.folderLabel.Location = new System.Drawing.Point(8, 24);
-            this.folderLabel.Multiline = true;
-            this.folderLabel.Name = "folderLabel";
-            this.folderLabel.ReadOnly = true;
-            this.folderLabel.Size = new System.Drawing.Size(424, 40);
-            this.folderLabel.TabIndex = 2;
-            this.folderLabel.TabStop = false;
-            this.folderLabel.TextAlign = System.Windows.Forms.HorizontalAlignment.Center;
+            this.folderTextBox.BorderStyle = System.Windows.Forms.BorderStyle.None;
+            this.folderTextBox.Font = new System.Drawing.Font("Microsoft Sans Serif", 9.75F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
+            this.folderTextBox.Location = new System.Drawing.Point(8, 24);
+            this.folderTextBox.Multiline = true;
+            this.folderTextBox.Name = "folderTextBox";
+            this.folderTextBox.ReadOnly = true;
+            this.folderTextBox.Size = new System.Drawing.Size(424, 40);
+            this.folderTextBox.TabIndex = 2;
+            this.folderTextBox.TabStop = false;
+            this.folderTextBox.TextAlign = System.Windows.Forms.HorizontalAlignment.Center;
             // 
             // openWithButton
             // 
@@ -243,34 +243,34 @@ namespace ZalveNor
             this.openWithButton.Text = "Open With...";
             this.openWithButton.Click += new System.EventHandler(this.openWithButton_Click);
             // 
-            // RecoverForm
+            // RecoverSnapshotForm
             // 
             this.AcceptButton = this.openButton;
             this.AutoScaleBaseSize = new System.Drawing.Size(6, 15);
             this.CancelButton = this.closeButton;
             this.ClientSize = new System.Drawing.Size(454, 426);
             this.Controls.Add(this.openWithButton);
-            this.Controls.Add(this.groupBox3);
-            this.Controls.Add(this.groupBox2);
+            this.Controls.Add(this.folderGroupBox);
+            this.Controls.Add(this.nameGroupBox);
             this.Controls.Add(this.removeButton);
             this.Controls.Add(this.openButton);
             this.Controls.Add(this.closeButton);
-            this.Controls.Add(this.recoverButton);
-            this.Controls.Add(this.groupBox1);
+            this.Controls.Add(this.saveAsButton);
+            this.Controls.Add(this.snapshotsGroupBox);
             this.Font = new System.Drawing.Font("Microsoft Sans Serif", 9.75F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
             this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.Fixed3D;
             this.Icon = ((System.Drawing.Icon)(resources.GetObject("$this.Icon")));
             this.MaximizeBox = false;
             this.MinimizeBox = false;
-            this.Name = "RecoverForm";
+            this.Name = "RecoverSnapshotForm";
             this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
             this.Text = "Shielded Document Detail";
             this.Load += new System.EventHandler(this.RecoverForm_Load);
-            this.groupBox1.ResumeLayout(false);
-            this.groupBox2.ResumeLayout(false);
-            this.groupBox2.PerformLayout();
-            this.groupBox3.ResumeLayout(false);
-            this.groupBox3.PerformLayout();
+            this.snapshotsGroupBox.ResumeLayout(false);
+            this.nameGroupBox.ResumeLayout(false);
+            this.nameGroupBox.PerformLayout();
+            this.folderGroupBox.ResumeLayout(false);
+            this.folderGroupBox.PerformLayout();
             this.ResumeLayout(false);
 
         }
@@ -361,9 +361,9 @@ namespace ZalveNor
         }
 
         /// <summary>
-        /// Handles the recover Button being clicked
+        /// Handles the Save As button being clicked
         /// </summary>
-        private void recoverButton_Click(object sender, System.EventArgs e)
+        private void saveAsButton_Click(object sender, System.EventArgs e)
         {
             // Prompts only when a password hash is stored and the user has not already confirmed
             // it in this dialog. Cancelling the prompt aborts the save.
@@ -430,10 +430,10 @@ namespace ZalveNor
                 string extension = "";
                 // The extension is taken from the first dot of the displayed name. For example,
                 // "report.v2.doc" gives ".v2.doc" and "readme" gives none.
-                int    index = docNameLabel.Text.IndexOf(".");
+                int    index = docNameTextBox.Text.IndexOf(".");
                 if (index >= 0)
                 {
-                    extension = docNameLabel.Text.Substring(index);
+                    extension = docNameTextBox.Text.Substring(index);
                 }
                 Random random = new Random();
                 // This gives a name like "dst4821.doc" in the user's temp folder. The number is 0
@@ -521,9 +521,9 @@ namespace ZalveNor
 
             // The remove operation's data layout is [0] this document's info, [1] this form, [2]
             // an ArrayList of the DateTime snapshots to delete.
-            Object[]  OPER_DATA = new Object[3];
-            OPER_DATA[0] = docInfo;
-            OPER_DATA[1] = this;
+            Object[]  commandArgs = new Object[3];
+            commandArgs[0] = docInfo;
+            commandArgs[1] = this;
             ArrayList removeList = new ArrayList();
 
             for (int index = 0; index < snapshotListBox.SelectedItems.Count; index++)
@@ -533,11 +533,11 @@ namespace ZalveNor
                 removeList.Add((DateTime)timeList[snapshotListBox.SelectedIndices[index]]);
             }
 
-            OPER_DATA[2] = removeList;
+            commandArgs[2] = removeList;
             mainForm.WriteDebugLog("removeButton_Click() - Producing OPER_REMOVE_SNAPSHOT token");
             // Removal is only queued here, so the snapshots are still in the archive when this
             // handler returns.
-            mainForm.ActionQueue.Enqueue(new FtpOperation(OperationType.OPER_REMOVE_SNAPSHOT, OPER_DATA));
+            mainForm.ActionQueue.Enqueue(new FtpOperation(OperationType.OPER_REMOVE_SNAPSHOT, commandArgs));
         }
 
         /// <summary>
@@ -614,10 +614,10 @@ namespace ZalveNor
             else
             {
                 string extension = "";
-                int    index = docNameLabel.Text.IndexOf(".");
+                int    index = docNameTextBox.Text.IndexOf(".");
                 if (index >= 0)
                 {
-                    extension = docNameLabel.Text.Substring(index);
+                    extension = docNameTextBox.Text.Substring(index);
                 }
                 Random random = new Random();
                 tempFileName = Path.Combine(tempFileName, "dst" + random.Next(10000) + extension);

@@ -117,7 +117,7 @@ namespace ZalveNor
       this.snapshotsGroupBox.Controls.Add(this.snapshotListBox);
       this.snapshotsGroupBox.Font = new System.Drawing.Font("Microsoft Sans Serif", 9.75F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
       this.snapshotsGroupBox.Location = new System.Drawing.Point(8, 159);
-      this.snapshotsGroupBox.Name = "groupBox1";
+      this.snapshotsGroupBox.Name = "snapshotsGroupBox";
       this.snapshotsGroupBox.Size = new System.Drawing.Size(440, 232);
       this.snapshotsGroupBox.TabIndex = 1;
       this.snapshotsGroupBox.TabStop = false;
@@ -138,7 +138,7 @@ namespace ZalveNor
       // 
       this.saveAsButton.FlatStyle = System.Windows.Forms.FlatStyle.System;
       this.saveAsButton.Location = new System.Drawing.Point(192, 398);
-      this.saveAsButton.Name = "recoverButton";
+      this.saveAsButton.Name = "saveAsButton";
       this.saveAsButton.Size = new System.Drawing.Size(64, 23);
       this.saveAsButton.TabIndex = 2;
       this.saveAsButton.Text = "Save As";
@@ -159,7 +159,7 @@ namespace ZalveNor
       // 
       this.openButton.FlatStyle = System.Windows.Forms.FlatStyle.System;
       this.openButton.Location = new System.Drawing.Point(8, 398);
-      this.openButton.Name = "button1";
+      this.openButton.Name = "openButton";
       this.openButton.Size = new System.Drawing.Size(75, 23);
       this.openButton.TabIndex = 1;
       this.openButton.Text = "Open";
@@ -179,7 +179,7 @@ namespace ZalveNor
       // 
       this.nameGroupBox.Controls.Add(this.docNameTextBox);
       this.nameGroupBox.Location = new System.Drawing.Point(8, 8);
-      this.nameGroupBox.Name = "groupBox2";
+      this.nameGroupBox.Name = "nameGroupBox";
       this.nameGroupBox.Size = new System.Drawing.Size(440, 72);
       this.nameGroupBox.TabIndex = 9;
       this.nameGroupBox.TabStop = false;
@@ -191,7 +191,7 @@ namespace ZalveNor
       this.docNameTextBox.Font = new System.Drawing.Font("Microsoft Sans Serif", 9.75F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
       this.docNameTextBox.Location = new System.Drawing.Point(8, 24);
       this.docNameTextBox.Multiline = true;
-      this.docNameTextBox.Name = "docNameLabel";
+      this.docNameTextBox.Name = "docNameTextBox";
       this.docNameTextBox.ReadOnly = true;
       this.docNameTextBox.Size = new System.Drawing.Size(424, 40);
       this.docNameTextBox.TabIndex = 1;
@@ -202,7 +202,7 @@ namespace ZalveNor
       // 
       this.folderGroupBox.Controls.Add(this.folderTextBox);
       this.folderGroupBox.Location = new System.Drawing.Point(8, 83);
-      this.folderGroupBox.Name = "groupBox3";
+      this.folderGroupBox.Name = "folderGroupBox";
       this.folderGroupBox.Size = new System.Drawing.Size(440, 72);
       this.folderGroupBox.TabIndex = 10;
       this.folderGroupBox.TabStop = false;
@@ -214,7 +214,7 @@ namespace ZalveNor
       this.folderTextBox.Font = new System.Drawing.Font("Microsoft Sans Serif", 9.75F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
       this.folderTextBox.Location = new System.Drawing.Point(8, 24);
       this.folderTextBox.Multiline = true;
-      this.folderTextBox.Name = "folderLabel";
+      this.folderTextBox.Name = "folderTextBox";
       this.folderTextBox.ReadOnly = true;
       this.folderTextBox.Size = new System.Drawing.Size(424, 40);
       this.folderTextBox.TabIndex = 2;
@@ -250,7 +250,7 @@ namespace ZalveNor
       this.Icon = new System.Drawing.Icon(typeof(MainForm).Assembly.GetManifestResourceStream("blank.ico"));
       this.MaximizeBox = false;
       this.MinimizeBox = false;
-      this.Name = "RecoverForm";
+      this.Name = "SnapshotDetailForm";
       this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
       this.Text = "Shielded Document Detail";
       this.Load += new System.EventHandler(this.SnapshotDetailForm_Load);
@@ -502,7 +502,7 @@ namespace ZalveNor
       {
         this.mainForm.AddLogEntry("Removing "+this.snapshotListBox.SelectedItems.Count+" snapshot(s) of "+this.fileEntry.FullPath);
       }
-      // Arguments are the entry, this form, and the selected dates. Code 16 hands the removal to
+      // Arguments are the entry, this form, and the selected dates. DeleteSnapshots hands the removal to
       // the main form's queue instead of doing it here.
       object[] commandArgs = new object[]{this.fileEntry,
           this,
@@ -516,7 +516,7 @@ namespace ZalveNor
           );        
       }
 
-      this.mainForm.FtpQueue.Enqueue(new FtpOperation(16,commandArgs));
+      this.mainForm.FtpQueue.Enqueue(new FtpOperation(FtpOperation.DeleteSnapshots,commandArgs));
     }
     /// <summary>
     /// Runs on a worker thread, on the temp path and snapshot date taken by the click. The rundll32

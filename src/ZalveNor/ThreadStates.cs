@@ -27,30 +27,30 @@ namespace ZalveNor
 	// A unit of work for the command queue
 	public class FtpOperation
 	{
-		public const int ConnectFtp = 1;
-		public const int DisconnectFtp = 2;
-		public const int ListFiles = 3;
-		public const int RefreshList = 4;
-		public const int SaveSettings = 5;
-		public const int LoadSettings = 6;
-		public const int ValidateSettings = 7;
+		public const int AddDocument = 1;
+		public const int RemoveDocuments = 2;
+		public const int ToggleActive = 3;
+		public const int CopyArchive = 4;
+		public const int CompactArchive = 5;
+		public const int ColorSelected = 6;
+		public const int AutoAdd = 7;
 		public const int AddFiles = 8;
-		public const int RemoveFiles = 9;
-		public const int ClearFiles = 10;
-		public const int OpenFile = 11;
+		public const int HandleOverflow = 9;
+		public const int ShieldAction = 10;
+		public const int RemoveDestination = 11;
 		public const int UploadArchive = 12;
-		public const int SetProgress = 13;
-		public const int ShowProgress = 14;
-		public const int HideProgress = 15;
-		public const int StartTimer = 16;
-		public const int StopTimer = 17;
-		public const int ScheduleRun = 18;
-        public const int CancelRun = 19;
+		public const int RemoveOldSnapshots = 13;
+		public const int ColorByExtension = 14;
+		public const int AddDocuments = 15;
+		public const int DeleteSnapshots = 16;
+		public const int ExtractSnapshots = 17;
+		public const int DownloadArchive = 18;
+        public const int Exit = 19;
         public const int DeleteArchive = 20;
-		public const int ShowLog = 21;
-		public const int ClearLog = 22;
-        public const int ExportLog = 23;
-		public const int ImportLog = 24;
+		public const int AddDestination = 21;
+		public const int DeleteTempFiles = 22;
+        public const int DisableShield = 23;
+		public const int EnableShield = 24;
 		public const int ActivateLicense = 25;
 
 		public int OperationCode;
