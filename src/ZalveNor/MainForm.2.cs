@@ -59,13 +59,13 @@ namespace ZalveNor
                         {
                             bool matched = false;
                             // A copy is read: the user may add a wildcard while this thread searches.
-                            foreach (string sWC in Settings.FtpPaths.ToArray())
+                            foreach (string sWildcard in Settings.FtpPaths.ToArray())
                             {
                                 // Matches against the file name only, so a wildcard such as "~*"
                                 // skips temp files in any folder.
-                                string ss = s.Substring(s.LastIndexOfAny(new char[] { '\\', '/' }) + 1);
-                                LogDebug("addFolderContents - matching '" + sWC + "' and '" + ss + "'");
-                                if (MatchesWildcard(sWC, ss))
+                                string sFileName = s.Substring(s.LastIndexOfAny(new char[] { '\\', '/' }) + 1);
+                                LogDebug("addFolderContents - matching '" + sWildcard + "' and '" + sFileName + "'");
+                                if (MatchesWildcard(sWildcard, sFileName))
                                 {
                                     LogDebug("addFolderContents - wildcard matched for " + s);
                                     matched = true;
@@ -99,14 +99,14 @@ namespace ZalveNor
                 if (autoSubfoldersCheckBox.Checked == true)
                 {
                     // check folders
-                    string[] sFiles = Directory.GetDirectories(sFolder);
+                    string[] sSubfolders = Directory.GetDirectories(sFolder);
 
                     // An excluded folder returns before this point, so its subfolders are never
                     // scanned either.
-                    foreach (string s in sFiles)
+                    foreach (string sSubfolder in sSubfolders)
                     {
                         // call same function again
-                        AddFolderContents(s, extensions);
+                        AddFolderContents(sSubfolder, extensions);
                     }
                 }
             }

@@ -240,14 +240,14 @@ namespace ZalveNor
                 }
                 else if (Settings.DS_iOverflowActionIndex == 1)
                 {
-                    FtpQueue.Enqueue(new FtpOperation(9,null));
+                    FtpQueue.Enqueue(new FtpOperation(JobOperations.OPER_OVERFLOW,null));
                     OverflowActionPending = true;
                 }
                 else if (Settings.DS_iOverflowActionIndex == 2)
                 {
                     // A non-numeric day count throws here before anything is queued.
                     int days = Int32.Parse(Settings.DS_sNumDays);
-                    FtpQueue.Enqueue(new FtpOperation(13, days));
+                    FtpQueue.Enqueue(new FtpOperation(JobOperations.OPER_UPD_LOG_DIR, days));
                     OverflowActionPending = true;
                 }
             }
@@ -343,7 +343,7 @@ namespace ZalveNor
                 DialogResult result = ArchiveDialog.ShowDialog();
 
 
-                if (((object)result).Equals(DialogResult.OK))
+                if (result.Equals(DialogResult.OK))
                 {
                     if (!File.Exists(ArchiveDialog.PathTextBox.Text))
                     {
@@ -358,7 +358,7 @@ namespace ZalveNor
                         }
                         // The command is queued even when the entry already exists; the message
                         // tells the user it will be set active.
-                        FtpQueue.Enqueue(new FtpOperation(1, ArchiveDialog.PathTextBox.Text));
+                        FtpQueue.Enqueue(new FtpOperation(JobOperations.OPER_ADDDOC, ArchiveDialog.PathTextBox.Text));
                     }
                 }
             }
@@ -524,7 +524,7 @@ namespace ZalveNor
 
                 //Notify user that no destinations have been specified
                 DialogResult result = MessageBox.Show(null, "There are no destinations defined.  Without destinations, ZalveNor cannot protect your documents.\nWhould you like to define a destination now?", "Add Destination", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
-                if (((object)result).Equals(DialogResult.Yes))
+                if (result.Equals(DialogResult.Yes))
                 {
                     ShieldStatusLabel.ForeColor = Color.OrangeRed;
                     OnAddDestinationClick(null, null);
@@ -567,7 +567,7 @@ namespace ZalveNor
 
                 if (SecondsUntilCheck == 0)
                 {
-                    FtpQueue.Enqueue(new FtpOperation(10, null));
+                    FtpQueue.Enqueue(new FtpOperation(JobOperations.OPER_SHIELD_ACTION, null));
                     ResetCountdown();
                 }
 
@@ -601,7 +601,7 @@ namespace ZalveNor
                         if (FtpUploadPending)
                         {
                             AddLogEntry("Automatic FTP upload started");
-                            FtpQueue.Enqueue(new FtpOperation(12, null));
+                            FtpQueue.Enqueue(new FtpOperation(JobOperations.OPER_FTP_PUSH, null));
                             FtpUploadPending = false;
                         }
                         AdvanceFtpTime();
@@ -670,7 +670,7 @@ namespace ZalveNor
         {
             AddFolderDialog folderDialog = new AddFolderDialog("Add Archive Folder", "In the field below, enter the name of a folder that ZalveNor can use to store a copy of the archive file");
             DialogResult result = folderDialog.ShowDialog();
-            if (((object)result).Equals(DialogResult.OK))
+            if (result.Equals(DialogResult.OK))
             {
                 // The duplicate check is an exact string match, so different spellings of the same
                 // folder count as different destinations.
@@ -686,7 +686,7 @@ namespace ZalveNor
                         if (File.Exists(folderDialog.FolderTextBox.Text + "\\docshld2.dsv"))
                         {
                             result = MessageBox.Show("There is a ZalveNor archive already present at this destination.\nDo you want to use this as the archive?", "Add Destination Folder", MessageBoxButtons.YesNoCancel, MessageBoxIcon.Exclamation);
-                            if (((object)result).Equals(DialogResult.Yes))
+                            if (result.Equals(DialogResult.Yes))
                             {
                                 Archive = new ArchiveStore.SnapshotArchive(folderDialog.FolderTextBox.Text + "\\docshld2.dsv",fileEntries,this);
                                 if (Archive.isLoaded)
@@ -709,7 +709,7 @@ namespace ZalveNor
                                     MessageBox.Show("The ZalveNor archive already present at this destination is\ninvalid or corrupt. Destination not added", "Add Destination Folder", MessageBoxButtons.OK, MessageBoxIcon.Error);
                                 }
                             }
-                            else if (((object)result).Equals(DialogResult.No))
+                            else if (result.Equals(DialogResult.No))
                             {
                                 //Rename the remote archive
                                 string newName = GetNextArchiveFileName(folderDialog.FolderTextBox.Text);
@@ -761,13 +761,13 @@ namespace ZalveNor
                             result = MessageBox.Show("There is a ZalveNor archive already present at this destination.\nIf you continue, it will be overwritten with a copy of the new archive\n\nDo you want to continue and lose the data in the old archive?", "Add Destination Folder", MessageBoxButtons.YesNoCancel, MessageBoxIcon.Warning);
                             // Any answer other than Yes, including Cancel, leaves before anything
                             // is changed.
-                            if (!((object)result).Equals(DialogResult.Yes))
+                            if (!result.Equals(DialogResult.Yes))
                             {
                                 return;
                             }
                         }
                         LogListBox.Items.Add(folderDialog.FolderTextBox.Text);
-                        FtpQueue.Enqueue(new FtpOperation(21, folderDialog.FolderTextBox.Text));
+                        FtpQueue.Enqueue(new FtpOperation(JobOperations.OPER_ADD_DEST, folderDialog.FolderTextBox.Text));
                     }
                 }
                 // These steps run after every OK, including when the folder was already listed; the
@@ -893,7 +893,7 @@ namespace ZalveNor
                     if (SystemShuttingDown == false)
                     {
                         DialogResult result = MessageBox.Show(null, "If you exit ZalveNor, your documents will no longer be protected\nand will be vulnerable to accidental erasure/overwrite.\n\nAre you sure you want to exit?", "Exit ZalveNor", MessageBoxButtons.YesNo, MessageBoxIcon.Warning);
-                        if (!((object)result).Equals(DialogResult.Yes))
+                        if (!result.Equals(DialogResult.Yes))
                         {
                             e.Cancel=true;
                             return;
@@ -1008,7 +1008,7 @@ namespace ZalveNor
             if (RemovedDestination != null && LogListBox.Items.Count == 1)
             {
                 DialogResult confirm = MessageBox.Show("Removing your last archive destination will leave your documents unprotected.\n\nAre you sure you want to remove this archive destination?", "Remove Destination Folder", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
-                if (((object)confirm).Equals(DialogResult.No))
+                if (confirm.Equals(DialogResult.No))
                 {
                     return;
                 }
@@ -1016,19 +1016,19 @@ namespace ZalveNor
 
             DialogResult result = MessageBox.Show(null, "Do you want to delete the archive at the destination folder you are removing?", "Remove Destination Folder", MessageBoxButtons.YesNoCancel, MessageBoxIcon.Warning);
             // Cancel leaves the destination in place and queues nothing.
-            if (((object)result).Equals(DialogResult.Cancel))
+            if (result.Equals(DialogResult.Cancel))
             {
 
             }
-            else if (((object)result).Equals(DialogResult.Yes))
+            else if (result.Equals(DialogResult.Yes))
             {
                 DeleteRemovedArchive = true;
-                FtpQueue.Enqueue(new FtpOperation(11, null));
+                FtpQueue.Enqueue(new FtpOperation(JobOperations.OPER_DROP_DATA_DIR, null));
                 SaveSettings();
             }
             else
             {
-                FtpQueue.Enqueue(new FtpOperation(11, null));
+                FtpQueue.Enqueue(new FtpOperation(JobOperations.OPER_DROP_DATA_DIR, null));
                 SaveSettings();
             }
         }
@@ -1039,7 +1039,7 @@ namespace ZalveNor
         private void OnClearLogClick(object sender, System.EventArgs e)
         {
             DialogResult result = MessageBox.Show("Are you sure you want to clear the activity log?", "Clear Activity Log", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
-            if (((object)result).Equals(DialogResult.No))
+            if (result.Equals(DialogResult.No))
             {
                 //Do nothing
             }
@@ -1058,7 +1058,7 @@ namespace ZalveNor
         private void OnShieldNowClick(object sender, System.EventArgs e)
         {
             AddLogEntry("User initiated shielding action");
-            FtpQueue.Enqueue(new FtpOperation(10, null));
+            FtpQueue.Enqueue(new FtpOperation(JobOperations.OPER_SHIELD_ACTION, null));
         }
 
         private void OnLogOrderChanged(object sender, System.EventArgs e)
@@ -1116,7 +1116,7 @@ namespace ZalveNor
                 {
                     result = MessageBox.Show(null, "If you disable ZalveNor, your documents will no longer be protected\nand will be vulnerable to accidental erasure/overwrite.\n\nAre you sure you want to disable?", "Warning", MessageBoxButtons.YesNo, MessageBoxIcon.Warning);
                 }
-                if (((object)result).Equals(DialogResult.Yes) || (OverflowWarningPanel != null && OverflowWarningPanel.Visible) )
+                if (result.Equals(DialogResult.Yes) || (OverflowWarningPanel != null && OverflowWarningPanel.Visible) )
                 {
                     ShieldStatusLabel.ForeColor = Color.OrangeRed;
                     ShieldStatusLabel.Text = "SHIELDING IS DISABLED!!!";

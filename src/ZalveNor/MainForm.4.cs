@@ -239,20 +239,20 @@ namespace ZalveNor
 			}
 		}
 		
-		private void OnOverflowIgnoreSelected(object sender, EventArgs e)
+		private void OnOverflowWarnSelected(object sender, EventArgs e)
 		{
 			Settings.DS_iOverflowActionIndex = 0;
 			SaveSettings();
 		}
 		
 		
-		private void OnOverflowModeOneChecked(object sender, EventArgs e)
+		private void OnOverflowNewArchiveSelected(object sender, EventArgs e)
 		{
 			Settings.DS_iOverflowActionIndex = 1;
 			SaveSettings();
 		}
 		
-		private void OnOverflowModeTwoChecked(object sender, EventArgs e)
+		private void OnOverflowRemoveOldSelected(object sender, EventArgs e)
 		{
 			Settings.DS_iOverflowActionIndex = 2;
 
@@ -315,7 +315,7 @@ namespace ZalveNor
 
 				if (result.Equals(DialogResult.Yes))
 				{
-					FtpQueue.Enqueue(new FtpOperation(2, null));
+					FtpQueue.Enqueue(new FtpOperation(JobOperations.OPER_REMOVE_DOCS, null));
 				}
 			}
 		}
@@ -324,7 +324,7 @@ namespace ZalveNor
 		{
 			if (DocumentListView.SelectedItems.Count > 0)
 			{
-				FtpQueue.Enqueue(new FtpOperation(3, null));
+				FtpQueue.Enqueue(new FtpOperation(JobOperations.OPER_TOGGLE_ACTIVE, null));
 			}
 		}
 
@@ -652,7 +652,7 @@ namespace ZalveNor
 		private void OnFileDragDrop(object sender, DragEventArgs e) 
 		{
 			this.DroppedFiles = (string[])e.Data.GetData(DataFormats.FileDrop);
-			FtpQueue.Enqueue(new FtpOperation(8, null));
+			FtpQueue.Enqueue(new FtpOperation(JobOperations.OPER_DROP, null));
 		}
 
 		private void OnNotifyOverflowToggled(object sender, EventArgs e)
@@ -737,7 +737,7 @@ namespace ZalveNor
 				SizeTextBox.Text = "";
 				TagTextBox.Text = "";
 
-				FtpQueue.Enqueue(new FtpOperation(5, null));
+				FtpQueue.Enqueue(new FtpOperation(JobOperations.OPER_MAINT, null));
 				SaveSettings();
 
 				AddLogEntry("Password reset successfully");
@@ -770,7 +770,7 @@ namespace ZalveNor
 		{
 			if (FtpBusy)
 			{
-				DialogResult result = MessageBox.Show((IWin32Window)null, "There is an FTP transfer active.  If you abort it, the\ndestination archive file will be incomplete and corrupt.\n\nDo you want to abort the FTP transfer?", "Warning", MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation);
+				DialogResult result = MessageBox.Show(null, "There is an FTP transfer active.  If you abort it, the\ndestination archive file will be incomplete and corrupt.\n\nDo you want to abort the FTP transfer?", "Warning", MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation);
 
 				if (result.Equals(DialogResult.No))
 				{
@@ -978,7 +978,7 @@ namespace ZalveNor
 			FtpBusy = true;
 
 			Random random = new Random();
-			FileInfo archiveInfo = new FileInfo(ArchiveFilePath);
+			FileInfo archiveInfo = new FileInfo(FtpDownloadPath);
 			this.FtpTempFile = archiveInfo.DirectoryName + "\\ftp" + random.Next(1000, 10000) + ".dsv";
 
 			FtpTools.FtpConnection connection = null;
@@ -1011,12 +1011,12 @@ namespace ZalveNor
 				}
 				else
 				{
-					if (File.Exists(ArchiveFilePath))
+					if (File.Exists(FtpDownloadPath))
 					{
-						File.SetAttributes(ArchiveFilePath, FileAttributes.Normal);
-						File.Delete(ArchiveFilePath);
+						File.SetAttributes(FtpDownloadPath, FileAttributes.Normal);
+						File.Delete(FtpDownloadPath);
 					}
-					File.Move(FtpTempFile, ArchiveFilePath);
+					File.Move(FtpTempFile, FtpDownloadPath);
 					AddLogEntry("FTP download finished without errors");
 					FtpStatusMessage = "ZalveNor FTP download complete";
 				}
@@ -1088,7 +1088,7 @@ namespace ZalveNor
 				FtpWorkerThread.Start();
 
 				AddLogEntry("User initiated an FTP upload");
-				FtpQueue.Enqueue(new FtpOperation(12, null));
+				FtpQueue.Enqueue(new FtpOperation(JobOperations.OPER_FTP_PUSH, null));
 			}
 			else
 			{

@@ -72,19 +72,19 @@ namespace ZalveNor
 		{
 		}
 
-		private void OnRemoveFtpPathClick(object sender, System.EventArgs e)
+		private void OnRemoveExcludedFileNameClick(object sender, System.EventArgs e)
 		{
-			string path;
+			string fileName;
 
-			path=(string)FtpPathListBox.SelectedItem;
+			fileName=(string)FtpPathListBox.SelectedItem;
 			
-			if(path!=null)
+			if(fileName!=null)
 			{
-				if(Settings.FtpPaths.Contains(path))
+				if(Settings.FtpPaths.Contains(fileName))
 				{
-					Settings.FtpPaths.Remove(path);
+					Settings.FtpPaths.Remove(fileName);
 				}
-				FtpPathListBox.Items.Remove(path);
+				FtpPathListBox.Items.Remove(fileName);
 				SaveSettings();
 			}
 
@@ -458,7 +458,7 @@ namespace ZalveNor
 				FtpWorkerThread=new Thread(new ThreadStart(ShowFtpStatus));
 				FtpWorkerThread.Start();
 				
-				FtpQueue.Enqueue(new FtpOperation(18, ArchiveDialog.PathTextBox.Text));
+				FtpQueue.Enqueue(new FtpOperation(JobOperations.OPER_FTP_PULL, ArchiveDialog.PathTextBox.Text));
 			}
 		}
 
@@ -496,7 +496,7 @@ namespace ZalveNor
 			}
 		}
 
-		private void OnCopyToFtpClick(object sender, System.EventArgs e)
+		private void OnDeleteFtpArchiveClick(object sender, System.EventArgs e)
 		{
 			if(FtpHost.Length==0 || FtpUser.Length==0 || FtpPassword.Length==0)
 			{
@@ -516,7 +516,7 @@ namespace ZalveNor
 			FtpWorkerThread=new Thread(new ThreadStart(ShowFtpStatus));
 			FtpWorkerThread.Start();
 				
-			FtpQueue.Enqueue(new FtpOperation(20, null));
+			FtpQueue.Enqueue(new FtpOperation(JobOperations.OPER_FTP_WIPE_DSV, null));
 		}
 
 		private void OnChooseTabColorClick(object sender, System.EventArgs e)

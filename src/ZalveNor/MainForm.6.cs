@@ -86,7 +86,7 @@ namespace ZalveNor
 		private string FtpUser = "";
 		private string FtpPassword = "";
 		private string FtpTempFile;
-		private string ArchiveFilePath;
+		private string FtpDownloadPath;
 		private bool dragDropFailed;
 		private bool autoAddDisabled;
 		private bool shieldingInProgress;
@@ -142,7 +142,7 @@ namespace ZalveNor
             public const int OPER_FTP_PULL = 18;
             public const int OPER_FTP_WIPE_DSV = 20;
             public const int OPER_ADD_DEST = 21;
-            public const int OPER_FTP_CLEAN_TEMP = 22;
+            public const int OPER_WIPE_TEMP_FILES = 22;
             public const int OPER_DISABLE_SHIELD = 23;
             public const int OPER_ENABLE_SHIELD = 24;
             public const int OPER_START_MONITOR = 25;
@@ -408,9 +408,9 @@ namespace ZalveNor
 							        // This job reports progress through ArchiveOptionsDialog, so that form
 							        // must already exist when the job is queued.
 							        ArchiveOptionsDialog.OperationLabel.Text = "Adding document group...";
-							        ArrayList DropFiles = (ArrayList)jobTicket.Payload;
+							        ArrayList groupFiles = (ArrayList)jobTicket.Payload;
 							        long lUncompressedOldFileLength = 0;
-							        foreach(Object o in DropFiles)
+							        foreach(Object o in groupFiles)
 							        {
 								        String filename = (String) o;
 								        ArchiveOptionsDialog.DetailTextBox.Text = filename;
@@ -454,12 +454,12 @@ namespace ZalveNor
 					        // Payload layout: [0] the FileEntry, [1] the SnapshotDetailForm
 					        // that asked for the deletion, [2] an ArrayList of the snapshot
 					        // DateTimes to delete.
-					        Object[] OO = (Object[]) jobTicket.Payload;
-					        FileEntry dEntryA = (FileEntry)OO[0];
-					        SnapshotDetailForm snapshotForm = (SnapshotDetailForm)OO[1];
-					        ArrayList dateLIst = (ArrayList)OO[2];
+					        Object[] deleteArgs = (Object[]) jobTicket.Payload;
+					        FileEntry dEntryA = (FileEntry)deleteArgs[0];
+					        SnapshotDetailForm snapshotForm = (SnapshotDetailForm)deleteArgs[1];
+					        ArrayList snapshotDates = (ArrayList)deleteArgs[2];
 					        LogDebug("OPER_REMOVE_SNAPSHOT - before deleting");
-					        foreach(DateTime delDate in dateLIst)
+					        foreach(DateTime delDate in snapshotDates)
 					        {
 						        LogDebug("OPER_REMOVE_SNAPSHOT - deleting file " + dEntryA.FullPath);
 						        this.Archive.RemoveSnapshots(dEntryA.FullPath, delDate, false);
@@ -543,8 +543,8 @@ namespace ZalveNor
 						        // last vs closest snapshot, IsReadOnly keeps each document's
 						        // folder path under the target, and IsFolder allows overwriting
 						        // existing files.
-						        FtpFileEntry mep = (FtpFileEntry) jobTicket.Payload;
-						        AddLogEntry("User extracted files to " + mep.Name, true);
+						        FtpFileEntry extractOptions = (FtpFileEntry) jobTicket.Payload;
+						        AddLogEntry("User extracted files to " + extractOptions.Name, true);
 						        FtpStatusMessage = "ZalveNor extracting files...";
 						        // ShowFtpStatus is started on its own thread with FtpStatusMessage as the
 						        // text to show. FtpStatusMessage must therefore be set before each
@@ -567,7 +567,7 @@ namespace ZalveNor
 							        }
 							        FileEntry dEntry = (FileEntry)lvItem.Tag;
 							        int iMode;
-							        if(mep.IsArchived == true)
+							        if(extractOptions.IsArchived == true)
 							        {
 								        iMode = ArchiveStore.SnapshotArchive.MatchLast;
 							        }
@@ -575,29 +575,29 @@ namespace ZalveNor
 							        {
 								        iMode = ArchiveStore.SnapshotArchive.MatchClosest;
 							        }
-							        if(mep.IsReadOnly == true)
+							        if(extractOptions.IsReadOnly == true)
 							        {
-								        String final_dir = Path.Combine(mep.Name, dEntry.LocalPath); 
+								        String final_dir = Path.Combine(extractOptions.Name, dEntry.LocalPath); 
 								        if(!Directory.Exists(final_dir))
 								        {
 									        Directory.CreateDirectory(final_dir);
 								        }
 								        // Unless overwriting is allowed, a file already at the
 								        // target keeps its contents and this document is skipped.
-								        if(File.Exists(Path.Combine(final_dir, dEntry.sName)) && mep.IsFolder == false)
+								        if(File.Exists(Path.Combine(final_dir, dEntry.sName)) && extractOptions.IsFolder == false)
 								        {
 									        // don't extract, since something like this already exists
 									        continue;
 								        }
 								        LogDebug("Extracting " + dEntry.FullPath + " to subfolder");
 								        Archive.ExtractSnapshot(dEntry.FullPath,
-									        mep.Modified,
+									        extractOptions.Modified,
 									        Path.Combine(final_dir, dEntry.sName),
 									        iMode);
 							        }
 							        else
 							        {
-								        if(File.Exists(Path.Combine(mep.Name, dEntry.sName)) && mep.IsFolder == false)
+								        if(File.Exists(Path.Combine(extractOptions.Name, dEntry.sName)) && extractOptions.IsFolder == false)
 								        {
 									        // don't extract, since something like this already exists
 									        continue;
@@ -605,8 +605,8 @@ namespace ZalveNor
 								        // extract to target supplied
 								        LogDebug("Extracting " + dEntry.FullPath + " to folder");
 								        Archive.ExtractSnapshot(dEntry.FullPath,
-									        mep.Modified,
-									        Path.Combine(mep.Name, dEntry.sName),
+									        extractOptions.Modified,
+									        Path.Combine(extractOptions.Name, dEntry.sName),
 									        iMode);
 							        }
 						        }
@@ -833,7 +833,7 @@ namespace ZalveNor
 								        }
 								        if(dEntry.ShowIcon)
 								        {
-									        // A snapshot is added only when AddIfChanged reports
+									        // A snapshot is added only when AddIfModified reports
 									        // the document changed. The returned length is added
 									        // to the entry's running total, which is why it is
 									        // "+=" here.
@@ -907,15 +907,15 @@ namespace ZalveNor
 								        // optional delete below, which removes that source file.
 								        AddLogEntry("Primary destination folder removed, assigning new primary, " + Settings.DS_destinationList[0]);
 								        Settings.DS_iPrimaryDestIndex = 0;
-								        String s5 = Path.Combine((String)Settings.DS_destinationList[0], "docshld2.dsv");
-								        if(File.Exists(s5))
+								        String newPrimaryArchive = Path.Combine((String)Settings.DS_destinationList[0], "docshld2.dsv");
+								        if(File.Exists(newPrimaryArchive))
 								        {
 									        // make sure it's not read only
-									        File.SetAttributes(s5, FileAttributes.Normal);
+									        File.SetAttributes(newPrimaryArchive, FileAttributes.Normal);
 								        }
-								        File.Copy(Path.Combine(RemovedDestination, "docshld2.dsv"), s5, true);
-								        File.SetAttributes(s5, FileAttributes.ReadOnly);
-								        Archive.archivePath = s5;
+								        File.Copy(Path.Combine(RemovedDestination, "docshld2.dsv"), newPrimaryArchive, true);
+								        File.SetAttributes(newPrimaryArchive, FileAttributes.ReadOnly);
+								        Archive.archivePath = newPrimaryArchive;
 							        }
 							        else if(RemovedDestinationIndex < Settings.DS_iPrimaryDestIndex)
 							        {
@@ -937,7 +937,7 @@ namespace ZalveNor
 						        LogDebug("Remove dest thread end");
 					        }
 					        break;
-				        case JobOperations.OPER_FTP_CLEAN_TEMP:
+				        case JobOperations.OPER_WIPE_TEMP_FILES:
 					        try
 					        {
 						        foreach(object tempFile in Settings.DS_filesToDeleteList)
@@ -950,9 +950,9 @@ namespace ZalveNor
 								        // before deletion. The list is cleared only if every file
 								        // succeeded; any exception leaves the whole list for a
 								        // later run.
-								        FileStream sw4 = File.OpenWrite(sPath);
-								        sw4.Write(writeBuffer, 0, writeBuffer.Length);
-								        sw4.Close();
+								        FileStream wipeStream = File.OpenWrite(sPath);
+								        wipeStream.Write(writeBuffer, 0, writeBuffer.Length);
+								        wipeStream.Close();
 								        File.Delete(sPath);
 							        }
 						        }
@@ -994,8 +994,8 @@ namespace ZalveNor
 						        // ftp9999.dsv. The primary archive can keep changing while the
 						        // upload thread runs.
 						        FtpTempFile = Path.Combine(Path.GetTempPath(), "ftp" + random.Next(1000, 10000) + ".dsv");
-						        String s5a = Path.Combine((String)Settings.DS_destinationList[Settings.DS_iPrimaryDestIndex], "docshld2.dsv");
-						        File.Copy(s5a, FtpTempFile, true);
+						        String primaryArchive = Path.Combine((String)Settings.DS_destinationList[Settings.DS_iPrimaryDestIndex], "docshld2.dsv");
+						        File.Copy(primaryArchive, FtpTempFile, true);
 						        File.SetAttributes(FtpTempFile, FileAttributes.ReadOnly);
 						        DownloadThread = new Thread(new ThreadStart(UploadToFtp));
 						        DownloadThread.Start();
@@ -1008,13 +1008,13 @@ namespace ZalveNor
 					        break;
 				        case JobOperations.OPER_FTP_PULL:
 					        // The payload is the local file that receives the FTP archive.
-					        ArchiveFilePath = (String)jobTicket.Payload;
+					        FtpDownloadPath = (String)jobTicket.Payload;
 					        AddLogEntry("Starting FTP download");
 					        DownloadThread = new Thread(new ThreadStart(DownloadFromFtp));
 					        DownloadThread.Start();
 					        break;
 				        case JobOperations.OPER_UPD_LOG_DIR:
-					        // The payload is the int age limit passed to PruneEntriesOlderThan.
+					        // The payload is the int age limit passed to RemoveEntriesOlderThan.
 					        Archive.RemoveEntriesOlderThan((int)jobTicket.Payload);
 					        break;
 			        }

@@ -485,15 +485,15 @@ namespace ZalveNor
 			this.overflowFirstRadio.Location = new Point(8, 46);
 			this.overflowFirstRadio.Size = new Size(300, 18);
 			this.overflowFirstRadio.Text = "Over the limit: show a warning";
-			this.overflowFirstRadio.CheckedChanged += new EventHandler(this.OnOverflowIgnoreSelected);
+			this.overflowFirstRadio.CheckedChanged += new EventHandler(this.OnOverflowWarnSelected);
 			this.overflowSecondRadio.Location = new Point(8, 68);
 			this.overflowSecondRadio.Size = new Size(300, 18);
 			this.overflowSecondRadio.Text = "Over the limit: start a new archive";
-			this.overflowSecondRadio.CheckedChanged += new EventHandler(this.OnOverflowModeOneChecked);
+			this.overflowSecondRadio.CheckedChanged += new EventHandler(this.OnOverflowNewArchiveSelected);
 			this.overflowThirdRadio.Location = new Point(8, 90);
 			this.overflowThirdRadio.Size = new Size(270, 18);
 			this.overflowThirdRadio.Text = "Over the limit: remove snapshots older than";
-			this.overflowThirdRadio.CheckedChanged += new EventHandler(this.OnOverflowModeTwoChecked);
+			this.overflowThirdRadio.CheckedChanged += new EventHandler(this.OnOverflowRemoveOldSelected);
 			this.PathTextBox.Location = new Point(282, 88);
 			this.PathTextBox.Size = new Size(40, 20);
 			this.PathTextBox.TextChanged += new EventHandler(this.OnNumDaysChanged);
@@ -626,7 +626,7 @@ namespace ZalveNor
 			this.removeWildcardButton.Location = new Point(662, 166);
 			this.removeWildcardButton.Size = new Size(80, 23);
 			this.removeWildcardButton.Text = "Remove";
-			this.removeWildcardButton.Click += new EventHandler(this.OnRemoveFtpPathClick);
+			this.removeWildcardButton.Click += new EventHandler(this.OnRemoveExcludedFileNameClick);
 			this.autoAddGroup.Controls.AddRange(new Control[] { this.typesLabel, this.OptionsCheckList, this.addTypeButton, this.removeTypeButton, this.monitoredLabel, this.RecentListBox, this.addMonitoredButton, this.removeMonitoredButton, this.autoSubfoldersCheckBox, this.ExcludedFoldersLabel, this.SubscriberListBox, this.AddExcludedFolderButton, this.RemoveExcludedFolderButton, this.wildcardsLabel, this.FtpPathListBox, this.addWildcardButton, this.removeWildcardButton });
 			// 
 			// ftpGroup
@@ -693,7 +693,7 @@ namespace ZalveNor
 			this.deleteFtpButton.Location = new Point(572, 50);
 			this.deleteFtpButton.Size = new Size(110, 23);
 			this.deleteFtpButton.Text = "Delete On FTP";
-			this.deleteFtpButton.Click += new EventHandler(this.OnCopyToFtpClick);
+			this.deleteFtpButton.Click += new EventHandler(this.OnDeleteFtpArchiveClick);
 			this.abortFtpButton.Location = new Point(688, 50);
 			this.abortFtpButton.Size = new Size(58, 23);
 			this.abortFtpButton.Text = "Abort";

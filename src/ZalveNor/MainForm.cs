@@ -416,28 +416,28 @@ namespace ZalveNor
 				}
 				int typeIndex=0;
 				foreach(Object entry in Settings.DS_documentTypeList){
-					String destination=(String)entry;
-					OptionsCheckList.Items.Add(destination);
+					String typeName=(String)entry;
+					OptionsCheckList.Items.Add(typeName);
 					OptionsCheckList.SetItemChecked(typeIndex, Settings.DS_bDocumentTypeChecked[typeIndex]);
 					typeIndex++;
 				}
 
 				foreach(Object entry in Settings.DS_autoFoldersList){
-					String destination=(String)entry;
-					RecentListBox.Items.Add(destination);
+					String folder=(String)entry;
+					RecentListBox.Items.Add(folder);
 				}
 
 				foreach(Object entry in Settings.DS_autoExcludeFoldersList){
-					String destination=(String)entry;
-					SubscriberListBox.Items.Add(destination);
+					String excludedFolder=(String)entry;
+					SubscriberListBox.Items.Add(excludedFolder);
 				}
 
 				autoSubfoldersCheckBox.Checked=Settings.DS_bAutoAddSubfolders;
 
 
 				foreach(Object entry in Settings.FtpPaths){
-					String destination=(String)entry;
-					FtpPathListBox.Items.Add(destination);
+					String wildcard=(String)entry;
+					FtpPathListBox.Items.Add(wildcard);
 				}
 
 				if (Settings.DS_iOverflowActionIndex == 0){
@@ -499,10 +499,10 @@ namespace ZalveNor
 
 				
 				foreach(Object entry in Settings.DS_filesToDeleteList){
-					String destination=(String)entry;
-					if(File.Exists(destination)){
-						File.SetAttributes(destination, FileAttributes.Normal);
-						File.Delete(destination);
+					String filePath=(String)entry;
+					if(File.Exists(filePath)){
+						File.SetAttributes(filePath, FileAttributes.Normal);
+						File.Delete(filePath);
 					}
 				
 				}
@@ -549,7 +549,7 @@ namespace ZalveNor
 									Settings.DS_iPrimaryDestIndex=i;
 									primaryFound=true;
 									AddLogEntry("New primary archive found at destination '" + destination + "'");
-									FtpQueue.Enqueue(new FtpOperation(4, ((String)LogListBox.Items[oldPrimaryIndex]) + "\\docshld2.dsv"));
+									FtpQueue.Enqueue(new FtpOperation(JobOperations.OPER_COPY, ((String)LogListBox.Items[oldPrimaryIndex]) + "\\docshld2.dsv"));
 									break;
 								}
 							}
@@ -578,7 +578,7 @@ namespace ZalveNor
 								AddLogEntry("At startup at least one destination was missing an archive, correcting...");
 								// could get better performance by passing the file path right now
 								// to this command since we already read it in
-								FtpQueue.Enqueue(new FtpOperation(4, otherDestination + "\\docshld2.dsv" ));
+								FtpQueue.Enqueue(new FtpOperation(JobOperations.OPER_COPY, otherDestination + "\\docshld2.dsv" ));
 								break;
 							}
 						}
@@ -661,7 +661,7 @@ namespace ZalveNor
 			
 				// if there's other things in the archive but no files
 				if(Archive!=null && Archive.needsCompaction==true){
-					FtpQueue.Enqueue(new FtpOperation(5, null));
+					FtpQueue.Enqueue(new FtpOperation(JobOperations.OPER_MAINT, null));
 				}
 				
 				DiskUsagePanel.Paint+=new System.Windows.Forms.PaintEventHandler(OnDiskUsagePaint);
@@ -844,7 +844,7 @@ namespace ZalveNor
 					if(foundFiles.Count>0){
 						// much faster to clone an array
 						filesToLog=(ArrayList)foundFiles.Clone();
-						FtpQueue.Enqueue(new FtpOperation(7, null));						
+						FtpQueue.Enqueue(new FtpOperation(JobOperations.OPER_AUTO_ADD, null));						
 					}
 
 					// sleep the search interval
@@ -893,7 +893,7 @@ namespace ZalveNor
 						matched=MatchWildcardFrom(pattern,
 							patternIndex+1,
 							text,
-							textIndex);;
+							textIndex);
 						if ( ! matched ) 
 							matched=MatchWildcardFrom(pattern,
 								patternIndex,
