@@ -63,16 +63,16 @@ namespace ZalveNor
 
         public void RefreshLogList()
         {
-            FolderListBox.Items.Clear();
+            ActivityLogListBox.Items.Clear();
             foreach(String entry in Settings.DS_logEntryList)
             {
                 if (logRecentFirstCheckBox.Checked)
                 {
-                    FolderListBox.Items.Insert(0, entry);
+                    ActivityLogListBox.Items.Insert(0, entry);
                 }
                 else
                 {
-                    FolderListBox.Items.Add(entry);
+                    ActivityLogListBox.Items.Add(entry);
                 }
             }
             
@@ -333,7 +333,7 @@ namespace ZalveNor
 
         private void OnAddFileClick(object sender, System.EventArgs e)
         {
-            if (LogListBox.Items.Count == 0)
+            if (DestinationListBox.Items.Count == 0)
             {
                 MessageBox.Show("You have not specified any folders to hold the archive of shielded files.\nYou must specify at least one such folder before adding files.\nAdd archive folders from the 'Options' Tab", "Add File", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
@@ -456,14 +456,14 @@ namespace ZalveNor
                 // In newest-first order the oldest line is at the bottom of the box, but
                 // DS_logEntryList always keeps the oldest entry at index 0, so the two removals
                 // use different indexes.
-                FolderListBox.Items.Insert(0, stamp + text);
-                if (TitleTextBox.Text.Length > 0)
+                ActivityLogListBox.Items.Insert(0, stamp + text);
+                if (MaxLogEntriesTextBox.Text.Length > 0)
                 {
                     try
                     {
-                        while (FolderListBox.Items.Count > Int32.Parse(TitleTextBox.Text))
+                        while (ActivityLogListBox.Items.Count > Int32.Parse(MaxLogEntriesTextBox.Text))
                         {
-                            FolderListBox.Items.RemoveAt(FolderListBox.Items.Count - 1);
+                            ActivityLogListBox.Items.RemoveAt(ActivityLogListBox.Items.Count - 1);
                             Settings.DS_logEntryList.RemoveAt(0);
                         }
                     }
@@ -474,12 +474,12 @@ namespace ZalveNor
             }
             else
             {
-                FolderListBox.Items.Add(stamp + text);
+                ActivityLogListBox.Items.Add(stamp + text);
                 int maxEntries;
                 // TryParse means an empty or non-numeric limit simply skips the trimming.
-                while (Int32.TryParse(TitleTextBox.Text, out maxEntries) && FolderListBox.Items.Count > maxEntries)
+                while (Int32.TryParse(MaxLogEntriesTextBox.Text, out maxEntries) && ActivityLogListBox.Items.Count > maxEntries)
                 {
-                    FolderListBox.Items.RemoveAt(0);
+                    ActivityLogListBox.Items.RemoveAt(0);
                     Settings.DS_logEntryList.RemoveAt(0);
                 }
             }
@@ -698,7 +698,7 @@ namespace ZalveNor
                                         ShieldStatusLabel.ForeColor = Color.OrangeRed;
                                         ShieldStatusLabel.Text = "DISABLED - NEED PASSWORD";                       
                                     }
-                                    LogListBox.Items.Add(folderDialog.FolderTextBox.Text);
+                                    DestinationListBox.Items.Add(folderDialog.FolderTextBox.Text);
                                     Settings.DS_destinationList.Add(folderDialog.FolderTextBox.Text);
                                     AddLogEntry("Added destination folder and using existing primary archive at '" + folderDialog.FolderTextBox.Text + "'");
                                     RefreshDocumentList();
@@ -721,7 +721,7 @@ namespace ZalveNor
                                     if (Archive.isLoaded)
                                     {
                                         DocumentListView.Items.Clear();
-                                        LogListBox.Items.Add(folderDialog.FolderTextBox.Text);
+                                        DestinationListBox.Items.Add(folderDialog.FolderTextBox.Text);
                                         Settings.DS_destinationList.Add(folderDialog.FolderTextBox.Text);
                                         AddLogEntry("Added destination and created new primary archive at '" + folderDialog.FolderTextBox.Text + "'");
                                     }
@@ -743,7 +743,7 @@ namespace ZalveNor
                             Archive = new ArchiveStore.SnapshotArchive(folderDialog.FolderTextBox.Text + "\\docshld2.dsv",this);
                             if (Archive.isLoaded)
                             {
-                                LogListBox.Items.Add(folderDialog.FolderTextBox.Text);
+                                DestinationListBox.Items.Add(folderDialog.FolderTextBox.Text);
                                 Settings.DS_destinationList.Add(folderDialog.FolderTextBox.Text);
                                 AddLogEntry("Added destination and created new primary archive at '" + folderDialog.FolderTextBox.Text + "'");
                             }
@@ -766,7 +766,7 @@ namespace ZalveNor
                                 return;
                             }
                         }
-                        LogListBox.Items.Add(folderDialog.FolderTextBox.Text);
+                        DestinationListBox.Items.Add(folderDialog.FolderTextBox.Text);
                         FtpQueue.Enqueue(new FtpOperation(JobOperations.OPER_ADD_DEST, folderDialog.FolderTextBox.Text));
                     }
                 }
@@ -928,9 +928,9 @@ namespace ZalveNor
 
             // Only a whole number above zero is taken; from zero the countdown would never come round.
             int interval;
-            if (Int32.TryParse(NoteTextBox.Text, out interval) && interval > 0)
+            if (Int32.TryParse(IntervalTextBox.Text, out interval) && interval > 0)
             {
-                Settings.DS_sInterval = NoteTextBox.Text;
+                Settings.DS_sInterval = IntervalTextBox.Text;
                 ResetCountdown();
                 SaveSettings();
             }
@@ -938,7 +938,7 @@ namespace ZalveNor
 
         private void OnIntervalIndexChanged(object sender, System.EventArgs e)
         {
-            Settings.DS_iIntervalIndex = ViewComboBox.SelectedIndex;
+            Settings.DS_iIntervalIndex = IntervalUnitComboBox.SelectedIndex;
             ResetCountdown();
             SaveSettings();
         }
@@ -950,15 +950,15 @@ namespace ZalveNor
         private void ResetCountdown()
         {
             int interval = Int32.Parse(Settings.DS_sInterval);
-            if (ViewComboBox.SelectedIndex == 0)//Seconds
+            if (IntervalUnitComboBox.SelectedIndex == 0)//Seconds
             {
                 SecondsUntilCheck = interval;
             }
-            else if (ViewComboBox.SelectedIndex == 1)//Minutes
+            else if (IntervalUnitComboBox.SelectedIndex == 1)//Minutes
             {
                 SecondsUntilCheck = interval * 60;
             }
-            else if (ViewComboBox.SelectedIndex == 2)//Hours
+            else if (IntervalUnitComboBox.SelectedIndex == 2)//Hours
             {
                 SecondsUntilCheck = interval * 3600;
             }
@@ -1000,12 +1000,12 @@ namespace ZalveNor
         private void OnRemoveDestinationClick(object sender, System.EventArgs e)
         {
             DeleteRemovedArchive = false;
-            RemovedDestination = (String)LogListBox.SelectedItem;
-            RemovedDestinationIndex = LogListBox.SelectedIndex;
+            RemovedDestination = (String)DestinationListBox.SelectedItem;
+            RemovedDestinationIndex = DestinationListBox.SelectedIndex;
 
             // The extra confirmation appears only when the last remaining destination is being
             // removed.
-            if (RemovedDestination != null && LogListBox.Items.Count == 1)
+            if (RemovedDestination != null && DestinationListBox.Items.Count == 1)
             {
                 DialogResult confirm = MessageBox.Show("Removing your last archive destination will leave your documents unprotected.\n\nAre you sure you want to remove this archive destination?", "Remove Destination Folder", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
                 if (confirm.Equals(DialogResult.No))
@@ -1045,7 +1045,7 @@ namespace ZalveNor
             }
             else
             {
-                FolderListBox.Items.Clear();
+                ActivityLogListBox.Items.Clear();
                 Settings.DS_logEntryList.Clear();
                 SaveSettings();
             }
@@ -1070,18 +1070,18 @@ namespace ZalveNor
 
         private void OnMaxLogEntriesChanged(object sender, System.EventArgs e)
         {
-            if(TitleTextBox.Text.Length>0)
+            if(MaxLogEntriesTextBox.Text.Length>0)
             {
                 try
                 {
-                    int maxEntries = Int32.Parse(TitleTextBox.Text);
+                    int maxEntries = Int32.Parse(MaxLogEntriesTextBox.Text);
                     Settings.DS_iMaxLogEntries = maxEntries;
                     SaveSettings();
                 }
                 catch (Exception)
                 {
                     // An invalid number restores the last saved value.
-                    TitleTextBox.Text = "" + Settings.DS_iMaxLogEntries;
+                    MaxLogEntriesTextBox.Text = "" + Settings.DS_iMaxLogEntries;
                 }
             }
         }

@@ -219,9 +219,9 @@ namespace ZalveNor
 		{
 			// Only a whole number greater than zero is saved.
 			int limit;
-			if (int.TryParse(SearchTextBox.Text, out limit) && limit > 0)
+			if (int.TryParse(DiskLimitTextBox.Text, out limit) && limit > 0)
 			{
-				Settings.DS_sDiskLimitSpace = SearchTextBox.Text;
+				Settings.DS_sDiskLimitSpace = DiskLimitTextBox.Text;
 
 				SaveSettings();
 			}
@@ -231,9 +231,9 @@ namespace ZalveNor
 		{
 			// Only a whole number greater than zero is saved: the queue thread parses it.
 			int days;
-			if (int.TryParse(PathTextBox.Text, out days) && days > 0)
+			if (int.TryParse(NumDaysTextBox.Text, out days) && days > 0)
 			{
-				Settings.DS_sNumDays = PathTextBox.Text;
+				Settings.DS_sNumDays = NumDaysTextBox.Text;
 
 				SaveSettings();
 			}
@@ -393,19 +393,19 @@ namespace ZalveNor
 
 		private void OnDiskLimitValidating(object sender, EventArgs e)
 		{
-			if (NoteTextBox.Text.Length == 0)
+			if (IntervalTextBox.Text.Length == 0)
 			{
-				NoteTextBox.Text = Settings.DS_sInterval;
+				IntervalTextBox.Text = Settings.DS_sInterval;
 			}
 
 			try
 			{
-				if (int.Parse(SearchTextBox.Text) <= 0)
+				if (int.Parse(DiskLimitTextBox.Text) <= 0)
 				{
 					throw new FormatException();
 				}
                 
-				Settings.DS_sDiskLimitSpace = SearchTextBox.Text;
+				Settings.DS_sDiskLimitSpace = DiskLimitTextBox.Text;
 
 				if (IsArchiveOverLimit())
 				{
@@ -414,7 +414,7 @@ namespace ZalveNor
 			}
 			catch (Exception)
 			{
-				SearchTextBox.Text = Settings.DS_sDiskLimitSpace;
+				DiskLimitTextBox.Text = Settings.DS_sDiskLimitSpace;
 				MessageBox.Show("Invalid entry - must be a number greater than zero", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
 			}
 
@@ -463,25 +463,25 @@ namespace ZalveNor
 
 		private void OnIntervalEnter(object sender, EventArgs e)
 		{
-			if (NoteTextBox.Text.Length == 0)
+			if (IntervalTextBox.Text.Length == 0)
 			{
-				NoteTextBox.Text = Settings.DS_sInterval;
+				IntervalTextBox.Text = Settings.DS_sInterval;
 			}
 		}
 		
 		private void OnNumDaysEnter(object sender, EventArgs e)
 		{
-			if (PathTextBox.Text.Length == 0)
+			if (NumDaysTextBox.Text.Length == 0)
 			{
-				PathTextBox.Text = Settings.DS_sNumDays;
+				NumDaysTextBox.Text = Settings.DS_sNumDays;
 			}
 		}
 		
 		private void OnMaxLogEntriesEnter(object sender, EventArgs e)
 		{
-			if (TitleTextBox.Text.Length == 0)
+			if (MaxLogEntriesTextBox.Text.Length == 0)
 			{
-				TitleTextBox.Text = "" + Settings.DS_iMaxLogEntries;
+				MaxLogEntriesTextBox.Text = "" + Settings.DS_iMaxLogEntries;
 			}
 		}
 
@@ -521,7 +521,7 @@ namespace ZalveNor
 
 				if (!Settings.DS_documentTypeList.Contains(dialog.DescriptionTextBox.Text + " (" + extension + ")"))
 				{
-					OptionsCheckList.Items.Add(dialog.DescriptionTextBox.Text + " (" + extension + ")", true);
+					DocumentTypeCheckList.Items.Add(dialog.DescriptionTextBox.Text + " (" + extension + ")", true);
 					Settings.DS_documentTypeList.Add(dialog.DescriptionTextBox.Text + " (" + extension + ")");
 					Settings.DS_bDocumentTypeChecked[Settings.DS_documentTypeList.Count-1] = true;
 
@@ -532,9 +532,9 @@ namespace ZalveNor
 
 		private void OnRemoveDocumentTypeClicked(object sender, EventArgs e)
 		{
-			if (OptionsCheckList.SelectedItem != null)
+			if (DocumentTypeCheckList.SelectedItem != null)
 			{
-				string documentType = (string)OptionsCheckList.SelectedItem;
+				string documentType = (string)DocumentTypeCheckList.SelectedItem;
 				if (Settings.DS_documentTypeList.Contains(documentType))
 				{
 					// The checked flags are kept by position, so those after the removed type move up one.
@@ -543,7 +543,7 @@ namespace ZalveNor
 					Settings.DS_documentTypeList.Remove(documentType);
 					SaveSettings();
 				}
-				OptionsCheckList.Items.Remove(documentType);
+				DocumentTypeCheckList.Items.Remove(documentType);
 			}
 		}
 		
@@ -557,7 +557,7 @@ namespace ZalveNor
 				if (!Settings.DS_autoFoldersList.Contains(dialog.FolderTextBox.Text))
 				{
 					Settings.DS_autoFoldersList.Add(dialog.FolderTextBox.Text);
-					RecentListBox.Items.Add(dialog.FolderTextBox.Text);
+					MonitoredFolderListBox.Items.Add(dialog.FolderTextBox.Text);
 
 					SaveSettings();
 				}
@@ -566,11 +566,11 @@ namespace ZalveNor
 
 		private void OnRemoveMonitoredFolderClicked(object sender, EventArgs e)
 		{
-			string folder = (string)RecentListBox.SelectedItem;
+			string folder = (string)MonitoredFolderListBox.SelectedItem;
 			if (folder != null)
 			{
 				Settings.DS_autoFoldersList.Remove(folder);
-				RecentListBox.Items.Remove(folder);
+				MonitoredFolderListBox.Items.Remove(folder);
 
 				SaveSettings();
 			}
@@ -584,14 +584,14 @@ namespace ZalveNor
 				ExcludedFoldersLabel.Enabled = true;
 				AddExcludedFolderButton.Enabled = true;
 				RemoveExcludedFolderButton.Enabled = true;
-				SubscriberListBox.Enabled = true;
+				ExcludedFolderListBox.Enabled = true;
 			}
 			else
 			{
 				ExcludedFoldersLabel.Enabled = false;
 				AddExcludedFolderButton.Enabled = false;
 				RemoveExcludedFolderButton.Enabled = false;
-				SubscriberListBox.Enabled = false;
+				ExcludedFolderListBox.Enabled = false;
 			}
 			SaveSettings();
 		}
@@ -691,25 +691,25 @@ namespace ZalveNor
 		{
 			MD5 md5 = MD5.Create();
 
-			if (PreviewTextBox.Text.Equals(SizeTextBox.Text) && PreviewTextBox.Text.Equals(TagTextBox.Text))
+			if (NewPasswordTextBox.Text.Equals(ConfirmNewPasswordTextBox.Text) && NewPasswordTextBox.Text.Equals(CurrentPasswordTextBox.Text))
 			{
 				return;
 			}
 
-			if ((TagTextBox.Text.Length == 0 && Settings.DS_bArrPasswordHash.Length != 0) || (TagTextBox.Text.Length != 0 && Settings.DS_bArrPasswordHash.Length == 0))
+			if ((CurrentPasswordTextBox.Text.Length == 0 && Settings.DS_bArrPasswordHash.Length != 0) || (CurrentPasswordTextBox.Text.Length != 0 && Settings.DS_bArrPasswordHash.Length == 0))
 			{
 				MessageBox.Show("Sorry, incorrect password", "Apply Password", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
 				return;
 			}
 
 			byte[] storedHash = Settings.DS_bArrPasswordHash;
-			byte[] enteredHash = md5.ComputeHash(Encoding.GetEncoding(1252).GetBytes(TagTextBox.Text));
+			byte[] enteredHash = md5.ComputeHash(Encoding.GetEncoding(1252).GetBytes(CurrentPasswordTextBox.Text));
 
 			if (!AreBytesEqual(storedHash, enteredHash) && Settings.DS_bArrPasswordHash.Length != 0)
 			{
 				MessageBox.Show("Sorry, incorrect password", "Apply Password", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
 			}
-			else if (PreviewTextBox.Text != SizeTextBox.Text)
+			else if (NewPasswordTextBox.Text != ConfirmNewPasswordTextBox.Text)
 			{
 				MessageBox.Show("New passwords don't match", "Apply Password", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
 			}
@@ -717,7 +717,7 @@ namespace ZalveNor
 			{
 				OldPasswordHash = Settings.DS_bArrPasswordHash;
 
-				if (PreviewTextBox.Text.Length == 0)
+				if (NewPasswordTextBox.Text.Length == 0)
 				{
 					NewPasswordHash = new byte[0];
 					Settings.DS_bArrPasswordHash = new byte[0];
@@ -725,7 +725,7 @@ namespace ZalveNor
 				}
 				else
 				{
-					NewPasswordHash = md5.ComputeHash(Encoding.GetEncoding(1252).GetBytes(PreviewTextBox.Text));
+					NewPasswordHash = md5.ComputeHash(Encoding.GetEncoding(1252).GetBytes(NewPasswordTextBox.Text));
 					Settings.DS_bArrPasswordHash = NewPasswordHash;
 					// An archive found with a password is already encrypted with it: compaction keeps its key.
 					if (NeedPassword) OldPasswordHash = NewPasswordHash;
@@ -733,9 +733,9 @@ namespace ZalveNor
 					Archive.WriteProtectionFlag(true);
 				}
 
-				PreviewTextBox.Text = "";
-				SizeTextBox.Text = "";
-				TagTextBox.Text = "";
+				NewPasswordTextBox.Text = "";
+				ConfirmNewPasswordTextBox.Text = "";
+				CurrentPasswordTextBox.Text = "";
 
 				FtpQueue.Enqueue(new FtpOperation(JobOperations.OPER_MAINT, null));
 				SaveSettings();
@@ -747,7 +747,7 @@ namespace ZalveNor
 
 		private void OnEmailChanged(object sender, EventArgs e)
 		{
-			Settings.DS_sEmail = NameTextBox.Text;
+			Settings.DS_sEmail = EmailTextBox.Text;
 
 			SaveSettings();
 		}
@@ -761,7 +761,7 @@ namespace ZalveNor
 
 		private void OnSmtpServerChanged(object sender, EventArgs e)
 		{
-			Settings.DS_sSMTPServer = CommentTextBox.Text;
+			Settings.DS_sSMTPServer = SmtpServerTextBox.Text;
 
 			SaveSettings();
 		}
@@ -786,7 +786,7 @@ namespace ZalveNor
 
 		private void OnSnapshotLimitChanged(object sender, EventArgs e)
 		{
-			switch (TypeComboBox.SelectedIndex)
+			switch (SnapshotLimitComboBox.SelectedIndex)
 			{
 				case 0:
 					Settings.DS_iSnapshotLimit = 0;
@@ -854,7 +854,7 @@ namespace ZalveNor
 				if (!Settings.DS_autoExcludeFoldersList.Contains(folder))
 				{
 					Settings.DS_autoExcludeFoldersList.Add(folder);
-					SubscriberListBox.Items.Add(folder);
+					ExcludedFolderListBox.Items.Add(folder);
 
 					SaveSettings();
 				}
@@ -863,14 +863,14 @@ namespace ZalveNor
 
 		private void OnRemoveExcludedFolderClicked(object sender, EventArgs e)
 		{
-			string folder = (string)SubscriberListBox.SelectedItem;
+			string folder = (string)ExcludedFolderListBox.SelectedItem;
 			if (folder != null)
 			{
 				if (Settings.DS_autoExcludeFoldersList.Contains(folder))
 				{
 					Settings.DS_autoExcludeFoldersList.Remove(folder);
 				}
-				SubscriberListBox.Items.Remove(folder);
+				ExcludedFolderListBox.Items.Remove(folder);
 
 				SaveSettings();
 			}

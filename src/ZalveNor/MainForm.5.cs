@@ -76,7 +76,7 @@ namespace ZalveNor
 		{
 			string fileName;
 
-			fileName=(string)FtpPathListBox.SelectedItem;
+			fileName=(string)WildcardListBox.SelectedItem;
 			
 			if(fileName!=null)
 			{
@@ -84,7 +84,7 @@ namespace ZalveNor
 				{
 					Settings.FtpPaths.Remove(fileName);
 				}
-				FtpPathListBox.Items.Remove(fileName);
+				WildcardListBox.Items.Remove(fileName);
 				SaveSettings();
 			}
 
@@ -100,7 +100,7 @@ namespace ZalveNor
 				if(!Settings.FtpPaths.Contains(picker.SelectedPath))
 				{
 					Settings.FtpPaths.Add(picker.SelectedPath);
-					FtpPathListBox.Items.Add(picker.SelectedPath);
+					WildcardListBox.Items.Add(picker.SelectedPath);
 					SaveSettings();
 				}
 			}
@@ -529,7 +529,7 @@ namespace ZalveNor
 				MainTabs.TabPages[2].BackColor=ColorPicker.Color;
 				MainTabs.TabPages[3].BackColor=ColorPicker.Color;
 
-				ThumbnailPanel.BackColor=ColorPicker.Color;
+				DocumentButtonPanel.BackColor=ColorPicker.Color;
 				Settings.l1010111011=ColorPicker.Color.ToArgb();
 				SaveSettings();
 			}
@@ -537,58 +537,58 @@ namespace ZalveNor
 
 		private void ApplyBackColor(System.Drawing.Color color)
 		{
-			LogListBox.BackColor=color;
-			NoteTextBox.BackColor=color;
-			ViewComboBox.BackColor=color;
-			FolderListBox.BackColor=color;
-			SearchTextBox.BackColor=color;
-			TitleTextBox.BackColor=color;
+			DestinationListBox.BackColor=color;
+			IntervalTextBox.BackColor=color;
+			IntervalUnitComboBox.BackColor=color;
+			ActivityLogListBox.BackColor=color;
+			DiskLimitTextBox.BackColor=color;
+			MaxLogEntriesTextBox.BackColor=color;
 			DocumentListView.BackColor=color;
-			PathTextBox.BackColor=color;
-			RecentListBox.BackColor=color;
-			OptionsCheckList.BackColor=color;
-			PreviewTextBox.BackColor=color;
-			SizeTextBox.BackColor=color;
-			NameTextBox.BackColor=color;
-			CommentTextBox.BackColor=color;
-			TagTextBox.BackColor=color;
-			TypeComboBox.BackColor=color;
+			NumDaysTextBox.BackColor=color;
+			MonitoredFolderListBox.BackColor=color;
+			DocumentTypeCheckList.BackColor=color;
+			NewPasswordTextBox.BackColor=color;
+			ConfirmNewPasswordTextBox.BackColor=color;
+			EmailTextBox.BackColor=color;
+			SmtpServerTextBox.BackColor=color;
+			CurrentPasswordTextBox.BackColor=color;
+			SnapshotLimitComboBox.BackColor=color;
 			AutoPrefComboBox.BackColor=color;
 			ConfirmPasswordTextBox.BackColor=color;
 			FtpPasswordTextBox.BackColor=color;
 			FtpServerTextBox.BackColor=color;
 			FtpUserTextBox.BackColor=color;
-			SubscriberListBox.BackColor=color;
+			ExcludedFolderListBox.BackColor=color;
 			AutoHourComboBox.BackColor=color;
-			FtpPathListBox.BackColor=color;
+			WildcardListBox.BackColor=color;
 		}
 
 		private void ApplyForeColor(System.Drawing.Color color)
 		{
-			LogListBox.ForeColor=color;
-			NoteTextBox.ForeColor=color;
-			ViewComboBox.ForeColor=color;
-			FolderListBox.ForeColor=color;
-			SearchTextBox.ForeColor=color;
-			TitleTextBox.ForeColor=color;
+			DestinationListBox.ForeColor=color;
+			IntervalTextBox.ForeColor=color;
+			IntervalUnitComboBox.ForeColor=color;
+			ActivityLogListBox.ForeColor=color;
+			DiskLimitTextBox.ForeColor=color;
+			MaxLogEntriesTextBox.ForeColor=color;
 			DocumentListView.ForeColor=color;
-			PathTextBox.ForeColor=color;
-			RecentListBox.ForeColor=color;
-			OptionsCheckList.ForeColor=color;
-			PreviewTextBox.ForeColor=color;
-			SizeTextBox.ForeColor=color;
-			NameTextBox.ForeColor=color;
-			CommentTextBox.ForeColor=color;
-			TagTextBox.ForeColor=color;
-			TypeComboBox.ForeColor=color;
+			NumDaysTextBox.ForeColor=color;
+			MonitoredFolderListBox.ForeColor=color;
+			DocumentTypeCheckList.ForeColor=color;
+			NewPasswordTextBox.ForeColor=color;
+			ConfirmNewPasswordTextBox.ForeColor=color;
+			EmailTextBox.ForeColor=color;
+			SmtpServerTextBox.ForeColor=color;
+			CurrentPasswordTextBox.ForeColor=color;
+			SnapshotLimitComboBox.ForeColor=color;
 			AutoPrefComboBox.ForeColor=color;
 			ConfirmPasswordTextBox.ForeColor=color;
 			FtpPasswordTextBox.ForeColor=color;
 			FtpServerTextBox.ForeColor=color;
 			FtpUserTextBox.ForeColor=color;
-			SubscriberListBox.ForeColor=color;
+			ExcludedFolderListBox.ForeColor=color;
 			AutoHourComboBox.ForeColor=color;
-			FtpPathListBox.ForeColor=color;
+			WildcardListBox.ForeColor=color;
 		}
 
 		private void OnChooseBackColorClick(object sender, System.EventArgs e)

@@ -195,7 +195,7 @@ namespace ZalveNor
 					        // to the same free name. It then rebuilds a fresh archive in the
 					        // primary destination only and queues copies of that archive to the
 					        // other destinations.
-					        String primaryPath = (String)LogListBox.Items[Settings.DS_iPrimaryDestIndex];
+					        String primaryPath = (String)DestinationListBox.Items[Settings.DS_iPrimaryDestIndex];
 					        String newPath = GetNextArchiveFileName(primaryPath);
 					        // A null name means no free archive name was found, so no archive is
 					        // renamed or rebuilt.
@@ -206,9 +206,9 @@ namespace ZalveNor
 					        }
 					        else
 					        {
-						        for(int i = 0 ; i < LogListBox.Items.Count ; i++)
+						        for(int i = 0 ; i < DestinationListBox.Items.Count ; i++)
 						        {
-							        String sDestination = (String)LogListBox.Items[i];
+							        String sDestination = (String)DestinationListBox.Items[i];
 							        // Every move must come before the new archive is created under
 							        // the old name, or the creation would target the file still in
 							        // place. AddSnapshot writes to every destination, so each other
@@ -218,9 +218,9 @@ namespace ZalveNor
 							        if(i != Settings.DS_iPrimaryDestIndex)
 								        new ArchiveStore.SnapshotArchive(Path.Combine(sDestination, "docshld2.dsv"), this);
 						        }
-						        for(int i = 0 ; i < LogListBox.Items.Count ; i++)
+						        for(int i = 0 ; i < DestinationListBox.Items.Count ; i++)
 						        {
-							        String sDestination = (String)LogListBox.Items[i];
+							        String sDestination = (String)DestinationListBox.Items[i];
 							        if(i == Settings.DS_iPrimaryDestIndex)
 							        {
 								        // The new primary archive is refilled with one current
@@ -290,7 +290,7 @@ namespace ZalveNor
 								        // They run after this job ends, so they copy the rebuilt
 								        // primary archive, whatever the position of the primary in
 								        // the list.
-								        FtpQueue.Enqueue(new FtpOperation(JobOperations.OPER_COPY, Path.Combine((String)LogListBox.Items[i], "docshld2.dsv")));
+								        FtpQueue.Enqueue(new FtpOperation(JobOperations.OPER_COPY, Path.Combine((String)DestinationListBox.Items[i], "docshld2.dsv")));
 							        }
 						        }
 					        }
@@ -885,7 +885,7 @@ namespace ZalveNor
 						        if(RemovedDestination != null)
 						        {
 							        AddLogEntry("Removing destination folder " + RemovedDestination);
-							        LogListBox.Items.Remove(RemovedDestination);
+							        DestinationListBox.Items.Remove(RemovedDestination);
 							        Settings.DS_destinationList.RemoveAt(RemovedDestinationIndex);
 							        // With no destination left there is nowhere to keep an
 							        // archive. The list is emptied, auto-add is disabled, and

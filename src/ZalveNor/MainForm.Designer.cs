@@ -29,7 +29,7 @@ namespace ZalveNor
 		private System.Windows.Forms.ColumnHeader firstColumn;
 		private System.Windows.Forms.ContextMenu documentContextMenu;
 		private System.Windows.Forms.ImageList imageList;
-		private System.Windows.Forms.Panel ThumbnailPanel;
+		private System.Windows.Forms.Panel DocumentButtonPanel;
 		private System.Windows.Forms.Button addDocumentButton;
 		private System.Windows.Forms.Button addGroupButton;
 		private System.Windows.Forms.Button detailsButton;
@@ -43,55 +43,55 @@ namespace ZalveNor
 		private System.Windows.Forms.Label FtpLabel;
 		private System.Windows.Forms.ProgressBar FtpProgressBar;
 		private System.Windows.Forms.GroupBox destinationsGroup;
-		private System.Windows.Forms.ListBox LogListBox;
+		private System.Windows.Forms.ListBox DestinationListBox;
 		private System.Windows.Forms.Button addDestinationButton;
 		private System.Windows.Forms.Button removeDestinationButton;
 		private System.Windows.Forms.GroupBox shieldingGroup;
 		private System.Windows.Forms.Label intervalLabel;
-		private System.Windows.Forms.TextBox NoteTextBox;
-		private System.Windows.Forms.ComboBox ViewComboBox;
+		private System.Windows.Forms.TextBox IntervalTextBox;
+		private System.Windows.Forms.ComboBox IntervalUnitComboBox;
 		private System.Windows.Forms.Label limitLabel;
-		private System.Windows.Forms.ComboBox TypeComboBox;
+		private System.Windows.Forms.ComboBox SnapshotLimitComboBox;
 		private System.Windows.Forms.GroupBox sizeGroup;
 		private System.Windows.Forms.Label diskLimitLabel;
-		private System.Windows.Forms.TextBox SearchTextBox;
+		private System.Windows.Forms.TextBox DiskLimitTextBox;
 		private System.Windows.Forms.RadioButton overflowFirstRadio;
 		private System.Windows.Forms.RadioButton overflowSecondRadio;
 		private System.Windows.Forms.RadioButton overflowThirdRadio;
-		private System.Windows.Forms.TextBox PathTextBox;
+		private System.Windows.Forms.TextBox NumDaysTextBox;
 		private System.Windows.Forms.Label daysLabel;
 		private System.Windows.Forms.GroupBox passwordGroup;
 		private System.Windows.Forms.Label currentPasswordLabel;
-		private System.Windows.Forms.TextBox TagTextBox;
+		private System.Windows.Forms.TextBox CurrentPasswordTextBox;
 		private System.Windows.Forms.Label newPasswordLabel;
-		private System.Windows.Forms.TextBox PreviewTextBox;
+		private System.Windows.Forms.TextBox NewPasswordTextBox;
 		private System.Windows.Forms.Label confirmPasswordLabel;
-		private System.Windows.Forms.TextBox SizeTextBox;
+		private System.Windows.Forms.TextBox ConfirmNewPasswordTextBox;
 		private System.Windows.Forms.Button applyPasswordButton;
 		private System.Windows.Forms.GroupBox notifyGroup;
 		private System.Windows.Forms.CheckBox notifyOverflowCheckBox;
 		private System.Windows.Forms.CheckBox notifyEmailCheckBox;
 		private System.Windows.Forms.Label emailGroupLabel;
-		private System.Windows.Forms.TextBox NameTextBox;
+		private System.Windows.Forms.TextBox EmailTextBox;
 		private System.Windows.Forms.Label smtpLabel;
-		private System.Windows.Forms.TextBox CommentTextBox;
+		private System.Windows.Forms.TextBox SmtpServerTextBox;
 		private System.Windows.Forms.Button testNotificationButton;
 		private System.Windows.Forms.GroupBox autoAddGroup;
 		private System.Windows.Forms.Label typesLabel;
-		private System.Windows.Forms.CheckedListBox OptionsCheckList;
+		private System.Windows.Forms.CheckedListBox DocumentTypeCheckList;
 		private System.Windows.Forms.Button addTypeButton;
 		private System.Windows.Forms.Button removeTypeButton;
 		private System.Windows.Forms.Label monitoredLabel;
-		private System.Windows.Forms.ListBox RecentListBox;
+		private System.Windows.Forms.ListBox MonitoredFolderListBox;
 		private System.Windows.Forms.Button addMonitoredButton;
 		private System.Windows.Forms.Button removeMonitoredButton;
 		private System.Windows.Forms.CheckBox autoSubfoldersCheckBox;
 		private System.Windows.Forms.Label ExcludedFoldersLabel;
-		private System.Windows.Forms.ListBox SubscriberListBox;
+		private System.Windows.Forms.ListBox ExcludedFolderListBox;
 		private System.Windows.Forms.Button AddExcludedFolderButton;
 		private System.Windows.Forms.Button RemoveExcludedFolderButton;
 		private System.Windows.Forms.Label wildcardsLabel;
-		private System.Windows.Forms.ListBox FtpPathListBox;
+		private System.Windows.Forms.ListBox WildcardListBox;
 		private System.Windows.Forms.Button addWildcardButton;
 		private System.Windows.Forms.Button removeWildcardButton;
 		private System.Windows.Forms.GroupBox ftpGroup;
@@ -127,11 +127,11 @@ namespace ZalveNor
 		private System.Windows.Forms.Button tabColorButton;
 		private System.Windows.Forms.Button backColorButton;
 		private System.Windows.Forms.Button foreColorButton;
-		private System.Windows.Forms.ListBox FolderListBox;
+		private System.Windows.Forms.ListBox ActivityLogListBox;
 		private System.Windows.Forms.CheckBox logRecentFirstCheckBox;
 		private System.Windows.Forms.CheckBox logShowDetailCheckBox;
 		private System.Windows.Forms.Label maxEntriesLabel;
-		private System.Windows.Forms.TextBox TitleTextBox;
+		private System.Windows.Forms.TextBox MaxLogEntriesTextBox;
 		private System.Windows.Forms.Button clearLogButton;
 		private System.Windows.Forms.Button copyLogButton;
 		private AxSHDocVw.AxWebBrowser OverviewBrowser;
@@ -174,7 +174,7 @@ namespace ZalveNor
 			this.firstColumn = new ColumnHeader();
 			this.documentContextMenu = new ContextMenu();
 			this.imageList = new ImageList(this.components);
-			this.ThumbnailPanel = new Panel();
+			this.DocumentButtonPanel = new Panel();
 			this.addDocumentButton = new Button();
 			this.addGroupButton = new Button();
 			this.detailsButton = new Button();
@@ -188,55 +188,55 @@ namespace ZalveNor
 			this.FtpLabel = new Label();
 			this.FtpProgressBar = new ProgressBar();
 			this.destinationsGroup = new GroupBox();
-			this.LogListBox = new ListBox();
+			this.DestinationListBox = new ListBox();
 			this.addDestinationButton = new Button();
 			this.removeDestinationButton = new Button();
 			this.shieldingGroup = new GroupBox();
 			this.intervalLabel = new Label();
-			this.NoteTextBox = new TextBox();
-			this.ViewComboBox = new ComboBox();
+			this.IntervalTextBox = new TextBox();
+			this.IntervalUnitComboBox = new ComboBox();
 			this.limitLabel = new Label();
-			this.TypeComboBox = new ComboBox();
+			this.SnapshotLimitComboBox = new ComboBox();
 			this.sizeGroup = new GroupBox();
 			this.diskLimitLabel = new Label();
-			this.SearchTextBox = new TextBox();
+			this.DiskLimitTextBox = new TextBox();
 			this.overflowFirstRadio = new RadioButton();
 			this.overflowSecondRadio = new RadioButton();
 			this.overflowThirdRadio = new RadioButton();
-			this.PathTextBox = new TextBox();
+			this.NumDaysTextBox = new TextBox();
 			this.daysLabel = new Label();
 			this.passwordGroup = new GroupBox();
 			this.currentPasswordLabel = new Label();
-			this.TagTextBox = new TextBox();
+			this.CurrentPasswordTextBox = new TextBox();
 			this.newPasswordLabel = new Label();
-			this.PreviewTextBox = new TextBox();
+			this.NewPasswordTextBox = new TextBox();
 			this.confirmPasswordLabel = new Label();
-			this.SizeTextBox = new TextBox();
+			this.ConfirmNewPasswordTextBox = new TextBox();
 			this.applyPasswordButton = new Button();
 			this.notifyGroup = new GroupBox();
 			this.notifyOverflowCheckBox = new CheckBox();
 			this.notifyEmailCheckBox = new CheckBox();
 			this.emailGroupLabel = new Label();
-			this.NameTextBox = new TextBox();
+			this.EmailTextBox = new TextBox();
 			this.smtpLabel = new Label();
-			this.CommentTextBox = new TextBox();
+			this.SmtpServerTextBox = new TextBox();
 			this.testNotificationButton = new Button();
 			this.autoAddGroup = new GroupBox();
 			this.typesLabel = new Label();
-			this.OptionsCheckList = new CheckedListBox();
+			this.DocumentTypeCheckList = new CheckedListBox();
 			this.addTypeButton = new Button();
 			this.removeTypeButton = new Button();
 			this.monitoredLabel = new Label();
-			this.RecentListBox = new ListBox();
+			this.MonitoredFolderListBox = new ListBox();
 			this.addMonitoredButton = new Button();
 			this.removeMonitoredButton = new Button();
 			this.autoSubfoldersCheckBox = new CheckBox();
 			this.ExcludedFoldersLabel = new Label();
-			this.SubscriberListBox = new ListBox();
+			this.ExcludedFolderListBox = new ListBox();
 			this.AddExcludedFolderButton = new Button();
 			this.RemoveExcludedFolderButton = new Button();
 			this.wildcardsLabel = new Label();
-			this.FtpPathListBox = new ListBox();
+			this.WildcardListBox = new ListBox();
 			this.addWildcardButton = new Button();
 			this.removeWildcardButton = new Button();
 			this.ftpGroup = new GroupBox();
@@ -272,11 +272,11 @@ namespace ZalveNor
 			this.tabColorButton = new Button();
 			this.backColorButton = new Button();
 			this.foreColorButton = new Button();
-			this.FolderListBox = new ListBox();
+			this.ActivityLogListBox = new ListBox();
 			this.logRecentFirstCheckBox = new CheckBox();
 			this.logShowDetailCheckBox = new CheckBox();
 			this.maxEntriesLabel = new Label();
-			this.TitleTextBox = new TextBox();
+			this.MaxLogEntriesTextBox = new TextBox();
 			this.clearLogButton = new Button();
 			this.copyLogButton = new Button();
 			this.OverviewBrowser = new AxSHDocVw.AxWebBrowser();
@@ -368,11 +368,11 @@ namespace ZalveNor
 			this.DocumentListView.DragDrop += new DragEventHandler(this.OnFileDragDrop);
 			this.DocumentListView.DoubleClick += new EventHandler(this.OnRefreshRequested);
 			// 
-			// ThumbnailPanel
+			// DocumentButtonPanel
 			// 
-			this.ThumbnailPanel.Anchor = AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
-			this.ThumbnailPanel.Location = new Point(4, 420);
-			this.ThumbnailPanel.Size = new Size(778, 34);
+			this.DocumentButtonPanel.Anchor = AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
+			this.DocumentButtonPanel.Location = new Point(4, 420);
+			this.DocumentButtonPanel.Size = new Size(778, 34);
 			this.addDocumentButton.Location = new Point(0, 6);
 			this.addDocumentButton.Size = new Size(84, 23);
 			this.addDocumentButton.Text = "Add...";
@@ -409,8 +409,8 @@ namespace ZalveNor
 			this.hideButton.Size = new Size(84, 23);
 			this.hideButton.Text = "Hide";
 			this.hideButton.Click += new EventHandler(this.OnMinimizeToTray);
-			this.ThumbnailPanel.Controls.AddRange(new Control[] { this.addDocumentButton, this.addGroupButton, this.detailsButton, this.removeDocumentsButton, this.deactivateButton, this.extractButton, this.markColorButton, this.usbButton, this.hideButton });
-			this.documentsPage.Controls.AddRange(new Control[] { this.DocumentListView, this.ThumbnailPanel });
+			this.DocumentButtonPanel.Controls.AddRange(new Control[] { this.addDocumentButton, this.addGroupButton, this.detailsButton, this.removeDocumentsButton, this.deactivateButton, this.extractButton, this.markColorButton, this.usbButton, this.hideButton });
+			this.documentsPage.Controls.AddRange(new Control[] { this.DocumentListView, this.DocumentButtonPanel });
 			// 
 			// status line
 			// 
@@ -431,8 +431,8 @@ namespace ZalveNor
 			this.destinationsGroup.Text = "Archive Destination Folders";
 			this.destinationsGroup.Location = new Point(6, 6);
 			this.destinationsGroup.Size = new Size(370, 130);
-			this.LogListBox.Location = new Point(8, 18);
-			this.LogListBox.Size = new Size(270, 104);
+			this.DestinationListBox.Location = new Point(8, 18);
+			this.DestinationListBox.Size = new Size(270, 104);
 			this.addDestinationButton.Location = new Point(284, 18);
 			this.addDestinationButton.Size = new Size(78, 23);
 			this.addDestinationButton.Text = "Add...";
@@ -441,7 +441,7 @@ namespace ZalveNor
 			this.removeDestinationButton.Size = new Size(78, 23);
 			this.removeDestinationButton.Text = "Remove";
 			this.removeDestinationButton.Click += new EventHandler(this.OnRemoveDestinationClick);
-			this.destinationsGroup.Controls.AddRange(new Control[] { this.LogListBox, this.addDestinationButton, this.removeDestinationButton });
+			this.destinationsGroup.Controls.AddRange(new Control[] { this.DestinationListBox, this.addDestinationButton, this.removeDestinationButton });
 			// 
 			// shieldingGroup
 			// 
@@ -451,23 +451,23 @@ namespace ZalveNor
 			this.intervalLabel.Location = new Point(8, 24);
 			this.intervalLabel.Size = new Size(190, 18);
 			this.intervalLabel.Text = "Check documents every";
-			this.NoteTextBox.Location = new Point(200, 20);
-			this.NoteTextBox.Size = new Size(50, 20);
-			this.NoteTextBox.TextChanged += new EventHandler(this.OnIntervalTextChanged);
-			this.NoteTextBox.KeyPress += new KeyPressEventHandler(this.OnIntervalKeyPress);
-			this.NoteTextBox.Enter += new EventHandler(this.OnIntervalEnter);
-			this.ViewComboBox.Location = new Point(256, 20);
-			this.ViewComboBox.Size = new Size(90, 21);
-			this.ViewComboBox.DropDownStyle = ComboBoxStyle.DropDownList;
-			this.ViewComboBox.SelectedIndexChanged += new EventHandler(this.OnIntervalIndexChanged);
+			this.IntervalTextBox.Location = new Point(200, 20);
+			this.IntervalTextBox.Size = new Size(50, 20);
+			this.IntervalTextBox.TextChanged += new EventHandler(this.OnIntervalTextChanged);
+			this.IntervalTextBox.KeyPress += new KeyPressEventHandler(this.OnIntervalKeyPress);
+			this.IntervalTextBox.Enter += new EventHandler(this.OnIntervalEnter);
+			this.IntervalUnitComboBox.Location = new Point(256, 20);
+			this.IntervalUnitComboBox.Size = new Size(90, 21);
+			this.IntervalUnitComboBox.DropDownStyle = ComboBoxStyle.DropDownList;
+			this.IntervalUnitComboBox.SelectedIndexChanged += new EventHandler(this.OnIntervalIndexChanged);
 			this.limitLabel.Location = new Point(8, 58);
 			this.limitLabel.Size = new Size(190, 18);
 			this.limitLabel.Text = "Snapshots kept per document";
-			this.TypeComboBox.Location = new Point(200, 54);
-			this.TypeComboBox.Size = new Size(146, 21);
-			this.TypeComboBox.DropDownStyle = ComboBoxStyle.DropDownList;
-			this.TypeComboBox.SelectedIndexChanged += new EventHandler(this.OnSnapshotLimitChanged);
-			this.shieldingGroup.Controls.AddRange(new Control[] { this.intervalLabel, this.NoteTextBox, this.ViewComboBox, this.limitLabel, this.TypeComboBox });
+			this.SnapshotLimitComboBox.Location = new Point(200, 54);
+			this.SnapshotLimitComboBox.Size = new Size(146, 21);
+			this.SnapshotLimitComboBox.DropDownStyle = ComboBoxStyle.DropDownList;
+			this.SnapshotLimitComboBox.SelectedIndexChanged += new EventHandler(this.OnSnapshotLimitChanged);
+			this.shieldingGroup.Controls.AddRange(new Control[] { this.intervalLabel, this.IntervalTextBox, this.IntervalUnitComboBox, this.limitLabel, this.SnapshotLimitComboBox });
 			// 
 			// sizeGroup
 			// 
@@ -477,11 +477,11 @@ namespace ZalveNor
 			this.diskLimitLabel.Location = new Point(8, 22);
 			this.diskLimitLabel.Size = new Size(110, 18);
 			this.diskLimitLabel.Text = "Size limit (MB)";
-			this.SearchTextBox.Location = new Point(120, 18);
-			this.SearchTextBox.Size = new Size(70, 20);
-			this.SearchTextBox.TextChanged += new EventHandler(this.OnDiskLimitChanged);
-			this.SearchTextBox.KeyPress += new KeyPressEventHandler(this.OnDiskLimitKeyPress);
-			this.SearchTextBox.Leave += new EventHandler(this.OnDiskLimitValidating);
+			this.DiskLimitTextBox.Location = new Point(120, 18);
+			this.DiskLimitTextBox.Size = new Size(70, 20);
+			this.DiskLimitTextBox.TextChanged += new EventHandler(this.OnDiskLimitChanged);
+			this.DiskLimitTextBox.KeyPress += new KeyPressEventHandler(this.OnDiskLimitKeyPress);
+			this.DiskLimitTextBox.Leave += new EventHandler(this.OnDiskLimitValidating);
 			this.overflowFirstRadio.Location = new Point(8, 46);
 			this.overflowFirstRadio.Size = new Size(300, 18);
 			this.overflowFirstRadio.Text = "Over the limit: show a warning";
@@ -494,15 +494,15 @@ namespace ZalveNor
 			this.overflowThirdRadio.Size = new Size(270, 18);
 			this.overflowThirdRadio.Text = "Over the limit: remove snapshots older than";
 			this.overflowThirdRadio.CheckedChanged += new EventHandler(this.OnOverflowRemoveOldSelected);
-			this.PathTextBox.Location = new Point(282, 88);
-			this.PathTextBox.Size = new Size(40, 20);
-			this.PathTextBox.TextChanged += new EventHandler(this.OnNumDaysChanged);
-			this.PathTextBox.KeyPress += new KeyPressEventHandler(this.OnNumDaysKeyPress);
-			this.PathTextBox.Enter += new EventHandler(this.OnNumDaysEnter);
+			this.NumDaysTextBox.Location = new Point(282, 88);
+			this.NumDaysTextBox.Size = new Size(40, 20);
+			this.NumDaysTextBox.TextChanged += new EventHandler(this.OnNumDaysChanged);
+			this.NumDaysTextBox.KeyPress += new KeyPressEventHandler(this.OnNumDaysKeyPress);
+			this.NumDaysTextBox.Enter += new EventHandler(this.OnNumDaysEnter);
 			this.daysLabel.Location = new Point(326, 91);
 			this.daysLabel.Size = new Size(36, 18);
 			this.daysLabel.Text = "days";
-			this.sizeGroup.Controls.AddRange(new Control[] { this.diskLimitLabel, this.SearchTextBox, this.overflowFirstRadio, this.overflowSecondRadio, this.overflowThirdRadio, this.PathTextBox, this.daysLabel });
+			this.sizeGroup.Controls.AddRange(new Control[] { this.diskLimitLabel, this.DiskLimitTextBox, this.overflowFirstRadio, this.overflowSecondRadio, this.overflowThirdRadio, this.NumDaysTextBox, this.daysLabel });
 			// 
 			// passwordGroup
 			// 
@@ -512,26 +512,26 @@ namespace ZalveNor
 			this.currentPasswordLabel.Location = new Point(8, 22);
 			this.currentPasswordLabel.Size = new Size(140, 18);
 			this.currentPasswordLabel.Text = "Current password";
-			this.TagTextBox.Location = new Point(150, 18);
-			this.TagTextBox.Size = new Size(150, 20);
-			this.TagTextBox.PasswordChar = '*';
+			this.CurrentPasswordTextBox.Location = new Point(150, 18);
+			this.CurrentPasswordTextBox.Size = new Size(150, 20);
+			this.CurrentPasswordTextBox.PasswordChar = '*';
 			this.newPasswordLabel.Location = new Point(8, 48);
 			this.newPasswordLabel.Size = new Size(140, 18);
 			this.newPasswordLabel.Text = "New password";
-			this.PreviewTextBox.Location = new Point(150, 44);
-			this.PreviewTextBox.Size = new Size(150, 20);
-			this.PreviewTextBox.PasswordChar = '*';
+			this.NewPasswordTextBox.Location = new Point(150, 44);
+			this.NewPasswordTextBox.Size = new Size(150, 20);
+			this.NewPasswordTextBox.PasswordChar = '*';
 			this.confirmPasswordLabel.Location = new Point(8, 74);
 			this.confirmPasswordLabel.Size = new Size(140, 18);
 			this.confirmPasswordLabel.Text = "Confirm new password";
-			this.SizeTextBox.Location = new Point(150, 70);
-			this.SizeTextBox.Size = new Size(150, 20);
-			this.SizeTextBox.PasswordChar = '*';
+			this.ConfirmNewPasswordTextBox.Location = new Point(150, 70);
+			this.ConfirmNewPasswordTextBox.Size = new Size(150, 20);
+			this.ConfirmNewPasswordTextBox.PasswordChar = '*';
 			this.applyPasswordButton.Location = new Point(150, 98);
 			this.applyPasswordButton.Size = new Size(80, 23);
 			this.applyPasswordButton.Text = "Apply";
 			this.applyPasswordButton.Click += new EventHandler(this.OnApplyPasswordClicked);
-			this.passwordGroup.Controls.AddRange(new Control[] { this.currentPasswordLabel, this.TagTextBox, this.newPasswordLabel, this.PreviewTextBox, this.confirmPasswordLabel, this.SizeTextBox, this.applyPasswordButton });
+			this.passwordGroup.Controls.AddRange(new Control[] { this.currentPasswordLabel, this.CurrentPasswordTextBox, this.newPasswordLabel, this.NewPasswordTextBox, this.confirmPasswordLabel, this.ConfirmNewPasswordTextBox, this.applyPasswordButton });
 			// 
 			// notifyGroup
 			// 
@@ -549,20 +549,20 @@ namespace ZalveNor
 			this.emailGroupLabel.Location = new Point(250, 20);
 			this.emailGroupLabel.Size = new Size(90, 18);
 			this.emailGroupLabel.Text = "E-mail address";
-			this.NameTextBox.Location = new Point(344, 16);
-			this.NameTextBox.Size = new Size(200, 20);
-			this.NameTextBox.TextChanged += new EventHandler(this.OnEmailChanged);
+			this.EmailTextBox.Location = new Point(344, 16);
+			this.EmailTextBox.Size = new Size(200, 20);
+			this.EmailTextBox.TextChanged += new EventHandler(this.OnEmailChanged);
 			this.smtpLabel.Location = new Point(250, 46);
 			this.smtpLabel.Size = new Size(90, 18);
 			this.smtpLabel.Text = "SMTP server";
-			this.CommentTextBox.Location = new Point(344, 42);
-			this.CommentTextBox.Size = new Size(200, 20);
-			this.CommentTextBox.TextChanged += new EventHandler(this.OnSmtpServerChanged);
+			this.SmtpServerTextBox.Location = new Point(344, 42);
+			this.SmtpServerTextBox.Size = new Size(200, 20);
+			this.SmtpServerTextBox.TextChanged += new EventHandler(this.OnSmtpServerChanged);
 			this.testNotificationButton.Location = new Point(560, 40);
 			this.testNotificationButton.Size = new Size(120, 23);
 			this.testNotificationButton.Text = "Test Notification";
 			this.testNotificationButton.Click += new EventHandler(this.OnTestNotificationClick);
-			this.notifyGroup.Controls.AddRange(new Control[] { this.notifyOverflowCheckBox, this.notifyEmailCheckBox, this.emailGroupLabel, this.NameTextBox, this.smtpLabel, this.CommentTextBox, this.testNotificationButton });
+			this.notifyGroup.Controls.AddRange(new Control[] { this.notifyOverflowCheckBox, this.notifyEmailCheckBox, this.emailGroupLabel, this.EmailTextBox, this.smtpLabel, this.SmtpServerTextBox, this.testNotificationButton });
 			// 
 			// autoAddGroup
 			// 
@@ -572,10 +572,10 @@ namespace ZalveNor
 			this.typesLabel.Location = new Point(8, 18);
 			this.typesLabel.Size = new Size(170, 16);
 			this.typesLabel.Text = "Document types";
-			this.OptionsCheckList.Location = new Point(8, 36);
-			this.OptionsCheckList.Size = new Size(170, 124);
-			this.OptionsCheckList.CheckOnClick = true;
-			this.OptionsCheckList.ItemCheck += new ItemCheckEventHandler(this.OnDocumentTypeItemCheck);
+			this.DocumentTypeCheckList.Location = new Point(8, 36);
+			this.DocumentTypeCheckList.Size = new Size(170, 124);
+			this.DocumentTypeCheckList.CheckOnClick = true;
+			this.DocumentTypeCheckList.ItemCheck += new ItemCheckEventHandler(this.OnDocumentTypeItemCheck);
 			this.addTypeButton.Location = new Point(8, 166);
 			this.addTypeButton.Size = new Size(80, 23);
 			this.addTypeButton.Text = "Add...";
@@ -587,8 +587,8 @@ namespace ZalveNor
 			this.monitoredLabel.Location = new Point(190, 18);
 			this.monitoredLabel.Size = new Size(180, 16);
 			this.monitoredLabel.Text = "Monitored folders";
-			this.RecentListBox.Location = new Point(190, 36);
-			this.RecentListBox.Size = new Size(180, 121);
+			this.MonitoredFolderListBox.Location = new Point(190, 36);
+			this.MonitoredFolderListBox.Size = new Size(180, 121);
 			this.addMonitoredButton.Location = new Point(190, 166);
 			this.addMonitoredButton.Size = new Size(80, 23);
 			this.addMonitoredButton.Text = "Add...";
@@ -604,8 +604,8 @@ namespace ZalveNor
 			this.ExcludedFoldersLabel.Location = new Point(382, 18);
 			this.ExcludedFoldersLabel.Size = new Size(180, 16);
 			this.ExcludedFoldersLabel.Text = "Excluded subfolders";
-			this.SubscriberListBox.Location = new Point(382, 36);
-			this.SubscriberListBox.Size = new Size(180, 121);
+			this.ExcludedFolderListBox.Location = new Point(382, 36);
+			this.ExcludedFolderListBox.Size = new Size(180, 121);
 			this.AddExcludedFolderButton.Location = new Point(382, 166);
 			this.AddExcludedFolderButton.Size = new Size(80, 23);
 			this.AddExcludedFolderButton.Text = "Add...";
@@ -617,8 +617,8 @@ namespace ZalveNor
 			this.wildcardsLabel.Location = new Point(574, 18);
 			this.wildcardsLabel.Size = new Size(170, 16);
 			this.wildcardsLabel.Text = "Excluded file names";
-			this.FtpPathListBox.Location = new Point(574, 36);
-			this.FtpPathListBox.Size = new Size(170, 121);
+			this.WildcardListBox.Location = new Point(574, 36);
+			this.WildcardListBox.Size = new Size(170, 121);
 			this.addWildcardButton.Location = new Point(574, 166);
 			this.addWildcardButton.Size = new Size(80, 23);
 			this.addWildcardButton.Text = "Add...";
@@ -627,7 +627,7 @@ namespace ZalveNor
 			this.removeWildcardButton.Size = new Size(80, 23);
 			this.removeWildcardButton.Text = "Remove";
 			this.removeWildcardButton.Click += new EventHandler(this.OnRemoveExcludedFileNameClick);
-			this.autoAddGroup.Controls.AddRange(new Control[] { this.typesLabel, this.OptionsCheckList, this.addTypeButton, this.removeTypeButton, this.monitoredLabel, this.RecentListBox, this.addMonitoredButton, this.removeMonitoredButton, this.autoSubfoldersCheckBox, this.ExcludedFoldersLabel, this.SubscriberListBox, this.AddExcludedFolderButton, this.RemoveExcludedFolderButton, this.wildcardsLabel, this.FtpPathListBox, this.addWildcardButton, this.removeWildcardButton });
+			this.autoAddGroup.Controls.AddRange(new Control[] { this.typesLabel, this.DocumentTypeCheckList, this.addTypeButton, this.removeTypeButton, this.monitoredLabel, this.MonitoredFolderListBox, this.addMonitoredButton, this.removeMonitoredButton, this.autoSubfoldersCheckBox, this.ExcludedFoldersLabel, this.ExcludedFolderListBox, this.AddExcludedFolderButton, this.RemoveExcludedFolderButton, this.wildcardsLabel, this.WildcardListBox, this.addWildcardButton, this.removeWildcardButton });
 			// 
 			// ftpGroup
 			// 
@@ -758,10 +758,10 @@ namespace ZalveNor
 			// 
 			// logPage
 			// 
-			this.FolderListBox.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
-			this.FolderListBox.Location = new Point(4, 4);
-			this.FolderListBox.Size = new Size(778, 407);
-			this.FolderListBox.HorizontalScrollbar = true;
+			this.ActivityLogListBox.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
+			this.ActivityLogListBox.Location = new Point(4, 4);
+			this.ActivityLogListBox.Size = new Size(778, 407);
+			this.ActivityLogListBox.HorizontalScrollbar = true;
 			this.logRecentFirstCheckBox.Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
 			this.logRecentFirstCheckBox.Location = new Point(4, 426);
 			this.logRecentFirstCheckBox.Size = new Size(140, 20);
@@ -775,11 +775,11 @@ namespace ZalveNor
 			this.maxEntriesLabel.Location = new Point(300, 429);
 			this.maxEntriesLabel.Size = new Size(100, 18);
 			this.maxEntriesLabel.Text = "Maximum entries";
-			this.TitleTextBox.Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
-			this.TitleTextBox.Location = new Point(402, 425);
-			this.TitleTextBox.Size = new Size(60, 20);
-			this.TitleTextBox.KeyPress += new KeyPressEventHandler(this.OnMaxLogEntriesKeyPress);
-			this.TitleTextBox.Enter += new EventHandler(this.OnMaxLogEntriesEnter);
+			this.MaxLogEntriesTextBox.Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
+			this.MaxLogEntriesTextBox.Location = new Point(402, 425);
+			this.MaxLogEntriesTextBox.Size = new Size(60, 20);
+			this.MaxLogEntriesTextBox.KeyPress += new KeyPressEventHandler(this.OnMaxLogEntriesKeyPress);
+			this.MaxLogEntriesTextBox.Enter += new EventHandler(this.OnMaxLogEntriesEnter);
 			this.clearLogButton.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
 			this.clearLogButton.Location = new Point(612, 424);
 			this.clearLogButton.Size = new Size(80, 23);
@@ -790,7 +790,7 @@ namespace ZalveNor
 			this.copyLogButton.Size = new Size(80, 23);
 			this.copyLogButton.Text = "Copy";
 			this.copyLogButton.Click += new EventHandler(this.CopyLogToClipboard);
-			this.logPage.Controls.AddRange(new Control[] { this.FolderListBox, this.logRecentFirstCheckBox, this.logShowDetailCheckBox, this.maxEntriesLabel, this.TitleTextBox, this.clearLogButton, this.copyLogButton });
+			this.logPage.Controls.AddRange(new Control[] { this.ActivityLogListBox, this.logRecentFirstCheckBox, this.logShowDetailCheckBox, this.maxEntriesLabel, this.MaxLogEntriesTextBox, this.clearLogButton, this.copyLogButton });
 			// 
 			// helpPage
 			// 

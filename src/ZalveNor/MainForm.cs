@@ -105,23 +105,23 @@ namespace ZalveNor
 				fileEntries=new ArrayList();
 
 
-				ViewComboBox.Items.Add("seconds");
-				ViewComboBox.Items.Add("minutes");
-				ViewComboBox.Items.Add("hours");
+				IntervalUnitComboBox.Items.Add("seconds");
+				IntervalUnitComboBox.Items.Add("minutes");
+				IntervalUnitComboBox.Items.Add("hours");
 
 				intervalSeconds=300;
 
-				TypeComboBox.Items.Add("No limit");
-				TypeComboBox.Items.Add("Single most recent");
-				TypeComboBox.Items.Add("2 most recent");
-				TypeComboBox.Items.Add("3 most recent");
-				TypeComboBox.Items.Add("4 most recent");
-				TypeComboBox.Items.Add("5 most recent");
-				TypeComboBox.Items.Add("10 most recent");
-				TypeComboBox.Items.Add("20 most recent");
-				TypeComboBox.Items.Add("50 most recent");
-				TypeComboBox.Items.Add("100 most recent");
-				TypeComboBox.Items.Add("200 most recent");
+				SnapshotLimitComboBox.Items.Add("No limit");
+				SnapshotLimitComboBox.Items.Add("Single most recent");
+				SnapshotLimitComboBox.Items.Add("2 most recent");
+				SnapshotLimitComboBox.Items.Add("3 most recent");
+				SnapshotLimitComboBox.Items.Add("4 most recent");
+				SnapshotLimitComboBox.Items.Add("5 most recent");
+				SnapshotLimitComboBox.Items.Add("10 most recent");
+				SnapshotLimitComboBox.Items.Add("20 most recent");
+				SnapshotLimitComboBox.Items.Add("50 most recent");
+				SnapshotLimitComboBox.Items.Add("100 most recent");
+				SnapshotLimitComboBox.Items.Add("200 most recent");
 
 				AutoPrefComboBox.Items.Add("Never");
 				AutoPrefComboBox.Items.Add("Every hr (max)");
@@ -247,7 +247,7 @@ namespace ZalveNor
 						Settings = (DS_DSSettings20)formatter.Deserialize(settingsStream);
 						LogDebug("Finished deserializing dsdata2.bin");
 						
-						TitleTextBox.Text="" + Settings.DS_iMaxLogEntries;
+						MaxLogEntriesTextBox.Text="" + Settings.DS_iMaxLogEntries;
 						logRecentFirstCheckBox.Checked=Settings.DS_bLogMostRecentFirst;
 						RefreshLogList(); // updates combo box if they dont match
 						
@@ -273,7 +273,7 @@ namespace ZalveNor
 							return;
 						}
 						Settings = new DS_DSSettings20();
-						TitleTextBox.Text="" + Settings.DS_iMaxLogEntries;
+						MaxLogEntriesTextBox.Text="" + Settings.DS_iMaxLogEntries;
 						logRecentFirstCheckBox.Checked=Settings.DS_bLogMostRecentFirst;
 						RefreshLogList(); // updates combo box if they dont match
 						AddLogEntry("ZalveNor application started");
@@ -304,7 +304,7 @@ namespace ZalveNor
 						}
 					}
 					Settings = new DS_DSSettings20();
-					TitleTextBox.Text="" + Settings.DS_iMaxLogEntries;
+					MaxLogEntriesTextBox.Text="" + Settings.DS_iMaxLogEntries;
 					logRecentFirstCheckBox.Checked=Settings.DS_bLogMostRecentFirst;
 					RefreshLogList(); // updates combo box if they dont match
 					LogDebug("Log populated");
@@ -336,7 +336,7 @@ namespace ZalveNor
 				// load history from last time
 				foreach(Object entry in Settings.DS_destinationList){
 					String destination=(String)entry;
-					LogListBox.Items.Add(destination);
+					DestinationListBox.Items.Add(destination);
 				}
 
 				LogDebug("Setting misc settings");
@@ -346,23 +346,23 @@ namespace ZalveNor
 				MainTabs.TabPages[1].BackColor=Color.FromArgb(Settings.l1010111011);
 				MainTabs.TabPages[2].BackColor=Color.FromArgb(Settings.l1010111011);
 				MainTabs.TabPages[3].BackColor=Color.FromArgb(Settings.l1010111011);
-				ThumbnailPanel.BackColor=Color.FromArgb(Settings.l1010111011);
+				DocumentButtonPanel.BackColor=Color.FromArgb(Settings.l1010111011);
 				
 				ApplyBackColor(Color.FromArgb(Settings.l1010111101));
 				ApplyForeColor(Color.FromArgb(Settings.l1010111111));
 				
-				NoteTextBox.Text=Settings.DS_sInterval;
-				ViewComboBox.SelectedIndex=Settings.DS_iIntervalIndex;
+				IntervalTextBox.Text=Settings.DS_sInterval;
+				IntervalUnitComboBox.SelectedIndex=Settings.DS_iIntervalIndex;
 				ShieldCheckBox.Checked=Settings.DS_bEnabled;
 				sysTrayCheckBox.Checked=Settings.DS_bSysTray;
-				PathTextBox.Text=Settings.DS_sNumDays;
+				NumDaysTextBox.Text=Settings.DS_sNumDays;
 				logShowDetailCheckBox.Checked=Settings.DS_bLogShowDetail;
 				DocumentListView.GridLines=Settings.DS_bShowGrid;
 				showGridCheckBox.Checked=Settings.DS_bShowGrid;
 				notifyOverflowCheckBox.Checked=Settings.DS_bNotifyOverflow;
 				notifyEmailCheckBox.Checked=Settings.DS_bNotifyEmail;
-				NameTextBox.Text=Settings.DS_sEmail;
-				CommentTextBox.Text=Settings.DS_sSMTPServer;
+				EmailTextBox.Text=Settings.DS_sEmail;
+				SmtpServerTextBox.Text=Settings.DS_sSMTPServer;
 				
 
 				// have to do this about owner draw for some reason since the VS.NET design is not applying it
@@ -378,58 +378,58 @@ namespace ZalveNor
 
 				switch(Settings.DS_iSnapshotLimit){
 					case 0:
-						TypeComboBox.SelectedIndex=0;
+						SnapshotLimitComboBox.SelectedIndex=0;
 						break;
 					case 1:
-						TypeComboBox.SelectedIndex=1;
+						SnapshotLimitComboBox.SelectedIndex=1;
 						break;
 					case 2:
-						TypeComboBox.SelectedIndex=2;
+						SnapshotLimitComboBox.SelectedIndex=2;
 						break;
 					case 3:
-						TypeComboBox.SelectedIndex=3;
+						SnapshotLimitComboBox.SelectedIndex=3;
 						break;
 					case 4:
-						TypeComboBox.SelectedIndex=4;
+						SnapshotLimitComboBox.SelectedIndex=4;
 						break;
 					case 5:
-						TypeComboBox.SelectedIndex=5;
+						SnapshotLimitComboBox.SelectedIndex=5;
 						break;
 					case 10:
-						TypeComboBox.SelectedIndex=6;
+						SnapshotLimitComboBox.SelectedIndex=6;
 						break;
 					case 20:
-						TypeComboBox.SelectedIndex=7;
+						SnapshotLimitComboBox.SelectedIndex=7;
 						break;
 					case 50:
-						TypeComboBox.SelectedIndex=8;
+						SnapshotLimitComboBox.SelectedIndex=8;
 						break;
 					case 100:
-						TypeComboBox.SelectedIndex=9;
+						SnapshotLimitComboBox.SelectedIndex=9;
 						break;
 					case 200:
-						TypeComboBox.SelectedIndex=10;
+						SnapshotLimitComboBox.SelectedIndex=10;
 						break;
 					default:
-						TypeComboBox.SelectedIndex=0;
+						SnapshotLimitComboBox.SelectedIndex=0;
 						break;
 				}
 				int typeIndex=0;
 				foreach(Object entry in Settings.DS_documentTypeList){
 					String typeName=(String)entry;
-					OptionsCheckList.Items.Add(typeName);
-					OptionsCheckList.SetItemChecked(typeIndex, Settings.DS_bDocumentTypeChecked[typeIndex]);
+					DocumentTypeCheckList.Items.Add(typeName);
+					DocumentTypeCheckList.SetItemChecked(typeIndex, Settings.DS_bDocumentTypeChecked[typeIndex]);
 					typeIndex++;
 				}
 
 				foreach(Object entry in Settings.DS_autoFoldersList){
 					String folder=(String)entry;
-					RecentListBox.Items.Add(folder);
+					MonitoredFolderListBox.Items.Add(folder);
 				}
 
 				foreach(Object entry in Settings.DS_autoExcludeFoldersList){
 					String excludedFolder=(String)entry;
-					SubscriberListBox.Items.Add(excludedFolder);
+					ExcludedFolderListBox.Items.Add(excludedFolder);
 				}
 
 				autoSubfoldersCheckBox.Checked=Settings.DS_bAutoAddSubfolders;
@@ -437,7 +437,7 @@ namespace ZalveNor
 
 				foreach(Object entry in Settings.FtpPaths){
 					String wildcard=(String)entry;
-					FtpPathListBox.Items.Add(wildcard);
+					WildcardListBox.Items.Add(wildcard);
 				}
 
 				if (Settings.DS_iOverflowActionIndex == 0){
@@ -459,7 +459,7 @@ namespace ZalveNor
 					autoStartThirdRadio.Checked=true;
 				}
 
-				SearchTextBox.Text=Settings.DS_sDiskLimitSpace;
+				DiskLimitTextBox.Text=Settings.DS_sDiskLimitSpace;
 
 				DocumentListView.Columns[0].Width=Settings.DS_iColWidth0;
 				DocumentListView.Columns[1].Width=Settings.DS_iColWidth1;
@@ -493,7 +493,7 @@ namespace ZalveNor
 
 
 				folderBrowser = new FolderBrowserDialog();
-				TitleTextBox.TextChanged+=new System.EventHandler(OnMaxLogEntriesChanged);
+				MaxLogEntriesTextBox.TextChanged+=new System.EventHandler(OnMaxLogEntriesChanged);
 				
 				logRecentFirstCheckBox.CheckedChanged+=new System.EventHandler(OnLogOrderChanged);
 
@@ -511,12 +511,12 @@ namespace ZalveNor
 				bool primaryMissing = false;
 				int oldPrimaryIndex = 0;
 
-				if (LogListBox.Items.Count == 0){
+				if (DestinationListBox.Items.Count == 0){
 					noDestinations = true;
 				}else{
 					bool primaryFound = false;
-					if(Settings.DS_iPrimaryDestIndex>=0 && Settings.DS_iPrimaryDestIndex<LogListBox.Items.Count){
-						String destination = (String)LogListBox.Items[Settings.DS_iPrimaryDestIndex];
+					if(Settings.DS_iPrimaryDestIndex>=0 && Settings.DS_iPrimaryDestIndex<DestinationListBox.Items.Count){
+						String destination = (String)DestinationListBox.Items[Settings.DS_iPrimaryDestIndex];
 
 
 						if(File.Exists(destination + "\\docshld2.dsv")){
@@ -537,10 +537,10 @@ namespace ZalveNor
 						}
 					}
 					if(!primaryFound){
-						for(int i=0; i<LogListBox.Items.Count; i++){
-							String destination = (String)LogListBox.Items[i];
+						for(int i=0; i<DestinationListBox.Items.Count; i++){
+							String destination = (String)DestinationListBox.Items[i];
 							if(File.Exists(destination + "\\docshld2.dsv")){
-								Archive = new ArchiveStore.SnapshotArchive( ((String)LogListBox.Items[i]) + "\\docshld2.dsv", fileEntries, this);
+								Archive = new ArchiveStore.SnapshotArchive( ((String)DestinationListBox.Items[i]) + "\\docshld2.dsv", fileEntries, this);
 								// bug fix: beta 1.0 wasn't detecting archives older than 2.2, this bit of code would
 								// change the primary destination to the first one that an old archive existed, resulting
 								// in data loss.  We need to be smarter with beta2 since there are more people out
@@ -549,7 +549,7 @@ namespace ZalveNor
 									Settings.DS_iPrimaryDestIndex=i;
 									primaryFound=true;
 									AddLogEntry("New primary archive found at destination '" + destination + "'");
-									FtpQueue.Enqueue(new FtpOperation(JobOperations.OPER_COPY, ((String)LogListBox.Items[oldPrimaryIndex]) + "\\docshld2.dsv"));
+									FtpQueue.Enqueue(new FtpOperation(JobOperations.OPER_COPY, ((String)DestinationListBox.Items[oldPrimaryIndex]) + "\\docshld2.dsv"));
 									break;
 								}
 							}
@@ -559,7 +559,7 @@ namespace ZalveNor
 						LogDebug("Primary is valid, building document list");
 						RefreshDocumentList();
 						LogDebug("Finished building document list");
-						FileInfo archiveFile=new FileInfo(((String)LogListBox.Items[Settings.DS_iPrimaryDestIndex]) + "\\docshld2.dsv");
+						FileInfo archiveFile=new FileInfo(((String)DestinationListBox.Items[Settings.DS_iPrimaryDestIndex]) + "\\docshld2.dsv");
 						long diskLimit=Int32.Parse(Settings.DS_sDiskLimitSpace);
 
 						// too big - log but don't take action yet
@@ -586,13 +586,13 @@ namespace ZalveNor
 					else{
 
 						// make a blank copy - check each destination until we find one that works
-						for(int i=0; i<LogListBox.Items.Count; i++){							
+						for(int i=0; i<DestinationListBox.Items.Count; i++){							
 
-							String destination = (String)LogListBox.Items[i];
+							String destination = (String)DestinationListBox.Items[i];
 							if(!Directory.Exists(destination)){
 								Directory.CreateDirectory(destination);
 							}
-							Archive = new ArchiveStore.SnapshotArchive(((String)LogListBox.Items[i]) + "\\docshld2.dsv", this);
+							Archive = new ArchiveStore.SnapshotArchive(((String)DestinationListBox.Items[i]) + "\\docshld2.dsv", this);
 							if(Archive.isLoaded){
 								Settings.DS_iPrimaryDestIndex=i;
 								AddLogEntry("Created archive at destination '" + destination + "' - using as primary archive");
@@ -616,8 +616,8 @@ namespace ZalveNor
 				// establish default initial display state for configurational items
 				emailGroupLabel.Visible=true;
 				notifyEmailCheckBox.Visible=true;
-				NameTextBox.Visible=true;
-				LogListBox.Visible=true;
+				EmailTextBox.Visible=true;
+				DestinationListBox.Visible=true;
 				addDestinationButton.Visible=true;
 				removeDestinationButton.Visible=true;
 				smtpLabel.Visible=true;
@@ -813,7 +813,7 @@ namespace ZalveNor
 
 					// The lists are copied on the window's thread, where the user adds and removes their items.
 					ArrayList typeNames=null, folders=null;
-					Invoke((MethodInvoker)delegate{ typeNames=new ArrayList(OptionsCheckList.CheckedItems); folders=new ArrayList(RecentListBox.Items); });
+					Invoke((MethodInvoker)delegate{ typeNames=new ArrayList(DocumentTypeCheckList.CheckedItems); folders=new ArrayList(MonitoredFolderListBox.Items); });
 
 					String[] extensions = new String[typeNames.Count];
 		

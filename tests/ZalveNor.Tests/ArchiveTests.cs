@@ -188,9 +188,9 @@ namespace ZalveNor.Tests
 				Change(c, T0.AddHours(1));
 
 				// A check every second: the timer counts down and queues code 10 at zero.
-				UI(run, () => { ((TextBox)run.Get("NoteTextBox")).Text = "1"; ((ComboBox)run.Get("ViewComboBox")).SelectedIndex = 0; });
+				UI(run, () => { ((TextBox)run.Get("IntervalTextBox")).Text = "1"; ((ComboBox)run.Get("IntervalUnitComboBox")).SelectedIndex = 0; });
 				Assert.True(ProgramRun.WaitFor(() => Entry(run, "a.txt").Depth == 2 && Entry(run, "b.txt").Depth == 2, 15000));
-				UI(run, () => ((ComboBox)run.Get("ViewComboBox")).SelectedIndex = 2);
+				UI(run, () => ((ComboBox)run.Get("IntervalUnitComboBox")).SelectedIndex = 2);
 				run.WaitIdle();
 				Assert.InRange((int)run.Get("SecondsUntilCheck"), 3590, 3600);
 				Assert.StartsWith("Next check: ", Label(run));
@@ -222,7 +222,7 @@ namespace ZalveNor.Tests
 				AddDestination(run, d1);
 				AddDestination(run, d2);
 				run.Run(1, doc);
-				UI(run, () => ((ComboBox)run.Get("TypeComboBox")).SelectedIndex = 2);
+				UI(run, () => ((ComboBox)run.Get("SnapshotLimitComboBox")).SelectedIndex = 2);
 				Assert.Equal(2, run.Form.Settings.DS_iSnapshotLimit);
 				for (int i = 1; i <= 3; i++)
 				{
@@ -260,7 +260,7 @@ namespace ZalveNor.Tests
 				AddDestination(run, dest);
 				AddDocumentType(run, "Old", ".old");
 				AddDocumentType(run, "Text", "txt");
-				CheckedListBox types = (CheckedListBox)run.Get("OptionsCheckList");
+				CheckedListBox types = (CheckedListBox)run.Get("DocumentTypeCheckList");
 				UI(run, () => { types.SetItemChecked(0, false); types.SelectedIndex = 0; });
 				run.Call("OnRemoveDocumentTypeClicked", null, null);
 				Assert.Equal(new[] { "Text (.txt)" }, run.Form.Settings.DS_documentTypeList.ToArray());
@@ -316,7 +316,7 @@ namespace ZalveNor.Tests
 				{
 					Fill(run, other);
 					run.Call("OnAddMonitoredFolderClicked", null, null);
-					UI(run, () => ((ListBox)run.Get("RecentListBox")).SelectedItem = other);
+					UI(run, () => ((ListBox)run.Get("MonitoredFolderListBox")).SelectedItem = other);
 					run.Call("OnRemoveMonitoredFolderClicked", null, null);
 				}
 				Document("auto/f7/late.txt", T0, "late");
@@ -365,7 +365,7 @@ namespace ZalveNor.Tests
 
 		private static void RemoveDestination(ProgramRun run, int index, DialogResult deleteArchive)
 		{
-			UI(run, () => ((ListBox)run.Get("LogListBox")).SelectedIndex = index);
+			UI(run, () => ((ListBox)run.Get("DestinationListBox")).SelectedIndex = index);
 			run.Answer = deleteArchive;
 			run.Call("OnRemoveDestinationClick", null, null);
 			run.Answer = DialogResult.No;

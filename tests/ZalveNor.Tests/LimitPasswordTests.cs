@@ -38,7 +38,7 @@ namespace ZalveNor.Tests
 			{
 				// The limit field keeps only a whole number greater than zero; anything else is
 				// refused and the saved limit comes back.
-				TextBox limit = (TextBox)run.Get("SearchTextBox");
+				TextBox limit = (TextBox)run.Get("DiskLimitTextBox");
 				foreach (string refused in new[] { "0", "99999999999" })
 				{
 					OnUi(run, () => limit.Text = refused);
@@ -81,7 +81,7 @@ namespace ZalveNor.Tests
 				run.Run(1, Doc("c.bin", 700000));
 				OnUi(run, () =>
 				{
-					((TextBox)run.Get("SearchTextBox")).Text = "1";
+					((TextBox)run.Get("DiskLimitTextBox")).Text = "1";
 					((RadioButton)run.Get("overflowSecondRadio")).Checked = true;
 				});
 			}
@@ -119,8 +119,8 @@ namespace ZalveNor.Tests
 				run.Run(1, b);
 				OnUi(run, () =>
 				{
-					((TextBox)run.Get("SearchTextBox")).Text = "1";
-					((TextBox)run.Get("PathTextBox")).Text = "10";
+					((TextBox)run.Get("DiskLimitTextBox")).Text = "1";
+					((TextBox)run.Get("NumDaysTextBox")).Text = "10";
 					((RadioButton)run.Get("overflowThirdRadio")).Checked = true;
 				});
 				byte[] newer = Bytes(700000);
@@ -314,9 +314,9 @@ namespace ZalveNor.Tests
 		{
 			OnUi(run, () =>
 			{
-				((TextBox)run.Get("TagTextBox")).Text = current;
-				((TextBox)run.Get("PreviewTextBox")).Text = newPassword;
-				((TextBox)run.Get("SizeTextBox")).Text = confirm;
+				((TextBox)run.Get("CurrentPasswordTextBox")).Text = current;
+				((TextBox)run.Get("NewPasswordTextBox")).Text = newPassword;
+				((TextBox)run.Get("ConfirmNewPasswordTextBox")).Text = confirm;
 			});
 			run.Call("OnApplyPasswordClicked", null, null);
 			run.WaitIdle();

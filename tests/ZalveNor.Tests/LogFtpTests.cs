@@ -87,11 +87,11 @@ namespace ZalveNor.Tests
 		{
 			using (ProgramRun run = new ProgramRun(true))
 			{
-				ListBox box = (ListBox)run.Get("FolderListBox");
+				ListBox box = (ListBox)run.Get("ActivityLogListBox");
 				Ui(run, () =>
 				{
 					((CheckBox)run.Get("logRecentFirstCheckBox")).Checked = false;
-					((TextBox)run.Get("TitleTextBox")).Text = "3";
+					((TextBox)run.Get("MaxLogEntriesTextBox")).Text = "3";
 				});
 				for (int i = 1; i <= 4; i++)
 				{
@@ -115,7 +115,7 @@ namespace ZalveNor.Tests
 				Assert.Equal(Log(run).Reverse(), box.Items.Cast<string>());
 
 				// A lower maximum trims the log down to it at the next entry.
-				Ui(run, () => ((TextBox)run.Get("TitleTextBox")).Text = "2");
+				Ui(run, () => ((TextBox)run.Get("MaxLogEntriesTextBox")).Text = "2");
 				Ui(run, () => run.Form.AddLogEntry("event 5"));
 				Assert.Equal(2, box.Items.Count);
 				Assert.Equal(2, Log(run).Length);
@@ -142,7 +142,7 @@ namespace ZalveNor.Tests
 			{
 				Ui(run, () =>
 				{
-					((TextBox)run.Get("TitleTextBox")).Text = "4";
+					((TextBox)run.Get("MaxLogEntriesTextBox")).Text = "4";
 					((CheckBox)run.Get("logRecentFirstCheckBox")).Checked = false;
 					((CheckBox)run.Get("logShowDetailCheckBox")).Checked = true;
 					run.Form.AddLogEntry("before the restart");
@@ -151,10 +151,10 @@ namespace ZalveNor.Tests
 			using (ProgramRun run = new ProgramRun(false))
 			{
 				Assert.Equal(4, run.Form.Settings.DS_iMaxLogEntries);
-				Assert.Equal("4", ((TextBox)run.Get("TitleTextBox")).Text);
+				Assert.Equal("4", ((TextBox)run.Get("MaxLogEntriesTextBox")).Text);
 				Assert.False(((CheckBox)run.Get("logRecentFirstCheckBox")).Checked);
 				Assert.True(((CheckBox)run.Get("logShowDetailCheckBox")).Checked);
-				string[] shown = ((ListBox)run.Get("FolderListBox")).Items.Cast<string>().ToArray();
+				string[] shown = ((ListBox)run.Get("ActivityLogListBox")).Items.Cast<string>().ToArray();
 				Assert.Equal(4, shown.Length);
 				Assert.Contains(shown, e => e.EndsWith("before the restart"));
 				Assert.EndsWith("Settings read successfully", shown[3]);
@@ -170,8 +170,8 @@ namespace ZalveNor.Tests
 				Ui(run, () =>
 				{
 					((CheckBox)run.Get("notifyOverflowCheckBox")).Checked = false;
-					((TextBox)run.Get("NameTextBox")).Text = address;
-					((TextBox)run.Get("CommentTextBox")).Text = "127.0.0.1";
+					((TextBox)run.Get("EmailTextBox")).Text = address;
+					((TextBox)run.Get("SmtpServerTextBox")).Text = "127.0.0.1";
 					((CheckBox)run.Get("notifyEmailCheckBox")).Checked = true;
 				});
 				run.Call("OnTestNotificationClick", null, null);

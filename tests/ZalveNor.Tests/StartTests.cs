@@ -12,12 +12,12 @@ namespace ZalveNor.Tests
 		{
 			using (ProgramRun run = new ProgramRun(true))
 			{
-				run.Form.Invoke((MethodInvoker)delegate { ((TextBox)run.Get("NoteTextBox")).Text = "7"; });
+				run.Form.Invoke((MethodInvoker)delegate { ((TextBox)run.Get("IntervalTextBox")).Text = "7"; });
 				// A pasted non-number, or zero, is taken neither as the interval nor as the days to keep.
 				foreach (string text in new[] { "7x", "0" })
 				{
-					run.Form.Invoke((MethodInvoker)delegate { ((TextBox)run.Get("PathTextBox")).Text = text; });
-					run.Form.Invoke((MethodInvoker)delegate { ((TextBox)run.Get("NoteTextBox")).Text = text; });
+					run.Form.Invoke((MethodInvoker)delegate { ((TextBox)run.Get("NumDaysTextBox")).Text = text; });
+					run.Form.Invoke((MethodInvoker)delegate { ((TextBox)run.Get("IntervalTextBox")).Text = text; });
 				}
 				Assert.Equal("7", run.Form.Settings.DS_sInterval);
 				Assert.Equal("30", run.Form.Settings.DS_sNumDays);
@@ -28,7 +28,7 @@ namespace ZalveNor.Tests
 			using (ProgramRun run = new ProgramRun(false))
 			{
 				Assert.Equal("7", run.Form.Settings.DS_sInterval);
-				Assert.Equal("7", ((TextBox)run.Get("NoteTextBox")).Text);
+				Assert.Equal("7", ((TextBox)run.Get("IntervalTextBox")).Text);
 				Assert.Contains(run.Form.Settings.DS_logEntryList.ToArray(), e => ((string)e).EndsWith("Settings read successfully"));
 			}
 		}
