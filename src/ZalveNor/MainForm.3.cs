@@ -969,7 +969,7 @@ namespace ZalveNor
 
         #region Get help
 
-        private void OnSettingsClick(object sender, System.EventArgs e)
+        private void OnAboutClick(object sender, System.EventArgs e)
         {
             OptionsDialog = new OptionsForm();
             OptionsDialog.ShowDialog();
@@ -1093,7 +1093,7 @@ namespace ZalveNor
         {
         }
 
-        private void OnOptionsClick(object sender, System.EventArgs e)
+        private void OnAddGroupClick(object sender, System.EventArgs e)
         {
             ArchiveOptionsDialog = new ArchiveOptionsForm(this);
             ArchiveOptionsDialog.ShowDialog();

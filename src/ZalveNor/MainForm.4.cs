@@ -276,7 +276,7 @@ namespace ZalveNor
 			}
 		}
 
-		private void OnRefreshRequested(object sender, EventArgs e)
+		private void OnDocumentListDoubleClick(object sender, EventArgs e)
 		{
 			OpenSelectedDocumentDetails(null, null);
 		}
@@ -336,7 +336,7 @@ namespace ZalveNor
 		{
 		}
 
-		private void OnRefreshMenuClicked(object sender, EventArgs e)
+		private void OnViewMenuClicked(object sender, EventArgs e)
 		{
 			OpenSelectedDocumentDetails(sender, e);			
 		}
@@ -346,14 +346,14 @@ namespace ZalveNor
 			OnRemoveDocumentsClicked(sender, e);
 		}
 
-		private void OnMenuItemB(object sender, EventArgs e)
+		private void OnExtractMenuClicked(object sender, EventArgs e)
 		{
-			OnOpenOptionsClick(sender, e);
+			OnExtractClick(sender, e);
 		}
 
-		private void OnShowDetailMenuClicked(object sender, EventArgs e)
+		private void OnMarkColorMenuClicked(object sender, EventArgs e)
 		{
-			ShowMainWindow(sender, e);
+			ShowColorsDialog(sender, e);
 		}
 
 		private void OnSelectAllClicked(object sender, EventArgs e)
@@ -369,14 +369,14 @@ namespace ZalveNor
 			OnDeactivateDocumentsClicked(sender, e);
 		}
 
-		private void OnMenuItemC(object sender, EventArgs e)
+		private void OnAddSingleMenuClicked(object sender, EventArgs e)
 		{
 			OnAddFileClick(sender, e);
 		}
 
-		private void OnMenuItemD(object sender, EventArgs e)
+		private void OnAddGroupMenuClicked(object sender, EventArgs e)
 		{
-			OnOptionsClick(sender, e);
+			OnAddGroupClick(sender, e);
 		}
 
 		private void CopyLogToClipboard(object sender, EventArgs e)
@@ -493,7 +493,7 @@ namespace ZalveNor
 			}
 		}
 
-		private void ShowMainWindow(object sender, EventArgs e)
+		private void ShowColorsDialog(object sender, EventArgs e)
 		{
 			colorsDialog.Visible = true;
 		}

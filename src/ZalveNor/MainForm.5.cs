@@ -72,7 +72,7 @@ namespace ZalveNor
 		{
 		}
 
-		private void OnRemoveExcludedFileNameClick(object sender, System.EventArgs e)
+		private void OnRemoveWildcardClick(object sender, System.EventArgs e)
 		{
 			string fileName;
 
@@ -90,7 +90,7 @@ namespace ZalveNor
 
 		}
 
-		private void OnAddFtpPathClick(object sender, System.EventArgs e)
+		private void OnAddWildcardClick(object sender, System.EventArgs e)
 		{
 			PathPickerDialog picker=new PathPickerDialog();
 			DialogResult result=picker.ShowDialog();
@@ -198,7 +198,7 @@ namespace ZalveNor
 			}
 		}
 
-		private void OnOpenOptionsClick(object sender, System.EventArgs e)
+		private void OnExtractClick(object sender, System.EventArgs e)
 		{
 			bool allowed=false;
 

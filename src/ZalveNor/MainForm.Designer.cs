@@ -366,7 +366,7 @@ namespace ZalveNor
 			this.DocumentListView.DrawSubItem += new DrawListViewSubItemEventHandler(this.OnDrawSubItem);
 			this.DocumentListView.DragEnter += new DragEventHandler(this.OnFileDragEnter);
 			this.DocumentListView.DragDrop += new DragEventHandler(this.OnFileDragDrop);
-			this.DocumentListView.DoubleClick += new EventHandler(this.OnRefreshRequested);
+			this.DocumentListView.DoubleClick += new EventHandler(this.OnDocumentListDoubleClick);
 			// 
 			// DocumentButtonPanel
 			// 
@@ -380,7 +380,7 @@ namespace ZalveNor
 			this.addGroupButton.Location = new Point(86, 6);
 			this.addGroupButton.Size = new Size(84, 23);
 			this.addGroupButton.Text = "Add Group...";
-			this.addGroupButton.Click += new EventHandler(this.OnOptionsClick);
+			this.addGroupButton.Click += new EventHandler(this.OnAddGroupClick);
 			this.detailsButton.Location = new Point(172, 6);
 			this.detailsButton.Size = new Size(84, 23);
 			this.detailsButton.Text = "Details...";
@@ -396,11 +396,11 @@ namespace ZalveNor
 			this.extractButton.Location = new Point(430, 6);
 			this.extractButton.Size = new Size(84, 23);
 			this.extractButton.Text = "Extract...";
-			this.extractButton.Click += new EventHandler(this.OnOpenOptionsClick);
+			this.extractButton.Click += new EventHandler(this.OnExtractClick);
 			this.markColorButton.Location = new Point(516, 6);
 			this.markColorButton.Size = new Size(84, 23);
 			this.markColorButton.Text = "Colors...";
-			this.markColorButton.Click += new EventHandler(this.ShowMainWindow);
+			this.markColorButton.Click += new EventHandler(this.ShowColorsDialog);
 			this.usbButton.Location = new Point(602, 6);
 			this.usbButton.Size = new Size(84, 23);
 			this.usbButton.Text = "To USB...";
@@ -622,11 +622,11 @@ namespace ZalveNor
 			this.addWildcardButton.Location = new Point(574, 166);
 			this.addWildcardButton.Size = new Size(80, 23);
 			this.addWildcardButton.Text = "Add...";
-			this.addWildcardButton.Click += new EventHandler(this.OnAddFtpPathClick);
+			this.addWildcardButton.Click += new EventHandler(this.OnAddWildcardClick);
 			this.removeWildcardButton.Location = new Point(662, 166);
 			this.removeWildcardButton.Size = new Size(80, 23);
 			this.removeWildcardButton.Text = "Remove";
-			this.removeWildcardButton.Click += new EventHandler(this.OnRemoveExcludedFileNameClick);
+			this.removeWildcardButton.Click += new EventHandler(this.OnRemoveWildcardClick);
 			this.autoAddGroup.Controls.AddRange(new Control[] { this.typesLabel, this.DocumentTypeCheckList, this.addTypeButton, this.removeTypeButton, this.monitoredLabel, this.MonitoredFolderListBox, this.addMonitoredButton, this.removeMonitoredButton, this.autoSubfoldersCheckBox, this.ExcludedFoldersLabel, this.ExcludedFolderListBox, this.AddExcludedFolderButton, this.RemoveExcludedFolderButton, this.wildcardsLabel, this.WildcardListBox, this.addWildcardButton, this.removeWildcardButton });
 			// 
 			// ftpGroup
@@ -809,7 +809,7 @@ namespace ZalveNor
 			this.aboutButton.Location = new Point(286, 4);
 			this.aboutButton.Size = new Size(90, 23);
 			this.aboutButton.Text = "About...";
-			this.aboutButton.Click += new EventHandler(this.OnSettingsClick);
+			this.aboutButton.Click += new EventHandler(this.OnAboutClick);
 			this.OverviewBrowser.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
 			this.OverviewBrowser.Location = new Point(4, 32);
 			this.OverviewBrowser.Size = new Size(778, 424);

@@ -160,7 +160,7 @@ namespace ZalveNor
 
 				viewMenuItem = new MenuItem();
 				viewMenuItem.Text="view";
-				viewMenuItem.Click+=new EventHandler(OnRefreshMenuClicked);
+				viewMenuItem.Click+=new EventHandler(OnViewMenuClicked);
 		
 				removeMenuItem = new MenuItem();
 				removeMenuItem.Text="remove";
@@ -168,7 +168,7 @@ namespace ZalveNor
 		
 				extractMenuItem = new MenuItem();
 				extractMenuItem.Text="extract";
-				extractMenuItem.Click+=new EventHandler(OnMenuItemB);
+				extractMenuItem.Click+=new EventHandler(OnExtractMenuClicked);
 
 				toggleActiveMenuItem = new MenuItem();
 				toggleActiveMenuItem.Text="toggle active";
@@ -176,7 +176,7 @@ namespace ZalveNor
 		
 				markColorMenuItem = new MenuItem();
 				markColorMenuItem.Text="mark with color";
-				markColorMenuItem.Click+=new EventHandler(OnShowDetailMenuClicked);
+				markColorMenuItem.Click+=new EventHandler(OnMarkColorMenuClicked);
 
 				selectAllMenuItem=new MenuItem();
 				selectAllMenuItem.Text="select all entries";
@@ -184,11 +184,11 @@ namespace ZalveNor
 	
 				addSingleMenuItem = new MenuItem();
 				addSingleMenuItem.Text="add single document";
-				addSingleMenuItem.Click+=new EventHandler(OnMenuItemC);
+				addSingleMenuItem.Click+=new EventHandler(OnAddSingleMenuClicked);
 		
 				addGroupMenuItem = new MenuItem();
 				addGroupMenuItem.Text="add group of documents";
-				addGroupMenuItem.Click+=new EventHandler(OnMenuItemD);
+				addGroupMenuItem.Click+=new EventHandler(OnAddGroupMenuClicked);
 
 				
 				documentContextMenu.MenuItems.Add(viewMenuItem);

@@ -143,7 +143,7 @@ namespace ZalveNor.Tests
 					ProgramRun.WaitFor(() => ((ArchiveOptionsForm)f).OperationLabel.Text == "Done", 20000);
 					return DialogResult.Cancel;
 				};
-				run.Call("OnOptionsClick", null, null);
+				run.Call("OnAddGroupClick", null, null);
 				run.WaitIdle();
 				Assert.Equal("Done", run.Form.ArchiveOptionsDialog.OperationLabel.Text);
 				Assert.True(Entry(run, "a.txt").SizeBytes < new FileInfo(text).Length);
@@ -276,7 +276,7 @@ namespace ZalveNor.Tests
 					((TextBox)typeof(PathPickerDialog).GetField("wildcardTextBox", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(f)).Text = "~*";
 					return DialogResult.OK;
 				};
-				run.Call("OnAddFtpPathClick", null, null);
+				run.Call("OnAddWildcardClick", null, null);
 				UI(run, () => ((CheckBox)run.Get("autoSubfoldersCheckBox")).Checked = true);
 
 				Assert.Equal(new[] { "r1.txt", "r4.txt" }, SearchPass(run));

@@ -155,7 +155,7 @@ namespace ZalveNor.Tests
 						Field<Button>(f, "extractButton").PerformClick();
 						return DialogResult.OK;
 					};
-					run.Call("OnOpenOptionsClick", null, null);
+					run.Call("OnExtractClick", null, null);
 					run.WaitIdle();
 					string extracted = keepFolders ? Path.Combine(target + docs, "a.txt") : Path.Combine(target, "a.txt");
 					Assert.True(File.Exists(extracted), extracted);
@@ -206,12 +206,12 @@ namespace ZalveNor.Tests
 
 				// Colors window: the selected rows in red, then every .doc in blue, also later ones.
 				SelectRow(run, "a.txt");
-				run.Call("ShowMainWindow", null, null);
+				run.Call("ShowColorsDialog", null, null);
 				Assert.True(colors.Visible);
 				PickColour(run, colors, Color.Red);
 				colors.Invoke((MethodInvoker)Field<Button>(colors, "markSelectedButton").PerformClick);
 				run.WaitIdle();
-				run.Call("ShowMainWindow", null, null);
+				run.Call("ShowColorsDialog", null, null);
 				PickColour(run, colors, Color.Blue);
 				run.OnDialog = f =>
 				{
@@ -334,7 +334,7 @@ namespace ZalveNor.Tests
 		{
 			SelectRow(run, name);
 			run.OnDialog = f => Reply(f, null);
-			run.Form.BeginInvoke((MethodInvoker)delegate { typeof(MainForm).GetMethod("OnRefreshRequested", Private).Invoke(run.Form, new object[] { null, null }); });
+			run.Form.BeginInvoke((MethodInvoker)delegate { typeof(MainForm).GetMethod("OnDocumentListDoubleClick", Private).Invoke(run.Form, new object[] { null, null }); });
 			SnapshotDetailForm details = null;
 			Assert.True(ProgramRun.WaitFor(() => (details = Find<SnapshotDetailForm>()) != null && details.IsHandleCreated, 20000), "details open");
 			return details;

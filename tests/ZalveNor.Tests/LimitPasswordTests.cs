@@ -173,7 +173,7 @@ namespace ZalveNor.Tests
 					}
 					return run.Answer;
 				};
-				run.Call("OnOpenOptionsClick", null, null);
+				run.Call("OnExtractClick", null, null);
 				run.WaitIdle();
 				Assert.Equal(File.ReadAllBytes(a), File.ReadAllBytes(Path.Combine(target, "a.bin")));
 

@@ -202,7 +202,7 @@ namespace ZalveNor.Tests
 					about = f.Controls.OfType<Label>().Select(l => l.Text).ToArray();
 					return DialogResult.OK;
 				};
-				run.Call("OnSettingsClick", null, null);
+				run.Call("OnAboutClick", null, null);
 				Assert.Contains("ZalveNor", about);
 				Assert.Contains(about, l => l.StartsWith("Version "));
 			}
