@@ -302,7 +302,7 @@ namespace ArchiveStore {
 
 
 
-        public bool ValidateHeader() {
+        public bool IsPasswordProtected() {
             return header.IsPasswordProtected();
         }
 
@@ -707,7 +707,7 @@ namespace ArchiveStore {
             }
             mainForm.NotifyEvent("ZalveNor Event Notification", "Archive overflow detected.  Processed archive to remove old entries.  Action " + ((bLimitReached) ? "succeeded in reducing the size of the archive" : "failed to reduce the size of the archive"));
             // Queues notification type 5 with no payload, whatever the outcome.
-            mainForm.FtpQueue.Enqueue(new FtpOperation(5, null));
+            mainForm.JobQueue.Enqueue(new FtpOperation(5, null));
         }
 
 

@@ -229,7 +229,7 @@ namespace ZalveNor
 				return true;
 			}
 
-			string utility = mainForm.DocumentFolder + "\\ObteRix.exe";
+			string utility = mainForm.ProgramFolder + "\\ObteRix.exe";
 			if(!File.Exists(utility))
 			{
 				mainForm.AddLogEntry("USB utility ObteRix.exe not found; only the archive was copied to " + folder);

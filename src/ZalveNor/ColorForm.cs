@@ -125,7 +125,7 @@ namespace ZalveNor
 			mainForm.markColor = (uint)selectedColor.ToArgb();
 			// The operation carries no data, so the colour must be set on the main form before it
 			// is queued.
-			mainForm.FtpQueue.Enqueue(new FtpOperation(FtpOperation.ColorSelected, null));
+			mainForm.JobQueue.Enqueue(new FtpOperation(FtpOperation.ColorSelected, null));
 			this.Visible = false;
 		}
 		
@@ -151,7 +151,7 @@ namespace ZalveNor
 			{
 				mainForm.markColor = (uint)selectedColor.ToArgb();
 				mainForm.extensionFilter = extensionForm.SelectedExtension;
-				mainForm.FtpQueue.Enqueue(new FtpOperation(FtpOperation.ColorByExtension, null));
+				mainForm.JobQueue.Enqueue(new FtpOperation(FtpOperation.ColorByExtension, null));
 				if(extensionForm.ApplyToFuture)
 				{
 					// Hashtable.Add throws on an existing key, so the old entry is removed first

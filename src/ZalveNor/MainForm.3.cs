@@ -58,7 +58,7 @@ namespace ZalveNor
 			Application.Run(new MainForm(minimized));
             // Run returns when the main form closes. The flags are checked so that an exit already
             // started by the shutdown path finishes.
-            if (EnableLogging || ShowDiagnostics) Application.Exit();
+            if (ExitWithoutConfirm || ShutdownComplete) Application.Exit();
 		}
 
         public void RefreshLogList()
@@ -240,14 +240,14 @@ namespace ZalveNor
                 }
                 else if (Settings.DS_iOverflowActionIndex == 1)
                 {
-                    FtpQueue.Enqueue(new FtpOperation(JobOperations.OPER_OVERFLOW,null));
+                    JobQueue.Enqueue(new FtpOperation(JobOperations.OPER_OVERFLOW,null));
                     OverflowActionPending = true;
                 }
                 else if (Settings.DS_iOverflowActionIndex == 2)
                 {
                     // A non-numeric day count throws here before anything is queued.
                     int days = Int32.Parse(Settings.DS_sNumDays);
-                    FtpQueue.Enqueue(new FtpOperation(JobOperations.OPER_UPD_LOG_DIR, days));
+                    JobQueue.Enqueue(new FtpOperation(JobOperations.OPER_REMOVE_OLD_SNAPSHOTS, days));
                     OverflowActionPending = true;
                 }
             }
@@ -358,7 +358,7 @@ namespace ZalveNor
                         }
                         // The command is queued even when the entry already exists; the message
                         // tells the user it will be set active.
-                        FtpQueue.Enqueue(new FtpOperation(JobOperations.OPER_ADDDOC, ArchiveDialog.PathTextBox.Text));
+                        JobQueue.Enqueue(new FtpOperation(JobOperations.OPER_ADDDOC, ArchiveDialog.PathTextBox.Text));
                     }
                 }
             }
@@ -567,7 +567,7 @@ namespace ZalveNor
 
                 if (SecondsUntilCheck == 0)
                 {
-                    FtpQueue.Enqueue(new FtpOperation(JobOperations.OPER_SHIELD_ACTION, null));
+                    JobQueue.Enqueue(new FtpOperation(JobOperations.OPER_SHIELD_ACTION, null));
                     ResetCountdown();
                 }
 
@@ -579,7 +579,7 @@ namespace ZalveNor
                     if (OverflowRecheckCountdown == 0)
                     {
                         OverflowActionPending=false;
-                        OverflowRecheckCountdown = maintenanceInterval;
+                        OverflowRecheckCountdown = overflowRecheckInterval;
 
                         if (IsArchiveOverLimit())
                         {
@@ -601,7 +601,7 @@ namespace ZalveNor
                         if (FtpUploadPending)
                         {
                             AddLogEntry("Automatic FTP upload started");
-                            FtpQueue.Enqueue(new FtpOperation(JobOperations.OPER_FTP_PUSH, null));
+                            JobQueue.Enqueue(new FtpOperation(JobOperations.OPER_FTP_PUSH, null));
                             FtpUploadPending = false;
                         }
                         AdvanceFtpTime();
@@ -691,7 +691,7 @@ namespace ZalveNor
                                 Archive = new ArchiveStore.SnapshotArchive(folderDialog.FolderTextBox.Text + "\\docshld2.dsv",fileEntries,this);
                                 if (Archive.isLoaded)
                                 {
-                                    if(Archive.ValidateHeader()==true)
+                                    if(Archive.IsPasswordProtected()==true)
                                     {
                                         MessageBox.Show("The archive is protected with a password.  You must enter\na valid matching password before adding, opening, or extracting documents\nin this archive.  Use the Options tab to set the password", "Add Destination Folder", MessageBoxButtons.OK, MessageBoxIcon.Information);
                                         NeedPassword = true;
@@ -767,7 +767,7 @@ namespace ZalveNor
                             }
                         }
                         DestinationListBox.Items.Add(folderDialog.FolderTextBox.Text);
-                        FtpQueue.Enqueue(new FtpOperation(JobOperations.OPER_ADD_DEST, folderDialog.FolderTextBox.Text));
+                        JobQueue.Enqueue(new FtpOperation(JobOperations.OPER_ADD_DEST, folderDialog.FolderTextBox.Text));
                     }
                 }
                 // These steps run after every OK, including when the folder was already listed; the
@@ -805,7 +805,7 @@ namespace ZalveNor
                             IFormatter formatter = new BinaryFormatter();
                             // FileMode.Create truncates any existing settings file before the new
                             // data is written.
-                            Stream stream = new FileStream(DocumentFolder + "\\dsdata2.bin", FileMode.Create, FileAccess.Write, FileShare.None);
+                            Stream stream = new FileStream(ProgramFolder + "\\dsdata2.bin", FileMode.Create, FileAccess.Write, FileShare.None);
                             formatter.Serialize(stream, Settings);
                             stream.Close();
                         }
@@ -878,7 +878,7 @@ namespace ZalveNor
             LogDebug("Exit app thread - finished");
             // Setting this flag lets the close raised by Application.Exit pass through
             // OnFormClosing without starting shutdown again.
-            ShowDiagnostics = true;
+            ShutdownComplete = true;
             // The tray icon goes and Exit runs on the window's own thread, which owns the message
             // loop (if it still runs) and the icon.
             if (IsHandleCreated) BeginInvoke((MethodInvoker)delegate { TrayIcon.Visible = false; TrayIcon.Icon = null; Application.Exit(); });
@@ -886,9 +886,9 @@ namespace ZalveNor
 
         private void OnFormClosing(object sender, CancelEventArgs e)
         {
-            if (!ShowDiagnostics )
+            if (!ShutdownComplete )
             {
-                if (EnableLogging == false)
+                if (ExitWithoutConfirm == false)
                 {
                     if (SystemShuttingDown == false)
                     {
@@ -901,13 +901,13 @@ namespace ZalveNor
                     }
                 }
 
-                FtpStatusMessage = "Exiting ZalveNor...";
-                FtpWorkerThread = new Thread(new ThreadStart(ShowFtpStatus));
-                FtpWorkerThread.Start();
+                StatusMessage = "Exiting ZalveNor...";
+                StatusThread = new Thread(new ThreadStart(ShowStatusMessage));
+                StatusThread.Start();
 
                 stopRequested = true;
 
-                if (FtpQueue != null) FtpQueue.Enqueue(new FtpOperation(19, null));
+                if (JobQueue != null) JobQueue.Enqueue(new FtpOperation(19, null));
 
                 mainTimer.Stop();
 
@@ -971,26 +971,26 @@ namespace ZalveNor
 
         private void OnAboutClick(object sender, System.EventArgs e)
         {
-            OptionsDialog = new OptionsForm();
-            OptionsDialog.ShowDialog();
+            AboutDialog = new OptionsForm();
+            AboutDialog.ShowDialog();
         }
 
         private void OnOverviewClick(object sender, System.EventArgs e)
         {
             Object missing = null;
-            OverviewBrowser.Navigate("file:///" + DocumentFolder + "\\overview.htm", ref missing, ref missing, ref missing, ref missing);
+            OverviewBrowser.Navigate("file:///" + ProgramFolder + "\\overview.htm", ref missing, ref missing, ref missing, ref missing);
         }
 
         private void OnHowToClick(object sender, System.EventArgs e)
         {
             Object missing = null;
-            OverviewBrowser.Navigate("file:///" + DocumentFolder + "\\howto.htm", ref missing, ref missing, ref missing, ref missing);
+            OverviewBrowser.Navigate("file:///" + ProgramFolder + "\\howto.htm", ref missing, ref missing, ref missing, ref missing);
         }
 
         private void OnLicenseClick(object sender, System.EventArgs e)
         {
             Object missing = null;
-            OverviewBrowser.Navigate("file:///" + DocumentFolder + "\\license.htm", ref missing, ref missing, ref missing, ref missing);
+            OverviewBrowser.Navigate("file:///" + ProgramFolder + "\\license.htm", ref missing, ref missing, ref missing, ref missing);
         }
 
         #endregion Get help
@@ -1023,12 +1023,12 @@ namespace ZalveNor
             else if (result.Equals(DialogResult.Yes))
             {
                 DeleteRemovedArchive = true;
-                FtpQueue.Enqueue(new FtpOperation(JobOperations.OPER_DROP_DATA_DIR, null));
+                JobQueue.Enqueue(new FtpOperation(JobOperations.OPER_REMOVE_DEST, null));
                 SaveSettings();
             }
             else
             {
-                FtpQueue.Enqueue(new FtpOperation(JobOperations.OPER_DROP_DATA_DIR, null));
+                JobQueue.Enqueue(new FtpOperation(JobOperations.OPER_REMOVE_DEST, null));
                 SaveSettings();
             }
         }
@@ -1058,7 +1058,7 @@ namespace ZalveNor
         private void OnShieldNowClick(object sender, System.EventArgs e)
         {
             AddLogEntry("User initiated shielding action");
-            FtpQueue.Enqueue(new FtpOperation(JobOperations.OPER_SHIELD_ACTION, null));
+            JobQueue.Enqueue(new FtpOperation(JobOperations.OPER_SHIELD_ACTION, null));
         }
 
         private void OnLogOrderChanged(object sender, System.EventArgs e)
@@ -1095,8 +1095,8 @@ namespace ZalveNor
 
         private void OnAddGroupClick(object sender, System.EventArgs e)
         {
-            ArchiveOptionsDialog = new ArchiveOptionsForm(this);
-            ArchiveOptionsDialog.ShowDialog();
+            AddGroupDialog = new ArchiveOptionsForm(this);
+            AddGroupDialog.ShowDialog();
             RefreshArchiveSizes();
         }
 

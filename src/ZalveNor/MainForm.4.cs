@@ -18,7 +18,7 @@ namespace ZalveNor
 		private void UpdateAutoStartRegistry()
 		{
 			RegistryKey key;
-			string command = DocumentFolder + "\\ZalveNor.exe /min";
+			string command = ProgramFolder + "\\ZalveNor.exe /min";
 			if (Settings.DS_iAutoStartType == 0)
 			{
 				key = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Run", true);
@@ -315,7 +315,7 @@ namespace ZalveNor
 
 				if (result.Equals(DialogResult.Yes))
 				{
-					FtpQueue.Enqueue(new FtpOperation(JobOperations.OPER_REMOVE_DOCS, null));
+					JobQueue.Enqueue(new FtpOperation(JobOperations.OPER_REMOVE_DOCS, null));
 				}
 			}
 		}
@@ -324,7 +324,7 @@ namespace ZalveNor
 		{
 			if (DocumentListView.SelectedItems.Count > 0)
 			{
-				FtpQueue.Enqueue(new FtpOperation(JobOperations.OPER_TOGGLE_ACTIVE, null));
+				JobQueue.Enqueue(new FtpOperation(JobOperations.OPER_TOGGLE_ACTIVE, null));
 			}
 		}
 
@@ -618,7 +618,7 @@ namespace ZalveNor
 				Process.Start("IExplore.exe","http://www.vendor.example/purchase.html");
 				e.cancel = true;
 			}
-			else if (!url.StartsWith(DocumentFolder))
+			else if (!url.StartsWith(ProgramFolder))
 			{
 				if (!url.StartsWith("file://"))
 				{
@@ -652,7 +652,7 @@ namespace ZalveNor
 		private void OnFileDragDrop(object sender, DragEventArgs e) 
 		{
 			this.DroppedFiles = (string[])e.Data.GetData(DataFormats.FileDrop);
-			FtpQueue.Enqueue(new FtpOperation(JobOperations.OPER_DROP, null));
+			JobQueue.Enqueue(new FtpOperation(JobOperations.OPER_DROP, null));
 		}
 
 		private void OnNotifyOverflowToggled(object sender, EventArgs e)
@@ -737,7 +737,7 @@ namespace ZalveNor
 				ConfirmNewPasswordTextBox.Text = "";
 				CurrentPasswordTextBox.Text = "";
 
-				FtpQueue.Enqueue(new FtpOperation(JobOperations.OPER_MAINT, null));
+				JobQueue.Enqueue(new FtpOperation(JobOperations.OPER_MAINT, null));
 				SaveSettings();
 
 				AddLogEntry("Password reset successfully");
@@ -907,16 +907,16 @@ namespace ZalveNor
 				{
 					FtpAbortRequested = false;
 					AddLogEntry("FTP upload aborted by user");
-					FtpStatusMessage = "ZalveNor FTP upload aborted";
+					StatusMessage = "ZalveNor FTP upload aborted";
 				}
 				else
 				{
 					AddLogEntry("FTP upload finished without errors");
-					FtpStatusMessage = "ZalveNor FTP upload complete";
+					StatusMessage = "ZalveNor FTP upload complete";
 				}
 
-				FtpWorkerThread = new Thread(new ThreadStart(ShowFtpStatus));
-				FtpWorkerThread.Start();
+				StatusThread = new Thread(new ThreadStart(ShowStatusMessage));
+				StatusThread.Start();
 			}
 			catch (Exception ex)
 			{
@@ -952,10 +952,10 @@ namespace ZalveNor
 				connection.Disconnect();
 
 				AddLogEntry("Archive on FTP server deleted");
-				FtpStatusMessage = "ZalveNor FTP deletion complete";
+				StatusMessage = "ZalveNor FTP deletion complete";
 
-				FtpWorkerThread = new Thread(new ThreadStart(ShowFtpStatus));
-				FtpWorkerThread.Start();
+				StatusThread = new Thread(new ThreadStart(ShowStatusMessage));
+				StatusThread.Start();
 			}
 			catch (Exception ex)
 			{
@@ -1007,7 +1007,7 @@ namespace ZalveNor
 					File.Delete(FtpTempFile);
 					FtpAbortRequested = false;
 					AddLogEntry("FTP download aborted by user");
-					FtpStatusMessage = "ZalveNor FTP download aborted";
+					StatusMessage = "ZalveNor FTP download aborted";
 				}
 				else
 				{
@@ -1018,11 +1018,11 @@ namespace ZalveNor
 					}
 					File.Move(FtpTempFile, FtpDownloadPath);
 					AddLogEntry("FTP download finished without errors");
-					FtpStatusMessage = "ZalveNor FTP download complete";
+					StatusMessage = "ZalveNor FTP download complete";
 				}
 
-				FtpWorkerThread = new Thread(new ThreadStart(ShowFtpStatus));
-				FtpWorkerThread.Start();
+				StatusThread = new Thread(new ThreadStart(ShowStatusMessage));
+				StatusThread.Start();
 			}
 			catch (Exception ex)
 			{
@@ -1083,12 +1083,12 @@ namespace ZalveNor
 			}
 			else if (!FtpBusy)
 			{
-				FtpStatusMessage = "ZalveNor starting FTP upload...";
-				FtpWorkerThread = new Thread(new ThreadStart(ShowFtpStatus));
-				FtpWorkerThread.Start();
+				StatusMessage = "ZalveNor starting FTP upload...";
+				StatusThread = new Thread(new ThreadStart(ShowStatusMessage));
+				StatusThread.Start();
 
 				AddLogEntry("User initiated an FTP upload");
-				FtpQueue.Enqueue(new FtpOperation(JobOperations.OPER_FTP_PUSH, null));
+				JobQueue.Enqueue(new FtpOperation(JobOperations.OPER_FTP_PUSH, null));
 			}
 			else
 			{

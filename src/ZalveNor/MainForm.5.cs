@@ -18,8 +18,8 @@ namespace ZalveNor
 {
 	public partial class MainForm : System.Windows.Forms.Form
 	{
-		public static bool EnableLogging=false;
-		public static bool ShowDiagnostics=false;
+		public static bool ExitWithoutConfirm=false;
+		public static bool ShutdownComplete=false;
 
 		private void OnAutoPrefChanged(object sender, System.EventArgs e)
 		{
@@ -59,7 +59,7 @@ namespace ZalveNor
 			{
 				OverviewLoaded=true;
 				Object missing=null;
-				OverviewBrowser.Navigate("file:///" + DocumentFolder + "\\overview.htm",ref missing,ref missing,ref missing,ref missing);
+				OverviewBrowser.Navigate("file:///" + ProgramFolder + "\\overview.htm",ref missing,ref missing,ref missing,ref missing);
 			}
 		}
 
@@ -454,11 +454,11 @@ namespace ZalveNor
 					}
 				}
 
-				FtpStatusMessage="ZalveNor starting FTP download...";
-				FtpWorkerThread=new Thread(new ThreadStart(ShowFtpStatus));
-				FtpWorkerThread.Start();
+				StatusMessage="ZalveNor starting FTP download...";
+				StatusThread=new Thread(new ThreadStart(ShowStatusMessage));
+				StatusThread.Start();
 				
-				FtpQueue.Enqueue(new FtpOperation(JobOperations.OPER_FTP_PULL, ArchiveDialog.PathTextBox.Text));
+				JobQueue.Enqueue(new FtpOperation(JobOperations.OPER_FTP_PULL, ArchiveDialog.PathTextBox.Text));
 			}
 		}
 
@@ -512,11 +512,11 @@ namespace ZalveNor
 				return;
 			}
 
-			FtpStatusMessage="Deleting ZalveNor FTP archive...";
-			FtpWorkerThread=new Thread(new ThreadStart(ShowFtpStatus));
-			FtpWorkerThread.Start();
+			StatusMessage="Deleting ZalveNor FTP archive...";
+			StatusThread=new Thread(new ThreadStart(ShowStatusMessage));
+			StatusThread.Start();
 				
-			FtpQueue.Enqueue(new FtpOperation(JobOperations.OPER_FTP_WIPE_DSV, null));
+			JobQueue.Enqueue(new FtpOperation(JobOperations.OPER_FTP_WIPE_DSV, null));
 		}
 
 		private void OnChooseTabColorClick(object sender, System.EventArgs e)

@@ -17,9 +17,9 @@ namespace ZalveNor
 		public DS_DSSettings20 Settings;
 		public ArchiveStore.SnapshotArchive Archive;
 		public ArrayList fileEntries;
-		public WorkQueue FtpQueue;
+		public WorkQueue JobQueue;
 		public WorkQueue MessageQueue;
-		public string DocumentFolder;
+		public string ProgramFolder;
 		public volatile bool stopRequested;
 		public bool CancelAdding;
 		public bool OverflowActionPending;
@@ -30,18 +30,18 @@ namespace ZalveNor
 		public byte[] NewPasswordHash = new byte[0];
 		public uint markColor;
 		public string extensionFilter;
-		public ArchiveOptionsForm ArchiveOptionsDialog;
-		public string FtpStatusMessage;
+		public ArchiveOptionsForm AddGroupDialog;
+		public string StatusMessage;
 
 		private Thread queueThread;
 		private Thread MessageThread;
 		private Thread ExpiryCheckThread;
 		private Thread searchThread;
 		private Thread backupThread;
-		private Thread FtpWorkerThread;
+		private Thread StatusThread;
 		private Thread FtpUpdateThread;
-		private Thread DownloadThread;
-		private ArrayList filesToLog;
+		private Thread FtpTransferThread;
+		private ArrayList filesToAutoAdd;
 		private ArrayList foundFiles;
 		private ArrayList queuedFiles;
 		private Hashtable ReportedErrors = new Hashtable();
@@ -53,7 +53,7 @@ namespace ZalveNor
 		private int ExpiryCheckCountdown;
 		private int dailyCheckInterval;
 		private int FtpUpdateCountdown;
-		private int maintenanceInterval;
+		private int overflowRecheckInterval;
 		private int OverflowRecheckCountdown;
 		private int searchSleepSeconds;
 		private int SecondsUntilCheck;
@@ -69,7 +69,7 @@ namespace ZalveNor
 		private bool DeleteRemovedArchive;
 		private OverflowWarningForm OverflowWarningPanel;
 		private AddDocumentDialog ArchiveDialog;
-		private OptionsForm OptionsDialog;
+		private OptionsForm AboutDialog;
 		private ColorForm colorsDialog;
 		private SplashForm splash;
 		private ListViewColumnSorter ListSorter;
@@ -88,7 +88,7 @@ namespace ZalveNor
 		private string FtpTempFile;
 		private string FtpDownloadPath;
 		private bool dragDropFailed;
-		private bool autoAddDisabled;
+		private bool autoAddRunning;
 		private bool shieldingInProgress;
 		private MenuItem viewMenuItem;
 		private MenuItem removeMenuItem;
@@ -116,7 +116,7 @@ namespace ZalveNor
 		private static extern bool ShowWindow(IntPtr hWnd, int nCmdShow);
 
         /// <summary>
-        /// Operation codes carried by each FtpOperation on FtpQueue and switched on in
+        /// Operation codes carried by each FtpOperation on JobQueue and switched on in
         /// ProcessQueue. Each value must stay unique, because the switch matches on the number
         /// alone.
         /// </summary>
@@ -132,9 +132,9 @@ namespace ZalveNor
             public const int OPER_DROP = 8;
             public const int OPER_OVERFLOW = 9;
             public const int OPER_SHIELD_ACTION = 10;
-            public const int OPER_DROP_DATA_DIR = 11;
+            public const int OPER_REMOVE_DEST = 11;
             public const int OPER_FTP_PUSH = 12;
-            public const int OPER_UPD_LOG_DIR = 13;
+            public const int OPER_REMOVE_OLD_SNAPSHOTS = 13;
             public const int OPER_COLOR_SELECTED_EXTENSION = 14;
             public const int OPER_ADDDOCS = 15;
             public const int OPER_DEL_SNAPSHOT = 16;
@@ -160,7 +160,7 @@ namespace ZalveNor
 		        {
 					if(stopRequested)
 						break;
-			        FtpOperation jobTicket = (FtpOperation)FtpQueue.Dequeue();
+			        FtpOperation jobTicket = (FtpOperation)JobQueue.Dequeue();
 
                     // allow the event handlers and the user to trigger actions during long running events
                     // by resetting this flag, a long running event, which checks it periodically can stop itself
@@ -290,7 +290,7 @@ namespace ZalveNor
 								        // They run after this job ends, so they copy the rebuilt
 								        // primary archive, whatever the position of the primary in
 								        // the list.
-								        FtpQueue.Enqueue(new FtpOperation(JobOperations.OPER_COPY, Path.Combine((String)DestinationListBox.Items[i], "docshld2.dsv")));
+								        JobQueue.Enqueue(new FtpOperation(JobOperations.OPER_COPY, Path.Combine((String)DestinationListBox.Items[i], "docshld2.dsv")));
 							        }
 						        }
 					        }
@@ -318,7 +318,7 @@ namespace ZalveNor
 					        String sNewDestination = (String)jobTicket.Payload;
 					        Settings.DS_destinationList.Add(sNewDestination);
 					        AddLogEntry("Added new destination at '" + sNewDestination + "'");
-					        FtpQueue.Enqueue(new FtpOperation(JobOperations.OPER_COPY, Path.Combine(sNewDestination, "docshld2.dsv")));
+					        JobQueue.Enqueue(new FtpOperation(JobOperations.OPER_COPY, Path.Combine(sNewDestination, "docshld2.dsv")));
 					        break;
 				        case JobOperations.OPER_COPY:
 					        // The source is always the primary destination's archive. The payload
@@ -405,21 +405,21 @@ namespace ZalveNor
 					        {
 						        if(IsArchiveAvailable())
 						        {
-							        // This job reports progress through ArchiveOptionsDialog, so that form
+							        // This job reports progress through AddGroupDialog, so that form
 							        // must already exist when the job is queued.
-							        ArchiveOptionsDialog.OperationLabel.Text = "Adding document group...";
+							        AddGroupDialog.OperationLabel.Text = "Adding document group...";
 							        ArrayList groupFiles = (ArrayList)jobTicket.Payload;
 							        long lUncompressedOldFileLength = 0;
 							        foreach(Object o in groupFiles)
 							        {
 								        String filename = (String) o;
-								        ArchiveOptionsDialog.DetailTextBox.Text = filename;
+								        AddGroupDialog.DetailTextBox.Text = filename;
 								        // Stop on the progress form is a one-shot request. It is
 								        // cleared here and turned into CancelAdding for the rest
 								        // of this job.
-								        if(ArchiveOptionsDialog.StopPressed || stopRequested)
+								        if(AddGroupDialog.StopPressed || stopRequested)
 								        {
-									        ArchiveOptionsDialog.StopPressed = false;
+									        AddGroupDialog.StopPressed = false;
 									        CancelAdding = true;
 									        break;
 								        }
@@ -440,8 +440,8 @@ namespace ZalveNor
 								        }
 							        }
 							        AddLogEntry("User added file group to archive", true);
-							        ArchiveOptionsDialog.OperationLabel.Text = "Done";
-							        ArchiveOptionsDialog.DetailTextBox.Text = "";
+							        AddGroupDialog.OperationLabel.Text = "Done";
+							        AddGroupDialog.DetailTextBox.Text = "";
 							        StatusLabel.Text = "Idle";
 						        }
 					        }
@@ -490,7 +490,7 @@ namespace ZalveNor
 					        // by a shield action is cleared to avoid compacting twice.
 					        SnapshotLimitExceeded = false;
 					        LogDebug("OPER_REMOVE_SNAPSHOT - issuing OPER_MAINT");
-					        FtpQueue.Enqueue(new FtpOperation(JobOperations.OPER_MAINT, null));
+					        JobQueue.Enqueue(new FtpOperation(JobOperations.OPER_MAINT, null));
 					        break;
 				        case JobOperations.OPER_DROP:
 					        if(ShieldCheckBox.Checked)
@@ -545,12 +545,12 @@ namespace ZalveNor
 						        // existing files.
 						        FtpFileEntry extractOptions = (FtpFileEntry) jobTicket.Payload;
 						        AddLogEntry("User extracted files to " + extractOptions.Name, true);
-						        FtpStatusMessage = "ZalveNor extracting files...";
-						        // ShowFtpStatus is started on its own thread with FtpStatusMessage as the
-						        // text to show. FtpStatusMessage must therefore be set before each
+						        StatusMessage = "ZalveNor extracting files...";
+						        // ShowStatusMessage is started on its own thread with StatusMessage as the
+						        // text to show. StatusMessage must therefore be set before each
 						        // start.
-						        FtpWorkerThread = new Thread(new ThreadStart(ShowFtpStatus));
-						        FtpWorkerThread.Start();
+						        StatusThread = new Thread(new ThreadStart(ShowStatusMessage));
+						        StatusThread.Start();
 						        foreach(Object o in DocumentListView.SelectedItems)
 						        {
 							        ListViewItem lvItem = (ListViewItem)o;
@@ -610,9 +610,9 @@ namespace ZalveNor
 									        iMode);
 							        }
 						        }
-						        FtpStatusMessage = "ZalveNor extraction complete";
-						        FtpWorkerThread = new Thread(new ThreadStart(ShowFtpStatus));
-						        FtpWorkerThread.Start();
+						        StatusMessage = "ZalveNor extraction complete";
+						        StatusThread = new Thread(new ThreadStart(ShowStatusMessage));
+						        StatusThread.Start();
 					        }
 					        break;
 				        case JobOperations.OPER_COLOR_SELECTED_EXTENSION:
@@ -662,14 +662,14 @@ namespace ZalveNor
 					        {
 						        continue;
 					        }
-					        // autoAddDisabled stays true for the whole batch and is reset only
+					        // autoAddRunning stays true for the whole batch and is reset only
 					        // after the loop, including after a stop or abort.
-					        autoAddDisabled = true;
+					        autoAddRunning = true;
 					        long lAutoAddLength = 0;
 					        AddLogEntry("Beginning document auto-add");
 					        // Every path is added as a new entry without a lookup, so the paths in
-					        // filesToLog are expected not to be in fileEntries already.
-					        foreach(Object o in filesToLog)
+					        // filesToAutoAdd are expected not to be in fileEntries already.
+					        foreach(Object o in filesToAutoAdd)
 					        {
 						        String autoPath = (String) o;
 						        if(stopRequested)
@@ -694,7 +694,7 @@ namespace ZalveNor
 					        }
 					        RefreshArchiveSizes();
 					        StatusLabel.Text = "";
-					        autoAddDisabled = false;
+					        autoAddRunning = false;
 					        AddLogEntry("Finished document auto-add");
 					        break;
 				        case JobOperations.OPER_REMOVE_DOCS:
@@ -731,7 +731,7 @@ namespace ZalveNor
 						        StatusLabel.Text = "Idle";
 						        // Removing documents leaves unused space, so compaction is queued
 						        // to run after this job.
-						        FtpQueue.Enqueue(new FtpOperation(JobOperations.OPER_MAINT, null));
+						        JobQueue.Enqueue(new FtpOperation(JobOperations.OPER_MAINT, null));
 					        }
 					        break;
 				        case JobOperations.OPER_TOGGLE_ACTIVE:
@@ -865,7 +865,7 @@ namespace ZalveNor
 						        if(SnapshotLimitExceeded)
 						        {
 							        SnapshotLimitExceeded = false;
-							        FtpQueue.Enqueue(new FtpOperation(JobOperations.OPER_MAINT, null));
+							        JobQueue.Enqueue(new FtpOperation(JobOperations.OPER_MAINT, null));
 						        }
 						        shieldingInProgress = false;
 						        LogDebug("Shield action end");
@@ -875,7 +875,7 @@ namespace ZalveNor
 						        continue;
 					        }
 					        break;
-				        case JobOperations.OPER_DROP_DATA_DIR:
+				        case JobOperations.OPER_REMOVE_DEST:
 					        if(IsArchiveAvailable())
 					        {
 						        LogDebug("Remove dest thread begin");
@@ -967,8 +967,8 @@ namespace ZalveNor
 					        {
 						        FtpBusy = true;
 						        AddLogEntry("Starting FTP delete");
-						        DownloadThread = new Thread(new ThreadStart(DeleteFtpArchive));
-						        DownloadThread.Start();
+						        FtpTransferThread = new Thread(new ThreadStart(DeleteFtpArchive));
+						        FtpTransferThread.Start();
 					        }
 					        catch(Exception)
 					        {
@@ -997,8 +997,8 @@ namespace ZalveNor
 						        String primaryArchive = Path.Combine((String)Settings.DS_destinationList[Settings.DS_iPrimaryDestIndex], "docshld2.dsv");
 						        File.Copy(primaryArchive, FtpTempFile, true);
 						        File.SetAttributes(FtpTempFile, FileAttributes.ReadOnly);
-						        DownloadThread = new Thread(new ThreadStart(UploadToFtp));
-						        DownloadThread.Start();
+						        FtpTransferThread = new Thread(new ThreadStart(UploadToFtp));
+						        FtpTransferThread.Start();
 					        }
 					        catch(Exception)
 					        {
@@ -1010,10 +1010,10 @@ namespace ZalveNor
 					        // The payload is the local file that receives the FTP archive.
 					        FtpDownloadPath = (String)jobTicket.Payload;
 					        AddLogEntry("Starting FTP download");
-					        DownloadThread = new Thread(new ThreadStart(DownloadFromFtp));
-					        DownloadThread.Start();
+					        FtpTransferThread = new Thread(new ThreadStart(DownloadFromFtp));
+					        FtpTransferThread.Start();
 					        break;
-				        case JobOperations.OPER_UPD_LOG_DIR:
+				        case JobOperations.OPER_REMOVE_OLD_SNAPSHOTS:
 					        // The payload is the int age limit passed to RemoveEntriesOlderThan.
 					        Archive.RemoveEntriesOlderThan((int)jobTicket.Payload);
 					        break;
@@ -1073,13 +1073,13 @@ namespace ZalveNor
 		}
 
 		/// <summary>
-		/// Shows FtpStatusMessage in the tray and the status text. It runs on a thread of its own,
+		/// Shows StatusMessage in the tray and the status text. It runs on a thread of its own,
 		/// so the balloon is handed to the window's thread: shown from this thread it deadlocks
 		/// Mono's window system.
 		/// </summary>
-		private void ShowFtpStatus()
+		private void ShowStatusMessage()
 		{
-			string text = FtpStatusMessage;
+			string text = StatusMessage;
 			StatusLabel.Text = text;
 			BeginInvoke((MethodInvoker)delegate
 			{

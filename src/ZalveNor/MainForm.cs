@@ -35,11 +35,11 @@ namespace ZalveNor
 			expiryCheckInterval=600;
 			searchSleepSeconds=90;
 			dailyCheckInterval=86400;
-			maintenanceInterval=7200;
+			overflowRecheckInterval=7200;
 			selectedEntry=null;
 			suspendUpdates=false;
 			queueThread=null;
-			FtpWorkerThread=null;
+			StatusThread=null;
 			FtpAbortRequested=false;
 			IsPremium=false;
 			backupThread=null;
@@ -47,12 +47,12 @@ namespace ZalveNor
 			MessageThread=null;
 			ExpiryCheckThread=null;
 			queuedFiles=null;
-			filesToLog=null;
+			filesToAutoAdd=null;
 			foundFiles=null;
 			MessageQueue=null;
-			FtpQueue=null;
+			JobQueue=null;
 			tickCount=0;
-			FtpStatusMessage="";
+			StatusMessage="";
 			stopRequested=false;
 			settingsDirty=false;
 			OverviewLoaded=false;
@@ -80,7 +80,7 @@ namespace ZalveNor
 						expiryCheckInterval=60;
 						searchSleepSeconds=10;
 						dailyCheckInterval=60;
-						maintenanceInterval=60;
+						overflowRecheckInterval=60;
 					}
 
 					regKey.Close();
@@ -90,7 +90,7 @@ namespace ZalveNor
 
 				ExpiryCheckCountdown=expiryCheckInterval;
 				FtpUpdateCountdown=dailyCheckInterval;
-				OverflowRecheckCountdown=maintenanceInterval;
+				OverflowRecheckCountdown=overflowRecheckInterval;
 			
 				if(debugMode){
 					FileStream debugFile = File.Create("c:\\dsdebug.txt");
@@ -205,13 +205,13 @@ namespace ZalveNor
 				writeBuffer=new byte[]{};
 
 		
-				DocumentFolder = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetModules()[0].FullyQualifiedName);
+				ProgramFolder = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetModules()[0].FullyQualifiedName);
 
-				filesToLog=new ArrayList();
+				filesToAutoAdd=new ArrayList();
 				foundFiles=new ArrayList();
 
 				
-				FtpQueue=new WorkQueue();
+				JobQueue=new WorkQueue();
 				MessageQueue=new WorkQueue();
 
 				queueThread = new Thread(new ThreadStart(ProcessQueue));
@@ -228,7 +228,7 @@ namespace ZalveNor
 				}
 				if(workingDir==null){
 					// it's un-initialized at this point, so use launch directory
-					workingDir=DocumentFolder;
+					workingDir=ProgramFolder;
 				}
 				LogDebug("Last working dir: " + workingDir);
 
@@ -267,7 +267,7 @@ namespace ZalveNor
 						DialogResult answer = MessageBox.Show(null, "There was a problem reading your ZalveNor settings.  New settings must be created\nfor DocSield to continue.  This does not affect the integrity of your archive, but you\nmust re-add your archive destination(s) and reconfigure other options.\n\nDo you wish to create new settings?",
 							"Warning", MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation);
 						if(!answer.Equals(DialogResult.Yes)){
-							EnableLogging=true;
+							ExitWithoutConfirm=true;
 							// A window not yet shown cannot close: it closes, and the program ends, once it is up.
 							Load+=delegate{ Close(); };
 							return;
@@ -297,7 +297,7 @@ namespace ZalveNor
 						DialogResult answer = MessageBox.Show(null, "ZalveNor has detected that you were running a previous version of ZalveNor.\nNew settings must be created for ZalveNor to continue.  This does not affect\nthe integrity of your existing archive, but you must re-add your archive destination(s)\nand reconfigure other options.\n\nDo you wish to create new settings?",
 							"Warning", MessageBoxButtons.YesNo, MessageBoxIcon.Exclamation);
 						if(!answer.Equals(DialogResult.Yes)){
-							EnableLogging=true;
+							ExitWithoutConfirm=true;
 							// A window not yet shown cannot close: it closes, and the program ends, once it is up.
 							Load+=delegate{ Close(); };
 							return;
@@ -312,7 +312,7 @@ namespace ZalveNor
 					AddLogEntry("No previous settings found.  New settings created successfully.");
 				}
 
-				LogDebug("Working Directory: " + DocumentFolder);
+				LogDebug("Working Directory: " + ProgramFolder);
 
 				CheckImage = new Bitmap(imageList.Images[0]);
 
@@ -322,7 +322,7 @@ namespace ZalveNor
 					regKey=Registry.LocalMachine.CreateSubKey("SOFTWARE\\DraviNo\\ZalveNor");
 				}
 				if(regKey!=null){
-					regKey.SetValue("WorkingDir", DocumentFolder);
+					regKey.SetValue("WorkingDir", ProgramFolder);
 					regKey.Close();
 				}
 
@@ -549,7 +549,7 @@ namespace ZalveNor
 									Settings.DS_iPrimaryDestIndex=i;
 									primaryFound=true;
 									AddLogEntry("New primary archive found at destination '" + destination + "'");
-									FtpQueue.Enqueue(new FtpOperation(JobOperations.OPER_COPY, ((String)DestinationListBox.Items[oldPrimaryIndex]) + "\\docshld2.dsv"));
+									JobQueue.Enqueue(new FtpOperation(JobOperations.OPER_COPY, ((String)DestinationListBox.Items[oldPrimaryIndex]) + "\\docshld2.dsv"));
 									break;
 								}
 							}
@@ -578,7 +578,7 @@ namespace ZalveNor
 								AddLogEntry("At startup at least one destination was missing an archive, correcting...");
 								// could get better performance by passing the file path right now
 								// to this command since we already read it in
-								FtpQueue.Enqueue(new FtpOperation(JobOperations.OPER_COPY, otherDestination + "\\docshld2.dsv" ));
+								JobQueue.Enqueue(new FtpOperation(JobOperations.OPER_COPY, otherDestination + "\\docshld2.dsv" ));
 								break;
 							}
 						}
@@ -661,7 +661,7 @@ namespace ZalveNor
 			
 				// if there's other things in the archive but no files
 				if(Archive!=null && Archive.needsCompaction==true){
-					FtpQueue.Enqueue(new FtpOperation(JobOperations.OPER_MAINT, null));
+					JobQueue.Enqueue(new FtpOperation(JobOperations.OPER_MAINT, null));
 				}
 				
 				DiskUsagePanel.Paint+=new System.Windows.Forms.PaintEventHandler(OnDiskUsagePaint);
@@ -700,7 +700,7 @@ namespace ZalveNor
 				LogDebug(startupError.Message);
 				// A start that failed part-way is reported, and the program ends (without asking) once its window is up.
 				System.Windows.Forms.MessageBox.Show(null, "ZalveNor could not start:\n" + startupError.Message, "Fatal Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
-				EnableLogging=true;
+				ExitWithoutConfirm=true;
 				Load+=delegate{ Close(); };
 				return;
 			}
@@ -807,7 +807,7 @@ namespace ZalveNor
 
 				// No search while an auto-add batch (code 7) runs, or its files not yet added are queued again.
 				// The window's handle is needed to read its lists.
-				if(ShieldCheckBox.Checked && !autoAddDisabled && IsHandleCreated){
+				if(ShieldCheckBox.Checked && !autoAddRunning && IsHandleCreated){
 
 					foundFiles.Clear();
 
@@ -843,8 +843,8 @@ namespace ZalveNor
 					// see if we have any files to log yet
 					if(foundFiles.Count>0){
 						// much faster to clone an array
-						filesToLog=(ArrayList)foundFiles.Clone();
-						FtpQueue.Enqueue(new FtpOperation(JobOperations.OPER_AUTO_ADD, null));						
+						filesToAutoAdd=(ArrayList)foundFiles.Clone();
+						JobQueue.Enqueue(new FtpOperation(JobOperations.OPER_AUTO_ADD, null));						
 					}
 
 					// sleep the search interval

@@ -414,7 +414,7 @@ namespace ZalveNor
       passwordVerified = true;
       // Temp copies go in a "temp" subfolder of the document folder, which is created if it does
       // not exist.
-      this.tempFilePath = this.mainForm.DocumentFolder + "\\temp\\";
+      this.tempFilePath = this.mainForm.ProgramFolder + "\\temp\\";
 
       if (this.snapshotListBox.SelectedItems.Count != 1)
       {
@@ -516,7 +516,7 @@ namespace ZalveNor
           );        
       }
 
-      this.mainForm.FtpQueue.Enqueue(new FtpOperation(FtpOperation.DeleteSnapshots,commandArgs));
+      this.mainForm.JobQueue.Enqueue(new FtpOperation(FtpOperation.DeleteSnapshots,commandArgs));
     }
     /// <summary>
     /// Runs on a worker thread, on the temp path and snapshot date taken by the click. The rundll32
@@ -573,7 +573,7 @@ namespace ZalveNor
         }
       }
       passwordVerified = true;
-      this.tempFilePath = this.mainForm.DocumentFolder + "\\temp\\";
+      this.tempFilePath = this.mainForm.ProgramFolder + "\\temp\\";
 
       if (this.snapshotListBox.SelectedItems.Count != 1)
       {

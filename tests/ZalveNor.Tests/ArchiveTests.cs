@@ -145,13 +145,13 @@ namespace ZalveNor.Tests
 				};
 				run.Call("OnAddGroupClick", null, null);
 				run.WaitIdle();
-				Assert.Equal("Done", run.Form.ArchiveOptionsDialog.OperationLabel.Text);
+				Assert.Equal("Done", run.Form.AddGroupDialog.OperationLabel.Text);
 				Assert.True(Entry(run, "a.txt").SizeBytes < new FileInfo(text).Length);
 				Assert.Equal(new FileInfo(random).Length, Entry(run, "b.bin").SizeBytes);
 				Assert.Equal("2020.01.02 13:04:05", Row(run, "b.bin")[7]);
 
 				// Stop ends a group run before the next document.
-				run.Form.ArchiveOptionsDialog.StopPressed = true;
+				run.Form.AddGroupDialog.StopPressed = true;
 				run.Run(15, new ArrayList { sub });
 				Assert.Null(Entry(run, "c.txt"));
 
@@ -334,7 +334,7 @@ namespace ZalveNor.Tests
 			run.Call("AddFolderContents", (string)run.Form.Settings.DS_autoFoldersList[0], new[] { ".txt" });
 			if (found.Count > 0)
 			{
-				typeof(MainForm).GetField("filesToLog", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(run.Form, found.Clone());
+				typeof(MainForm).GetField("filesToAutoAdd", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(run.Form, found.Clone());
 				run.Run(7, null);
 			}
 			ArrayList names = new ArrayList();

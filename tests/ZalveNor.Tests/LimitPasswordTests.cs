@@ -97,7 +97,7 @@ namespace ZalveNor.Tests
 				Assert.Equal(3, Read(run, Path.Combine(Dest, "dsa001.dsv")).Count);
 				Assert.Equal(File.ReadAllBytes(Path.Combine(Dest, "dsa001.dsv")), File.ReadAllBytes(Path.Combine(Dest2, "dsa001.dsv")));
 				Assert.Equal(File.ReadAllBytes(Archive), File.ReadAllBytes(Path.Combine(Dest2, "docshld2.dsv")));
-				Assert.True(Open(run, Archive).ValidateHeader());
+				Assert.True(Open(run, Archive).IsPasswordProtected());
 				ArrayList entries = Read(run, Archive);
 				Assert.Equal(new[] { "a.bin", "c.bin" }, entries.Cast<FileEntry>().Select(e => e.sName).OrderBy(n => n));
 				Assert.All(entries.Cast<FileEntry>(), e => Assert.Equal(1, e.Depth));
@@ -150,7 +150,7 @@ namespace ZalveNor.Tests
 				SetPassword(run, "", "pw1", "pw2");
 				Assert.Empty(run.Form.Settings.DS_bArrPasswordHash);
 				SetPassword(run, "", "pw1", "pw1");
-				Assert.True(Open(run, Archive).ValidateHeader());
+				Assert.True(Open(run, Archive).IsPasswordProtected());
 
 				run.Run(1, a);
 				Assert.False(Holds(File.ReadAllBytes(Archive), File.ReadAllBytes(a).Skip(1000).Take(64).ToArray()));
@@ -212,7 +212,7 @@ namespace ZalveNor.Tests
 				Assert.False(Holds(File.ReadAllBytes(Archive), chunk));
 
 				SetPassword(run, "pw2", "", "");
-				Assert.False(Open(run, Archive).ValidateHeader());
+				Assert.False(Open(run, Archive).IsPasswordProtected());
 				Assert.True(Holds(File.ReadAllBytes(Archive), chunk));
 				Assert.Equal(File.ReadAllBytes(a), Extract(run, a));
 			}
@@ -252,7 +252,7 @@ namespace ZalveNor.Tests
 				// the user exits while compaction runs
 				byte[] kept = File.ReadAllBytes(copy);
 				run.Form.stopRequested = true;
-				run.Form.FtpQueue.Enqueue(new FtpOperation(5, null));
+				run.Form.JobQueue.Enqueue(new FtpOperation(5, null));
 				run.Exit();
 				Assert.Equal(kept, File.ReadAllBytes(copy));
 			}

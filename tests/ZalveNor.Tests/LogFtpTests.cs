@@ -79,7 +79,7 @@ namespace ZalveNor.Tests
 		private static void RunFtp(ProgramRun run, int code, object payload)
 		{
 			run.Run(code, payload);
-			Assert.True(((Thread)run.Get("DownloadThread")).Join(60000), "the FTP transfer did not end");
+			Assert.True(((Thread)run.Get("FtpTransferThread")).Join(60000), "the FTP transfer did not end");
 		}
 
 		[Fact]
@@ -230,7 +230,7 @@ namespace ZalveNor.Tests
 			{
 				SaveFtp(run, "nor", "nor");
 				run.Answer = DialogResult.Yes;
-				run.Form.FtpQueue.Enqueue(new FtpOperation(18, kept));
+				run.Form.JobQueue.Enqueue(new FtpOperation(18, kept));
 				// The window's thread is held until the transfer has begun (it waits there to set
 				// its progress bar); Abort is pressed then.
 				Ui(run, () =>
@@ -239,7 +239,7 @@ namespace ZalveNor.Tests
 					run.Call("OnAbortFtpClicked", null, null);
 				});
 				run.WaitIdle();
-				Assert.True(((Thread)run.Get("DownloadThread")).Join(60000), "the FTP transfer did not end");
+				Assert.True(((Thread)run.Get("FtpTransferThread")).Join(60000), "the FTP transfer did not end");
 				Assert.Equal("the file kept", File.ReadAllText(kept));
 				Assert.Empty(Directory.GetFiles(folder, "ftp*.dsv"));
 				Assert.EndsWith("FTP download aborted by user", Log(run).Last());
@@ -295,7 +295,7 @@ namespace ZalveNor.Tests
 				});
 				Assert.True(ProgramRun.WaitFor(() => File.Exists(remote) && (DateTime)run.Get("ScheduledTime") == hour.AddHours(24), 10000), "no automatic upload");
 				run.WaitIdle();
-				((Thread)run.Get("DownloadThread")).Join(60000);
+				((Thread)run.Get("FtpTransferThread")).Join(60000);
 				Assert.Equal(File.ReadAllBytes(Path.Combine(folder, "docshld2.dsv")), File.ReadAllBytes(remote));
 				Assert.False(run.Form.FtpUploadPending);
 			}

@@ -36,8 +36,8 @@ namespace ZalveNor.Tests
 			RegistryKey key = Registry.LocalMachine.CreateSubKey("SOFTWARE\\DraviNo\\ZalveNor");
 			key.SetValue("WorkingDir", Folder);
 			key.Close();
-			MainForm.EnableLogging = true;
-			MainForm.ShowDiagnostics = false;
+			MainForm.ExitWithoutConfirm = true;
+			MainForm.ShutdownComplete = false;
 			ManualResetEvent ready = new ManualResetEvent(false);
 			Exception failure = null;
 			UiThread = new Thread(() =>
@@ -98,14 +98,14 @@ namespace ZalveNor.Tests
 		/// <summary>Queues a job and waits until the queue consumer has taken every job.</summary>
 		public void Run(int code, object payload)
 		{
-			Form.FtpQueue.Enqueue(new FtpOperation(code, payload));
+			Form.JobQueue.Enqueue(new FtpOperation(code, payload));
 			WaitIdle();
 		}
 
 		/// <summary>Waits until the queue is empty and its consumer waits for the next job.</summary>
 		public void WaitIdle()
 		{
-			System.Collections.Queue items = (System.Collections.Queue)typeof(WorkQueue).GetField("items", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Form.FtpQueue);
+			System.Collections.Queue items = (System.Collections.Queue)typeof(WorkQueue).GetField("items", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Form.JobQueue);
 			Thread consumer = (Thread)Get("queueThread");
 			int idle = 0;
 			Assert.True(WaitFor(() =>

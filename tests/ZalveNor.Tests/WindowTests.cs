@@ -179,7 +179,7 @@ namespace ZalveNor.Tests
 				AxSHDocVw.AxWebBrowser browser = (AxSHDocVw.AxWebBrowser)run.Get("OverviewBrowser");
 				TextBox address = browser.Controls.OfType<TextBox>().Single(t => !t.Multiline);
 				TextBox page = browser.Controls.OfType<TextBox>().Single(t => t.Multiline);
-				string pages = "file:///" + run.Form.DocumentFolder + "\\";
+				string pages = "file:///" + run.Form.ProgramFolder + "\\";
 
 				OnUi(run, delegate { ((TabControl)run.Get("MainTabs")).SelectedIndex = 3; });
 				Assert.Equal(pages + "overview.htm", address.Text);
