@@ -134,26 +134,26 @@ namespace ArchiveStore {
 
 				            if (fileEntry == null)
 				            {
-				                // The first record for a path creates its entry with Depth 1.
-				                // Every later record raises Depth, so Depth counts the live
+				                // The first record for a path creates its entry with SnapshotCount 1.
+				                // Every later record raises SnapshotCount, so SnapshotCount counts the live
 				                // snapshots of that path. The record's folder ends in a backslash; the entry
 				                // takes it without, as FileInfo.DirectoryName gives it when a document is added.
 				                fileEntry = new FileEntry(tmpEntry.sName, tmpEntry.FolderPath.TrimEnd('\\'));
-                                fileEntry.Depth = 1;
-                                fileEntry.ShowIcon = tmpEntry.IsActive;
+                                fileEntry.SnapshotCount = 1;
+                                fileEntry.IsActive = tmpEntry.IsActive;
                                 fileEntry.SizeBytes = tmpEntry.StoredSize;
-                                fileEntry.ModifiedDate = fileEntry.CreatedDate =  tmpEntry.LastWriteTime;
-                                fileEntry.Attributes = tmpEntry.Color;
+                                fileEntry.FirstSnapshotTime = fileEntry.LastSnapshotTime =  tmpEntry.LastWriteTime;
+                                fileEntry.Color = tmpEntry.Color;
 
 				                fileEntries.Add(fileEntry);
 				            }
 				            else
 				            {
-                                fileEntry.Depth++;
+                                fileEntry.SnapshotCount++;
                                 fileEntry.SizeBytes += tmpEntry.StoredSize;
-                                // Records are read in archive order, so CreatedDate ends up as the
+                                // Records are read in archive order, so LastSnapshotTime ends up as the
                                 // LastWriteTime of the last record read for the path.
-                                fileEntry.CreatedDate = tmpEntry.LastWriteTime;
+                                fileEntry.LastSnapshotTime = tmpEntry.LastWriteTime;
 				            }
                             // archiveSize counts each live record's header plus its stored bytes,
                             // matching RecalculateSize.
@@ -560,7 +560,7 @@ namespace ArchiveStore {
 			    {
 				    tmpEntry.Color = (uint) mainForm.Settings.DS_htColorMappings[sExtension];
 					if (fileEntry != null) {
-						fileEntry.Attributes = tmpEntry.Color;
+						fileEntry.Color = tmpEntry.Color;
 					}
 			    }
                 // The record is added to memory before any disk write. If a write throws, it stays
@@ -659,7 +659,7 @@ namespace ArchiveStore {
 
         /// <summary>
         /// Marks snapshots last written more than iDays ago as removed in memory only. The newest
-        /// snapshot of each document is kept because Depth must be above 1.
+        /// snapshot of each document is kept because SnapshotCount must be above 1.
         /// </summary>
         public void RemoveEntriesOlderThan(int iDays)
         {
@@ -682,10 +682,10 @@ namespace ArchiveStore {
                 if (tmpLimitDate.CompareTo(entry.LastWriteTime)> 0 && !entry.IsDeleted)
                 {
                     ZalveNor.FileEntry fileEntry = mainForm.FindFileEntry(entry.GetFullPath());
-                    if (fileEntry != null && fileEntry.Depth > 1)
+                    if (fileEntry != null && fileEntry.SnapshotCount > 1)
 	                {
                         mainForm.StatusLabel.Text = "Overflow action - deleting old snapshot of " + fileEntry.FullPath;
-						fileEntry.Depth--;
+						fileEntry.SnapshotCount--;
 	                    // Only the in-memory flag is set, and nothing is written to the
 	                    // destinations here.
 	                    entry.IsDeleted = true;
@@ -781,7 +781,7 @@ namespace ArchiveStore {
 			if (bUpdateFileEntry) {
 				fileEntry = mainForm.FindFileEntry(snapshot.GetFullPath());
 				if (fileEntry != null) {
-					fileEntry.Depth--;
+					fileEntry.SnapshotCount--;
 					fileEntry.SizeBytes -= snapshot.StoredSize;
 				}
 			}

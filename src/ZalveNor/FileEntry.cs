@@ -10,13 +10,13 @@ namespace ZalveNor
 		public string Extension="";
 		public string LocalPath;
 		public string FullPath;
-		public bool ShowIcon;
-		public int Depth;
-		public DateTime CreatedDate;
-		public DateTime ModifiedDate;
+		public bool IsActive;
+		public int SnapshotCount;
+		public DateTime LastSnapshotTime;
+		public DateTime FirstSnapshotTime;
 		public long SizeBytes;
 		public System.Windows.Forms.ListViewItem ListItem=null;
-		public uint Attributes=0;
+		public uint Color=0;
 		public bool NeedsRedraw=true;
 
 		public FileEntry(string name, string folder)
@@ -29,12 +29,12 @@ namespace ZalveNor
 
 			FullPath+=name;
 
-			this.ShowIcon=true;
-			this.Depth=0;
+			this.IsActive=true;
+			this.SnapshotCount=0;
 			this.SizeBytes=0;
-			ModifiedDate=DateTime.Now;
-			CreatedDate=DateTime.Now;
-			Attributes=0;
+			FirstSnapshotTime=DateTime.Now;
+			LastSnapshotTime=DateTime.Now;
+			Color=0;
 			
 			int dotIndex=name.LastIndexOf(".");
 			if(dotIndex>0 && dotIndex < name.Length-1)

@@ -99,7 +99,7 @@ namespace ZalveNor
         {
             ListViewItem item = entry.ListItem;
 
-            if (entry.ShowIcon)
+            if (entry.IsActive)
             {
                 item.ImageIndex = 0;
                 item.Checked = true;
@@ -112,7 +112,7 @@ namespace ZalveNor
             item.SubItems.RemoveAt(5);
             item.SubItems.RemoveAt(4);
             item.SubItems.RemoveAt(3);
-            item.SubItems.Add(String.Format("{0,5}","" + entry.Depth));
+            item.SubItems.Add(String.Format("{0,5}","" + entry.SnapshotCount));
             item.SubItems.Add(FormatSizePercent(entry.SizeBytes, Archive.archiveSize));
 
             if (entry.SizeBytes < 1024)
@@ -124,14 +124,14 @@ namespace ZalveNor
                 item.SubItems.Add(String.Format("{0,10}Kb", "" + entry.SizeBytes / 1024));
             }
             
-            item.SubItems.Add(String.Format("{0:yyyy}.{0:MM}.{0:dd} {0:HH}:{0:mm}:{0:ss}", entry.CreatedDate));
-            item.SubItems.Add(String.Format("{0:yyyy}.{0:MM}.{0:dd} {0:HH}:{0:mm}:{0:ss}", entry.ModifiedDate));
+            item.SubItems.Add(String.Format("{0:yyyy}.{0:MM}.{0:dd} {0:HH}:{0:mm}:{0:ss}", entry.LastSnapshotTime));
+            item.SubItems.Add(String.Format("{0:yyyy}.{0:MM}.{0:dd} {0:HH}:{0:mm}:{0:ss}", entry.FirstSnapshotTime));
 
-            if (entry.Attributes != 0)
+            if (entry.Color != 0)
             {
                 // The non-zero attribute value is used directly as an ARGB colour for the row
                 // text.
-                item.ForeColor = Color.FromArgb((int)entry.Attributes);
+                item.ForeColor = Color.FromArgb((int)entry.Color);
             }
             entry.NeedsRedraw = true;
 
@@ -312,11 +312,11 @@ namespace ZalveNor
                         FileInfo info = new FileInfo(path);
                         entry = new FileEntry(info.Name, info.DirectoryName);
                         StatusLabel.Text = "Adding " + entry.FullPath;
-                        entry.Depth = 1;
+                        entry.SnapshotCount = 1;
 
                         // AddSnapshot reports the stored size through the ref parameter, and that
                         // size is copied onto the entry.
-                        entry.ModifiedDate = entry.CreatedDate = Archive.AddSnapshot(entry.FullPath,ref size,entry);
+                        entry.FirstSnapshotTime = entry.LastSnapshotTime = Archive.AddSnapshot(entry.FullPath,ref size,entry);
                         entry.SizeBytes = size;
 
                         AddListEntry(entry);

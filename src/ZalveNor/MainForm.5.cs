@@ -178,7 +178,7 @@ namespace ZalveNor
 				if(e.ColumnIndex==0)
 				{
 					entry=(FileEntry)e.Item.Tag;
-					if(entry !=null && entry.ShowIcon)
+					if(entry !=null && entry.IsActive)
 					{
 						e.Graphics.DrawImage(CheckImage, e.Bounds.X, e.Bounds.Y);
 					}

@@ -241,8 +241,8 @@ namespace ZalveNor
 										        long lUncompressedOldFileLength = 0;
 										        if(File.Exists(dEntry.FullPath))
 										        {
-											        dEntry.CreatedDate = Archive.AddSnapshot(dEntry.FullPath, ref lUncompressedOldFileLength, dEntry);
-											        dEntry.Depth = 1;
+											        dEntry.LastSnapshotTime = Archive.AddSnapshot(dEntry.FullPath, ref lUncompressedOldFileLength, dEntry);
+											        dEntry.SnapshotCount = 1;
 											        dEntry.SizeBytes = lUncompressedOldFileLength;
 											        UpdateDocumentListItem(dEntry);
 										        }
@@ -373,10 +373,10 @@ namespace ZalveNor
 								        FileInfo fi = new FileInfo(filename);
 								        dEntry = new FileEntry(fi.Name, fi.DirectoryName);
 								        StatusLabel.Text = "Adding " + dEntry.FullPath;
-								        dEntry.Depth = 1;
+								        dEntry.SnapshotCount = 1;
 								        // The entry joins fileEntries once its row exists, as
 								        // RefreshArchiveSizes reads the row of every entry.
-								        dEntry.ModifiedDate = dEntry.CreatedDate = Archive.AddSnapshot(filename, ref lUncompressedOldFileLength, dEntry);
+								        dEntry.FirstSnapshotTime = dEntry.LastSnapshotTime = Archive.AddSnapshot(filename, ref lUncompressedOldFileLength, dEntry);
 								        dEntry.SizeBytes = lUncompressedOldFileLength;
 								        AddListEntry(dEntry);
 								        fileEntries.Add(dEntry);
@@ -386,7 +386,7 @@ namespace ZalveNor
 							        else
 							        {
 								        AddLogEntry("User added file " + dEntry.FullPath + " to archive (already in archive, set to 'active'", true);
-								        dEntry.ShowIcon = true;
+								        dEntry.IsActive = true;
 								        UpdateDocumentListItem(dEntry);
 							        }
 					                DiskUsagePanel.Invalidate();
@@ -428,8 +428,8 @@ namespace ZalveNor
 								        {
 									        FileInfo fi = new FileInfo(filename);
 									        dEntry = new FileEntry(fi.Name, fi.DirectoryName);
-									        dEntry.Depth = 1;
-									        dEntry.ModifiedDate = dEntry.CreatedDate = Archive.AddSnapshot(dEntry.FullPath, ref lUncompressedOldFileLength, dEntry);
+									        dEntry.SnapshotCount = 1;
+									        dEntry.FirstSnapshotTime = dEntry.LastSnapshotTime = Archive.AddSnapshot(dEntry.FullPath, ref lUncompressedOldFileLength, dEntry);
 									        dEntry.SizeBytes = lUncompressedOldFileLength;
 									        AddListEntry(dEntry);
 									        fileEntries.Add(dEntry);
@@ -640,8 +640,8 @@ namespace ZalveNor
 							        // "docx" matches "Report.DOCX".
 							        if(dEntry.sName.ToLower().EndsWith("." + extensionFilter))
 							        {
-								        dEntry.Attributes = markColor;
-								        Archive.SetSnapshotColor(dEntry.FullPath, dEntry.Attributes);
+								        dEntry.Color = markColor;
+								        Archive.SetSnapshotColor(dEntry.FullPath, dEntry.Color);
 								        UpdateDocumentListItem(dEntry);
 							        }
 							        // The update request is set for every listed entry, not just
@@ -685,8 +685,8 @@ namespace ZalveNor
 						        FileInfo autoInfo = new FileInfo(autoPath);
 						        FileEntry autoEntry = new FileEntry(autoInfo.Name, autoInfo.DirectoryName);
 						        StatusLabel.Text = "Auto-adding " + autoEntry.FullPath;
-						        autoEntry.Depth = 1;
-						        autoEntry.ModifiedDate = autoEntry.CreatedDate = Archive.AddSnapshot(autoPath, ref lAutoAddLength, autoEntry);
+						        autoEntry.SnapshotCount = 1;
+						        autoEntry.FirstSnapshotTime = autoEntry.LastSnapshotTime = Archive.AddSnapshot(autoPath, ref lAutoAddLength, autoEntry);
 						        autoEntry.SizeBytes = lAutoAddLength;
 						        DiskUsagePanel.Invalidate();
 						        AddListEntry(autoEntry);
@@ -753,18 +753,18 @@ namespace ZalveNor
 								        break;
 							        }
 							        FileEntry dEntry = (FileEntry)lvItem.Tag;
-							        if(dEntry.ShowIcon)
+							        if(dEntry.IsActive)
 							        {
-								        dEntry.ShowIcon = false;
+								        dEntry.IsActive = false;
 								        Archive.SetActiveFlag(dEntry.FullPath, false);
 							        }
 							        else
 							        {
-								        dEntry.ShowIcon = true;
+								        dEntry.IsActive = true;
 								        Archive.SetActiveFlag(dEntry.FullPath, true);
 							        }
-							        AddLogEntry("Changed document status to " + (dEntry.ShowIcon ? "ACTIVE - " : "INACTIVE - ") + dEntry.FullPath, true);
-							        if(dEntry.ShowIcon)
+							        AddLogEntry("Changed document status to " + (dEntry.IsActive ? "ACTIVE - " : "INACTIVE - ") + dEntry.FullPath, true);
+							        if(dEntry.IsActive)
 							        {
 								        // Image 0 marks an active document. -1 shows no image.
 								        lvItem.ImageIndex = 0;
@@ -797,8 +797,8 @@ namespace ZalveNor
 								        break;
 							        }
 							        FileEntry dEntry = (FileEntry)lvItem.Tag;
-							        dEntry.Attributes = markColor;
-							        Archive.SetSnapshotColor(dEntry.FullPath, dEntry.Attributes);
+							        dEntry.Color = markColor;
+							        Archive.SetSnapshotColor(dEntry.FullPath, dEntry.Color);
 							        UpdateDocumentListItem(dEntry);
 							        dEntry.NeedsRedraw = true;
 						        }
@@ -831,7 +831,7 @@ namespace ZalveNor
 								        {
 									        break;
 								        }
-								        if(dEntry.ShowIcon)
+								        if(dEntry.IsActive)
 								        {
 									        // A snapshot is added only when AddIfModified reports
 									        // the document changed. The returned length is added
@@ -841,11 +841,11 @@ namespace ZalveNor
 									        {
 										        StatusLabel.Text = "Adding new snapshot of " + dEntry.FullPath;
 										        updateViewFlag = true;
-										        dEntry.Depth++;
+										        dEntry.SnapshotCount++;
 										        dEntry.SizeBytes += lUncompressedOldFileLength;
 										        // The snapshot time recorded is the time of this
 										        // pass, not the file's own modification time.
-										        dEntry.CreatedDate = DateTime.Now;
+										        dEntry.LastSnapshotTime = DateTime.Now;
 										        UpdateDocumentListItem(dEntry);
 									        }
 								        }

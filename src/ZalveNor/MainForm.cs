@@ -763,23 +763,23 @@ namespace ZalveNor
 		private void AddListEntry(FileEntry entry){
 			ListViewItem item = new ListViewItem(entry.sName);
 			
-			if(entry.Attributes!=0){
-				item.ForeColor=Color.FromArgb((int)entry.Attributes);
+			if(entry.Color!=0){
+				item.ForeColor=Color.FromArgb((int)entry.Color);
 			}
 			
 			item.Tag=entry;
-			if(entry.ShowIcon){
+			if(entry.IsActive){
 				item.ImageIndex=0;
 			}
 			item.SubItems.Add(entry.Extension);
 			item.SubItems.Add(entry.SourcePath);
 			entry.ListItem = item;
-			item.SubItems.Add(String.Format("{0,5}", ("" + entry.Depth)));
+			item.SubItems.Add(String.Format("{0,5}", ("" + entry.SnapshotCount)));
 			
 			item.SubItems.Add(FormatSizePercent(entry.SizeBytes, Archive.archiveSize));
 			item.SubItems.Add(String.Format("{0,10}Kb",  (entry.SizeBytes < 1024? "<1" : "" + (entry.SizeBytes / 1024))  )  ); 
-			item.SubItems.Add(String.Format("{0:yyyy}.{0:MM}.{0:dd} {0:HH}:{0:mm}:{0:ss}",  entry.CreatedDate));
-			item.SubItems.Add(String.Format("{0:yyyy}.{0:MM}.{0:dd} {0:HH}:{0:mm}:{0:ss}",  entry.ModifiedDate));
+			item.SubItems.Add(String.Format("{0:yyyy}.{0:MM}.{0:dd} {0:HH}:{0:mm}:{0:ss}",  entry.LastSnapshotTime));
+			item.SubItems.Add(String.Format("{0:yyyy}.{0:MM}.{0:dd} {0:HH}:{0:mm}:{0:ss}",  entry.FirstSnapshotTime));
 
 			DocumentListView.Items.Add(item);
 			

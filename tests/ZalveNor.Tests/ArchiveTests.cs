@@ -70,7 +70,7 @@ namespace ZalveNor.Tests
 			{
 				run.Answer = DialogResult.Yes;
 				AddDestination(run, dest);
-				Assert.Equal(1, Entry(run, "a.txt").Depth);
+				Assert.Equal(1, Entry(run, "a.txt").SnapshotCount);
 				Assert.True((bool)run.Get("NeedPassword"));
 				Assert.Equal("DISABLED - NEED PASSWORD", Label(run));
 			}
@@ -103,7 +103,7 @@ namespace ZalveNor.Tests
 			using (ProgramRun run = Start(false))
 			{
 				Assert.Equal(1, run.Form.Settings.DS_iPrimaryDestIndex);
-				Assert.Equal(1, Entry(run, "a.txt").Depth);
+				Assert.Equal(1, Entry(run, "a.txt").SnapshotCount);
 				AssertSameArchive(d1, d2);
 
 				// Removing d1 (kept on disk) leaves d2 primary, so a new destination gets d2's archive.
@@ -114,7 +114,7 @@ namespace ZalveNor.Tests
 				run.Run(10, null);
 				AddDestination(run, d3);
 				AssertSameArchive(d2, d3);
-				Assert.Equal(2, Entry(run, "a.txt").Depth);
+				Assert.Equal(2, Entry(run, "a.txt").SnapshotCount);
 
 				RemoveDestination(run, 1, DialogResult.Yes);
 				Assert.False(File.Exists(Path.Combine(d3, "docshld2.dsv")));
@@ -158,7 +158,7 @@ namespace ZalveNor.Tests
 				// A dropped folder adds its files; a document already listed is not added twice.
 				typeof(MainForm).GetField("DroppedFiles", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(run.Form, new[] { Path.GetDirectoryName(sub), text });
 				run.Run(8, null);
-				Assert.Equal(1, Entry(run, "c.txt").Depth);
+				Assert.Equal(1, Entry(run, "c.txt").SnapshotCount);
 				Assert.Equal(3, run.Form.fileEntries.Count);
 				Assert.Equal(3, ((ListView)run.Get("DocumentListView")).Items.Count);
 			}
@@ -182,14 +182,14 @@ namespace ZalveNor.Tests
 				run.Run(1, d);
 				Select(run, "c.txt");
 				run.Run(3, null);
-				Assert.False(Entry(run, "c.txt").ShowIcon);
+				Assert.False(Entry(run, "c.txt").IsActive);
 				Change(a, T0.AddHours(1));
 				Change(b, T0.AddHours(1));
 				Change(c, T0.AddHours(1));
 
 				// A check every second: the timer counts down and queues code 10 at zero.
 				UI(run, () => { ((TextBox)run.Get("IntervalTextBox")).Text = "1"; ((ComboBox)run.Get("IntervalUnitComboBox")).SelectedIndex = 0; });
-				Assert.True(ProgramRun.WaitFor(() => Entry(run, "a.txt").Depth == 2 && Entry(run, "b.txt").Depth == 2, 15000));
+				Assert.True(ProgramRun.WaitFor(() => Entry(run, "a.txt").SnapshotCount == 2 && Entry(run, "b.txt").SnapshotCount == 2, 15000));
 				UI(run, () => ((ComboBox)run.Get("IntervalUnitComboBox")).SelectedIndex = 2);
 				run.WaitIdle();
 				Assert.InRange((int)run.Get("SecondsUntilCheck"), 3590, 3600);
@@ -202,13 +202,13 @@ namespace ZalveNor.Tests
 				Assert.Equal("SHIELDING IS DISABLED!!!", Label(run));
 				Change(a, T0.AddHours(2));
 				run.Run(10, null);
-				Assert.Equal(2, Entry(run, "a.txt").Depth);
+				Assert.Equal(2, Entry(run, "a.txt").SnapshotCount);
 			}
 			using (ProgramRun run = Start(false))
 			{
 				Assert.False(run.Form.ShieldCheckBox.Checked);
 				Assert.Equal("SHIELDING IS DISABLED!!!", Label(run));
-				Assert.Equal(2, Entry(run, "b.txt").Depth);
+				Assert.Equal(2, Entry(run, "b.txt").SnapshotCount);
 			}
 		}
 
@@ -231,7 +231,7 @@ namespace ZalveNor.Tests
 					run.WaitIdle();
 				}
 				FileEntry entry = Entry(run, "a.txt");
-				Assert.Equal(2, entry.Depth);
+				Assert.Equal(2, entry.SnapshotCount);
 				Assert.Equal("2", Row(run, "a.txt")[3].Trim());
 				Assert.Equal(new object[] { T0.AddDays(2), T0.AddDays(3) }, run.Form.Archive.GetSnapshotDates(entry.FullPath).ToArray());
 				AssertSameArchive(d1, d2);
@@ -239,7 +239,7 @@ namespace ZalveNor.Tests
 				ArrayList reread = new ArrayList();
 				ArchiveStore.SnapshotArchive compacted = new ArchiveStore.SnapshotArchive(Path.Combine(d2, "docshld2.dsv"), reread, run.Form);
 				Assert.False(compacted.needsCompaction);
-				Assert.Equal(2, ((FileEntry)reread[0]).Depth);
+				Assert.Equal(2, ((FileEntry)reread[0]).SnapshotCount);
 				Assert.Equal(compacted.archiveSize, new FileInfo(Path.Combine(d2, "docshld2.dsv")).Length);
 			}
 		}

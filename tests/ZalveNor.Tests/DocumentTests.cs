@@ -120,7 +120,7 @@ namespace ZalveNor.Tests
 				Assert.True(ProgramRun.WaitFor(() => run.Form.Archive.GetSnapshotDates(entry.FullPath).Count == 1, 20000));
 				run.WaitIdle();
 				Assert.Single(Field<ListBox>(details, "snapshotListBox").Items);
-				Assert.Equal(1, entry.Depth);
+				Assert.Equal(1, entry.SnapshotCount);
 
 				Select(details, 0);
 				Press(details, "removeButton");

@@ -100,7 +100,7 @@ namespace ZalveNor.Tests
 				Assert.True(Open(run, Archive).IsPasswordProtected());
 				ArrayList entries = Read(run, Archive);
 				Assert.Equal(new[] { "a.bin", "c.bin" }, entries.Cast<FileEntry>().Select(e => e.sName).OrderBy(n => n));
-				Assert.All(entries.Cast<FileEntry>(), e => Assert.Equal(1, e.Depth));
+				Assert.All(entries.Cast<FileEntry>(), e => Assert.Equal(1, e.SnapshotCount));
 				Assert.Equal(2, run.Form.fileEntries.Count);
 				Assert.Equal(File.ReadAllBytes(a), Extract(run, a));
 			}
@@ -135,7 +135,7 @@ namespace ZalveNor.Tests
 				Assert.Equal(after, run.Form.Archive.archiveSize);
 				Assert.Equal(File.ReadAllBytes(Archive), File.ReadAllBytes(Path.Combine(Dest2, "docshld2.dsv")));
 				ArrayList entries = Read(run, Archive);
-				Assert.Equal(new[] { 1, 1 }, entries.Cast<FileEntry>().Select(e => e.Depth));
+				Assert.Equal(new[] { 1, 1 }, entries.Cast<FileEntry>().Select(e => e.SnapshotCount));
 				Assert.Equal(newer, Extract(run, a));
 				Assert.Equal(File.ReadAllBytes(b), Extract(run, b));
 			}
