@@ -706,8 +706,8 @@ namespace ArchiveStore {
                 bLimitReached = true;
             }
             mainForm.NotifyEvent("ZalveNor Event Notification", "Archive overflow detected.  Processed archive to remove old entries.  Action " + ((bLimitReached) ? "succeeded in reducing the size of the archive" : "failed to reduce the size of the archive"));
-            // Queues notification type 5 with no payload, whatever the outcome.
-            mainForm.JobQueue.Enqueue(new FtpOperation(5, null));
+            // Queues CompactArchive with no payload, whatever the outcome.
+            mainForm.JobQueue.Enqueue(new FtpOperation(FtpOperation.CompactArchive, null));
         }
 
 

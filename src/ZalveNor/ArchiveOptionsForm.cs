@@ -229,7 +229,7 @@ namespace ZalveNor
 			StopPressed = false;
 			OperationLabel.Text = "Waiting to add " + paths.Count.ToString() + " documents...";
 			DetailTextBox.Text = "";
-			mainForm.JobQueue.Enqueue(new FtpOperation(15, paths));
+			mainForm.JobQueue.Enqueue(new FtpOperation(FtpOperation.AddDocuments, paths));
 		}
 
 		private void stopButton_Click(object sender, System.EventArgs e)

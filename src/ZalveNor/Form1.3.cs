@@ -626,7 +626,7 @@ namespace ZalveNor {
                     ActionQueue.enqueue(new FtpOperation(ActionAddDestination, folder));
                 }
             }
-            DocumentPanel.Invalidate();
+            DiskUsagePanel.Invalidate();
             // Shielding is offered only once there is a primary archive.
             if (Archive != null) {
                 ShieldCheckBox.Enabled = true;

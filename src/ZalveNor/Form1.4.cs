@@ -81,16 +81,16 @@ namespace ZalveNor
             {
                 long size = (long)System.Int32.Parse(AppSettings.DS_sDiskLimitSpace) * 1024 * 1024;
                 float percent = (float)(Archive.LengthInBytes * 100) / size;
-                int max = (int)(DocumentPanel.Width * percent / 100) - 2;
-                int height = DocumentPanel.Height;
-                max = Math.Min(max, DocumentPanel.Width);
+                int max = (int)(DiskUsagePanel.Width * percent / 100) - 2;
+                int height = DiskUsagePanel.Height;
+                max = Math.Min(max, DiskUsagePanel.Width);
                 SolidBrush brush, fontBrush;
                 float fontStart = max + 5;
 
                 fontBrush = new SolidBrush(Color.Gray);
-                if (max > DocumentPanel.Width - 100)
+                if (max > DiskUsagePanel.Width - 100)
                 {
-                    fontStart = DocumentPanel.Width - 100;
+                    fontStart = DiskUsagePanel.Width - 100;
                 }
 
                 if (percent < 75)

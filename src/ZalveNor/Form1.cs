@@ -45,7 +45,7 @@ namespace ZalveNor
         public CommandQueue ActionQueue;
         public uint markColor;
         private String[] DroppedFiles;
-        public System.Windows.Forms.Panel DocumentPanel;
+        public System.Windows.Forms.Panel DiskUsagePanel;
         public String extensionFilter;
         public volatile Boolean StopRequested;
         public Boolean abortRequested;

@@ -907,7 +907,7 @@ namespace ZalveNor
 
                 stopRequested = true;
 
-                if (JobQueue != null) JobQueue.Enqueue(new FtpOperation(19, null));
+                if (JobQueue != null) JobQueue.Enqueue(new FtpOperation(FtpOperation.CancelRun, null));
 
                 mainTimer.Stop();
 

@@ -249,7 +249,7 @@ namespace ZalveNor
 			DateTime date = last ? DateTime.Now : snapshotDatePicker.Value;
 			// FtpFileEntry(name, timestamp, isFolder, isReadOnly, isArchived):
 			// IsFolder = overwrite, IsReadOnly = keep folder paths, IsArchived = last snapshot.
-			mainForm.JobQueue.Enqueue(new FtpOperation(17, new FtpFileEntry(folder, date, overwriteCheckBox.Checked, keepFoldersCheckBox.Checked, last)));
+			mainForm.JobQueue.Enqueue(new FtpOperation(FtpOperation.ExtractSnapshots, new FtpFileEntry(folder, date, overwriteCheckBox.Checked, keepFoldersCheckBox.Checked, last)));
 			this.DialogResult = DialogResult.OK;
 			this.Close();
 		}

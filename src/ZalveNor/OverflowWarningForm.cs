@@ -156,7 +156,7 @@ namespace ZalveNor
 
 		private void newArchiveButton_Click(object sender, System.EventArgs e)
 		{
-			mainForm.JobQueue.Enqueue(new FtpOperation(9, null));
+			mainForm.JobQueue.Enqueue(new FtpOperation(FtpOperation.HandleOverflow, null));
 			ResumeShielding();
 		}
 
@@ -168,7 +168,7 @@ namespace ZalveNor
 				MessageBox.Show(this, "Please enter the number of days as a whole number, for example 30.", this.Text, MessageBoxButtons.OK, MessageBoxIcon.Information);
 				return;
 			}
-			mainForm.JobQueue.Enqueue(new FtpOperation(13, days));
+			mainForm.JobQueue.Enqueue(new FtpOperation(FtpOperation.RemoveOldSnapshots, days));
 			ResumeShielding();
 		}
 

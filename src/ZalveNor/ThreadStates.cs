@@ -45,7 +45,7 @@ namespace ZalveNor
 		public const int DeleteSnapshots = 16;
 		public const int ExtractSnapshots = 17;
 		public const int DownloadArchive = 18;
-        public const int Exit = 19;
+        public const int CancelRun = 19;
         public const int DeleteArchive = 20;
 		public const int AddDestination = 21;
 		public const int DeleteTempFiles = 22;

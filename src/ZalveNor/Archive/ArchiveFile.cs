@@ -621,7 +621,7 @@ namespace ZalveNor.Archive
 
 				TotalSize += entry.GetSize() + entry.DataLength;
 				
-				mainForm.DocumentPanel.Invalidate();
+				mainForm.DiskUsagePanel.Invalidate();
 
 				mainForm.LogMessage(message, true);
 
@@ -689,7 +689,7 @@ namespace ZalveNor.Archive
 						info.SnapshotCount--;
 						entry.IsDeleted = true;			// set this entry to Deleted state
 						TotalSize -= entry.DataLength + entry.GetSize();		// update the total size of the master archive
-						mainForm.DocumentPanel.Invalidate();
+						mainForm.DiskUsagePanel.Invalidate();
 						info.ArchivedSize -= entry.DataLength;
 						// remove the snapshots (change to deleted state)
 						if(mainForm.AppSettings.DS_bLogShowDetail)
@@ -801,7 +801,7 @@ namespace ZalveNor.Archive
 			}
 			TotalSize -= entry.DataLength + entry.GetSize();		// update the total size of the master archive
 
-			mainForm.DocumentPanel.Invalidate();
+			mainForm.DiskUsagePanel.Invalidate();
 
 			entry.IsDeleted = true;		// make this item in the archive deleted
 
