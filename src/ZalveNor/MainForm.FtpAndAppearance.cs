@@ -97,10 +97,10 @@ namespace ZalveNor
 
 			if(result.Equals(DialogResult.OK))
 			{
-				if(!Settings.FtpPaths.Contains(picker.SelectedPath))
+				if(!Settings.FtpPaths.Contains(picker.Wildcard))
 				{
-					Settings.FtpPaths.Add(picker.SelectedPath);
-					WildcardListBox.Items.Add(picker.SelectedPath);
+					Settings.FtpPaths.Add(picker.Wildcard);
+					WildcardListBox.Items.Add(picker.Wildcard);
 					SaveSettings();
 				}
 			}

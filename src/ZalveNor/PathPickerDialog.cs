@@ -25,7 +25,7 @@ namespace ZalveNor
 		/// <summary>
 		/// The wildcard the user entered, trimmed.
 		/// </summary>
-		public string SelectedPath
+		public string Wildcard
 		{
 			get { return wildcardTextBox.Text.Trim(); }
 		}
