@@ -165,7 +165,7 @@ namespace ZalveNor {
 					ReportedErrors.Add(errStr,"");
 					ShowNotification("ZalveNor Auto-add Error",errStr);
 				}
-				LogMessage(errStr);
+				addToLog(errStr);
 				return;
 			}
 			if (AppSettings.DS_autoExcludeFoldersList.Count>0) {

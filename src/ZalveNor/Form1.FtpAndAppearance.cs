@@ -38,7 +38,7 @@ namespace ZalveNor
 				StatusThread = new Thread(new ThreadStart(DisplayStatus));
 				StatusThread.Start();
 
-				LogEntry("User initiated an FTP upload");
+				addToLog("User initiated an FTP upload");
 				// The upload goes through ActionQueue, so it runs after any work already queued.
 				ActionQueue.Enqueue(new FtpOperation(FtpOperation.UploadArchive, null));
 			}
@@ -108,7 +108,7 @@ namespace ZalveNor
 				}
 
 				if (!SuppressLog)
-					LogEntry("Auto FTP settings changed.  Next automatic FTP scheduled for " + this.NextAutoRun.ToShortDateString() + " " + this.NextAutoRun.ToShortTimeString());
+					addToLog("Auto FTP settings changed.  Next automatic FTP scheduled for " + this.NextAutoRun.ToShortDateString() + " " + this.NextAutoRun.ToShortTimeString());
 			}
 			else
 			{
@@ -118,7 +118,7 @@ namespace ZalveNor
 				AutoHourCombo.Visible = false;
 
 				if (!SuppressLog)
-					LogEntry("Auto FTP settings changed.  Automatic FTP not scheduled");
+					addToLog("Auto FTP settings changed.  Automatic FTP not scheduled");
 			}
 
 			SaveSettings();
@@ -140,7 +140,7 @@ namespace ZalveNor
 			}
 
 			if (!SuppressLog)
-				LogEntry("Auto FTP settings changed.  Next automatic FTP scheduled for " + this.NextAutoRun.ToShortDateString() + " " + this.NextAutoRun.ToShortTimeString());
+				addToLog("Auto FTP settings changed.  Next automatic FTP scheduled for " + this.NextAutoRun.ToShortDateString() + " " + this.NextAutoRun.ToShortTimeString());
 
 			SaveSettings();
 		}
@@ -446,14 +446,14 @@ namespace ZalveNor
 						FtpBusy = true;
 
 						FtpLocalPath = PendingPathDialog.FileTextBox.Text;
-						LogEntry("Starting FTP download");
+						addToLog("Starting FTP download");
 
 						DownloadThread = new Thread(new ThreadStart(DownloadArchiveFromFtp));
 						DownloadThread.Start();
 					}
 					catch(Exception)
 					{
-						LogEntry("FTP download error");
+						addToLog("FTP download error");
 						FtpBusy = false;
 					}
 				}

@@ -679,7 +679,7 @@ namespace ZalveNor
 			ConfirmNewPasswordBox.Text="";
 			CurrentPasswordBox.Text="";
 			SaveSettings();
-			writeToLog("Password reset successfully");
+			addToLog("Password reset successfully");
 						
 			// Maintenance (code 5) rewrites the archive from the old password to the new one.
 			ActionQueue.Enqueue(new FtpOperation(5,null));
@@ -862,12 +862,12 @@ namespace ZalveNor
 				if (abortFlag)
 				{
 					abortRequested = false;
-					writeToLog("FTP upload aborted by user");
+					addToLog("FTP upload aborted by user");
 					StatusMessage = "ZalveNor FTP upload aborted";
 				}
 				else
 				{
-					writeToLog("FTP upload finished without errors");
+					addToLog("FTP upload finished without errors");
 					StatusMessage = "ZalveNor FTP upload complete";
 				}
 				StatusThread = new Thread(new ThreadStart(this.BackgroundTask));
@@ -882,7 +882,7 @@ namespace ZalveNor
 				em.Icon = MessageBoxIcon.Asterisk;
 				Notifier.Enqueue(em);
 				WriteDebugLog("FTP send error: "+ex.Message);
-				writeToLog("Failed FTP upload");
+				addToLog("Failed FTP upload");
 			}
 			if (File.Exists(ftpTempPath))
 			{
@@ -904,7 +904,7 @@ namespace ZalveNor
 				string destDir = AppSettings.DS_sFtpFolder;
 				ftpClientMan.DeleteFTP(Path.Combine(destDir,"docshld2.dsv"));
 				ftpClientMan.FTPDisconnect();
-				writeToLog("Archive on FTP server deleted");
+				addToLog("Archive on FTP server deleted");
 				StatusMessage = "ZalveNor FTP deletion complete";
 				StatusThread = new Thread(new ThreadStart(this.BackgroundTask));
 				StatusThread.Start();
@@ -918,7 +918,7 @@ namespace ZalveNor
 				em.Icon = MessageBoxIcon.Asterisk;
 				Notifier.Enqueue(em);
 				WriteDebugLog("FTP delete error: "+ex.Message);
-				writeToLog("Failed FTP delete");
+				addToLog("Failed FTP delete");
 			}
             FtpBusy = false;
 		}
@@ -967,13 +967,13 @@ namespace ZalveNor
 				if (abortFlag)
 				{
 					abortRequested = false;
-					writeToLog("FTP download aborted by user");
+					addToLog("FTP download aborted by user");
 					StatusMessage = "ZalveNor FTP download aborted";
 				}
 				else
 				{
 					File.Move(ftpTempPath,FtpLocalPath);
-					writeToLog("FTP download finished without errors");
+					addToLog("FTP download finished without errors");
 					StatusMessage = "ZalveNor FTP download complete";
 				}
 				StatusThread = new Thread(new ThreadStart(this.BackgroundTask));
@@ -988,7 +988,7 @@ namespace ZalveNor
 				em.Icon = MessageBoxIcon.Asterisk;
 				Notifier.Enqueue(em);
 				WriteDebugLog("FTP download error: "+ex.Message);
-				writeToLog("Failed FTP download");
+				addToLog("Failed FTP download");
 			}
 			ftpOperationString = "";
 			FTPBox.Invalidate();

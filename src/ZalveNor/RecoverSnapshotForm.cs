@@ -344,7 +344,7 @@ namespace ZalveNor
             {
                 // This is logged before extraction, so the entry appears even if the extraction
                 // then fails.
-                mainForm.WriteLog("Saved snapshot of " + docInfo.FullPath + " to " + fileName);
+                mainForm.addToLog("Saved snapshot of " + docInfo.FullPath + " to " + fileName);
             }
             // The snapshot time (of SelectedIndex, the single selected item) and the file name are
             // taken by the button handler, on the window's thread.
@@ -515,7 +515,7 @@ namespace ZalveNor
             mainForm.WriteDebugLog("removeButton_Click() - checking for log detail flag");
             if (mainForm.AppSettings.DS_bLogShowDetail)
             {
-                mainForm.WriteLog("Removing " + snapshotListBox.SelectedItems.Count + " snapshot(s) of " 
+                mainForm.addToLog("Removing " + snapshotListBox.SelectedItems.Count + " snapshot(s) of " 
                     + docInfo.FullPath);
             }
 

@@ -138,7 +138,7 @@ namespace ZalveNor.Archive
 						message.Icon = MessageBoxIcon.Asterisk;
 						mainForm.Notifier.Enqueue(message);
 
-						mainForm.LogMessage("Invalid or corrupt archive at location " + archiveInfo.DirectoryName + ". Renamed to " + newName);
+						mainForm.addToLog("Invalid or corrupt archive at location " + archiveInfo.DirectoryName + ". Renamed to " + newName);
 					}
 				}
 				stream = new FileStream(archivePath, FileMode.Create, FileAccess.Write);		// OR archive does not exist
@@ -268,7 +268,7 @@ namespace ZalveNor.Archive
 					destIndex++;
 					allSucceeded = false;
 					mainForm.WriteDebugLog("setPassword() exception on destination " + destination + ": " + ex.Message);
-					mainForm.LogMessage("Error setting password for destination: " + destination);
+					mainForm.addToLog("Error setting password for destination: " + destination);
 				}
 			}
 			if(!allSucceeded)
@@ -604,7 +604,7 @@ namespace ZalveNor.Archive
 						destIndex++;
 						allSucceeded = false;
 						mainForm.WriteDebugLog("addfile() exception on destination " + destination + ": " + ex.Message);
-						mainForm.LogMessage("Error adding file to destination: " + destination);
+						mainForm.addToLog("Error adding file to destination: " + destination);
 					}
 				}
 
@@ -623,7 +623,7 @@ namespace ZalveNor.Archive
 				
 				mainForm.DiskUsagePanel.Invalidate();
 
-				mainForm.LogMessage(message, true);
+				mainForm.addToLog(message, true);
 
 				CheckSnapshotLimit(fileName);
 
@@ -635,7 +635,7 @@ namespace ZalveNor.Archive
 			catch(Exception ex)	
 			{
 				message = "There was an error preparing a snapshot of " + fileName + " while trying to add to archive"; 
-				mainForm.LogMessage(message);
+				mainForm.addToLog(message);
 				mainForm.WriteDebugLog("Add snapshot exception: " + ex);
 
 				if(!mainForm.ReportedErrors.Contains(fileName))
@@ -665,7 +665,7 @@ namespace ZalveNor.Archive
 			System.DateTime cutoff = System.DateTime.Now;
 			cutoff = cutoff.Subtract(age);
 
-			mainForm.LogMessage("Removing entries older than " + days + " days...");
+			mainForm.addToLog("Removing entries older than " + days + " days...");
 
 			foreach(ArchiveEntry entry in entries)
 			{
@@ -694,7 +694,7 @@ namespace ZalveNor.Archive
 						// remove the snapshots (change to deleted state)
 						if(mainForm.AppSettings.DS_bLogShowDetail)
 						{
-							mainForm.LogMessage("Overflow action - deleted old snapshot of " + info.PathName);
+							mainForm.addToLog("Overflow action - deleted old snapshot of " + info.PathName);
 						}
 						mainForm.UpdateFileListItem(info);
 					}
@@ -839,7 +839,7 @@ namespace ZalveNor.Archive
 					destIndex++;
 					allSucceeded = false;
 					mainForm.WriteDebugLog("removeSnapshot() exception on destination " + destination + ": " + ex.Message);
-					mainForm.LogMessage("Error removing snapshot from destination: " + destination);
+					mainForm.addToLog("Error removing snapshot from destination: " + destination);
 				}
 			}
 			if(!allSucceeded)
@@ -956,7 +956,7 @@ namespace ZalveNor.Archive
 							destIndex++;
 							allSucceeded = false;
 							mainForm.WriteDebugLog("setActive() exception on destination " + destination + ": " + ex.Message);
-							mainForm.LogMessage("Error setting active flag at destination: " + destination);
+							mainForm.addToLog("Error setting active flag at destination: " + destination);
 						}
 					}
 				}
@@ -1013,7 +1013,7 @@ namespace ZalveNor.Archive
 							destIndex++;
 							allSucceeded = false;
 							mainForm.WriteDebugLog("setColor() exception on destination " + destination + ": " + ex.Message);
-							mainForm.LogMessage("Error setting color at destination: " + destination);
+							mainForm.addToLog("Error setting color at destination: " + destination);
 						}
 					}
 				}
@@ -1161,7 +1161,7 @@ namespace ZalveNor.Archive
 						destIndex++;
 						allSucceeded = false;
 						mainForm.WriteDebugLog("extractFile() exception on destination " + destination + ": " + ex.Message);
-						mainForm.LogMessage("Error extracting file from destination: " + destination);
+						mainForm.addToLog("Error extracting file from destination: " + destination);
 					}
 				}
 				if(!allSucceeded)
@@ -1288,7 +1288,7 @@ namespace ZalveNor.Archive
 						newEntries.Clear();			// drop the entries of a failed destination
 					}
 					mainForm.WriteDebugLog("Maintenance exception on destination " + destination + ": " + ex.Message);
-					mainForm.LogMessage("Error performing maintenance on destination: " + destination);
+					mainForm.addToLog("Error performing maintenance on destination: " + destination);
 					allSucceeded = false;
 					destResults[destIndex] = false;
 					destIndex++;
@@ -1324,7 +1324,7 @@ namespace ZalveNor.Archive
 				attempts++;
 				if(attempts > mainForm.AppSettings.DS_destinationList.Count)
 				{
-					mainForm.LogMessage(errorTitle + " - no alternate valid archive destination found");
+					mainForm.addToLog(errorTitle + " - no alternate valid archive destination found");
 					ZalveNor.Message message = new ZalveNor.Message();
 					message.Text = "No alternate valid archive destination found"; 
 					message.Caption = errorTitle;
